@@ -1,0 +1,11 @@
+using System;
+
+/// <summary>
+/// An exception that carries only a message and adds no fields.
+/// </summary>
+public class PokiException : Exception
+{
+    public PokiException(string message) : base(message)
+    {
+    }
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+namespace Zalritor.MapContent {
+    /// <summary>
+    /// Empty host component, used only so the static service can start coroutines.
+    /// </summary>
+    public sealed class MapContentRunner : MonoBehaviour { }
+}
