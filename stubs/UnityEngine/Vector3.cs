@@ -1,0 +1,10 @@
+// Stand-in for Unity's Vector3.
+namespace UnityEngine
+{
+    public struct Vector3
+    {
+        public float x, y, z;
+        public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public override string ToString() => $"({x:F1}, {y:F1}, {z:F1})";
+    }
+}
