@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using Zalritor.MapContent;
 using Zalritor.Net;
-using Synua.Core.QA;
-using Synua.Core.SOA;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -1119,7 +1117,7 @@ namespace Zalritor.QA
                     {
                         continue;
                     }
-                    MapDelivery delivery = MapDelivery.AddressableBundle;
+                    MapDelivery delivery = MapDelivery.Streamed;
                     // An IMapContentSource entry supplies its own Delivery. Otherwise a public
                     // "delivery" field is read, and with neither the default AddressableBundle is
                     // kept.

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using SpaceGraphicsToolkit.Landscape;
 using Unity.Burst;
 using Unity.Collections;
-using Unity.Collections.LowLevel.Unsafe;
 using Unity.Jobs;
 using Unity.Mathematics;
 using UnityEngine;

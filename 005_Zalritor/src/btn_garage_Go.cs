@@ -1,4 +1,5 @@
 using Zalritor;using Zalritor.UI;using System.Collections;using UnityEngine;
+using QA = Zalritor.QA;
 
 class btn_garage_Go:MonoBehaviour{
     bool debugMode;

@@ -460,8 +460,8 @@ namespace Zalritor.Net.Colyseus
                         {
                             if (prop.Value == null || prop.Value.Type == JTokenType.Null) continue;
                             object v = ((JValue)prop.Value).Value;
-                            // JSON ints round-trip as long; narrow back when they fit.
-                            if (v is long l && l >= int.MinValue && l <= int.MaxValue) v = (int)l;
+                            // Listed values take the types the same keys get in the room.
+                            v = NormalizePropValue(prop.Name, v);
                             info.CustomProperties[prop.Name] = v;
                         }
                     list.Add(info);
@@ -505,6 +505,7 @@ namespace Zalritor.Net.Colyseus
         IEnumerator JoinFlow(JoinMode mode, string roomId, RoomOptions options)
         {
             Task<ColyseusRoom<NoState>> joinTask;
+            int epochAtJoinStart = _joinGate.SessionEpoch;
 
             switch (mode)
             {
@@ -524,7 +525,6 @@ namespace Zalritor.Net.Colyseus
             }
 
             JoinWiring joinWiring = new JoinWiring();
-            bool handedOff = false;
             try
             {
                 _pendingJoins.Add(joinTask);
@@ -576,23 +576,25 @@ namespace Zalritor.Net.Colyseus
                 // Wire here only if the early continuation has not run yet. The null check keeps a
                 // room from being wired twice.
                 if (joinWiring.Inbox == null) joinWiring.Inbox = WireRoomCallbacks(joined);
+                // A leave or disconnect during the join makes it stale: its room is left, not installed.
+                if (!_joinGate.ShouldInstall(epochAtJoinStart)) { joined.Leave(true); yield break; }
                 // Every wired handler checks _room == room before acting, so none of this room's
                 // messages take effect until this assignment.
                 _room = joined;
-                // Past this point the finally block no longer ends the gate. Only timed-out or
-                // failed joins release it there.
-                handedOff = true;
+                _currentRoom.Name = joined.RoomId;
 
                 // Both loops exit on their next pass once _room is no longer this room, whether
                 // through a leave or a newer join.
                 _coroutineHost.StartCoroutine(SerializeTickLoop(joined));
                 _coroutineHost.StartCoroutine(PingLoop(joined));
+                // Held messages (welcome first) now reach their handlers.
+                joinWiring.Inbox.Open(ex => LogWarn($"room message handler threw: {ex.GetBaseException().Message}"));
             }
             finally
             {
-                // Reached on every exit before hand-off, including the timeout and failure yield
-                // breaks, so an aborted join never leaves the gate held.
-                if (!handedOff) _joinGate.EndJoin();
+                // Reached on every exit, success, stale, timeout and failure alike, so a finished
+                // join never leaves the gate held.
+                _joinGate.EndJoin();
             }
         }
 
@@ -638,7 +640,10 @@ namespace Zalritor.Net.Colyseus
                     LogWarn($"local identity provider threw: {ex.Message}");
                 }
             }
-            return BuildJoinOptionsDict(maxPlayers, nickname, login, chatBanned, _gameKey, _gameVersion);
+            var d = BuildJoinOptionsDict(maxPlayers, nickname, login, chatBanned, _gameKey, _gameVersion);
+            // The host's starting room properties travel with the request that creates the room.
+            if (options?.CustomRoomProperties != null) d["roomProps"] = PropertiesToDictionary(options.CustomRoomProperties);
+            return d;
         }
 
         // Pure shaping of the join options dictionary, factored out so it's
@@ -1181,9 +1186,9 @@ namespace Zalritor.Net.Colyseus
 
         void DispatchEvent(byte code, object content, int senderActorId)
         {
-            // SendMessage carries a single argument, so code, content and sender are packed into
-            // one array in that order.
-            DispatchNetworkMessage("OnEvent", new object[] { code, content, senderActorId });
+            // SendMessage carries a single argument, so code, sender and content (the target actor
+            // of a team kick) are packed into one array in that order.
+            DispatchNetworkMessage("OnEvent", new object[] { code, senderActorId, content });
         }
 
         void InvokeRpcLocal(NetworkView view, string methodName, object[] args, int senderActorId)
@@ -1308,6 +1313,7 @@ namespace Zalritor.Net.Colyseus
             RpcTarget.OthersBuffered => "Others",
             RpcTarget.AllViaServer => "AllViaServer",
             RpcTarget.AllBufferedViaServer => "AllViaServer",
+            RpcTarget.ViewId => "MasterClient",
             _ => "All",
         };
 

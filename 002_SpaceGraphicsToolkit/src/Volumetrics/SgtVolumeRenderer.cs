@@ -306,7 +306,7 @@ namespace SpaceGraphicsToolkit.Volumetrics
 			}
 			else
 			{
-				return (r * 5 + 3) % d;
+				return (r * (cb == 5 ? 7 : 5) + 3) % d;
 			}
 		}
 

@@ -21,6 +21,7 @@ public class DailyEarnXP : MonoBehaviour {
 
     void Start() {
         openBtn.gameObject.SetActive(false);
+        if (phpLogin.s) phpLogin.s.OnBecameLogged.AddListener(checkOffer);
     }
 
     private void checkOffer() {

@@ -2,11 +2,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Zalritor.Chat;
 using Zalritor.Core.Keys;
 using Zalritor.Net;
 using Zalritor.Net.Colyseus;
-using Zalritor.SOA;
 using Zalritor.UI;
 using UnityEngine;
 
@@ -710,13 +708,13 @@ namespace Zalritor
                 if (NetworkSession.Room != null && NetworkSession.ConnectionState == ConnectionState.Connected)
                 {
                     JoinHandshake.Step stuckStep = JoinHandshake.Next(NetworkSession.LocalPlayer != null, waitedForLocalPlayer);
-                    if (stuckStep == JoinHandshake.Step.ForceCallback)
+                    if (stuckStep == JoinHandshake.Step.Proceed)
                     {
                         print("Forcing OnJoinedRoom()..");
                         // Calling the callback directly sets enteredRoom, which ends this loop.
                         OnJoinedRoom();
                     }
-                    else if (stuckStep == JoinHandshake.Step.ContinueWaiting)
+                    else if (stuckStep == JoinHandshake.Step.Wait)
                     {
                         waitedForLocalPlayer += Time.unscaledDeltaTime;
                         yield return null;

@@ -34,6 +34,8 @@ namespace Zalritor {
 		public string networkVersion = "Game-" + 100;
 		public string displayVersion = "100";
 		public string pcVersion = "100";
+		public string networkConfigKeyHex = "";
+		public string networkConfigIvHex = "";
 		public int maxPlayersPerRoom = 10;
 		public float worldScaleCoef = 1f;
 		public float distBetweenBasesFlagWinBonusCoef = 0.0005f;

@@ -772,7 +772,7 @@ namespace Zalritor
 
             // When a prefetch target is returned, the chosen map's content must download before
             // the scene is entered. A failure returns to the lobby instead of entering.
-            string prefetchMap = MapEntryGate.PrefetchTarget(sceneName, chosenMap ? chosenMap.name : null, chosenMap ? chosenMap.EffectiveDelivery : MapDelivery.Mono);
+            string prefetchMap = MapEntryGate.PrefetchTarget(sceneName, chosenMap ? chosenMap.name : null, chosenMap ? chosenMap.EffectiveDelivery : MapDelivery.BuiltIn);
             if (prefetchMap != null)
             {
                 MapContentOperation prefetch = SceneRouter.Ensure(chosenMap);
@@ -816,7 +816,7 @@ namespace Zalritor
             // Returns false while an entry is loading or the download state allows no retry.
             // Otherwise the plan either re-runs the whole entry or only the download.
             if (loadingScene || !MapContentService.DownloadState.CanRetry) return false;
-            if (MapEntryGate.PlanRetry(pendingEntryScene) == MapRetryPlan.ReenterWithAugmentation)
+            if (MapEntryGate.PlanRetry(pendingEntryScene) == MapRetryPlan.ResumeEntry)
             {
                 enterScene(pendingEntryScene, isRetry: true);
                 return true;

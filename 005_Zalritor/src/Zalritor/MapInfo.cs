@@ -38,7 +38,7 @@ namespace Zalritor {
 		/// configured delivery.
 		/// </summary>
 		public MapDelivery DeliveryFor(bool webPlayer) {
-			return webPlayer && streamOnWeb ? MapDelivery.StreamingAssets : delivery;
+			return webPlayer && streamOnWeb ? MapDelivery.Streamed : delivery;
 		}
 
 		public MapDelivery EffectiveDelivery => DeliveryFor(false);

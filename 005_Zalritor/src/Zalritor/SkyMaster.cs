@@ -1,7 +1,6 @@
 using Zalritor.UI.Modal;
 using UnityEngine;
 using UnityEngine.Rendering;
-using UnityEngine.Rendering.LWRP;
 using UnityEngine.Rendering.Universal;
 
 namespace Zalritor {

@@ -140,7 +140,7 @@ namespace Zalritor
 			splashUI = FindObjectOfType<LegacyLobbyView> ();
 			// Provide the colyseus NetAuthAdapter with this player's identity, read lazily at auth time.
 			ColyseusProvider.SetLocalIdentityProvider (() => (nickname: formNickname,
-				userId: formLogin.Length > 0 ? formLogin : loggedWithIP,
+				login: formLogin.Length > 0 ? formLogin : loggedWithIP,
 				chatBanned: chatBanned));
 		}
 
@@ -164,8 +164,8 @@ namespace Zalritor
 		// forces an update or continues to the login forms.
 		IEnumerator loadNetworkConfiguration ()
 		{
-			byte[] key = hex2bin ("NETWORK_CONFIG_KEY_HEX");
-			byte[] iv = hex2bin ("NETWORK_CONFIG_IV_HEX");
+			byte[] key = hex2bin (GameData.s.settings.networkConfigKeyHex);
+			byte[] iv = hex2bin (GameData.s.settings.networkConfigIvHex);
 			WWW www = new WWW (VersionGateUrl ());
 			while (!www.isFinished ())
 				yield return null;

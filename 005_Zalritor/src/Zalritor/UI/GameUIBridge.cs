@@ -175,11 +175,11 @@ namespace Zalritor.UI
             // The maximum is the fixed text "100", whatever the entity's real health cap is.
             Stage("health.max", "100");
             // The elapsed key carries the same time-left value as game.timeLeft, clamped at 0.
-            Stage("elapsed", Mathf.Max(0, Mathf.RoundToInt(g.curTimeLeft)).ToString());
+            Stage("elapsed", Mathf.Max(0, Mathf.RoundToInt((float)g.curTimeLeft)).ToString());
 
             if (_ammo >= 0) { Stage("game.ammo", _ammo.ToString()); }
 
-            Stage("game.timeLeft", Mathf.Max(0, Mathf.RoundToInt(g.curTimeLeft)).ToString());
+            Stage("game.timeLeft", Mathf.Max(0, Mathf.RoundToInt((float)g.curTimeLeft)).ToString());
 
             var showHudDiag = OnboardingState.ShouldShowHudDiagnostics;
             Stage("game.showHudDiagnostics", showHudDiag ? "true" : "false");

@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text;
 using UnityEngine;
 using UnityEngine.Networking;
-using Synua.Core.SOA;
 using SOA;
 using Zalritor;
 using Zalritor.Core;
@@ -1365,7 +1364,7 @@ namespace Zalritor.UI
             PublishNow();
         }
 
-        // Custom-event delivery: [eventCode, senderActorId, targetActorId].
+        // Custom-event delivery: [eventCode, content (the targetActorId), senderActorId].
         public void OnEvent(object[] args) {
             // Null or short arrays are ignored.
             if (args == null || args.Length < 3) return;
@@ -1373,8 +1372,8 @@ namespace Zalritor.UI
             int fromActorId, targetActorId;
             try {
                 eventCode = Convert.ToByte(args[0]);
-                fromActorId = Convert.ToInt32(args[1]);
-                targetActorId = Convert.ToInt32(args[2]);
+                fromActorId = Convert.ToInt32(args[2]);
+                targetActorId = Convert.ToInt32(args[1]);
             } catch {
                 // Values that don't convert to byte or int drop the event.
                 return;

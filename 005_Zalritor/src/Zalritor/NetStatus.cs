@@ -1,0 +1,7 @@
+namespace Zalritor {
+	public enum NetStatus {
+		NotConnected,
+		Connected,
+		Offline
+	}
+}

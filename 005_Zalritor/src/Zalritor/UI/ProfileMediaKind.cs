@@ -1,0 +1,8 @@
+namespace Zalritor.UI
+{
+    public enum ProfileMediaKind
+    {
+        Avatar,
+        Banner,
+    }
+}

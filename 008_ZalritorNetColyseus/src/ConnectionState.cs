@@ -1,0 +1,10 @@
+namespace Zalritor.Net
+{
+    public enum ConnectionState
+    {
+        Disconnected,
+        Connecting,
+        Connected,
+        Disconnecting
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for Unity.Collections' NativeArrayOptions: whether a new native array starts cleared.
+namespace Unity.Collections
+{
+    public enum NativeArrayOptions
+    {
+        UninitializedMemory = 0,
+        ClearMemory = 1
+    }
+}

@@ -1,0 +1,57 @@
+// Stand-in for Unity's Debug: log messages to the console (and Application.logMessageReceived); drawing is inert.
+using System;
+
+namespace UnityEngine
+{
+    public static class Debug
+    {
+        static readonly object gate = new object();
+
+        public static bool isDebugBuild => false;
+        public static bool developerConsoleVisible { get; set; }
+
+        public static void Log(object message) => Write(LogType.Log, message, null);
+        public static void Log(object message, Object context) => Write(LogType.Log, message, null);
+        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), null);
+        public static void LogFormat(Object context, string format, params object[] args) => Write(LogType.Log, string.Format(format, args), null);
+        public static void LogWarning(object message) => Write(LogType.Warning, message, null);
+        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, null);
+        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), null);
+        public static void LogWarningFormat(Object context, string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), null);
+        public static void LogError(object message) => Write(LogType.Error, message, null);
+        public static void LogError(object message, Object context) => Write(LogType.Error, message, null);
+        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), null);
+        public static void LogErrorFormat(Object context, string format, params object[] args) => Write(LogType.Error, string.Format(format, args), null);
+        public static void LogException(Exception exception) => Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace);
+        public static void LogException(Exception exception, Object context) => LogException(exception);
+        public static void LogAssertion(object message) => Write(LogType.Assert, message, null);
+
+        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", null); }
+        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message, null); }
+        public static void Assert(bool condition, string message) { if (!condition) Write(LogType.Assert, message, null); }
+        public static void Assert(bool condition, object message, Object context) { if (!condition) Write(LogType.Assert, message, null); }
+
+        public static void DrawLine(Vector3 start, Vector3 end) { }
+        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
+        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
+        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration, bool depthTest) { }
+        public static void DrawRay(Vector3 start, Vector3 dir) { }
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration, bool depthTest) { }
+        public static void Break() { }
+
+        static void Write(LogType type, object message, string stackTrace)
+        {
+            var text = message == null ? "Null" : message.ToString();
+            lock (gate)
+            {
+                var writer = type == LogType.Log ? Console.Out : Console.Error;
+                var prefix = type == LogType.Log ? "" : type == LogType.Warning ? "Warning: " : type == LogType.Exception ? "Exception: " : "Error: ";
+                writer.WriteLine(prefix + text);
+                if (stackTrace != null) writer.WriteLine(stackTrace);
+            }
+            Application.RaiseLog(text, stackTrace ?? "", type);
+        }
+    }
+}

@@ -1,0 +1,8 @@
+// Stand-in for Unity's BaseEventData: an event from the UI event system.
+namespace UnityEngine.EventSystems
+{
+    public class BaseEventData
+    {
+        public BaseEventData(EventSystem eventSystem) { }
+    }
+}

@@ -1,0 +1,5 @@
+// Stand-in for Unity's UnityAction: a listener with no arguments.
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+}

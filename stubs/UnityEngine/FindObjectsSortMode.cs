@@ -1,0 +1,5 @@
+// Stand-in for Unity's FindObjectsSortMode enum.
+namespace UnityEngine
+{
+    public enum FindObjectsSortMode { None, InstanceID }
+}

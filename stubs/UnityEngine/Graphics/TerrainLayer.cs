@@ -1,0 +1,7 @@
+// Stand-in for Unity's TerrainLayer: one painted layer of a terrain.
+namespace UnityEngine
+{
+    public sealed class TerrainLayer : Object
+    {
+    }
+}

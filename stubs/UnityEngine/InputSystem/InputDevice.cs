@@ -1,0 +1,7 @@
+// Stand-in for the Input System's InputDevice: a connected input device (none is connected here).
+namespace UnityEngine.InputSystem
+{
+    public abstract class InputDevice
+    {
+    }
+}

@@ -1,0 +1,5 @@
+// Stand-in for Unity's RuntimeInitializeLoadType enum.
+namespace UnityEngine
+{
+    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
+}

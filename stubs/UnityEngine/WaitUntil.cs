@@ -1,0 +1,14 @@
+// Stand-in for Unity's WaitUntil: keeps a coroutine waiting until the condition is true.
+using System;
+
+namespace UnityEngine
+{
+    public sealed class WaitUntil : CustomYieldInstruction
+    {
+        readonly Func<bool> predicate;
+
+        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
+
+        public override bool keepWaiting => !predicate();
+    }
+}
