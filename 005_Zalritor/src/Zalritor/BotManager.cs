@@ -6,11 +6,11 @@ namespace Zalritor {
 	/// <summary>
 	/// Local bots: a client alone in a room gets bots to play against, which leave when another
 	/// player joins and come back when everyone else has left. The QA tools spawn fixed line-ups.
-	/// Bots live on this machine only and use network ids from 1000 up.
+	/// Bots live on this machine only and use network ids from 900000 up, clear of room view ids.
 	/// </summary>
 	public class BotManager : MonoBehaviour {
 		public static BotManager s;
-		public const int FirstBotNetworkId = 1000;
+		public const int FirstBotNetworkId = 900000;
 
 		/// <summary>
 		/// Bots-only scene testing: the game manager does not connect.

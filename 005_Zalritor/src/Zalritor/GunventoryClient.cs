@@ -24,20 +24,27 @@ namespace Zalritor {
 		}
 
 		void Start() {
-			changeGun(currentGunID);
+			selectGun(currentGunID);
 		}
 
+		/// <summary>
+		/// Switches to the gun; the client's switch is also shown to the other players.
+		/// </summary>
 		public void changeGun(int gunID) {
+			if (!selectGun(gunID)) return;
+			Player player = soldier != null ? soldier.player : null;
+			if (player != null && player.isClient && player.netPlayer != null) player.netPlayer.changeGun(gunID);
+		}
+
+		bool selectGun(int gunID) {
 			GunController[] guns = gunContainer.guns;
-			if (guns == null || gunID < 0 || gunID >= guns.Length) return;
+			if (guns == null || gunID < 0 || gunID >= guns.Length) return false;
 			currentGunID = gunID;
 			for (int i = 0; i < guns.Length; i++) {
 				if (guns[i] != null) guns[i].gameObject.SetActive(i == gunID);
 			}
-			if (soldier == null) return;
-			if (soldier.gun != null) soldier.gun.curGunController = guns[gunID];
-			Player player = soldier.player;
-			if (player != null && player.isClient && player.netPlayer != null) player.netPlayer.changeGun(gunID);
+			if (soldier != null && soldier.gun != null) soldier.gun.curGunController = guns[gunID];
+			return true;
 		}
 
 		/// <summary>

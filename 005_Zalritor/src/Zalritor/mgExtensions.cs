@@ -41,6 +41,21 @@ public static class mgExtensions {
 	}
 
 	/// <summary>
+	/// A typed nickname kept to letters, digits, spaces and _ - . with rich-text tags removed and
+	/// runs of spaces collapsed: " <b>Tank</b>  Ace!! " gives "Tank Ace".
+	/// </summary>
+	public static string CleanNickname(this string nickname) {
+		if (string.IsNullOrEmpty(nickname)) return "";
+		string plain = RichTextTag.Replace(nickname, "");
+		var sb = new StringBuilder(plain.Length);
+		foreach (char c in plain) {
+			if (char.IsLetterOrDigit(c) || c == '_' || c == '-' || c == '.') sb.Append(c);
+			else if (char.IsWhiteSpace(c) && sb.Length > 0 && sb[sb.Length - 1] != ' ') sb.Append(' ');
+		}
+		return sb.ToString().Trim();
+	}
+
+	/// <summary>
 	/// 6500 gives "6,500".
 	/// </summary>
 	public static string Commas(this int value) {
@@ -91,6 +106,10 @@ public static class mgExtensions {
 		return children;
 	}
 
+	public static void DestroyChildren(this Transform tf) {
+		for (int i = tf.childCount - 1; i >= 0; i--) Object.Destroy(tf.GetChild(i).gameObject);
+	}
+
 	public static void HideChildren(this Transform tf) {
 		for (int i = 0; i < tf.childCount; i++) tf.GetChild(i).gameObject.SetActive(false);
 	}
@@ -112,5 +131,12 @@ public static class mgExtensions {
 
 	public static bool isFinished(this WWW www) {
 		return www.isDone;
+	}
+
+	/// <summary>
+	/// The response body as UTF-8 text, or "" until it has arrived.
+	/// </summary>
+	public static string text(this WWW www) {
+		return www.isDone ? Encoding.UTF8.GetString(www.bytes) : "";
 	}
 }

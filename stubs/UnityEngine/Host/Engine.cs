@@ -159,8 +159,13 @@ namespace UnityEngine.StandIn
             }
         }
 
+        static List<MethodInfo> initializers;
+        static int scannedAssemblies;
+
         static List<MethodInfo> InitializerMethods()
         {
+            var loadedCount = AppDomain.CurrentDomain.GetAssemblies().Length;
+            if (initializers != null && loadedCount == scannedAssemblies) return initializers;
             var engine = typeof(Object).Assembly;
             var found = new List<MethodInfo>();
             foreach (var asm in GameAssemblies(engine))
@@ -173,7 +178,8 @@ namespace UnityEngine.StandIn
                         if (m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute), false) && m.GetParameters().Length == 0 && !m.ContainsGenericParameters)
                             found.Add(m);
             }
-            return found;
+            scannedAssemblies = AppDomain.CurrentDomain.GetAssemblies().Length;
+            return initializers = found;
         }
 
         /// <summary>The loaded assemblies that reference the engine, with the ones they reference (loaded now if need be).</summary>

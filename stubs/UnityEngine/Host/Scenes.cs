@@ -248,6 +248,7 @@ namespace UnityEngine.StandIn
         internal static void DestroyAll()
         {
             foreach (var h in loaded.ToArray()) Objects.DestroyScene(h);
+            Objects.DestroyScene(dontDestroyHandle);
         }
     }
 }
