@@ -30,7 +30,7 @@ public class MusicToggle : MonoBehaviour
         PlayerPrefs.SetInt("muteMusic", mutePref);
     }
 
-    void toggleMusic() { }
+    void toggleMusic() { updateMutePref(mutePref == 1 ? 0 : 1); }
 
     void updateMutePref(int newPref)
     {

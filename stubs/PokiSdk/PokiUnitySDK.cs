@@ -14,8 +14,6 @@ public class PokiUnitySDK
     /// <summary>The intensity of the last happyTime call; 0 before any.</summary>
     public float LastHappyTime { get; private set; }
 
-    public int CommercialBreaks { get; private set; }
-
     public void gameplayStart()
     {
         GameplayActive = true;
@@ -34,7 +32,6 @@ public class PokiUnitySDK
     /// <summary>No ad is available here, so the break completes immediately.</summary>
     public void commercialBreak()
     {
-        CommercialBreaks++;
         commercialBreakCallBack?.Invoke();
     }
 }

@@ -45,6 +45,7 @@ namespace StandIn.Servers
         {
             new RoomServer().Map(app);
             new ContentServer().Map(app);
+            new PhpBackend().Map(app);
         }
 
         public void Stop() => _app.StopAsync().GetAwaiter().GetResult();

@@ -90,8 +90,15 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object => Objects.Find(typeof(T), false).Cast<T>().ToArray();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Objects.Find(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static Object[] FindObjectsOfType(Type type) => Objects.Find(type, false).ToArray();
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) => Objects.Find(type, includeInactive).ToArray();
+        public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
+        // As in Unity, the array's runtime type is the requested type's, so `as T[]` works.
+        public static Object[] FindObjectsOfType(Type type, bool includeInactive)
+        {
+            var found = Objects.Find(type, includeInactive).ToArray();
+            var typed = (Object[])Array.CreateInstance(type, found.Length);
+            Array.Copy(found, typed, found.Length);
+            return typed;
+        }
 
         public static T FindAnyObjectByType<T>() where T : Object => (T)FindAnyObjectByType(typeof(T), FindObjectsInactive.Exclude);
         public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => (T)FindAnyObjectByType(typeof(T), findObjectsInactive);

@@ -30,8 +30,6 @@ namespace VoltstroStudios.UnityWebBrowser.Core
         /// <summary>The page the browser shows (as far as it can show anything); null before Init.</summary>
         public string CurrentUrl { get; private set; }
 
-        public Resolution Resolution => resolution;
-
         /// <summary>
         /// Starts the "engine": without an engine configuration or a communication layer it fails
         /// as the package does; otherwise the browser counts as up and on its initial page.

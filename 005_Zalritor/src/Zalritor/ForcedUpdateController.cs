@@ -26,9 +26,6 @@ namespace Zalritor
 
 		public static bool HasUpdater => File.Exists (Path.Combine (InstallDir, UpdaterFileName));
 
-		/// <summary>What the update did last: "", "downloading", "verify-failed", "download-failed", "launch-failed", "started".</summary>
-		public static string Status { get; private set; } = "";
-
 		static ForcedUpdateController runner;
 
 		public static void Begin (string url, int thisVersion, int newestVersion, string sha)
@@ -43,20 +40,19 @@ namespace Zalritor
 
 		IEnumerator Run (string url, int thisVersion, int newestVersion, string sha)
 		{
-			Status = "downloading";
 			Debug.Log ("[ForcedUpdate] downloading build " + newestVersion + " (running " + thisVersion + ") from " + url);
 			byte[] zip;
 			using (UnityWebRequest req = UnityWebRequest.Get (url)) {
 				yield return req.SendWebRequest ();
 				if (req.result != UnityWebRequest.Result.Success) {
-					Fail ("download-failed", "download failed: " + req.error, thisVersion, newestVersion, url);
+					Fail ("download failed: " + req.error, thisVersion, newestVersion, url);
 					yield break;
 				}
 				zip = req.downloadHandler.data;
 			}
 			string digest = Sha256Hex (zip);
 			if (!string.IsNullOrEmpty (sha) && !string.Equals (digest, sha.Trim (), StringComparison.OrdinalIgnoreCase)) {
-				Fail ("verify-failed", "SHA-256 mismatch (expected " + sha + ", got " + digest + ")", thisVersion, newestVersion, url);
+				Fail ("SHA-256 mismatch (expected " + sha + ", got " + digest + ")", thisVersion, newestVersion, url);
 				yield break;
 			}
 			string zipPath = Path.Combine (Path.GetTempPath (), "update-" + newestVersion + "-" + Guid.NewGuid ().ToString ("N") + ".zip");
@@ -78,10 +74,9 @@ namespace Zalritor
 				start.ArgumentList.Add (digest);
 				Process.Start (start);
 			} catch (Exception ex) {
-				Fail ("launch-failed", "could not start the updater: " + ex.Message, thisVersion, newestVersion, url);
+				Fail ("could not start the updater: " + ex.Message, thisVersion, newestVersion, url);
 				yield break;
 			}
-			Status = "started";
 			Debug.Log ("[ForcedUpdate] updater started; quitting so it can apply build " + newestVersion);
 			Application.Quit ();
 		}
@@ -99,9 +94,8 @@ namespace Zalritor
 		}
 
 		// The download stays unapplied; the wrong-version panel offers the manual download instead.
-		void Fail (string status, string why, int thisVersion, int newestVersion, string url)
+		void Fail (string why, int thisVersion, int newestVersion, string url)
 		{
-			Status = status;
 			Debug.LogError ("[ForcedUpdate] " + why);
 			if (WrongVersionPanel.s)
 				WrongVersionPanel.s.HandleWrongVersion (thisVersion, newestVersion, url);

@@ -349,9 +349,16 @@ namespace Zalritor {
 			winningTeam = "";
 			winningBase = null;
 			GameManager gm = gameManager;
-			if (gm != null) {
-				gm.ResetRoundResultRoster();
+			if (gm != null) gm.ResetRoundResultRoster();
+			if (gm != null && NetworkSession.Room != null) {
 				gm.resetAllPlayerBattleProps();
+			} else {
+				// Without a room there are no player properties to reset, only the counters.
+				foreach (Player player in getAllPlayers()) {
+					player.resetXPearned();
+					player.killsWon = player.deathsDone = player.flagsWon = player.goalsWon = 0;
+					player.savedClientXP = false;
+				}
 			}
 			resetMatchScores();
 			if (FlagManager.s != null) FlagManager.s.resetFlags();

@@ -8,7 +8,7 @@ namespace Zalritor {
 	/// Scene-persistent singleton. A later instance destroys itself in Awake, so the first GameData
 	/// loaded stays the one in use.
 	/// </summary>
-	public class GameData : MonoBehaviour {
+	public class GameData : MonoBehaviour, ISpriteHolder {
 		public static GameData s;
 		public GameSettings settings;
 		public LobbySettings lobbySettings;
@@ -70,6 +70,8 @@ namespace Zalritor {
 			// An unknown flag name falls back to the sprite named "XX".
 			return GetSpriteFromDic(flagSpritesDict, name, "XX");
 		}
+
+		public Sprite GetSprite(string name) { return GetReticleSprite(name); }
 
 		public Sprite GetReticleSprite(string name) {
 			if (!reticleSpritesDict.ContainsKey(name)) {

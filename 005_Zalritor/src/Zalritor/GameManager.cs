@@ -222,14 +222,14 @@ namespace Zalritor
             float coef = (redLvlSum - blueLvlSum) / 50f;           float playerWin = redCount - blueCount;
             float flagsWin = redFlags - blueFlags;
             float killsWin = redKills - blueKills;
-            // Each term is a red-minus-blue difference, so a positive ratio picks Red, a negative
-            // one picks Blue, and exactly zero keeps defaultTeam. Player and flag gaps weigh 2
+            // Each term is a red-minus-blue difference, so a positive ratio picks Blue, a negative
+            // one picks Red, and exactly zero keeps defaultTeam. Player and flag gaps weigh 2
             // each, kills 0.5 each, and levels 1/50 each. For example, red has one more player and
-            // blue has two more kills: 0 + 2 + 0 - 1 = 1, so the result is Red.
+            // blue has two more kills: 0 + 2 + 0 - 1 = 1, so the result is Blue.
             float winningratio = (coef) + (playerWin * 2) + (flagsWin * 2) + (killsWin / 2f);
             if (winningratio != 0)
             {
-                result = (winningratio < 0) ? TeamName.Blue : TeamName.Red;
+                result = (winningratio < 0) ? TeamName.Red : TeamName.Blue;
             }
 
             return result;
@@ -407,7 +407,7 @@ namespace Zalritor
             }
         }
 
-        void Awake()
+        protected void Awake()
         {
             
             s = this;
@@ -997,8 +997,8 @@ namespace Zalritor
             {
                 Base.blue.tf.position = GameObject.Find("BaseTeam-blue-pos" + basePosNum_blue).transform.position;
                 Base.blue.tf.rotation = GameObject.Find("BaseTeam-blue-pos" + basePosNum_blue).transform.rotation;
-                Base.red.tf.position = GameObject.Find("BaseTeam-red-pos" + basePosNum_blue).transform.position;
-                Base.red.tf.rotation = GameObject.Find("BaseTeam-red-pos" + basePosNum_blue).transform.rotation;
+                Base.red.tf.position = GameObject.Find("BaseTeam-red-pos" + basePosNum_red).transform.position;
+                Base.red.tf.rotation = GameObject.Find("BaseTeam-red-pos" + basePosNum_red).transform.rotation;
             }
             
             

@@ -54,7 +54,7 @@ namespace Zalritor {
         private Vector3           startPos;
 
         void Awake() {
-            doAwake();
+            base.Awake();
             s=this;
         }
         
@@ -127,7 +127,7 @@ namespace Zalritor {
             NetworkSession.LocalPlayer.SetCustomProperties(myProps);
 
 			// Car numbers are 1-based. A number past the prefab list, or 0, falls back to car 1.
-			if(Game.chosenCarNum - 1 > GameData.s.settings.carPrefabs.Length) {
+			if(Game.chosenCarNum - 1 >= GameData.s.settings.carPrefabs.Length) {
                 print(">>>>>>>>>>>>>>>>>>>>>>>> WARNING :  chosenCar does not exist!");
 				Game.chosenCarNum = 1;
 			}
@@ -251,7 +251,7 @@ namespace Zalritor {
                         g.startTimeRaceCountdown = NetworkSession.Time;
                         if(g.startTimeRaceCountdown > 0) {
                             print("__NEW startTime:" + g.startTimeRaceCountdown);
-                            NetworkSession.Room.CustomProperties["startTime"] = g.startTimeRaceCountdown;
+                            NetworkSession.Room.CustomProperties["startTimeRaceCountdown"] = g.startTimeRaceCountdown;
                             NetworkSession.Room.SetCustomProperties(NetworkSession.Room.CustomProperties);
                             break;
                         }
@@ -381,14 +381,14 @@ namespace Zalritor {
         }
 
         /// <summary>
-        /// One CarInfo object per car, keyed by the player's networkId. It is found again later by
+        /// One CarInfo object per car, keyed by the player's actorID. It is found again later by
         /// scanning the scene.
         /// </summary>
         void createCarInfoFor(mgCar _car) {
             GameObject ciObj = new GameObject("CarInfo"+_car.player.nickname);
             
             CarInfo ci       = ciObj.AddComponent<CarInfo>();
-            ci.actorID = _car.player.networkId;
+            ci.actorID = _car.player.actorID;
             print("createCarInfoFor: networkId="+ciObj.GetComponent<CarInfo>().actorID);
 
         }

@@ -28,8 +28,6 @@ namespace Zalritor
 		/// <summary>Shown only in the new-account form (e.g. its "Create" and "Cancel" buttons).</summary>
 		public GameObject newAccountOnlyObj;
 
-		public LoginPanelMode Mode { get; private set; }
-
 		void Awake ()
 		{
 			s = this;
@@ -41,7 +39,6 @@ namespace Zalritor
 		/// </summary>
 		public void SetMode (LoginPanelMode mode)
 		{
-			Mode = mode;
 			bool fields = mode != LoginPanelMode.Connecting;
 			Show (inputLogin, fields);
 			Show (inputPass, fields);

@@ -213,7 +213,7 @@ namespace Zalritor
 
                 // An entry reads "name,xp,flag" and the list is '~' separated. Rows are destroyed
                 // first, so an empty or null list leaves the panel empty.
-                if (item.Split(","[0]).Length > 1)
+                if (item.Split(","[0]).Length > 2)
                 {
                     string leaderFlag = item.Split(","[0])[2];
                     string leaderName = item.Split(","[0])[0];

@@ -124,9 +124,9 @@ public class NetCar : MonoBehaviour
 		print (Game.rankCount + ". rankWonBot:" + rankWonNetworkId);
 		mgCar car = g.getPlayerWithNetworkId(rankWonNetworkId).drivingCar;
 		
-		car.player.rankWon = Game.rankCount;
-		car.player.rankWonElapsedTime = g.elapsedTime;		
-		g.gameManager.updateCarInfo(car);
+		car.rankWon = Game.rankCount;
+		car.rankWonElapsedTime = g.elapsedTime;		
+		(g.gameManager as GameManagerRace).updateCarInfo(car);
 		
 		print ("BOT! ---RPCrankWonInform-----------");
 		print ("BOT! rankWonCarName:" + rankWonNetworkId);
@@ -144,7 +144,7 @@ public class NetCar : MonoBehaviour
 		g.inform(msg, 4);
 		
 		
-		// The list is sorted only after the rank and elapsed time have been stored on the player.
+		// The list is sorted only after the rank and elapsed time have been stored on the car.
 		g.gameManager.sortThePlayerList();
 	}
 }

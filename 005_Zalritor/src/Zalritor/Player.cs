@@ -39,8 +39,6 @@ namespace Zalritor {
 		public int flagsWon;
 		public int goalsWon;
 		public bool savedClientXP;
-		public int rankWon;
-		public double rankWonElapsedTime;
 
 		public float damageICausedSinceCapture;
 		/// <summary>

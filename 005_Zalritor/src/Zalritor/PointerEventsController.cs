@@ -9,22 +9,22 @@ namespace Zalritor
 	/// </summary>
 	public class PointerEventsController : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerClickHandler
 	{
-		public bool IsHovered { get; private set; }
+		bool hovered;
 
 		static LobbySettings Settings => GameData.s != null ? GameData.s.lobbySettings : null;
 
 		public void OnPointerEnter (PointerEventData eventData)
 		{
-			IsHovered = true;
+			hovered = true;
 			if (Settings != null && Settings.cursorHover != null)
 				Cursor.SetCursor (Settings.cursorHover, Vector2.zero, CursorMode.Auto);
 		}
 
 		public void OnPointerExit (PointerEventData eventData)
 		{
-			if (!IsHovered)
+			if (!hovered)
 				return;
-			IsHovered = false;
+			hovered = false;
 			Cursor.SetCursor (null, Vector2.zero, CursorMode.Auto);
 		}
 

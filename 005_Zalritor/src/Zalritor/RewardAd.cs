@@ -15,8 +15,8 @@ namespace Zalritor
 		public UnityEvent OnAdCompleted = new UnityEvent ();
 		public UnityEvent OnAdFailed = new UnityEvent ();
 
-		/// <summary>True from the request until the ad ends.</summary>
-		public bool IsShowing { get; private set; }
+		// True from the request until the ad ends.
+		bool showing;
 
 		void Awake ()
 		{
@@ -25,9 +25,9 @@ namespace Zalritor
 
 		public void startRewardAd ()
 		{
-			if (IsShowing)
+			if (showing)
 				return;
-			IsShowing = true;
+			showing = true;
 			PortalAds.RequestRewardedAd (
 				() => AudioListener.volume = 0f,
 				() => End (true, null),
@@ -36,7 +36,7 @@ namespace Zalritor
 
 		void End (bool completed, string error)
 		{
-			IsShowing = false;
+			showing = false;
 			AudioListener.volume = 1f;
 			if (completed)
 				OnAdCompleted.Invoke ();

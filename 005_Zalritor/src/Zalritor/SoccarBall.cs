@@ -456,7 +456,7 @@ public class SoccarBall : MonoBehaviour {
 							db.p("toucherNetworkId doesn't exist:"+toucherNetworkId);
 						}
 						else{
-							if(tPlayer.networkId!=toucherNetworkId){
+							if(tPlayer!=lastTouchedBy){
 								assignToucher(tPlayer);
 							}
 						}

@@ -1364,7 +1364,7 @@ namespace Zalritor.UI
             PublishNow();
         }
 
-        // Custom-event delivery: [eventCode, content (the targetActorId), senderActorId].
+        // Custom-event delivery: [eventCode, senderActorId, targetActorId].
         public void OnEvent(object[] args) {
             // Null or short arrays are ignored.
             if (args == null || args.Length < 3) return;
@@ -1372,8 +1372,8 @@ namespace Zalritor.UI
             int fromActorId, targetActorId;
             try {
                 eventCode = Convert.ToByte(args[0]);
-                fromActorId = Convert.ToInt32(args[2]);
-                targetActorId = Convert.ToInt32(args[1]);
+                fromActorId = Convert.ToInt32(args[1]);
+                targetActorId = Convert.ToInt32(args[2]);
             } catch {
                 // Values that don't convert to byte or int drop the event.
                 return;

@@ -18,9 +18,7 @@ namespace Zalritor.UI
         private static bool _active;
         private static float _coveredAt;
 
-        public static bool IsActive => _active;
-
-        public static bool IsCovered => _active && Time.realtimeSinceStartup >= _coveredAt;
+        private static bool IsCovered => _active && Time.realtimeSinceStartup >= _coveredAt;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         private static void Register()

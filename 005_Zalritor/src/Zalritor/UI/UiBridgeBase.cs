@@ -26,8 +26,6 @@ namespace Zalritor.UI
         /// <summary>Carried by every frame this bridge sends, so the page knows which screen it feeds.</summary>
         protected abstract string SessionId { get; }
 
-        internal string Session => SessionId;
-
         protected abstract void PublishFrame();
 
         protected virtual void BeforePublishTick() { }

@@ -7,8 +7,6 @@ namespace Zalritor.UI
     /// </summary>
     public static class WebGLOverlayVisibility
     {
-        public static bool Visible { get; private set; } = true;
-
         public static void Apply(string sceneName)
         {
             Set(!ReactUiSystem.IsOverlaySuppressed(sceneName), sceneName);
@@ -21,7 +19,6 @@ namespace Zalritor.UI
 
         private static void Set(bool visible, string sceneName)
         {
-            Visible = visible;
             var transport = WebGLPageTransport.s;
             if (transport == null) { return; }
             transport.Send("unity.ui.overlay",
