@@ -15,7 +15,8 @@ using Microsoft.AspNetCore.Http;
 namespace StandIn.Servers
 {
     /// <summary>
-    /// <c>GET /rooms?roomName=…&amp;gameVersion=…</c> lists rooms;
+    /// <c>GET /rooms?roomName=…&amp;gameVersion=…</c> lists the rooms of that name or of that game
+    /// namespace (the clients' "game" option: hosts create rooms under names of their own) and version;
     /// <c>POST /matchmake/{create|joinById|joinOrCreate}/{name}</c> with the join options reserves a
     /// seat and answers <c>{roomId, sessionId}</c>; <c>/room/{roomId}?sessionId=…</c> is the room's
     /// WebSocket, frames <c>{"type":…, "message":…}</c> both ways.
@@ -38,7 +39,7 @@ namespace StandIn.Servers
             {
                 DropEmptyRooms();
                 return new JsonArray(_rooms.Values
-                    .Where(r => string.IsNullOrEmpty(roomName) || r.Name == roomName)
+                    .Where(r => string.IsNullOrEmpty(roomName) || r.Name == roomName || r.Game == roomName)
                     .Where(r => string.IsNullOrEmpty(gameVersion) || r.GameVersion == gameVersion)
                     .Select(r => (JsonNode)r.Listing())
                     .ToArray());

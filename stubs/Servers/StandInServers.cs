@@ -1,6 +1,7 @@
 // Stands in for the game's servers: one web host that serves every stand-in module on loopback.
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -35,7 +36,8 @@ namespace StandIn.Servers
             var app = builder.Build();
             app.UseWebSockets();
             MapModules(app);
-            app.StartAsync().GetAwaiter().GetResult();
+            // Off the caller's synchronization context (a frame loop's context is pumped only by its frames).
+            Task.Run(() => app.StartAsync()).GetAwaiter().GetResult();
             string bound = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
             return new StandInServers(app, bound.TrimEnd('/'));
         }
@@ -48,12 +50,12 @@ namespace StandIn.Servers
             new PhpBackend().Map(app);
         }
 
-        public void Stop() => _app.StopAsync().GetAwaiter().GetResult();
+        public void Stop() => Task.Run(() => _app.StopAsync()).GetAwaiter().GetResult();
 
         public void Dispose()
         {
             Stop();
-            _app.DisposeAsync().AsTask().GetAwaiter().GetResult();
+            Task.Run(() => _app.DisposeAsync().AsTask()).GetAwaiter().GetResult();
         }
     }
 }

@@ -1,4 +1,5 @@
 using UnityEngine;
+using Zalritor.MapContent;
 
 namespace Zalritor.Start
 {
@@ -6,14 +7,15 @@ namespace Zalritor.Start
     /// An arena map: the red and blue bases (with their spawn points, fireworks and the paired
     /// base positions the host picks from), and either the two flags with their spots (capture
     /// the flag) or the ball and the goals (soccar, which runs the game's soccar settings). The
-    /// arena also holds a lake, a valentine heart and a status marker over the blue flag.
+    /// arena also holds a lake, a valentine heart and a status marker over the blue flag. A
+    /// streamed arena's bases take their meshes from the core player's shared base meshes.
     /// </summary>
     public static class ArenaScene
     {
         public static void Build(MapInfo map, bool soccar)
         {
             GameAssets.Settings.isSoccarGame = soccar;
-            MatchScene.Build<GameManager>(map, out var hud);
+            MatchScene.Build<GameManager>(out var hud);
             var red = Base(TeamName.Red, -150);
             var blue = Base(TeamName.Blue, 150);
             var basePos = Kit.Go("basePos").transform;
@@ -22,6 +24,8 @@ namespace Zalritor.Start
                 Kit.Go("BaseTeam-red-pos" + row, new Vector3(row * 20 - 30, 0, -150), basePos);
                 Kit.Go("BaseTeam-blue-pos" + row, new Vector3(30 - row * 20, 0, 150), basePos).transform.rotation = Quaternion.Euler(0, 180, 0);
             }
+            if (map.EffectiveDelivery == MapDelivery.Streamed)
+                foreach (var b in new[] { red, blue }) Kit.Go("BaseMesh", b.transform).AddComponent<SharedBaseMeshBinding>();
             var bots = Kit.Add<BotManager>("BotManager");
             bots.redSpawnTF = red.spawnPoint;
             bots.blueSpawnTF = blue.spawnPoint;

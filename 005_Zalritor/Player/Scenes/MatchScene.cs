@@ -12,7 +12,7 @@ namespace Zalritor.Start
     /// </summary>
     public static class MatchScene
     {
-        public static T Build<T>(MapInfo map, out Transform hud) where T : GameManager
+        public static T Build<T>(out Transform hud) where T : GameManager
         {
             var cam = GameScenes.Core();
             cam.transform.position = new Vector3(0, 30, -60);

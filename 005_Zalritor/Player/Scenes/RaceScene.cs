@@ -16,7 +16,7 @@ namespace Zalritor.Start
         public static void Build(MapInfo map)
         {
             GameAssets.Settings.isSoccarGame = false;
-            var gm = MatchScene.Build<GameManagerRace>(map, out _);
+            var gm = MatchScene.Build<GameManagerRace>(out _);
             gm.raceStartObj = GameAssets.RaceStart;
             gm.raceFinishObj = GameAssets.RaceFinish;
             gm.bgResultsRace = Kit.Texture("bgResultsRace");

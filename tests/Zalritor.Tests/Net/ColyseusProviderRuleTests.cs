@@ -111,7 +111,7 @@ namespace Zalritor.Tests.Net
                 MaxPlayers = 1,
                 CustomRoomProperties = new NetworkProperties { { "countdownToRace", 30 }, { "displayId", 7 }, { "levelName", "Race1" } },
             };
-            NetworkSession.CreateRoom(null, options, TypedLobby.Default);
+            NetworkSession.CreateRoom("Room 4242", options, TypedLobby.Default);
             NetRig.Until(() => host.LocalPlayer != null, "the created room");
             NetRig.Until(() => NetworkSession.GetRoomList().Length > 0, "the room list");
 
