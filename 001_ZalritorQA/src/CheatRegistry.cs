@@ -1119,7 +1119,7 @@ namespace Zalritor.QA
                     }
                     MapDelivery delivery = MapDelivery.Streamed;
                     // An IMapContentSource entry supplies its own Delivery. Otherwise a public
-                    // "delivery" field is read, and with neither the default AddressableBundle is
+                    // "delivery" field is read, and with neither the default Streamed is
                     // kept.
                     object value = entry is IMapContentSource content
                         ? content.Delivery

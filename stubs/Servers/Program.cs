@@ -3,7 +3,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text.Json;
-using System.Threading;
 using StandIn.Servers;
 
 var settingsPath = Path.Combine(AppContext.BaseDirectory, "servers.json");
@@ -18,9 +17,5 @@ if (!IPAddress.TryParse(host, out var address) || !IPAddress.IsLoopback(address)
 
 using var servers = StandInServers.Start($"http://{host}:{port}");
 Console.WriteLine($"Stand-in servers listening on {servers.BaseUrl}");
-
-var stop = new ManualResetEventSlim();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
-AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.Set();
-stop.Wait();
+servers.WaitForShutdown();
 return 0;

@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace StandIn.Servers
@@ -49,6 +50,9 @@ namespace StandIn.Servers
             new ContentServer().Map(app);
             new PhpBackend().Map(app);
         }
+
+        /// <summary>Blocks until the process is asked to stop (Ctrl+C, SIGTERM), then stops the servers.</summary>
+        public void WaitForShutdown() => _app.WaitForShutdown();
 
         public void Stop() => Task.Run(() => _app.StopAsync()).GetAwaiter().GetResult();
 

@@ -696,7 +696,7 @@ namespace Zalritor
 
             float waitedForLocalPlayer = 0f;
             // The handshake timer only grows on frames where the room is connected and the step is
-            // ContinueWaiting. Otherwise the loop polls once a second.
+            // Wait. Otherwise the loop polls once a second.
             while (!enteredRoom)
             {
                 if (waitedForLocalPlayer <= 0f)

@@ -34,7 +34,7 @@ namespace Zalritor {
 		public float overrideCamFOV = 0;
 
 		/// <summary>
-		/// Web players get StreamingAssets only when streamOnWeb is set. Every other case uses the
+		/// Web players get Streamed delivery only when streamOnWeb is set. Every other case uses the
 		/// configured delivery.
 		/// </summary>
 		public MapDelivery DeliveryFor(bool webPlayer) {

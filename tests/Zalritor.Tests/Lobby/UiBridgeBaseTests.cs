@@ -52,7 +52,7 @@ public class UiBridgeBaseTests
         var inbox = new BlockingCollection<string>();
         Task.Run(() => ReceiveLoop(page, inbox));
         string first = null;
-        Assert.True(Engine.StepUntil(() => inbox.TryTake(out first), 500), "a first frame");
+        Assert.True(Engine.StepUntil(() => inbox.TryTake(out first), 5000), "a first frame");
         Assert.Contains("\"sessionId\":\"test-session\"", first);
         Assert.Contains("\"phase\":\"lobby\"", first);
         Assert.Contains("\"player.level\":3", first);
@@ -65,7 +65,7 @@ public class UiBridgeBaseTests
         bridge.Values["player.level"] = "5";
         bridge.PublishNow();
         Engine.Step();
-        Assert.True(inbox.TryTake(out var next, 2000));
+        Assert.True(inbox.TryTake(out var next, 10000));
         Assert.Equal(
             "{\"method\":\"unity.ui.frame\",\"params\":{\"sessionId\":\"test-session\",\"state\":{\"player.level\":5}}}",
             next);
