@@ -189,12 +189,14 @@ namespace Zalritor.Start
             NetPlayer = Engine.BuildPrefab(() =>
             {
                 var go = Kit.Go(NetPlayerName);
+                go.tag = "Player";
                 go.AddComponent<NetworkView>();
                 go.AddComponent<Player>();
                 go.AddComponent<RecPlayer>();
                 go.AddComponent<mgNetPlayer>();
                 go.AddComponent<HackOff>();
                 go.AddComponent<HackOffSpeed>();
+                go.AddComponent<Zalritor.Core.Net.PingPeerReceiver>();
                 Kit.Add<MTAvatar>("Avatar", go.transform).slots = new Transform[0];
                 return go;
             });
@@ -207,6 +209,7 @@ namespace Zalritor.Start
         static GameObject Projectile_(string name) => Engine.BuildPrefab(() =>
         {
             var go = Kit.Go(name);
+            go.tag = "Bullet";
             go.AddComponent<Rigidbody>();
             go.AddComponent<SphereCollider>();
             var p = go.AddComponent<mgProjectile>();
@@ -239,7 +242,7 @@ namespace Zalritor.Start
             grenade.AddComponent<GrenadeScript>();
             var thrower = Kit.Add<GrenadeThrower>("GrenadeThrower", go.transform);
             thrower.throwerArmsObj = Kit.Go("Arms", thrower.transform);
-            thrower.throwerArmsObj.AddComponent<Animation>();
+            thrower.throwerArmsObj.AddComponent<Animation>().clip = new AnimationClip { name = "throwAnim", length = 0.8f };
             thrower.grenadePrefab = grenade;
             thrower.throwSound = Kit.Clip("throw");
             thrower.myAudioSource = thrower.gameObject.AddComponent<AudioSource>();
@@ -254,6 +257,7 @@ namespace Zalritor.Start
             go.AddComponent<Rigidbody>();
             go.AddComponent<BoxCollider>();
             go.AddComponent<TypeTag>().type = PentityType.Car;
+            Kit.Add<SphereCollider>("NetSphere", go.transform);
             var car = go.AddComponent<mgCar>();
             go.AddComponent<SuspensionOffroadCar>();
             var drive = go.AddComponent<OffroadCarController>();
@@ -277,8 +281,9 @@ namespace Zalritor.Start
             gun.pentity = car;
             car.gun = gun;
             Kit.Set(car, "colorRenderers", new[] { Kit.Add<MeshRenderer>("Body", go.transform) });
-            var tag = Kit.Add<StatusBarObj>("PlayerTag", go.transform);
-            tag.transform.localPosition = new Vector3(0, 3, 0);
+            var mount = Kit.Go("TagMount", go.transform);
+            mount.transform.localPosition = new Vector3(0, 1.5f, 0);
+            var tag = Kit.Add<StatusBarObj>("PlayerTag", mount.transform);
             Kit.Text("Nickname", tag.transform);
             return go;
         }

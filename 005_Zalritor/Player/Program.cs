@@ -33,8 +33,23 @@ namespace Zalritor.Start
         {
             var dir = installDir ?? AppContext.BaseDirectory;
             Engine.Boot(persistentDataPath, Path.Combine(dir, "StreamingAssets"));
+            RebaseContentCatalog(Path.Combine(dir, "StreamingAssets", "aa", "settings.json"), serverBaseUrl);
             GameAssets.Register(Path.Combine(dir, "Assets"), serverBaseUrl);
             GameScenes.Register();
+        }
+
+        /// <summary>
+        /// Points the shipped Addressables settings (StreamingAssets/aa/settings.json) at the stand-in
+        /// servers' content catalog, as the settings' PHP host is: same path, the servers' host and port.
+        /// </summary>
+        static void RebaseContentCatalog(string settingsFile, string serverBaseUrl)
+        {
+            if (!File.Exists(settingsFile)) return;
+            string url;
+            using (var doc = JsonDocument.Parse(File.ReadAllText(settingsFile)))
+                url = doc.RootElement.GetProperty("catalogUrl").GetString();
+            var rebased = GameAssets.Rebase(url, serverBaseUrl);
+            if (rebased != url) File.WriteAllText(settingsFile, JsonSerializer.Serialize(new { catalogUrl = rebased }));
         }
 
         /// <summary>http://host:port of the stand-in servers, from their settings file; null without one.</summary>

@@ -1296,6 +1296,7 @@ namespace Zalritor.Net.Colyseus
             }
             // If conversion fails the raw value is passed through, and the resulting Invoke
             // failure is logged by InvokeRpcLocal.
+            if (targetType.IsEnum && src is long number) return Enum.ToObject(targetType, number); // an enum travels as its number
             try { return Convert.ChangeType(src, targetType); }
             catch { return src; }
         }

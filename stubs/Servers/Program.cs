@@ -1,4 +1,4 @@
-// Stands in for the game's servers: reads servers.json beside the program and serves until killed.
+// Stands in for the game's servers: reads servers.json beside the program and serves until Ctrl+C or SIGTERM.
 using System;
 using System.IO;
 using System.Net;

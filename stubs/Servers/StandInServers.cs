@@ -29,14 +29,15 @@ namespace StandIn.Servers
         /// <summary>Where the servers listen, e.g. "http://127.0.0.1:2567" (no trailing slash).</summary>
         public string BaseUrl { get; }
 
-        public static StandInServers Start(string url)
+        /// <summary><paramref name="php"/>: the PHP backend's settings; by default servers.json beside the program.</summary>
+        public static StandInServers Start(string url, PhpBackendSettings php = null)
         {
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
             builder.WebHost.UseUrls(url);
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             var app = builder.Build();
             app.UseWebSockets();
-            MapModules(app);
+            MapModules(app, php);
             // Off the caller's synchronization context (a frame loop's context is pumped only by its frames).
             Task.Run(() => app.StartAsync()).GetAwaiter().GetResult();
             string bound = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
@@ -44,11 +45,11 @@ namespace StandIn.Servers
         }
 
         /// <summary>Each module maps its routes here, one line each.</summary>
-        static void MapModules(WebApplication app)
+        static void MapModules(WebApplication app, PhpBackendSettings php)
         {
             new RoomServer().Map(app);
             new ContentServer().Map(app);
-            new PhpBackend().Map(app);
+            new PhpBackend(php ?? PhpBackendSettings.Load()).Map(app);
         }
 
         /// <summary>Blocks until the process is asked to stop (Ctrl+C, SIGTERM), then stops the servers.</summary>

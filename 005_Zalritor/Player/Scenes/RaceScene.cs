@@ -6,7 +6,9 @@ namespace Zalritor.Start
     /// <summary>
     /// A race map: GameManagerRace with the start and finish line prefabs, the stoplight with its
     /// lights and flag waver, and the track's path (point 0 is the start and finish), whose points
-    /// are added once Paths.Awake has emptied its list.
+    /// are added once Paths.Awake has emptied its list. The match manager's room setup reads the
+    /// flag manager (a race has no flags) and cars spawn at their team's base, here the grid
+    /// behind point 0.
     /// </summary>
     public static class RaceScene
     {
@@ -22,7 +24,15 @@ namespace Zalritor.Start
             gm.bgResultsRace = Kit.Texture("bgResultsRace");
             gm.lobbyBtnImg = Kit.Texture("lobbyBtn");
             gm.activeStyle = new GUIStyle();
-            Kit.Add<BotManager>("BotManager");
+            var bots = Kit.Add<BotManager>("BotManager");
+            Kit.Add<FlagManager>("FlagManager");
+            foreach (var team in new[] { TeamName.Red, TeamName.Blue })
+            {
+                var grid = Kit.Add<Base>("Grid-" + team.ToString().ToLower());
+                grid.team = team;
+                grid.spawnPoint = Kit.Go("SpawnPoint", new Vector3(team == TeamName.Red ? -8 : 8, 2, -15), grid.transform).transform;
+                if (team == TeamName.Red) bots.redSpawnTF = grid.spawnPoint; else bots.blueSpawnTF = grid.spawnPoint;
+            }
 
             var light = Kit.Add<Stoplight>("Stoplight");
             light.gameObject.AddComponent<AudioSource>();

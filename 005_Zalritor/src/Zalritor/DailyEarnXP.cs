@@ -42,7 +42,7 @@ public class DailyEarnXP : MonoBehaviour {
 
 		loginIsQualified = true;
 
-        earnTxt = openBtn.GetComponentInChildren<Text>();
+        earnTxt = openBtn.GetComponentInChildren<Text>(true);
         // For example, level 20 gives 5000 + 20 × 75 = 6500 XP.
         earnXP = 5000 + phpLogin.curLevel * 75;
         earnTxt.text = "EARN " + earnXP.Commas() + " XP";

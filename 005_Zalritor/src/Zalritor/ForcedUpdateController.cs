@@ -21,8 +21,8 @@ namespace Zalritor
 		/// <summary>The updater program's file name in the install folder.</summary>
 		public static string UpdaterFileName => RuntimeInformation.IsOSPlatform (OSPlatform.Windows) ? "updater.exe" : "updater";
 
-		/// <summary>The folder the game runs from, which the update is applied over.</summary>
-		public static string InstallDir => AppContext.BaseDirectory;
+		/// <summary>The folder the game runs from, which the update is applied over (a test may point it at a scratch install).</summary>
+		public static string InstallDir = AppContext.BaseDirectory;
 
 		public static bool HasUpdater => File.Exists (Path.Combine (InstallDir, UpdaterFileName));
 
@@ -67,7 +67,9 @@ namespace Zalritor
 				start.ArgumentList.Add ("--zip");
 				start.ArgumentList.Add (zipPath);
 				start.ArgumentList.Add ("--install");
-				start.ArgumentList.Add (InstallDir);
+				// Without the trailing separator (AppContext.BaseDirectory has one), or the updater does not
+				// recognise its own running image in the install folder and cannot swap it.
+				start.ArgumentList.Add (Path.TrimEndingDirectorySeparator (InstallDir));
 				start.ArgumentList.Add ("--exe");
 				start.ArgumentList.Add (GameExeName ());
 				start.ArgumentList.Add ("--sha");

@@ -409,14 +409,14 @@ namespace Zalritor {
 		}
 
 		/// <summary>
-		/// A goal pauses play (GoalWon) until the ball's next-round countdown resumes the battle.
+		/// Counts and announces a goal. Play goes on: the ball itself waits on its spot until its
+		/// goal round resets (single player's goal pause is SoccarBall's).
 		/// </summary>
 		public void addTeamGoal(TeamName team, Player scorer = null) {
 			if (team == TeamName.Red) teamRedGoals++;
 			else teamBlueGoals++;
 			updateTeamStats();
 			inform((scorer != null ? scorer.nickname : team.ToString() + " team") + " scored a goal!", 3f);
-			if (gameState == GameState.Battle) startGameState(GameState.GoalWon);
 		}
 
 		/// <summary>

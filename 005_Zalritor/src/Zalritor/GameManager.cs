@@ -411,6 +411,7 @@ namespace Zalritor
         {
             
             s = this;
+            Game.playMode = this is GameManagerRace ? PlayMode.Race : PlayMode.Arena;
             
 
 

@@ -135,6 +135,7 @@ namespace Zalritor {
 				Game.chosenCarNum = 1;
 			}
 
+            startClient("red");
             createCarInfoFor(g.client.drivingCar);
 
             // Single player times the countdown locally. In multiplayer the master client
@@ -166,7 +167,7 @@ namespace Zalritor {
             finishBox = finishObj.GetComponentInChildren<FinishBox>();
             // Free roam skips the countdown and releases the car at once.
             if(Game.chosenPhase == Game.kPhaseFreeRoam) {
-                g.client.gameObject.GetComponent<NetCar>().startRace();
+                g.client.gameObject.GetComponentInChildren<NetCar>().startRace();
                 return;
             }
             StartCoroutine(startRaceCountdown());
@@ -317,7 +318,7 @@ namespace Zalritor {
                     // Other clients start their car here only when they are over a second past the
                     // start. Otherwise this path does not call startRace.
                     if(Game.isSinglePlayer || NetworkSession.IsMasterClient || g.curTimeLeft < -1) {
-                        g.client.gameObject.GetComponent<NetCar>().startRace();
+                        g.client.gameObject.GetComponentInChildren<NetCar>().startRace();
                     }
 
                     CanvasGame.s.txtClock.text = "";
@@ -335,12 +336,14 @@ namespace Zalritor {
         bool raceStarted;
 
         /// <summary>
-        /// Spawns the client car as "red", spawns the bots, then switches the state to Racing.
+        /// Spawns the client car as "red" (startGame has spawned it already) and releases it from
+        /// the countdown's freeze, spawns the bots, then switches the state to Racing.
         /// </summary>
         public void StartRace() {
             print("GameManagerRace:StartRace() > startClient() , startSpawnBots()");
 
             startClient("red");
+            g.client.curEntity.stopFreezeMode();
             botManager.startSpawnBots();
             StartCoroutine(g.setGameState(GameState.Racing));
         }

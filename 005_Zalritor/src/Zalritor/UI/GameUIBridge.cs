@@ -8,7 +8,7 @@ namespace Zalritor.UI
     /// <summary>
     /// Brarivia UI bridge for the in-match HUD and results screen.
     /// Publishes gameplay state under the "game." namespace + phase="game"/phase="results".
-    /// Inbound commands are logged as unknown.
+    /// Inbound: the team choice (choose-team {team}); other commands are logged as unknown.
     /// </summary>
     public class GameUIBridge : UiBridgeBase
     {
@@ -278,9 +278,10 @@ namespace Zalritor.UI
                 // null cmd, which is logged as unknown.
                 var cmd = p?.GetString("command") ?? p?.GetString("action");
 
-                // No command is handled yet, so every command reaches the warning.
+                // Only the team choice is handled; every other command reaches the warning.
                 switch (cmd)
                 {
+                    case "choose-team": CanvasGame.s.chooseTeam(p.GetObject("payload")?.GetString("team")); break;
                     default:
                         Debug.LogWarning("[GameUIBridge] Unknown command: " + cmd);
                         break;

@@ -68,7 +68,7 @@ namespace Zalritor.UI
             Stage("phase", EscapeJson(PhaseGarage));
             Stage("garage.phase", EscapeJson(PhaseGarage));
 
-            var chosenNum = Game.chosenCarNum;
+            var chosenNum = Game.chosenCarNum - 1; // the page's 0-based index of the game's 1-based car number
             var bucks = phpLogin.curMotorBucks;
             // This local `s` shadows the static bridge field and holds the game settings. It is
             // null when GameData is absent.
@@ -111,7 +111,7 @@ namespace Zalritor.UI
             var ups = new System.Collections.Generic.List<string>(totalUpg);
             for (int u = 1; u <= totalUpg; u++)
             {
-                var curLvl  = phpLogin.getUpgradePref(chosenNum, u);
+                var curLvl  = phpLogin.getUpgradePref(Game.chosenCarNum, u);
                 // Cost is the price of the next level and sale is the price of the level below. At
                 // level 2, cost = costForUpgrade(2) and sale = costForUpgrade(1). Level 0 sells
                 // for 0.
@@ -217,9 +217,9 @@ namespace Zalritor.UI
             // Goes through setChosenCarNum when a Game exists. Otherwise it writes the static
             // field directly.
             if (Game.s != null)
-                Game.s.setChosenCarNum(idx);
+                Game.s.setChosenCarNum(idx + 1);
             else
-                Game.chosenCarNum = idx;
+                Game.chosenCarNum = idx + 1;
         }
 
         private void OnGarageNav(SimpleJson payload)

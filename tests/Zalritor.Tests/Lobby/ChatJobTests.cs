@@ -1,0 +1,64 @@
+using Newtonsoft.Json.Linq;
+using Xunit;
+using Zalritor.Tests.Harness;
+using Zalritor.UI.Chat;
+
+namespace Zalritor.Tests.Lobby
+{
+    [Collection("Engine")]
+    public class ChatJobTests
+    {
+        /// <summary>Another player's line in the lobby chat, as their game sends it.</summary>
+        internal static void Say(string login, string text)
+            => Php.Post("chat.php", ("command", "sendLobbyChat"), ("formLogin", login), ("formNickname", login + "Nick"), ("myMessagesTxt", text),
+                ("game", "tankoff"), ("context", ChatScope.ContextFor(false)), ("room", ""));
+
+        internal static string IdOf(GameHarness game, string text)
+            => (string)JArray.Parse(game.State("lobby.chat")).First(r => ((string)r["message"]).Contains(text))["id"];
+
+        /// <summary>A line is sent and shown; a moderator removes it and the staff mail reaches the page, which marks it read.</summary>
+        [Fact]
+        public void ChatLineThenStaffMailMarkedRead()
+        {
+            using var game = Lobbies.SignIn("chatter");
+            game.Command("send-chat-message", new { text = "hello all" });
+            game.Wait(() => game.State("lobby.chat")?.Contains("hello all") == true, "the line in the chat");
+            Assert.Contains("\"message\":\"hello all\",\"originalMessage\":\"[chatterNick L1] hello all\"", game.State("lobby.chat"));
+            Assert.Contains("\"mine\":true", game.State("lobby.chat"));
+            game.Wait(() => game.State("lobby.online") == "[{\"nickname\":\"chatterNick\"}]", "the lobby presence");
+
+            Php.Register("adminuser", "pw", "Staff");
+            Assert.Equal("success", Php.Post("chat.php", ("command", "delete"), ("formLogin", "adminuser"), ("formPassword", "pw"), ("msgID", IdOf(game, "hello all"))));
+            game.Wait(() => game.State("lobby.social.directMessages")?.Contains("removed your message") == true, "the staff mail");
+            var mail = JArray.Parse(Php.Post("chat.php", ("command", "getLobbyMail"), ("formLogin", "chatter"), ("formPassword", "pw")));
+            game.Command("mark-lobby-mail-read", new { ids = (string)mail[0]["id"] });
+            game.Wait(() => Php.Post("chat.php", ("command", "getLobbyMail"), ("formLogin", "chatter"), ("formPassword", "pw")) == "Nothing New", "the mail read");
+        }
+
+        /// <summary>A moderator deletes a line, kicks, bans and blocks players from the page; rows go and the server acts.</summary>
+        [Fact]
+        public void ModeratorDeletesKicksBansAndBlocks()
+        {
+            using var game = Lobbies.SignIn("adminuser");
+            foreach (var p in new[] { "spammer", "troll", "pest", "rude" })
+            {
+                Php.Register(p, "pw", p + "Nick");
+                Say(p, "line from " + p);
+            }
+            game.Wait(() => game.State("lobby.chat")?.Contains("line from rude") == true && game.State("lobby.isMod") == "true", "the lines, as moderator");
+
+            game.Command("delete-msg", new { id = IdOf(game, "line from spammer") });
+            game.Command("kick-user", new { login = "troll" });
+            game.Command("ban-user", new { login = "pest" });
+            game.Command("block-user", new { login = "rude" });
+            game.Wait(() => !game.State("lobby.chat").Contains("line from"), "every row gone");
+
+            string left = Php.Post("chat.php", ("command", "getLobbyChat"), ("formLogin", "rude"), ("lastMsgID", "0"), ("game", "tankoff"), ("context", ChatScope.ContextFor(false)), ("room", ""));
+            Assert.DoesNotContain("spammer", left);
+            Assert.DoesNotContain("troll", left);
+            Assert.Contains("line from rude", left); // blocking hides a player for the blocker only
+            Assert.Equal("banned", Php.Post("playerLogin.php", ("formLogin", "pest"), ("formPassword", "pw")));
+            Assert.Contains("\"blockedLogins\":\"rude\"", Php.Post("playerLogin.php", ("formLogin", "adminuser"), ("formPassword", "pw")));
+        }
+    }
+}

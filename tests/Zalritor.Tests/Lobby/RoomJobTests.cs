@@ -1,0 +1,57 @@
+using Newtonsoft.Json.Linq;
+using UnityEngine.SceneManagement;
+using Xunit;
+using Zalritor.Net;
+
+namespace Zalritor.Tests.Lobby
+{
+    [Collection("Engine")]
+    public class RoomJobTests
+    {
+        /// <summary>join-room on a listed room (with a stale map in the payload) opens the garage; GO enters its map and room.</summary>
+        [Fact]
+        public void JoinListedRoomThroughTheGarageIntoItsMap()
+        {
+            using var game = Lobbies.Guest();
+            using var other = new OtherPlayer(game, "Arena", 42);
+            game.Wait(() => game.State("lobby.rooms")?.Contains("\"label\":\"42\"") == true, "the room listed");
+            string id = (string)JArray.Parse(game.State("lobby.rooms"))[0]["id"];
+
+            game.Command("join-room", new { id, map = "Soccar" });
+            game.Wait(() => SceneManager.GetActiveScene().name == "Garage", "the garage");
+            Assert.Equal((id, false, "Arena"), (GameData.s.chosenRoomName, GameData.s.choices.isHost, GameData.s.choices.chosenMap.name));
+
+            game.Command("garage-go");
+            game.Wait(() => NetworkSession.InRoom && other.Net.Players.Length == 2, "the game in the other player's room");
+            Assert.Equal("Arena", SceneManager.GetActiveScene().name);
+        }
+
+        /// <summary>quick-join joins the listed room; with none it creates on the last map; start-training goes straight to the map, hosting a listed room.</summary>
+        [Fact]
+        public void QuickJoinJoinsOrCreatesAndTrainingHostsOnTheMap()
+        {
+            using (var game = Lobbies.Guest())
+            using (var other = new OtherPlayer(game, "Arena", 42))
+            {
+                game.Wait(() => game.State("lobby.rooms")?.Contains("\"label\":\"42\"") == true, "the room listed");
+                game.Command("quick-join");
+                game.Wait(() => SceneManager.GetActiveScene().name == "Garage", "the garage");
+                Assert.Equal((other.Net.CurrentRoom.Name, false), (GameData.s.chosenRoomName, GameData.s.choices.isHost));
+            }
+            using (var game = Lobbies.Guest())
+            {
+                game.Command("quick-join");
+                game.Wait(() => SceneManager.GetActiveScene().name == "Garage", "the garage");
+                Assert.Equal((true, "Arena"), (GameData.s.choices.isHost, GameData.s.choices.chosenMap.name));
+            }
+            using (var game = Lobbies.Guest())
+            {
+                game.Command("start-training");
+                game.Wait(() => NetworkSession.InRoom, "the hosted room");
+                Assert.Equal("Arena", SceneManager.GetActiveScene().name);
+                using var other = new OtherPlayer(game, "Soccar", 7);
+                game.Wait(() => other.Net.GetRoomList().Any(r => (string)r.CustomProperties["levelName"] == "Arena"), "the hosted room listed");
+            }
+        }
+    }
+}

@@ -1,0 +1,95 @@
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+using Xunit;
+using Zalritor.Core.Keys;
+using Zalritor.Net;
+
+namespace Zalritor.Tests.Match;
+
+using Game = global::Zalritor.Game;
+
+[Collection("Engine")]
+public class RaceJobTests
+{
+    /// <summary>
+    /// A guest hosts Race1; another racer joins during the countdown. The flag waver, stoplight
+    /// and start follow; the other racer finishes first, the client second by driving a lap
+    /// through the finish line, banks its rank points, and the round's results list both in order.
+    /// </summary>
+    [Fact]
+    public void CountdownStartFinishRanksAndResults()
+    {
+        using var game = SoccarJobTests.HostMatch(2);
+        var race = GameManagerRace.s;
+        game.Paced(() => Game.s.gameState == GameState.Countdown && CanvasGame.s.txtClock.text.Length > 0, "the race countdown");
+        Assert.True(Game.s.client.drivingCar.isFrozen);
+        using var other = game.JoinAsOtherClient(SoccarJobTests.SpawnProps("red", "racer2"));
+
+        game.Paced(() => race.stoplight.isFlagGirlActive, "the flag waver");
+        game.Paced(() => race.stoplight.isActive, "the stoplight");
+        Assert.Equal(GameState.Countdown, Game.s.gameState);
+        game.Paced(() => Game.s.gameState == GameState.Racing, "the start");
+        Assert.Equal((false, ""), (Game.s.client.drivingCar.isFrozen, CanvasGame.s.txtClock.text));
+
+        other.Rpc("RPCrankWon", RpcTarget.MasterClient, other.Player.networkId, Game.s.elapsedTime);
+        game.Paced(() => Game.rankCount == 1, "the other racer's finish");
+        other.Net.SetPlayerProperties(other.Net.LocalPlayer.ActorId, new NetworkProperties { { "rankWon", "1" }, { "rankWonElapsedTime", "42.5" } }); // as its game publishes on RPCrankWonInform
+        int xp = phpLogin.curXP, points = race.getMyRankPointsEarned(2);
+        var car = Game.s.client.drivingCar;
+        var finish = UnityEngine.Object.FindObjectOfType<FinishBox>().transform;
+        car.tf.position = finish.position + Vector3.forward * 150; // out on the lap...
+        Engine.Step(1);
+        car.tf.position = finish.position; // ...and back over the line
+        game.Paced(() => car.rankWon == 2, "the client's finish");
+        Assert.True(points > 0);
+        Assert.Equal(xp + points, phpLogin.curXP);
+        Assert.Equal("2", (string)NetworkSession.LocalPlayer.CustomProperties["rankWon"]);
+
+        for (int minute = 0; minute < 9; minute++) // the round's time runs out while the client drives on
+        {
+            Game.s.client.timeOfLastActivity = Time.time;
+            Engine.Step(1, 60f);
+        }
+        game.Paced(() => game.State("results.rows")?.Contains("racer2") == true, "the results");
+        var names = JArray.Parse(game.State("results.rows")).Select(r => (string)r["name"]).Take(2);
+        Assert.Equal(new[] { "racer2", phpLogin.formNickname }, names);
+    }
+
+    /// <summary>
+    /// A single-player win moves the login's records on: races won, the map's phases completed
+    /// (up to the chosen phase, with kill-all then preselected) and races done (up to the map's
+    /// number). A second place changes nothing; a second win only adds to races won.
+    /// </summary>
+    [Fact]
+    public void SinglePlayerWinsKeepThePerLoginRecords()
+    {
+        using var rig = new MatchRig();
+        Game.isSinglePlayer = true;
+        PlayerPrefs.DeleteAll();
+        Engine.RegisterScene("Arena", () => { }); // the settings' map 1, raced in
+        SceneManager.LoadScene("Arena", LoadSceneMode.Additive);
+        Engine.Step(1);
+        SceneManager.SetActiveScene(SceneManager.GetSceneByName("Arena"));
+        var race = rig.AddManager<GameManagerRace>();
+        var me = rig.AddPlayer(1, "red", isClient: true);
+        var car = me.gameObject.AddComponent<NetCar>();
+        MatchRig.Call(race, "createCarInfoFor", me.drivingCar);
+        (int, int, int, int) Records() => (PlayerPrefs.GetInt(PlayerPrefsKeys.PerLoginRacesWon("me")),
+            PlayerPrefs.GetInt(PlayerPrefsKeys.PerLoginLevelPhasesCompleted("me", 1)),
+            PlayerPrefs.GetInt(PlayerPrefsKeys.PerLoginLevelPrevPhaseSelected("me", 1)),
+            PlayerPrefs.GetInt(PlayerPrefsKeys.PerLoginNumberOfRacesDone("me")));
+
+        Game.rankCount = 1;
+        car.rankWon(); // 2nd
+        Assert.Equal((0, 0, 0, 0), Records());
+        Game.rankCount = 0;
+        car.rankWon(); // 1st
+        Assert.Equal((1, Game.kPhaseRace, Game.kPhaseKillAll, 1), Records());
+        Game.rankCount = 0;
+        car.rankWon();
+        Assert.Equal((2, Game.kPhaseRace, Game.kPhaseKillAll, 1), Records());
+    }
+}
