@@ -46,7 +46,7 @@ public class RaceJobTests
         game.Paced(() => car.rankWon == 2, "the client's finish");
         Assert.True(points > 0);
         Assert.Equal(xp + points, phpLogin.curXP);
-        Assert.Equal("2", (string)NetworkSession.LocalPlayer.CustomProperties["rankWon"]);
+        game.Paced(() => (string)NetworkSession.LocalPlayer.CustomProperties["rankWon"] == "2", "the rank in the client's player properties");
 
         for (int minute = 0; minute < 9; minute++) // the round's time runs out while the client drives on
         {

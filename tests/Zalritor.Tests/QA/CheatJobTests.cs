@@ -17,7 +17,8 @@ public class CheatJobTests
     /// <summary>
     /// Every registered cheat, by name, in a running CTF match started from the start (the ones
     /// that leave the match last). Each answers a status object (success, or the editor's ok, or
-    /// the ping state's inRoom); only the garage cheats refuse, outside the garage. The cheats
+    /// the ping state's inRoom); only the garage cheats refuse, outside the garage, and
+    /// joinListedRoom, whose only listed room is this one. The cheats
     /// whose effect is the point are checked as they run.
     /// </summary>
     [Fact]
@@ -43,7 +44,8 @@ public class CheatJobTests
             ["openPauseMenu"] = r => Assert.True(PauseMenuPanel.s.panel.activeSelf),
             ["leaveRoomNow"] = r => game.Paced(() => !NetworkSession.InRoom, "leaving the room"),
         };
-        string[] leaving = { "leaveRoomNow", "switchTeam", "returnToLobby", "loadChosenMap", "createRoom", "joinListedRoom", "quitGame" };
+        string[] leaving = { "leaveRoomNow", "switchTeam", "returnToLobby", "loadChosenMap", "createRoom", "quitGame" };
+        game.Paced(() => NetworkSession.GetRoomList().Any(r => r.Name == NetworkSession.Room.Name), "this room in the room list");
         var known = CheatRegistry.KnownCheats();
         var results = new Dictionary<string, JObject>();
         foreach (var id in known.Where(id => id == "hurtClient").Concat(known.Except(leaving).Where(id => id != "hurtClient")).Concat(leaving))
@@ -56,7 +58,7 @@ public class CheatJobTests
 
         Assert.Equal(48, results.Count);
         var refused = results.Where(r => !(bool)(r.Value["success"] ?? r.Value["ok"] ?? r.Value["inRoom"])).ToDictionary(r => r.Key, r => (string)r.Value["reason"]);
-        Assert.Equal(new[] { "cycleGarageNext", "cycleGaragePrevious", "getGarageSelection" }, refused.Keys.OrderBy(k => k));
-        Assert.All(refused.Values, reason => Assert.Equal("not-in-garage", reason));
+        Assert.Equal(new[] { "cycleGarageNext", "cycleGaragePrevious", "getGarageSelection", "joinListedRoom" }, refused.Keys.OrderBy(k => k));
+        Assert.Equal(new[] { "not-in-garage", "no-eligible-room" }, refused.Values.Distinct()); // the only listed room is this game's own
     }
 }
