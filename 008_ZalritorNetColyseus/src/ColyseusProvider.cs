@@ -75,6 +75,9 @@ namespace Zalritor.Net.Colyseus
 
         private readonly Room _currentRoom = new Room("", 16);
         private readonly Dictionary<int, NetworkPlayer> _players = new Dictionary<int, NetworkPlayer>();
+        // The local player's properties sent but not yet seen back in a roster: a roster the server
+        // sent before merging them must not roll the local copy back to older values.
+        private readonly NetworkProperties _unechoedLocalProps = new NetworkProperties();
         private readonly Dictionary<int, NetworkView> _viewsById = new Dictionary<int, NetworkView>();
         private readonly List<KeyValuePair<int, ViewBacklogEntry>> _pendingBacklog = new List<KeyValuePair<int, ViewBacklogEntry>>();
 
@@ -356,6 +359,8 @@ namespace Zalritor.Net.Colyseus
 
         public void SetPlayerProperties(int actorId, NetworkProperties propsToSet)
         {
+            if (actorId == _localActorId && propsToSet != null)
+                foreach (DictionaryEntry e in propsToSet) _unechoedLocalProps[e.Key] = e.Value;
             SendAsync("setPlayerProps", new SetPlayerPropsOut { actorId = actorId, props = PropertiesToDictionary(propsToSet) });
         }
 
@@ -460,8 +465,9 @@ namespace Zalritor.Net.Colyseus
                         {
                             if (prop.Value == null || prop.Value.Type == JTokenType.Null) continue;
                             object v = ((JValue)prop.Value).Value;
-                            // Listed values take the types the same keys get in the room.
-                            v = NormalizePropValue(prop.Name, v);
+                            // Listed values take the types the same keys get by name, never the
+                            // types stored by the room this client last stood in.
+                            v = NormalizePropValue(prop.Name, v, listed: true);
                             info.CustomProperties[prop.Name] = v;
                         }
                     list.Add(info);
@@ -727,6 +733,7 @@ namespace Zalritor.Net.Colyseus
             // Set before UpdateRoster, which compares every entry against _localActorId to mark
             // the local player.
             _localActorId = w.actorNumber;
+            _unechoedLocalProps.Clear();   // nothing sent in an earlier room is awaited here
             _masterActorId = w.master;
             // The initial roster raises no OnPlayerConnected or OnPlayerDisconnected and despawns
             // nothing.
@@ -1076,6 +1083,10 @@ namespace Zalritor.Net.Colyseus
                     np.IsMasterClient = master.HasValue && entry.actorId == master.Value;
                     if (entry.props != null)
                         foreach (var kvp in entry.props) np.CustomProperties[kvp.Key] = kvp.Value;
+                    if (np.IsLocal)
+                        foreach (var key in new ArrayList(_unechoedLocalProps.Keys))
+                            if (Equals(np.CustomProperties[key], _unechoedLocalProps[key])) _unechoedLocalProps.Remove(key);
+                            else np.CustomProperties[key] = _unechoedLocalProps[key];
                     _players[entry.actorId] = np;
                 }
             }
@@ -1130,7 +1141,7 @@ namespace Zalritor.Net.Colyseus
                 _currentRoom.CustomProperties[kvp.Key] = NormalizePropValue(kvp.Key, kvp.Value);
         }
 
-        object NormalizePropValue(string key, object incoming)
+        object NormalizePropValue(string key, object incoming, bool listed = false)
         {
             if (incoming == null) return null;
             if (incoming is JToken token)
@@ -1142,7 +1153,7 @@ namespace Zalritor.Net.Colyseus
             }
             // Use whatever's already stored for `key` as authoritative; only if the
             // key is unknown fall back to inferring from its name.
-            if (_currentRoom.CustomProperties.ContainsKey(key))
+            if (!listed && _currentRoom.CustomProperties.ContainsKey(key))
             {
                 var prev = _currentRoom.CustomProperties[key];
                 // Convert rounds to nearest, with ties to even, so 2.6 becomes 3 and 2.5 becomes

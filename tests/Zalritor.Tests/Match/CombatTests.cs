@@ -29,7 +29,7 @@ public class CombatTests
         Assert.Equal(new[] { myId, "blue" }, new[] { (string)peer.LastRpc("RPCgrabFlag")[1], (string)peer.LastRpc("RPCgrabFlag")[2] });
         me.curEntity.tf.position = Base.red.tf.position;
         game.Until(() => peer.LastRpc("RPCflagWon") != null && (string)peer.RoomProps["flagOwner_blue"] == "", "the capture");
-        Assert.Equal("1", game.State("game.teamRedFlags"));
+        game.Until(() => game.State("game.teamRedFlags") == "1", "the red flag on the page");
         Assert.StartsWith("Flag +", CanvasGame.s.tXPmsg.text);
 
         // The peer grabs the red flag and drops it: the master records the carrier, then clears it.
@@ -43,7 +43,7 @@ public class CombatTests
         peer.Rpc("RPCdoDamage", peer.ViewId, me.networkId, -40f, new { x = 0f, y = 0f, z = 0f }, (int)PlayerEntity.InjuryCause.Projectile);
         game.Until(() => peer.LastRpc("RPCnewHealth") != null, "the client's new health");
         Assert.Equal(60f, (float)peer.LastRpc("RPCnewHealth")[1]);
-        Assert.Equal("60", game.State("game.health"));
+        game.Until(() => game.State("game.health") == "60", "the health on the page");
 
         // The client's shell bursts on the peer's tank; the peer, as the victim, announces its death.
         me.curEntity.tf.position = them.curEntity.tf.position + new Vector3(0, 0, -30);

@@ -122,5 +122,18 @@ namespace Zalritor.Tests.Net
             Assert.Equal(7, listed.CustomProperties["displayId"]);
             Assert.Equal("Race1", listed.CustomProperties["levelName"]);
         }
+
+        [Fact]
+        public void ListedValuesTakeTheirTypeByNameNotFromTheRoomLastStoodIn()
+        {
+            using var rig = new NetRig();
+            var (host, guest) = rig.TwoInRoom();
+            // The master stores the countdown as an int (as the race's setMyRoomProp does), then leaves.
+            NetworkSession.Room.SetCustomProperties(new NetworkProperties { { "countdownToRace", 5 } });
+            NetRig.Until(() => 5.0.Equals(guest.CurrentRoom.CustomProperties["countdownToRace"]), "the countdown in the room");
+            host.LeaveRoom();
+            NetRig.Until(() => host.GetRoomList().Length == 1 && host.GetRoomList()[0].PlayerCount == 1, "the room listed without the host");
+            Assert.Equal(5.0, host.GetRoomList()[0].CustomProperties["countdownToRace"]);
+        }
     }
 }
