@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using System.Text;
+using Zalritor.UI;
 
 namespace Zalritor.QA
 {
@@ -68,35 +68,13 @@ namespace Zalritor.QA
         /// </summary>
         public static string ToJsonArray(List<Row> rows)
         {
-            var sb = new StringBuilder("[");
-            if (rows != null)
-            {
-                for (int i = 0; i < rows.Count; i++)
-                {
-                    Row row = rows[i];
-                    if (i > 0) { sb.Append(','); }
-                    sb.Append("{\"index\":").Append(row.Index)
-                        .Append(",\"reqLevel\":").Append(row.ReqLevel)
-                        .Append(",\"reqRank\":").Append(row.ReqRank)
-                        .Append(",\"locked\":").Append(row.Locked ? "true" : "false")
-                        .Append(",\"lockMessage\":");
-                    AppendJsonString(sb, row.LockMessage);
-                    sb.Append(",\"selected\":").Append(row.Selected ? "true" : "false").Append('}');
-                }
-            }
-            return sb.Append(']').ToString();
-        }
-
-        private static void AppendJsonString(StringBuilder sb, string value)
-        {
-            sb.Append('"');
-            foreach (char c in value ?? "")
-            {
-                if (c == '"' || c == '\\') { sb.Append('\\').Append(c); }
-                else if (c < ' ') { sb.Append("\\u").Append(((int)c).ToString("x4")); }
-                else { sb.Append(c); }
-            }
-            sb.Append('"');
+            return SimpleJson.ArrayOf(rows, (sb, row) =>
+                sb.Append("{\"index\":").Append(row.Index)
+                    .Append(",\"reqLevel\":").Append(row.ReqLevel)
+                    .Append(",\"reqRank\":").Append(row.ReqRank)
+                    .Append(",\"locked\":").Append(row.Locked ? "true" : "false")
+                    .Append(",\"lockMessage\":").Append(SimpleJson.Quote(row.LockMessage ?? ""))
+                    .Append(",\"selected\":").Append(row.Selected ? "true" : "false").Append('}'));
         }
     }
 }

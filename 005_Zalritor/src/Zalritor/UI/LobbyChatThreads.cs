@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Text;
 using UnityEngine;
 using UnityEngine.Networking;
 using Zalritor.UI.Chat;
@@ -146,11 +145,8 @@ namespace Zalritor.UI
                     Error = "Could not load replies.";
                     yield break;
                 }
-                var sb = new StringBuilder("[");
-                for (int i = 0; i < items.Count; i++)
+                RepliesJson = SimpleJson.ArrayOf(items, (sb, reply) =>
                 {
-                    var reply = items[i];
-                    if (i > 0) { sb.Append(','); }
                     var id = reply.GetString("id") ?? "";
                     sb.Append("{\"id\":").Append(long.TryParse(id, out var numericId) ? numericId.ToString() : SimpleJson.Quote(id))
                         .Append(",\"login\":").Append(SimpleJson.Quote(GuestNickname.LooksLikeIp(reply.GetString("login")) ? "" : reply.GetString("login") ?? ""))
@@ -158,8 +154,7 @@ namespace Zalritor.UI
                         .Append(",\"message\":").Append(SimpleJson.Quote(reply.GetString("msg") ?? ""))
                         .Append(",\"createdAt\":").Append(SimpleJson.Quote(reply.GetString("created") ?? ""))
                         .Append('}');
-                }
-                RepliesJson = sb.Append(']').ToString();
+                });
                 Error = null;
                 _replyCounts[rootId] = items.Count;
             }

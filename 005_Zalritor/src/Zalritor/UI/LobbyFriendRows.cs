@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using Zalritor.Net.Nakama;
 using Zalritor.UI.Chat;
 
@@ -52,21 +51,12 @@ namespace Zalritor.UI
         /// <summary>[{"userId","nickname","status","offline"}].</summary>
         public static string ToJsonArray(List<Row> rows)
         {
-            var sb = new StringBuilder("[");
-            if (rows != null)
-            {
-                for (int i = 0; i < rows.Count; i++)
-                {
-                    var row = rows[i];
-                    if (i > 0) { sb.Append(','); }
-                    sb.Append("{\"userId\":").Append(SimpleJson.Quote(row.UserId ?? ""))
-                        .Append(",\"nickname\":").Append(SimpleJson.Quote(row.Nickname ?? ""))
-                        .Append(",\"status\":").Append(SimpleJson.Quote(row.Status ?? (row.Offline ? SocialFriendStatus.Offline : SocialFriendStatus.Online)))
-                        .Append(",\"offline\":").Append(row.Offline ? "true" : "false")
-                        .Append('}');
-                }
-            }
-            return sb.Append(']').ToString();
+            return SimpleJson.ArrayOf(rows, (sb, row) =>
+                sb.Append("{\"userId\":").Append(SimpleJson.Quote(row.UserId ?? ""))
+                    .Append(",\"nickname\":").Append(SimpleJson.Quote(row.Nickname ?? ""))
+                    .Append(",\"status\":").Append(SimpleJson.Quote(row.Status ?? (row.Offline ? SocialFriendStatus.Offline : SocialFriendStatus.Online)))
+                    .Append(",\"offline\":").Append(row.Offline ? "true" : "false")
+                    .Append('}'));
         }
 
         /// <summary>What the friends card says when the list is empty, by social provider.</summary>

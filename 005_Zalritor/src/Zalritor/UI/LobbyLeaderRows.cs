@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Globalization;
-using System.Text;
 using UnityEngine;
 
 namespace Zalritor.UI
@@ -57,23 +56,14 @@ namespace Zalritor.UI
         /// <summary>[{"rank","nickname","flag","xp","xpText","level"}].</summary>
         public static string ToJsonArray(List<Row> rows)
         {
-            var sb = new StringBuilder("[");
-            if (rows != null)
-            {
-                for (int i = 0; i < rows.Count; i++)
-                {
-                    var row = rows[i];
-                    if (i > 0) { sb.Append(','); }
-                    sb.Append("{\"rank\":").Append(row.Rank)
-                        .Append(",\"nickname\":").Append(SimpleJson.Quote(row.Nickname ?? ""))
-                        .Append(",\"flag\":").Append(SimpleJson.Quote(row.Flag ?? ""))
-                        .Append(",\"xp\":").Append(row.Xp)
-                        .Append(",\"xpText\":").Append(SimpleJson.Quote(row.XpText ?? ""))
-                        .Append(",\"level\":").Append(row.Level)
-                        .Append('}');
-                }
-            }
-            return sb.Append(']').ToString();
+            return SimpleJson.ArrayOf(rows, (sb, row) =>
+                sb.Append("{\"rank\":").Append(row.Rank)
+                    .Append(",\"nickname\":").Append(SimpleJson.Quote(row.Nickname ?? ""))
+                    .Append(",\"flag\":").Append(SimpleJson.Quote(row.Flag ?? ""))
+                    .Append(",\"xp\":").Append(row.Xp)
+                    .Append(",\"xpText\":").Append(SimpleJson.Quote(row.XpText ?? ""))
+                    .Append(",\"level\":").Append(row.Level)
+                    .Append('}'));
         }
     }
 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Text;
 
 namespace Zalritor.UI
 {
@@ -26,28 +25,17 @@ namespace Zalritor.UI
         /// </summary>
         public static string ToJsonArray(List<Row> rows)
         {
-            var sb = new StringBuilder("[");
-            if (rows != null)
-            {
-                var first = true;
-                foreach (var row in rows)
-                {
-                    if (row == null) { continue; }
-                    if (!first) { sb.Append(','); }
-                    first = false;
-                    sb.Append("{\"nickname\":").Append(SimpleJson.Quote(row.Nickname ?? ""))
-                        .Append(",\"userId\":").Append(SimpleJson.Quote(row.UserId ?? ""))
-                        .Append(",\"login\":").Append(SimpleJson.Quote(row.Login ?? ""))
-                        .Append(",\"location\":").Append(SimpleJson.Quote(row.Location ?? ""))
-                        .Append(",\"inLobby\":").Append(row.InLobby ? "true" : "false")
-                        .Append(",\"roomId\":").Append(SimpleJson.Quote(row.RoomId ?? ""))
-                        .Append(",\"full\":").Append(row.Full ? "true" : "false")
-                        .Append(",\"noRoom\":").Append(row.NoRoom ? "true" : "false")
-                        .Append(",\"isFriend\":").Append(row.IsFriend ? "true" : "false")
-                        .Append('}');
-                }
-            }
-            return sb.Append(']').ToString();
+            return SimpleJson.ArrayOf(rows, (sb, row) =>
+                sb.Append("{\"nickname\":").Append(SimpleJson.Quote(row.Nickname ?? ""))
+                    .Append(",\"userId\":").Append(SimpleJson.Quote(row.UserId ?? ""))
+                    .Append(",\"login\":").Append(SimpleJson.Quote(row.Login ?? ""))
+                    .Append(",\"location\":").Append(SimpleJson.Quote(row.Location ?? ""))
+                    .Append(",\"inLobby\":").Append(row.InLobby ? "true" : "false")
+                    .Append(",\"roomId\":").Append(SimpleJson.Quote(row.RoomId ?? ""))
+                    .Append(",\"full\":").Append(row.Full ? "true" : "false")
+                    .Append(",\"noRoom\":").Append(row.NoRoom ? "true" : "false")
+                    .Append(",\"isFriend\":").Append(row.IsFriend ? "true" : "false")
+                    .Append('}'));
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Text;
 using Zalritor.Net;
 
 namespace Zalritor.UI
@@ -21,25 +20,16 @@ namespace Zalritor.UI
         /// </summary>
         public static string ToJsonArray(NetworkProperties[] rows)
         {
-            var sb = new StringBuilder("[");
-            if (rows != null)
+            return SimpleJson.ArrayOf(rows, (sb, row) =>
             {
-                var first = true;
-                foreach (var row in rows)
+                sb.Append('{');
+                for (int k = 0; k < Keys.Length; k++)
                 {
-                    if (row == null) { continue; }
-                    if (!first) { sb.Append(','); }
-                    first = false;
-                    sb.Append('{');
-                    for (int k = 0; k < Keys.Length; k++)
-                    {
-                        if (k > 0) { sb.Append(','); }
-                        sb.Append(SimpleJson.Quote(Keys[k])).Append(':').Append(ValueJson(row[Keys[k]]));
-                    }
-                    sb.Append('}');
+                    if (k > 0) { sb.Append(','); }
+                    sb.Append(SimpleJson.Quote(Keys[k])).Append(':').Append(ValueJson(row[Keys[k]]));
                 }
-            }
-            return sb.Append(']').ToString();
+                sb.Append('}');
+            });
         }
 
         private static string ValueJson(object value)
