@@ -59,10 +59,7 @@ namespace Zalritor.Tests.Net
         {
             using var rig = new NetRig();
             var (host, guest) = rig.TwoInRoom();
-            var mine = NetworkSession.Instantiate("Tank", Vector3.zero, Quaternion.identity, 0);
-            var view = mine.GetNetworkView();
-            TestTank theirs = null;
-            NetRig.Until(() => view.ViewId > 0 && (theirs = NetRig.CopyOf(view.ViewId, mine)) != null, "the guest's copy");
+            var (mine, view, theirs) = NetRig.SpawnSeenByOther();
 
             view.SendRpc("Describe", RpcTarget.Others, 3, 1.5f, new Vector3(1, 2, 3), host.LocalPlayer);
             NetRig.Until(() => theirs.Typed != null, "the RPC");

@@ -65,6 +65,16 @@ namespace Zalritor.Tests.Net
             return (host, guest);
         }
 
+        /// <summary>Spawns a tank through the facade and waits until the other client holds its copy.</summary>
+        public static (GameObject mine, NetworkView view, TestTank theirs) SpawnSeenByOther()
+        {
+            var mine = NetworkSession.Instantiate("Tank", Vector3.zero, Quaternion.identity, 0);
+            var view = mine.GetNetworkView();
+            TestTank theirs = null;
+            Until(() => view.ViewId > 0 && (theirs = CopyOf(view.ViewId, mine)) != null, "the other client's copy");
+            return (mine, view, theirs);
+        }
+
         /// <summary>The other client's copy of a view (not the given object).</summary>
         public static TestTank CopyOf(int viewId, GameObject except)
             => UnityEngine.Object.FindObjectsByType<TestTank>(FindObjectsSortMode.None)

@@ -104,10 +104,7 @@ namespace Zalritor.Tests.Net
         {
             using var rig = new NetRig();
             var (host, guest) = rig.TwoInRoom();
-            var mine = NetworkSession.Instantiate("Tank", Vector3.zero, Quaternion.identity, 0);
-            var view = mine.GetNetworkView();
-            TestTank theirs = null;
-            NetRig.Until(() => view.ViewId > 0 && (theirs = NetRig.CopyOf(view.ViewId, mine)) != null, "both copies");
+            var (mine, view, theirs) = NetRig.SpawnSeenByOther();
             var myTank = mine.GetComponent<TestTank>();
             int hostActor = host.LocalPlayer.ActorId;
 
@@ -159,10 +156,7 @@ namespace Zalritor.Tests.Net
         {
             using var rig = new NetRig();
             var (host, guest) = rig.TwoInRoom();
-            var mine = NetworkSession.Instantiate("Tank", Vector3.zero, Quaternion.identity, 0);
-            var view = mine.GetNetworkView();
-            TestTank theirs = null;
-            NetRig.Until(() => view.ViewId > 0 && (theirs = NetRig.CopyOf(view.ViewId, mine)) != null, "the guest's copy");
+            var (mine, view, theirs) = NetRig.SpawnSeenByOther();
             int guestActor = guest.LocalPlayer.ActorId;
 
             host.LeaveRoom();
