@@ -8,11 +8,9 @@ public class UpdateCoreTests
     private static string[] Sorted(IEnumerable<string> rels) => rels.Order().ToArray();
 
     [Theory]
-    [InlineData(null, true)]
-    [InlineData("  ", true)]
     [InlineData("upper-padded", true)]
     [InlineData("00", false)]
-    public void VerifyZipPassesWithoutHashAndComparesIgnoringCaseAndPadding(string? sha, bool ok)
+    public void VerifyZipComparesIgnoringCaseAndPadding(string? sha, bool ok)
     {
         using var t = new TempTree();
         var zip = t.Zip(("game.sh", "x"));

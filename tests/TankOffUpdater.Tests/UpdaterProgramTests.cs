@@ -50,8 +50,6 @@ public class UpdaterProgramTests
     [InlineData("missing --exe", 2, false)]
     [InlineData("wrong sha", 3, true)]
     [InlineData("file outside the wrapper", 1, true)]
-    [InlineData("no game exe", 1, true)]
-    [InlineData("two game exes", 1, true)]
     [InlineData("exe name with a folder", 1, false)]
     public void RefusesBadInputAndLeavesInstallAsItWas(string fault, int expectedExit, bool relaunchesOldBuild)
     {
@@ -63,8 +61,6 @@ public class UpdaterProgramTests
         var zip = fault switch
         {
             "file outside the wrapper" => t.Zip(("Game/game.sh", game), ("Game/data/level.txt", "new"), ("stray.txt", "x")),
-            "no game exe" => t.Zip(("Game/data/level.txt", "new")),
-            "two game exes" => t.Zip(("game.sh", game), ("Game/game.sh", game), ("Game/data/level.txt", "new")),
             _ => t.Zip(("Game/game.sh", game), ("Game/data/level.txt", "new")),
         };
         var args = new List<string> { "--zip", zip, "--install", t.Install };

@@ -5,8 +5,7 @@ using UnityEngine.UI;
 namespace Zalritor {
 	/// <summary>
 	/// The developer console (the last lines logged through db.log) and the chat commands that
-	/// start with "/": /console shows or hides it, /clear empties it, /botsInRoom switches the
-	/// local bots on or off. Anything else is ordinary chat.
+	/// start with "/": /console shows or hides it, /clear empties it. Anything else is ordinary chat.
 	/// </summary>
 	public class Admin : MonoBehaviour {
 		public static Admin s;
@@ -31,12 +30,6 @@ namespace Zalritor {
 					return true;
 				case "/clear":
 					clearConsole();
-					return true;
-				case "/botsinroom":
-					if (BotManager.s == null) return false;
-					if (BotManager.s.isActive) BotManager.s.despawnBots();
-					else BotManager.s.startSpawnBots();
-					addLine("botsInRoom: " + BotManager.s.isActive);
 					return true;
 				default:
 					return false;

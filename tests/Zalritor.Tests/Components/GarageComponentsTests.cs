@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using Zalritor.Tests.Harness;
 
 namespace Zalritor.Tests.Components
 {
@@ -11,9 +12,9 @@ namespace Zalritor.Tests.Components
         [Fact]
         public void TheCarSpotCyclesCarsTheViewFixPinsTheCarAndGoEntersTheMap()
         {
-            using var game = Play.Guest();
+            using var game = GameHarness.Guest();
             game.Command("create-room", new { mapIndex = 0 });
-            game.Until(() => SceneManager.GetActiveScene().name == "Garage" && btn_garage_Arrow2.garageCar != null, "the garage");
+            Frames.Until(() => SceneManager.GetActiveScene().name == "Garage" && btn_garage_Arrow2.garageCar != null, "the garage");
 
             GameObject.Find("CarSpot").SendMessage("OnMouseDown"); // MouseEvents.onMouseDown
             Assert.Equal(2, btn_garage_Arrow2.curChosenNum);
@@ -27,7 +28,7 @@ namespace Zalritor.Tests.Components
             var go = GameObject.Find("Button_Go");
             go.SendMessage("OnMouseDown");
             Assert.False(go.GetComponent<Collider>().enabled); // no second click
-            game.Until(() => SceneManager.GetActiveScene().name == "Arena" && CanvasGame.s.chooseTeamPanel.activeInHierarchy, "the map's team choice");
+            Frames.Until(() => SceneManager.GetActiveScene().name == "Arena" && CanvasGame.s.chooseTeamPanel.activeInHierarchy, "the map's team choice");
         }
     }
 }

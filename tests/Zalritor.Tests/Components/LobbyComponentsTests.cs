@@ -18,13 +18,10 @@ namespace Zalritor.Tests.Components
         [Fact]
         public void TheRewardOfferAppearsAfterLoginAndARewardedAdPaysItsXp()
         {
-            using var game = GameHarness.SignedOut();
+            using var game = GameHarness.AtLoginForm();
             var offer = Object.FindObjectOfType<DailyEarnXP>();
             offer.rewardIntervalHrs = -1; // a fresh account's 0 s since the last login qualifies
-            game.OpenPage();
-            game.Until(() => game.State("auth.logged") == "false", "the login form");
-            game.Command("play-as-guest");
-            game.Until(() => game.State("auth.logged") == "true", "guest login");
+            game.PlayAsGuest();
 
             Assert.True(DailyEarnXP.loginIsQualified);
             Assert.True(offer.openBtn.gameObject.activeSelf);
@@ -38,7 +35,7 @@ namespace Zalritor.Tests.Components
             CrazyGames.PortalAds.ProvideRewardedAd();
             offer.openBtn.onClick.Invoke();
             offer.confirmBtn.onClick.Invoke();
-            game.Until(() => !Game.s.savingData, "the XP save");
+            Frames.Until(() => !Game.s.savingData, "the XP save");
             Assert.Equal(5075, phpLogin.curXP);
             Assert.False(DailyEarnXP.loginIsQualified);
             Assert.False(offer.openBtn.gameObject.activeSelf);
@@ -48,9 +45,9 @@ namespace Zalritor.Tests.Components
         [Fact]
         public void BuyingAMapSpendsBucksOwnsItAndEntersIt()
         {
-            using var game = Play.Guest();
+            using var game = GameHarness.Guest();
             Game.s.updateAndSaveClientXP(20000, null); // level 21: 100 + 231 * 5 bucks
-            game.Until(() => !Game.s.savingData, "the XP save");
+            Frames.Until(() => !Game.s.savingData, "the XP save");
             var buy = GameObject.Find("Button_Buy10");
             buy.SetActive(false);
             buy.SetActive(true); // the panel shown again reads the new bucks
@@ -62,7 +59,7 @@ namespace Zalritor.Tests.Components
             Assert.Equal(bucks - 500, ClientData.s.Bucks);
             Assert.True(ClientData.s.isOwned(10));
             Assert.Equal(2, ClientData.chosenMapID);
-            game.Until(() => SceneManager.GetActiveScene().name == map, "the map");
+            Frames.Until(() => SceneManager.GetActiveScene().name == map, "the map");
         }
 
         [Fact]
@@ -86,7 +83,7 @@ namespace Zalritor.Tests.Components
         [Fact]
         public void ReticleMusicLinkAndMoodFollowThePlayer()
         {
-            using var game = Play.Guest();
+            using var game = GameHarness.Guest();
 
             GameData.s.GetComponent<SetPref>().Set("Reticle-Cross");
             Assert.Equal("Reticle-Cross", PlayerPrefs.GetString("reticle"));
@@ -113,7 +110,7 @@ namespace Zalritor.Tests.Components
         [Fact]
         public void PortalHooksAnswerWithNoPortal()
         {
-            using var game = GameHarness.SignedOut();
+            using var game = GameHarness.AtLoginForm();
             var poki = Object.FindObjectOfType<Poki>();
             var sdk = PokiUnitySDK.Instance;
             poki.StartGame();
@@ -131,8 +128,6 @@ namespace Zalritor.Tests.Components
             poki.RequestAd(); // the break ends at once with no ad: the sound comes back
             Assert.Equal(1f, AudioListener.volume);
 
-            game.OpenPage();
-            game.Until(() => game.State("auth.logged") == "false", "the login form");
             phpLogin.s.startPortalLogin("Someone"); // nobody is signed in to the portal
             Engine.Step(30);
             Assert.False(phpLogin.logged);

@@ -4,6 +4,7 @@ using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
 using Zalritor.Start;
+using Zalritor.Tests.Harness;
 using Object = UnityEngine.Object;
 
 namespace Zalritor.Tests.Components
@@ -21,7 +22,7 @@ namespace Zalritor.Tests.Components
         [Fact]
         public void AHeartHitByTheClientCountsAKillBurstsAndRespawnsAheadAsDoesAFarHeart()
         {
-            using var game = Play.Map();
+            using var game = GameHarness.Host();
             var client = Game.s.client;
             var heart = (Component)Object.FindObjectOfType(HeartType);
             var shot = new GameObject("Rocket") { tag = "projectile" };
@@ -45,7 +46,7 @@ namespace Zalritor.Tests.Components
         [Fact]
         public void TheLakeSplashesBulletsAndHoldsTheClientCarAtDepth()
         {
-            using var game = Play.Map();
+            using var game = GameHarness.Host();
             var car = Game.s.client.drivingCar;
             var lake = Object.FindObjectOfType<Lake>();
             var bullet = Object.Instantiate(GameAssets.Projectile, lake.transform.position, Quaternion.identity);
@@ -67,7 +68,7 @@ namespace Zalritor.Tests.Components
         [Fact]
         public void AMineIsABotThatExplodesOnceThenGoes()
         {
-            using var game = Play.Map();
+            using var game = GameHarness.Host();
             var mine = Object.Instantiate(GameAssets.Mine, Game.s.client.tf.position, Quaternion.identity);
             Engine.Step(1);
             Assert.Equal(ExplosiveMine.projID, mine.GetComponent<Player>().networkId);
@@ -85,7 +86,7 @@ namespace Zalritor.Tests.Components
         [Fact]
         public void AGrenadeThrowSpendsAmmoAndThrowsAgainAfterItsCooldown()
         {
-            using var game = Play.Map();
+            using var game = GameHarness.Host();
             var soldier = Object.Instantiate(GameAssets.Soldier, Game.s.client.tf.position, Quaternion.identity).GetComponent<mgSoldier>();
             Engine.Step(1);
             soldier.insertPlayer(Game.s.client, true); // the client on foot
@@ -109,7 +110,7 @@ namespace Zalritor.Tests.Components
         [Fact]
         public void ResultsShowTheWinnersMessageAndTheButtonLeavesForTheLobby()
         {
-            using var game = Play.Map();
+            using var game = GameHarness.Host();
             var results = ResultsScreen.s;
             int redWins = 0, ties = 0;
             (results.OnRedWon ??= new UnityEngine.Events.UnityEvent()).AddListener(() => redWins++);
@@ -123,13 +124,13 @@ namespace Zalritor.Tests.Components
             Assert.Equal((1, 1), (redWins, ties));
 
             results.returnToLobbyBtn.onClick.Invoke();
-            game.Until(() => SceneManager.GetActiveScene().name == "Lobby", "the lobby");
+            Frames.Until(() => SceneManager.GetActiveScene().name == "Lobby", "the lobby");
         }
 
         [Fact]
         public void TheRecorderLogsTheClientsSentStateToTheConsole()
         {
-            using var game = Play.Map();
+            using var game = GameHarness.Host();
             GameManager.s.isRecording = true;
             Engine.Step(30);
             var console = Admin.s.consoleTxt.text;
@@ -140,7 +141,7 @@ namespace Zalritor.Tests.Components
         [Fact]
         public void MatchSettingsApplyTheQualityTierAndGraphicsPrefs()
         {
-            using var game = Play.Map();
+            using var game = GameHarness.Host();
             Engine.Step(2);
             var tier = WebGLQualityLadder.TierFor(QualitySettings.GetQualityLevel());
             var terrain = Terrain.activeTerrain;
@@ -156,16 +157,16 @@ namespace Zalritor.Tests.Components
         [Fact]
         public void TheStoplightCountsRedYellowGreenThenGoes()
         {
-            using var game = Play.Map(2);
+            using var game = GameHarness.Host(2);
             var light = Object.FindObjectOfType<Stoplight>();
-            game.Until(() => light.isActive, "the countdown");
+            Frames.Until(() => light.isActive, "the countdown");
             Assert.True(light.isFlagGirlActive);
             Assert.True(light.redLight.gameObject.activeSelf);
-            game.Until(() => Stoplight.cCount == 2, "yellow");
+            Frames.Until(() => Stoplight.cCount == 2, "yellow");
             Assert.Equal((false, true), (light.redLight.gameObject.activeSelf, light.yellowLight.gameObject.activeSelf));
-            game.Until(() => Stoplight.cCount == 3, "green");
+            Frames.Until(() => Stoplight.cCount == 3, "green");
             Assert.Equal((false, true), (light.yellowLight.gameObject.activeSelf, light.greenLight.gameObject.activeSelf));
-            game.Until(() => light == null, "the stoplight gone");
+            Frames.Until(() => light == null, "the stoplight gone");
         }
     }
 }

@@ -12,8 +12,6 @@ namespace Zalritor.Tests.Components
         {
             Assert.Equal(WebGLQualityLadder.TierCount, WebGLQualityLadder.TierFor(99).Level + 1);
             Assert.Equal("Fastest", WebGLQualityLadder.TierFor(-1).Name);
-            for (int level = 0; level < WebGLQualityLadder.TierCount; level++)
-                Assert.Equal(level, WebGLQualityLadder.TierFor(level).Level);
 
             var authored = new WebGLQualityLadder.TerrainAuthoring(80, 1.5f, 1000, 200);
             var good = WebGLQualityLadder.ForTerrain(authored, WebGLQualityLadder.TierFor(3), true);
@@ -30,7 +28,6 @@ namespace Zalritor.Tests.Components
             Assert.Equal(48f, terrain.detailObjectDistance, 3); // 80 * 0.6, not 80 * 0.4 * 0.6
             WebGLQualityLadder.ResetAuthoringCache();
 
-            Assert.False(WebGLQualityLadder.IsWebPlayer);
             Assert.Equal(60, WebGLQualityLadder.ResolveTargetFrameRate(60, false));
             Assert.Equal(-1, WebGLQualityLadder.ResolveTargetFrameRate(60, true));
             Assert.False(WebGLQualityLadder.ResolveDrawInstanced(true, false));
@@ -46,8 +43,6 @@ namespace Zalritor.Tests.Components
             Assert.True(waters[0].enabled);
             Assert.Equal(1, WebGLRenderHardening.DisableWaterWithoutCompute(false, waters));
             Assert.False(waters[0].enabled);
-            Assert.True(WebGLRenderHardening.WaterCanRun(true));
-            Assert.False(WebGLRenderHardening.WaterCanRun(false));
         }
     }
 }

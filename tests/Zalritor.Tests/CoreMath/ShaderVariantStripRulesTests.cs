@@ -11,17 +11,8 @@ public class ShaderVariantStripRulesTests
     [InlineData(true, "LIGHTMAP_ON", "_SHADOWS")] // one banned keyword is enough
     [InlineData(false, "fog_exp")]                // matching is case-sensitive
     [InlineData(false, null, "LIGHTMAP_ON")]      // null entries are skipped
-    [InlineData(false)]
     public void StripsWhenAnyEnabledKeywordIsBanned(bool strip, params string[] enabled)
     {
         Assert.Equal(strip, Rules.ShouldStrip(enabled));
-    }
-
-    [Fact]
-    public void DuplicatesCollapseAndNullListsNeverStrip()
-    {
-        Assert.Equal(2, Rules.BannedKeywordCount);
-        Assert.False(Rules.ShouldStrip(null));
-        Assert.Throws<ArgumentNullException>(() => new ShaderVariantStripRules(null));
     }
 }

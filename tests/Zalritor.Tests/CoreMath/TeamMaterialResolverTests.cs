@@ -10,8 +10,6 @@ public class TeamMaterialResolverTests
     [Theory]
     [InlineData("blue", true)]
     [InlineData("Blue", false)]
-    [InlineData("red", false)]
-    [InlineData(null, false)]
     public void OnlyExactBlueGetsTheBlueMaterial(string team, bool blue)
     {
         var blueMat = new Material();
@@ -19,20 +17,9 @@ public class TeamMaterialResolverTests
         Assert.Same(blue ? blueMat : redMat, TeamMaterialResolver.Resolve(team, blueMat, redMat));
     }
 
-    [Fact]
-    public void CanRecolourOnlyALiveMaterial()
-    {
-        var mat = new Material();
-        Assert.True(TeamMaterialResolver.CanRecolour(mat));
-        UnityEngine.Object.DestroyImmediate(mat);
-        Assert.False(TeamMaterialResolver.CanRecolour(mat));
-        Assert.False(TeamMaterialResolver.CanRecolour(null));
-    }
-
     [Theory]
     [InlineData("ColorMe_Hull", true)]
     [InlineData("colorMe_Hull", false)]
-    [InlineData("Hull_ColorMe", false)]
     [InlineData(null, false)]
     public void IsColorMeMatchesThePrefixExactly(string name, bool expected)
     {

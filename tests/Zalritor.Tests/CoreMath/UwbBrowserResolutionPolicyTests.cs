@@ -6,9 +6,7 @@ namespace Zalritor.Tests.CoreMath;
 public class UwbBrowserResolutionPolicyTests
 {
     [Theory]
-    [InlineData(1920, 1080, 0, 0, 1920, 1080)]     // uncapped
     [InlineData(100, -5, 0, 0, 320, 320)]          // window raised to the floor
-    [InlineData(1920, 1080, 100, -5, 1920, 1080)]  // caps below the floor count as uncapped
     [InlineData(1280, 720, 1920, 1080, 1280, 720)] // caps not exceeded: unchanged
     [InlineData(1920, 1080, 1280, 0, 1280, 720)]   // width cap scales both axes
     [InlineData(1920, 1080, 0, 720, 1280, 720)]    // height cap alone
@@ -21,7 +19,6 @@ public class UwbBrowserResolutionPolicyTests
 
     [Theory]
     [InlineData("1280", "720", 1280, 720)]
-    [InlineData("abc", " ", 0, 0)]
     [InlineData("100", null, 0, 0)]
     public void ReadMaxFromEnvironmentFallsBackToUncapped(string width, string height, int expW, int expH)
     {

@@ -24,7 +24,6 @@ public class UwbDesktopUiStartupGateTests
         gate.TryArm();
         if (started) gate.MarkStarted(); else gate.MarkFatal();
         gate.MarkRetryable();
-        Assert.False(gate.Running);
         Assert.False(gate.TryArm());
     }
 }

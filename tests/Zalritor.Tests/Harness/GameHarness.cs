@@ -1,14 +1,10 @@
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
-using System.Reflection;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using StandIn.Servers;
-using UnityEngine;
 using UnityEngine.StandIn;
-using Xunit;
 using Zalritor.Net;
-using Zalritor.Net.Colyseus;
 using Zalritor.UI;
 
 namespace Zalritor.Tests.Harness
@@ -46,10 +42,41 @@ namespace Zalritor.Tests.Harness
             return game;
         }
 
-        /// <summary>Steps frames until <paramref name="condition"/> holds; fails the test on timeout.</summary>
-        public void Until(Func<bool> condition, string what, int maxFrames = 1500)
+        /// <summary>A game at the login form once it is connected, as a player first sees it.</summary>
+        public static GameHarness AtLoginForm(StandInServers servers = null)
         {
-            Assert.True(Engine.StepUntil(condition, maxFrames), "timed out waiting for " + what);
+            var game = SignedOut(servers);
+            game.OpenPage();
+            Frames.Until(() => NetworkSession.IsConnected && game.State("auth.logged") == "false", "the login form");
+            return game;
+        }
+
+        /// <summary>Signs in as a guest from the login form.</summary>
+        public GameHarness PlayAsGuest()
+        {
+            Command("play-as-guest");
+            Frames.Until(() => State("auth.logged") == "true", "guest login");
+            return this;
+        }
+
+        public static GameHarness Guest(StandInServers servers = null) => AtLoginForm(servers).PlayAsGuest();
+
+        /// <summary>
+        /// A guest who created a room on map <paramref name="mapIndex"/> of maps.json (0 Arena, 1 Soccar,
+        /// 2 Race1), pressed GO in the garage and, where the map asks, took <paramref name="team"/> from
+        /// its team menu; back once the client has spawned.
+        /// </summary>
+        public static GameHarness Host(int mapIndex = 0, string team = "red", double? roundSeconds = null)
+        {
+            var game = Guest();
+            game.Command("create-room", new { mapIndex });
+            Frames.Until(() => game.State("garage.phase") != null, "the garage");
+            if (roundSeconds != null) Zalritor.Start.GameAssets.Settings.totalTimePerRound = roundSeconds.Value;
+            game.Command("garage-go");
+            Frames.Until(() => CanvasGame.s != null && (Zalritor.Game.s.hasClient || CanvasGame.s.chooseTeamPanel.activeInHierarchy), "the team menu");
+            if (!Zalritor.Game.s.hasClient) game.Command("choose-team", new { team });
+            Frames.Until(() => Zalritor.Game.s.hasClient && Zalritor.Game.s.client.curEntity != null, "the client's spawn");
+            return game;
         }
 
         /// <summary>The latest JSON value the page got for <paramref name="key"/>, or null.</summary>
@@ -59,10 +86,10 @@ namespace Zalritor.Tests.Harness
         public void OpenPage()
         {
             if (page != null) return;
-            Until(() => WebGLPageTransport.s != null && WebGLPageTransport.s.RelayPort != null, "the UI relay");
+            Frames.Until(() => WebGLPageTransport.s != null && WebGLPageTransport.s.RelayPort != null, "the UI relay");
             page = new ClientWebSocket();
             var connect = page.ConnectAsync(new Uri("ws://127.0.0.1:" + WebGLPageTransport.s.RelayPort + "/"), CancellationToken.None);
-            Until(() => connect.IsCompleted, "the page connection");
+            Frames.Until(() => connect.IsCompleted, "the page connection");
             connect.GetAwaiter().GetResult();
             _ = Task.Run(ReadFrames);
         }
@@ -77,7 +104,7 @@ namespace Zalritor.Tests.Harness
                 ["params"] = new JObject { ["command"] = command, ["payload"] = payload == null ? new JObject() : JToken.FromObject(payload) },
             };
             var send = page.SendAsync(Encoding.UTF8.GetBytes(msg.ToString(Newtonsoft.Json.Formatting.None)), WebSocketMessageType.Text, true, CancellationToken.None);
-            Until(() => send.IsCompleted, "sending " + command);
+            Frames.Until(() => send.IsCompleted, "sending " + command);
         }
 
         async Task ReadFrames()
@@ -98,76 +125,6 @@ namespace Zalritor.Tests.Harness
                 foreach (var p in ((JObject)frame["params"]["state"]).Properties())
                     state[p.Name] = p.Value.ToString(Newtonsoft.Json.Formatting.None);
             }
-        }
-
-        /// <summary>
-        /// Steps frames at about four times real speed (a 1/60 s frame, then a 4 ms sleep) until
-        /// <paramref name="condition"/> holds, so network replies arrive within a few frames of game
-        /// time; fails the test after <paramref name="seconds"/> of wall time.
-        /// </summary>
-        public void Paced(Func<bool> condition, string what, double seconds = 30)
-        {
-            var end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < end, "timed out waiting for " + what);
-                Engine.Step(1);
-                Thread.Sleep(4);
-            }
-        }
-
-        /// <summary>
-        /// Another game's client joining this game's room, as its own ColyseusProvider: it publishes
-        /// <paramref name="props"/> as its player properties and spawns the network player, of which
-        /// this game makes a full copy. Its own copies of the room's players are bare objects (a
-        /// NetworkView and what <paramref name="dress"/> adds). The session's callback targets are
-        /// this game's, so the other client's join and leave callbacks are kept from them.
-        /// </summary>
-        public OtherClient JoinAsOtherClient(NetworkProperties props, Action<GameObject> dress = null)
-        {
-            var prefab = Engine.BuildPrefab(() =>
-            {
-                var go = new GameObject(Zalritor.Start.GameAssets.NetPlayerName);
-                go.AddComponent<NetworkView>();
-                dress?.Invoke(go);
-                return go;
-            });
-            var registry = ScriptableObject.CreateInstance<NetworkPrefabRegistry>();
-            typeof(NetworkPrefabRegistry).GetField("_entries", BindingFlags.Instance | BindingFlags.NonPublic)
-                .SetValue(registry, new[] { new NetworkPrefabRegistry.Entry { name = Zalritor.Start.GameAssets.NetPlayerName, prefab = prefab } });
-            var other = new OtherClient { Net = new ColyseusProvider(Servers.BaseUrl, registry, null) };
-            other.Quietly(() =>
-            {
-                other.Net.Connect(Zalritor.Game.gameVersion);
-                other.Net.JoinRoom(NetworkSession.Room.Name);
-                Paced(() => other.Net.LocalPlayer != null, "the other client's welcome");
-            });
-            other.Net.SetPlayerProperties(other.Net.LocalPlayer.ActorId, props);
-            other.View = other.Net.Instantiate(Zalritor.Start.GameAssets.NetPlayerName, Vector3.zero, Quaternion.identity, 0, null).GetComponent<NetworkView>();
-            Paced(() => other.View.ViewId > 0 && Zalritor.Game.s.getPlayerWithActorID(other.Net.LocalPlayer.ActorId) != null, "the other client's player in this game");
-            return other;
-        }
-
-        /// <summary>A second client in the room (see <see cref="JoinAsOtherClient"/>).</summary>
-        public sealed class OtherClient : IDisposable
-        {
-            public ColyseusProvider Net;
-            public NetworkView View;
-
-            /// <summary>This game's copy of the other client's player.</summary>
-            public Player Player => Zalritor.Game.s.getPlayerWithActorID(Net.LocalPlayer.ActorId);
-
-            public void Rpc(string method, RpcTarget target, params object[] args) => Net.SendRpc(View, method, target, args);
-
-            internal void Quietly(Action action)
-            {
-                var targets = NetworkSession.CallbackTargets;
-                NetworkSession.CallbackTargets = new HashSet<GameObject>();
-                try { action(); }
-                finally { NetworkSession.CallbackTargets = targets; }
-            }
-
-            public void Dispose() => Quietly(Net.Dispose);
         }
 
         public void Dispose()

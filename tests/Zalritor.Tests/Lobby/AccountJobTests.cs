@@ -1,4 +1,5 @@
 using Xunit;
+using Zalritor.Tests.Harness;
 
 namespace Zalritor.Tests.Lobby
 {
@@ -9,31 +10,31 @@ namespace Zalritor.Tests.Lobby
         [Fact]
         public void RegisterLogoutLoginBannedAndGuest()
         {
-            using var game = Lobbies.AtLoginForm();
+            using var game = GameHarness.AtLoginForm();
 
             game.Command("register", new { username = "ace1", password = "pw1", nickname = "Ace One" });
-            game.Wait(() => game.State("auth.logged") == "true", "the new account signed in");
+            Frames.Until(() => game.State("auth.logged") == "true", "the new account signed in");
             Assert.Equal(("\"Ace One\"", "true"), (game.State("player.nickname"), game.State("auth.isRegistered")));
 
             game.Command("logout");
-            game.Wait(() => game.State("auth.logged") == "false", "logged out");
+            Frames.Until(() => game.State("auth.logged") == "false", "logged out");
 
             game.Command("login", new { username = "ace1", password = "nope" });
-            game.Wait(() => game.State("auth.formText")?.Contains("Password is wrong") == true, "the wrong-password reply");
+            Frames.Until(() => game.State("auth.formText")?.Contains("Password is wrong") == true, "the wrong-password reply");
             game.Command("login", new { username = "ace1", password = "pw1" });
-            game.Wait(() => game.State("auth.logged") == "true", "signed in");
+            Frames.Until(() => game.State("auth.logged") == "true", "signed in");
             Assert.Equal("\"ace1\"", game.State("player.login"));
 
             game.Command("logout");
-            game.Wait(() => game.State("auth.logged") == "false", "logged out");
+            Frames.Until(() => game.State("auth.logged") == "false", "logged out");
             // The account reports its own speed hack, which bans it.
             Php.Post("reportPlayer.php", ("type", "SpeedHack"), ("login", "ace1"), ("reportLogin", "ace1"));
             game.Command("login", new { username = "ace1", password = "pw1" });
-            game.Wait(() => game.State("auth.formText")?.Contains("banned") == true, "the banned reply");
+            Frames.Until(() => game.State("auth.formText")?.Contains("banned") == true, "the banned reply");
             Assert.Equal("false", game.State("auth.logged"));
 
             game.Command("play-as-guest");
-            game.Wait(() => game.State("auth.logged") == "true", "guest login");
+            Frames.Until(() => game.State("auth.logged") == "true", "guest login");
             Assert.Equal("true", game.State("auth.isGuest"));
         }
     }

@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using Xunit;
+using Zalritor.Tests.Harness;
 
 namespace Zalritor.Tests.Lobby
 {
@@ -10,7 +11,7 @@ namespace Zalritor.Tests.Lobby
         [Fact]
         public void LoginAndRegisterRefusalsShowTheirMessage()
         {
-            using var game = Lobbies.AtLoginForm();
+            using var game = GameHarness.AtLoginForm();
             Php.Register("taken", "pw", "TakenNick");
             (string command, object payload, string shown)[] cases =
             {
@@ -22,7 +23,7 @@ namespace Zalritor.Tests.Lobby
             foreach (var c in cases)
             {
                 game.Command(c.command, c.payload);
-                game.Wait(() => game.State("auth.formText") is string t && (string)JToken.Parse(t) == c.shown, c.shown);
+                Frames.Until(() => game.State("auth.formText") is string t && (string)JToken.Parse(t) == c.shown, c.shown);
                 Assert.Equal("false", game.State("auth.logged"));
             }
         }

@@ -22,17 +22,17 @@ namespace Zalritor.Tests.Lobby
         {
             using var game = Lobbies.SignIn("chatter");
             game.Command("send-chat-message", new { text = "hello all" });
-            game.Wait(() => game.State("lobby.chat")?.Contains("hello all") == true, "the line in the chat");
+            Frames.Until(() => game.State("lobby.chat")?.Contains("hello all") == true, "the line in the chat");
             Assert.Contains("\"message\":\"hello all\",\"originalMessage\":\"[chatterNick L1] hello all\"", game.State("lobby.chat"));
             Assert.Contains("\"mine\":true", game.State("lobby.chat"));
-            game.Wait(() => game.State("lobby.online") == "[{\"nickname\":\"chatterNick\"}]", "the lobby presence");
+            Frames.Until(() => game.State("lobby.online") == "[{\"nickname\":\"chatterNick\"}]", "the lobby presence");
 
             Php.Register("adminuser", "pw", "Staff");
             Assert.Equal("success", Php.Post("chat.php", ("command", "delete"), ("formLogin", "adminuser"), ("formPassword", "pw"), ("msgID", IdOf(game, "hello all"))));
-            game.Wait(() => game.State("lobby.social.directMessages")?.Contains("removed your message") == true, "the staff mail");
+            Frames.Until(() => game.State("lobby.social.directMessages")?.Contains("removed your message") == true, "the staff mail");
             var mail = JArray.Parse(Php.Post("chat.php", ("command", "getLobbyMail"), ("formLogin", "chatter"), ("formPassword", "pw")));
             game.Command("mark-lobby-mail-read", new { ids = (string)mail[0]["id"] });
-            game.Wait(() => Php.Post("chat.php", ("command", "getLobbyMail"), ("formLogin", "chatter"), ("formPassword", "pw")) == "Nothing New", "the mail read");
+            Frames.Until(() => Php.Post("chat.php", ("command", "getLobbyMail"), ("formLogin", "chatter"), ("formPassword", "pw")) == "Nothing New", "the mail read");
         }
 
         /// <summary>A moderator deletes a line, kicks, bans and blocks players from the page; rows go and the server acts.</summary>
@@ -45,13 +45,13 @@ namespace Zalritor.Tests.Lobby
                 Php.Register(p, "pw", p + "Nick");
                 Say(p, "line from " + p);
             }
-            game.Wait(() => game.State("lobby.chat")?.Contains("line from rude") == true && game.State("lobby.isMod") == "true", "the lines, as moderator");
+            Frames.Until(() => game.State("lobby.chat")?.Contains("line from rude") == true && game.State("lobby.isMod") == "true", "the lines, as moderator");
 
             game.Command("delete-msg", new { id = IdOf(game, "line from spammer") });
             game.Command("kick-user", new { login = "troll" });
             game.Command("ban-user", new { login = "pest" });
             game.Command("block-user", new { login = "rude" });
-            game.Wait(() => !game.State("lobby.chat").Contains("line from"), "every row gone");
+            Frames.Until(() => !game.State("lobby.chat").Contains("line from"), "every row gone");
 
             string left = Php.Post("chat.php", ("command", "getLobbyChat"), ("formLogin", "rude"), ("lastMsgID", "0"), ("game", "tankoff"), ("context", ChatScope.ContextFor(false)), ("room", ""));
             Assert.DoesNotContain("spammer", left);

@@ -1,4 +1,5 @@
 using Xunit;
+using Zalritor.Tests.Harness;
 
 namespace Zalritor.Tests.Lobby
 {
@@ -9,28 +10,28 @@ namespace Zalritor.Tests.Lobby
         [Fact]
         public void StatsTabsRoomListLeadersAndNews()
         {
-            using var game = Lobbies.AtLoginForm();
+            using var game = GameHarness.AtLoginForm();
             Php.Register("vet", "pw", "Veteran");
             Php.Register("rookie", "pw", "Rookie");
             Php.Post("playerUpdate.php", ("formLogin", "vet"), ("xp", "5000"));
             Php.Post("playerUpdate.php", ("formLogin", "rookie"), ("xp", "120"));
             game.Command("login", new { username = "vet", password = "pw" });
-            game.Wait(() => game.State("player.xp") == "5000" && game.State("player.rank") == "1", "the XP and rank");
+            Frames.Until(() => game.State("player.xp") == "5000" && game.State("player.rank") == "1", "the XP and rank");
             // level floor(sqrt(5000/50))+1 = 11; bucks 100 start + (11*12/2)*5 per level
             Assert.Equal(("5000", "11", "430"), (game.State("player.xp"), game.State("player.level"), game.State("player.motorBucks")));
 
-            using var other = new OtherPlayer(game, "Arena", 42);
+            using var other = OtherClient.Host(game, "bob", "Arena", 42);
             game.Command("set-tab", new { tab = "Lobby" });
-            game.Wait(() => game.State("lobby.rooms")?.Contains("\"label\":\"42\"") == true, "the other player's room listed");
+            Frames.Until(() => game.State("lobby.rooms")?.Contains("\"label\":\"42\"") == true, "the other player's room listed");
             Assert.Equal("\"Lobby\"", game.State("lobby.tab"));
             Assert.Contains("\"map\":\"Arena\",\"players\":1,\"maxPlayers\":8", game.State("lobby.rooms"));
 
             game.Command("set-tab", new { tab = "Leaders" });
-            game.Wait(() => game.State("lobby.leadersCount") == "2", "the leaders");
+            Frames.Until(() => game.State("lobby.leadersCount") == "2", "the leaders");
             Assert.Matches("Veteran.*5000.*Rookie.*120", game.State("lobby.leaders"));
 
             game.Command("set-tab", new { tab = "News" });
-            game.Wait(() => game.State("lobby.news")?.Contains("Players: 2") == true, "the news");
+            Frames.Until(() => game.State("lobby.news")?.Contains("Players: 2") == true, "the news");
         }
     }
 }

@@ -2,6 +2,7 @@ using Newtonsoft.Json.Linq;
 using UnityEngine.SceneManagement;
 using Xunit;
 using Zalritor.Net;
+using Zalritor.Tests.Harness;
 
 namespace Zalritor.Tests.Lobby
 {
@@ -12,17 +13,17 @@ namespace Zalritor.Tests.Lobby
         [Fact]
         public void JoinListedRoomThroughTheGarageIntoItsMap()
         {
-            using var game = Lobbies.Guest();
-            using var other = new OtherPlayer(game, "Arena", 42);
-            game.Wait(() => game.State("lobby.rooms")?.Contains("\"label\":\"42\"") == true, "the room listed");
+            using var game = GameHarness.Guest();
+            using var other = OtherClient.Host(game, "bob", "Arena", 42);
+            Frames.Until(() => game.State("lobby.rooms")?.Contains("\"label\":\"42\"") == true, "the room listed");
             string id = (string)JArray.Parse(game.State("lobby.rooms"))[0]["id"];
 
             game.Command("join-room", new { id, map = "Soccar" });
-            game.Wait(() => SceneManager.GetActiveScene().name == "Garage", "the garage");
+            Frames.Until(() => SceneManager.GetActiveScene().name == "Garage", "the garage");
             Assert.Equal((id, false, "Arena"), (GameData.s.chosenRoomName, GameData.s.choices.isHost, GameData.s.choices.chosenMap.name));
 
             game.Command("garage-go");
-            game.Wait(() => NetworkSession.InRoom && other.Net.Players.Length == 2, "the game in the other player's room");
+            Frames.Until(() => NetworkSession.InRoom && other.PlayerCount == 2, "the game in the other player's room");
             Assert.Equal("Arena", SceneManager.GetActiveScene().name);
         }
 
@@ -30,27 +31,27 @@ namespace Zalritor.Tests.Lobby
         [Fact]
         public void QuickJoinJoinsOrCreatesAndTrainingHostsOnTheMap()
         {
-            using (var game = Lobbies.Guest())
-            using (var other = new OtherPlayer(game, "Arena", 42))
+            using (var game = GameHarness.Guest())
+            using (var other = OtherClient.Host(game, "bob", "Arena", 42))
             {
-                game.Wait(() => game.State("lobby.rooms")?.Contains("\"label\":\"42\"") == true, "the room listed");
+                Frames.Until(() => game.State("lobby.rooms")?.Contains("\"label\":\"42\"") == true, "the room listed");
                 game.Command("quick-join");
-                game.Wait(() => SceneManager.GetActiveScene().name == "Garage", "the garage");
-                Assert.Equal((other.Net.CurrentRoom.Name, false), (GameData.s.chosenRoomName, GameData.s.choices.isHost));
+                Frames.Until(() => SceneManager.GetActiveScene().name == "Garage", "the garage");
+                Assert.Equal((other.RoomId, false), (GameData.s.chosenRoomName, GameData.s.choices.isHost));
             }
-            using (var game = Lobbies.Guest())
+            using (var game = GameHarness.Guest())
             {
                 game.Command("quick-join");
-                game.Wait(() => SceneManager.GetActiveScene().name == "Garage", "the garage");
+                Frames.Until(() => SceneManager.GetActiveScene().name == "Garage", "the garage");
                 Assert.Equal((true, "Arena"), (GameData.s.choices.isHost, GameData.s.choices.chosenMap.name));
             }
-            using (var game = Lobbies.Guest())
+            using (var game = GameHarness.Guest())
             {
                 game.Command("start-training");
-                game.Wait(() => NetworkSession.InRoom, "the hosted room");
+                Frames.Until(() => NetworkSession.InRoom, "the hosted room");
                 Assert.Equal("Arena", SceneManager.GetActiveScene().name);
-                using var other = new OtherPlayer(game, "Soccar", 7);
-                game.Wait(() => other.Net.GetRoomList().Any(r => (string)r.CustomProperties["levelName"] == "Arena"), "the hosted room listed");
+                using var http = new HttpClient();
+                Frames.Until(() => http.GetStringAsync(game.Servers.BaseUrl + "/rooms").Result.Contains("\"levelName\":\"Arena\""), "the hosted room listed");
             }
         }
     }

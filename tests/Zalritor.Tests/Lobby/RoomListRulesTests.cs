@@ -2,6 +2,7 @@ using Newtonsoft.Json.Linq;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using Xunit;
+using Zalritor.Tests.Harness;
 
 namespace Zalritor.Tests.Lobby
 {
@@ -15,19 +16,19 @@ namespace Zalritor.Tests.Lobby
         [Fact]
         public void ListingJoinAndQuickJoinFollowTheRoomRules()
         {
-            using var game = Lobbies.Guest();
+            using var game = GameHarness.Guest();
             var others = new[]
             {
-                new OtherPlayer(game, "Arena", 11, 10, ("minLevel", 50)),
-                new OtherPlayer(game, "Arena", 12, 3),
-                new OtherPlayer(game, "Race1", 13, 10, ("countdownToRace", 30)),
-                new OtherPlayer(game, "Race1", 14, 10, ("countdownToRace", 5)),
-                new OtherPlayer(game, "Arena", 15, 10, ("netVersion", 2)),
-                new OtherPlayer(game, "Moon", 16),
+                OtherClient.Host(game, "bob", "Arena", 11, 10, ("minLevel", 50)),
+                OtherClient.Host(game, "bob", "Arena", 12, 3),
+                OtherClient.Host(game, "bob", "Race1", 13, 10, ("countdownToRace", 30)),
+                OtherClient.Host(game, "bob", "Race1", 14, 10, ("countdownToRace", 5)),
+                OtherClient.Host(game, "bob", "Arena", 15, 10, ("netVersion", 2)),
+                OtherClient.Host(game, "bob", "Moon", 16),
             };
             try
             {
-                game.Wait(() => game.State("lobby.totalPlayers") == "6", "every room polled");
+                Frames.Until(() => game.State("lobby.totalPlayers") == "6", "every room polled");
                 var listed = JArray.Parse(game.State("lobby.rooms")).ToDictionary(r => (string)r["label"]);
                 Assert.Equal(new[] { "11", "12", "13" }, listed.Keys.OrderBy(k => k));
                 Assert.Equal((true, false, "Lv 50+"), ((bool)listed["11"]["locked"], (bool)listed["11"]["full"], (string)listed["11"]["levelReq"]));
@@ -38,7 +39,7 @@ namespace Zalritor.Tests.Lobby
                 Assert.Equal("Lobby", SceneManager.GetActiveScene().name);
 
                 game.Command("quick-join");
-                game.Wait(() => SceneManager.GetActiveScene().name == "Garage", "the garage");
+                Frames.Until(() => SceneManager.GetActiveScene().name == "Garage", "the garage");
                 Assert.Equal(((string)listed["13"]["id"], "Race1"), (GameData.s.chosenRoomName, GameData.s.choices.chosenMap.name));
             }
             finally

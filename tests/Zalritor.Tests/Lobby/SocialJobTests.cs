@@ -1,4 +1,5 @@
 using Xunit;
+using Zalritor.Tests.Harness;
 
 namespace Zalritor.Tests.Lobby
 {
@@ -9,7 +10,7 @@ namespace Zalritor.Tests.Lobby
         [Fact]
         public void NoOpProviderAnswersEverySocialCommand()
         {
-            using var game = Lobbies.Guest();
+            using var game = GameHarness.Guest();
             Assert.Equal(("\"noop\"", "true", "\"Sign in to see friends.\""),
                 (game.State("lobby.social.provider"), game.State("lobby.social.loaded"), game.State("lobby.social.emptyMessage")));
 
@@ -23,7 +24,7 @@ namespace Zalritor.Tests.Lobby
             foreach (var c in cases)
             {
                 game.Command(c.command, c.payload);
-                game.Wait(() => game.State("lobby.social.toast") == "\"" + c.toast + "\"", c.command + "'s answer");
+                Frames.Until(() => game.State("lobby.social.toast") == "\"" + c.toast + "\"", c.command + "'s answer");
             }
             Assert.Equal("[]", game.State("lobby.social.directMessages"));
         }

@@ -44,9 +44,9 @@ namespace Zalritor.Tests.Lobby
                 using (var game = GameHarness.SignedOut(servers))
                 {
                     game.OpenPage();
-                    game.Wait(() => game.State("auth.versionGate.required") == "true", "the version gate");
+                    Frames.Until(() => game.State("auth.versionGate.required") == "true", "the version gate");
                     Assert.Contains("\"newestVersion\":101", game.State("auth.versionGate"));
-                    game.Wait(() => UnityEngine.StandIn.Engine.QuitRequested, "the game quitting for the updater");
+                    Frames.Until(() => UnityEngine.StandIn.Engine.QuitRequested, "the game quitting for the updater");
                 }
                 var end = DateTime.UtcNow.AddSeconds(30);
                 while (!File.Exists(Path.Combine(install, "relaunched.txt")) && DateTime.UtcNow < end) Thread.Sleep(100);

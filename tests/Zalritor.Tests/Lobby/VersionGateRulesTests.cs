@@ -24,7 +24,7 @@ namespace Zalritor.Tests.Lobby
             {
                 using var servers = StandInServers.Start("http://127.0.0.1:0", php);
                 using var game = GameHarness.SignedOut(servers);
-                game.Wait(() => LoginPanel.s.txtInfo.text.Contains(shown), "'" + shown + "'");
+                Frames.Until(() => LoginPanel.s.txtInfo.text.Contains(shown), "'" + shown + "'");
                 Assert.NotEqual("true", game.State("auth.logged"));
             }
             finally
@@ -41,10 +41,10 @@ namespace Zalritor.Tests.Lobby
             try
             {
                 using var servers = StandInServers.Start("http://127.0.0.1:0", php);
-                using var game = Lobbies.Guest(servers);
+                using var game = GameHarness.Guest(servers);
                 Assert.Equal("false", game.State("auth.versionGate.required"));
                 php.NewestBuild = 101;
-                game.Wait(() => game.State("auth.versionGate.required") == "true", "the gate");
+                Frames.Until(() => game.State("auth.versionGate.required") == "true", "the gate");
                 Assert.Contains("\"newestVersion\":101", game.State("auth.versionGate"));
             }
             finally

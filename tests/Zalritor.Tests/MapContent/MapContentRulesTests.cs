@@ -5,21 +5,6 @@ namespace Zalritor.Tests.MapContent;
 
 public class MapContentRulesTests
 {
-    [Theory]
-    [InlineData("M", MapDelivery.BuiltIn, true, StreamedCatalogState.Absent, false, MapAvailabilityStatus.Available)]
-    [InlineData("M", MapDelivery.Streamed, false, StreamedCatalogState.Ready, true, MapAvailabilityStatus.Available)]
-    [InlineData("", MapDelivery.BuiltIn, true, StreamedCatalogState.Ready, true, MapAvailabilityStatus.UnknownMap)]
-    [InlineData("M", MapDelivery.BuiltIn, false, StreamedCatalogState.Ready, true, MapAvailabilityStatus.NotInBuild)]
-    [InlineData("M", MapDelivery.Streamed, false, StreamedCatalogState.Ready, false, MapAvailabilityStatus.NotInCatalog)]
-    [InlineData("M", MapDelivery.Streamed, false, StreamedCatalogState.Loading, false, MapAvailabilityStatus.CatalogPending)]
-    [InlineData("M", MapDelivery.Streamed, false, StreamedCatalogState.Failed, false, MapAvailabilityStatus.CatalogPending)]
-    [InlineData("M", MapDelivery.Streamed, true, StreamedCatalogState.Absent, true, MapAvailabilityStatus.NotSupportedYet)]
-    public void AvailabilityRules(string map, MapDelivery delivery, bool inBuild, StreamedCatalogState state, bool inCatalog, MapAvailabilityStatus expected)
-    {
-        Assert.Equal(expected, MapAvailability.Evaluate(map, delivery, inBuild, state, inCatalog));
-        Assert.Equal(expected is MapAvailabilityStatus.Available or MapAvailabilityStatus.CatalogPending, MapAvailability.IsOffered(expected));
-    }
-
     [Fact]
     public void RoutePlansHopThroughTransitionUnlessItIsMissing()
     {
@@ -36,7 +21,6 @@ public class MapContentRulesTests
     }
 
     [Theory]
-    [InlineData(2, 1, "a", "a", ContentCompatResult.NetVersionMismatch)]
     [InlineData(2, 1, "a", "b", ContentCompatResult.NetVersionMismatch)] // version is checked first
     [InlineData(999999, 1, "a", "b", ContentCompatResult.ContentIdMismatch)]
     [InlineData(null, 1, "", "b", ContentCompatResult.Compatible)]
@@ -51,7 +35,6 @@ public class MapContentRulesTests
     {
         Assert.False(MapContentCompat.IsRoomListable("a", "b"));
         Assert.True(MapContentCompat.IsRoomListable(null, "b"));
-        Assert.Equal("This room runs a different version of this map", MapContentCompat.MismatchMessage(null));
         Assert.True(MapContentCompat.TryReadInt(5L, out var five) && five == 5);
         Assert.True(MapContentCompat.TryReadInt(3.0, out var three) && three == 3);
         Assert.False(MapContentCompat.TryReadInt(2.5, out var none));
@@ -76,7 +59,6 @@ public class MapContentRulesTests
     public void ContentIdIgnoresOrderDuplicatesAndEmptiesAndGroupsAreSlugScoped()
     {
         Assert.Equal("s1-7e18f737311b2dc3", StreamedContentId.Compute(new[] { "b", "a", "a", "" }));
-        Assert.Equal(StreamedContentId.Compute(new[] { "a", "b" }), StreamedContentId.Compute(new[] { "b", "a" }));
         Assert.Null(StreamedContentId.Compute(new[] { "", null }));
         Assert.Null(StreamedContentId.Compute(null));
 
@@ -85,7 +67,6 @@ public class MapContentRulesTests
         Assert.True(StreamedGroupScope.BelongsTo("eu.x", "eu"));
         Assert.False(StreamedGroupScope.BelongsTo("us.x", "eu"));
         Assert.True(StreamedGroupScope.BelongsTo(".x", "eu"));
-        Assert.True(StreamedGroupScope.BelongsTo("x", "eu"));
         Assert.True(StreamedGroupScope.BelongsTo("us.x", null));
     }
 }

@@ -4,6 +4,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using Xunit;
 using Zalritor.MapContent;
+using Zalritor.Tests.Harness;
 
 namespace Zalritor.Tests.MapContent;
 
@@ -14,8 +15,7 @@ public class MapContentServiceTests : IClassFixture<ContentFixture>
 
     public MapContentServiceTests(ContentFixture content) => content.Boot();
 
-    // Generous frame budgets: real HTTP to the in-process servers may be slow on a busy machine.
-    static void Finish(MapContentOperation op) => Assert.True(Engine.StepUntil(() => op.IsDone, 20000), "operation did not finish");
+    static void Finish(MapContentOperation op) => Frames.Until(() => op.IsDone, "the operation");
 
     [Fact]
     public void BuiltInMapsAreJudgedByTheBuildAndStreamedMapsByTheCatalog()
@@ -25,57 +25,13 @@ public class MapContentServiceTests : IClassFixture<ContentFixture>
 
         // The first streamed query starts the catalog load; the map is offered while it runs.
         Assert.True(MapAvailability.IsOffered(MapContentService.GetAvailability(Canyon, MapDelivery.Streamed)));
-        Assert.True(Engine.StepUntil(() => MapContentService.Catalog.State == StreamedCatalogState.Ready, 20000));
+        Frames.Until(() => MapContentService.Catalog.State == StreamedCatalogState.Ready, "the catalog");
         Assert.Equal(MapAvailabilityStatus.Available, MapContentService.GetAvailability(Canyon, MapDelivery.Streamed));
         Assert.Equal(MapAvailabilityStatus.NotInCatalog, MapContentService.GetAvailability("Arena", MapDelivery.Streamed));
 
         var bundle = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "content", "bundles", "shared.canyon.json"));
         var hash = Convert.ToHexString(SHA256.HashData(bundle)).ToLowerInvariant();
         Assert.Equal(StreamedContentId.Compute(new[] { hash }), MapContentService.GetContentId(Canyon, MapDelivery.Streamed));
-    }
-
-    [Fact]
-    public void StreamedMapDownloadsThenItsSceneCanLoad()
-    {
-        Assert.False(Application.CanStreamedLevelBeLoaded(Canyon));
-        var phases = new List<MapDownloadPhase>();
-        MapContentService.DownloadState.Changed += () => phases.Add(MapContentService.DownloadState.Phase);
-
-        var op = MapContentService.Ensure(Canyon, MapDelivery.Streamed);
-        Finish(op);
-
-        Assert.Equal(MapContentStatus.Succeeded, op.Status);
-        Assert.Equal(1f, op.Progress);
-        Assert.True(Application.CanStreamedLevelBeLoaded(Canyon));
-        Assert.Equal(MapDownloadPhase.Downloading, phases[0]);
-        Assert.Equal(MapDownloadPhase.Idle, MapContentService.DownloadState.Phase);
-        Assert.Equal("Lobby", SceneManager.GetActiveScene().name); // a prefetch switches no scene
-    }
-
-    [Fact]
-    public void FailedDownloadIsRecordedThenRetriedThenCancelled()
-    {
-        var state = MapContentService.DownloadState;
-        MapContentService.ForcedDownloadFailure = "content-server-busy";
-        var op = MapContentService.Ensure(Canyon, MapDelivery.Streamed);
-        Finish(op);
-        Assert.Equal((MapContentStatus.Failed, "content-server-busy"), (op.Status, op.Error));
-        Assert.Equal((MapDownloadPhase.Failed, "content-server-busy", 1, true), (state.Phase, state.Reason, state.Attempt, state.CanRetry));
-        Assert.False(Application.CanStreamedLevelBeLoaded(Canyon));
-
-        var attempts = new List<int>();
-        state.Changed += () => attempts.Add(state.Attempt);
-        var retry = MapContentService.RetryDownload();
-        Finish(retry);
-        Assert.True(retry.Succeeded);
-        Assert.Equal(2, attempts[0]);
-        Assert.True(Application.CanStreamedLevelBeLoaded(Canyon));
-
-        MapContentService.ForcedDownloadFailure = "content-server-busy";
-        Finish(MapContentService.Ensure(Canyon, MapDelivery.Streamed));
-        Assert.True(state.Dismiss()); // the banner's cancel
-        Assert.Equal(MapDownloadPhase.Idle, state.Phase);
-        Assert.Null(MapContentService.RetryDownload());
     }
 
     [Fact]

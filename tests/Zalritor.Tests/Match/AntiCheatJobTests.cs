@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 using Zalritor.Net;
+using Zalritor.Tests.Harness;
 using Zalritor.Tests.Lobby;
 
 namespace Zalritor.Tests.Match;
@@ -21,22 +22,13 @@ using Game = global::Zalritor.Game;
 [Collection("Engine")]
 public class AntiCheatJobTests
 {
-    /// <summary>The other client's side of an analysis: what it was asked, what it got back.</summary>
-    public class AnalysisPeer : MonoBehaviour
-    {
-        public NetworkPlayer AskedBy;
-        public string Received;
-
-        [NetworkRpc] void RPCanalyzePlayer(NetworkPlayer analyzer) => AskedBy = analyzer;
-        [NetworkRpc] void RPCreceiveAnalysis(string analysis, string login) => Received = login + "|" + analysis;
-    }
-
     [Fact]
     public void SpeedingReportAnalysisAndSpeedHackBan()
     {
-        using var game = SoccarJobTests.HostMatch(2);
-        game.Paced(() => Game.s.hasClient, "the client's car");
-        using var other = game.JoinAsOtherClient(SoccarJobTests.SpawnProps("red", "speeder"), go => go.AddComponent<AnalysisPeer>());
+        using var game = GameHarness.Host(2);
+        using var other = OtherClient.Join(game, "speeder");
+        other.Spawn("red");
+        Frames.Until(() => other.Player != null, "the speeder in the game");
         var server = new StringWriter();
         var console = Console.Out;
         Console.SetOut(TextWriter.Synchronized(server));
@@ -44,34 +36,35 @@ public class AntiCheatJobTests
         {
             var monitor = other.Player.GetComponent<HackOff>();
             var clock = Stopwatch.StartNew();
-            game.Paced(() =>
+            Frames.Until(() =>
             {
                 other.Player.drivingCar.tf.position = new Vector3(400 * (float)clock.Elapsed.TotalSeconds, 5, 0);
                 return monitor.reported;
             }, "the speeding report");
-            game.Paced(() => server.ToString().Contains("report Speeding: speeder by " + phpLogin.formLogin), "the report at the server");
+            Frames.Until(() => server.ToString().Contains("report Speeding: speeder by " + phpLogin.formLogin), "the report at the server");
         }
         finally { Console.SetOut(console); }
         Assert.True(other.Player.reported);
 
-        var peerSide = other.View.GetComponent<AnalysisPeer>();
-        game.Paced(() => // dropped while the report is still in flight
+        Frames.Until(() => // dropped while the report is still in flight
         {
             other.Player.GetComponent<HackOff>().analyze();
-            return peerSide.AskedBy != null;
+            return other.LastRpc("RPCanalyzePlayer") != null;
         }, "the analysis request at the other client");
-        Assert.Equal(NetworkSession.LocalPlayer.ActorId, peerSide.AskedBy.ActorId);
-        other.Net.SendRpcToPlayer(other.View, "RPCreceiveAnalysis", peerSide.AskedBy, new object[] { "== speeder's car ==", "speeder" });
-        game.Paced(() => CanvasGame.s.tInformBottom.text == "Analysis Logged!  Thank You!", "the analysis logged");
+        int analyzer = (int)other.LastRpc("RPCanalyzePlayer")[0]["ID"];
+        Assert.Equal(NetworkSession.LocalPlayer.ActorId, analyzer);
+        other.RpcTo(analyzer, other.ViewId, "RPCreceiveAnalysis", "== speeder's car ==", "speeder");
+        Frames.Until(() => CanvasGame.s.tInformBottom.text == "Analysis Logged!  Thank You!", "the analysis logged");
 
-        var myCopy = UnityEngine.Object.FindObjectsOfType<AnalysisPeer>().Single(p => p.GetComponent<NetworkView>().ViewId == Game.s.client.networkId);
-        other.Net.SendRpcToPlayer(myCopy.GetComponent<NetworkView>(), "RPCanalyzePlayer", NetworkSession.LocalPlayer, new object[] { other.Net.LocalPlayer });
-        game.Paced(() => myCopy.Received != null, "this car's analysis at the other client");
-        Assert.StartsWith(phpLogin.formLogin + "|============ " + Game.s.client.nickname, myCopy.Received);
-        Assert.Contains("==== GUN ====", myCopy.Received);
+        other.RpcTo(analyzer, Game.s.client.networkId, "RPCanalyzePlayer", new { ID = other.ActorId });
+        Frames.Until(() => other.LastRpc("RPCreceiveAnalysis") != null, "this car's analysis at the other client");
+        var analysis = other.LastRpc("RPCreceiveAnalysis");
+        Assert.Equal(phpLogin.formLogin, (string)analysis[1]);
+        Assert.StartsWith("============ " + Game.s.client.nickname, (string)analysis[0]);
+        Assert.Contains("==== GUN ====", (string)analysis[0]);
 
         Game.s.client.GetComponent<HackOffSpeed>().OnSpeedHackDetected();
-        game.Paced(() => SceneManager.GetActiveScene().name == "Banned", "the Banned scene");
+        Frames.Until(() => SceneManager.GetActiveScene().name == "Banned", "the Banned scene");
         Assert.Equal("banned", Php.Post("playerLogin.php", ("requestNickname", "1")));
     }
 }

@@ -20,24 +20,26 @@ public class ChatTests
     [Fact]
     public void LinesTravelByRpcBothWaysAndAdminCommandsStayLocal()
     {
-        using var game = GameHarness.SignedOut();
-        ArenaPeer.HostArena(game, "red");
-        using var peer = ArenaPeer.Join(game, "peer1");
-        peer.Spawn(game, "blue");
+        using var game = GameHarness.Host();
+        using var peer = OtherClient.Join(game, "peer1");
+        peer.Spawn("blue");
 
         Type("hello blue");
-        game.Until(() => peer.LastRpc("ReceiveProtectedChatMessage") != null, "the line at the peer");
+        Frames.Until(() => peer.LastRpc("ReceiveProtectedChatMessage") != null, "the line at the peer");
         var line = "[" + phpLogin.formNickname + "] hello blue";
         Assert.Equal(new[] { line, phpLogin.formLogin }, new[] { (string)peer.LastRpc("ReceiveProtectedChatMessage")[0], (string)peer.LastRpc("ReceiveProtectedChatMessage")[1] });
         Assert.Equal(line, mgChat.s.messages[^1]);
 
-        peer.Rpc("ReceiveProtectedChatMessage", "[peer1] hi red", "peer1", "");
-        game.Until(() => mgChat.s.messages[^1] == "[peer1] hi red", "the peer's line");
+        peer.Rpc("ReceiveProtectedChatMessage", RpcTarget.All, "[peer1] hi red", "peer1", "");
+        Frames.Until(() => mgChat.s.messages[^1] == "[peer1] hi red", "the peer's line");
         Assert.Contains("[peer1] hi red", mgChat.s.chatText.text);
 
+        Admin.s.addLine("a logged line");
         Type("/console");
+        Type("/clear");
         Engine.Step(60);
         Assert.True(Admin.s.consolePanel.activeSelf);
+        Assert.Equal("", Admin.s.consoleTxt.text);
         Assert.Single(peer.Rpcs, r => r.Method == "ReceiveProtectedChatMessage");
     }
 }

@@ -14,15 +14,14 @@ public class GarageTests
     [Fact]
     public void LockedTanksShowTheirLockUpgradesTradeBucksAndGoEntersTheMap()
     {
-        using var game = GameHarness.SignedOut();
-        ArenaPeer.Guest(game);
+        using var game = GameHarness.Guest();
         game.Command("create-room", new { mapIndex = 0 });
-        game.Until(() => game.State("garage.phase") != null, "the garage");
+        Frames.Until(() => game.State("garage.phase") != null, "the garage");
         int bucks = int.Parse(game.State("garage.credits"));
 
         // The second tank needs level 5: choosing it shows its lock and GO does nothing.
         game.Command("select-tank", new { index = 1 });
-        game.Until(() => game.State("garage.selectedTank") == "1", "the second tank");
+        Frames.Until(() => game.State("garage.selectedTank") == "1", "the second tank");
         Assert.Equal("true", game.State("garage.locked"));
         Assert.Equal("\"Locked Until Level 5\"", game.State("garage.lockMessage"));
         game.Command("garage-go");
@@ -30,17 +29,17 @@ public class GarageTests
         Assert.Equal("Garage", SceneManager.GetActiveScene().name);
 
         game.Command("select-tank", new { index = 0 });
-        game.Until(() => game.State("garage.locked") == "false", "the first tank");
+        Frames.Until(() => game.State("garage.locked") == "false", "the first tank");
         Assert.Equal("\"\"", game.State("garage.lockMessage"));
         game.Command("buy-upgrade", new { index = 2 });
-        game.Until(() => game.State("garage.credits") == (bucks - Game.costForUpgrade(0)).ToString(), "the upgrade's price taken");
+        Frames.Until(() => game.State("garage.credits") == (bucks - Game.costForUpgrade(0)).ToString(), "the upgrade's price taken");
         Assert.Contains("{\"index\":2,\"level\":1,", game.State("garage.upgrades"));
         game.Command("sell-upgrade", new { index = 2 });
-        game.Until(() => game.State("garage.credits") == bucks.ToString(), "the sale refunded");
+        Frames.Until(() => game.State("garage.credits") == bucks.ToString(), "the sale refunded");
         Assert.Contains("{\"index\":2,\"level\":0,", game.State("garage.upgrades"));
 
         game.Command("garage-go");
-        game.Until(() => SceneManager.GetActiveScene().name == "Arena" && CanvasGame.s.chooseTeamPanel.activeSelf, "the arena's room and team menu");
+        Frames.Until(() => SceneManager.GetActiveScene().name == "Arena" && CanvasGame.s.chooseTeamPanel.activeSelf, "the arena's room and team menu");
         Assert.Equal(1, Game.chosenCarNum);
     }
 }

@@ -6,6 +6,7 @@ using UnityEngine.StandIn;
 using Xunit;
 using Zalritor.Core.Keys;
 using Zalritor.Net;
+using Zalritor.Tests.Harness;
 
 namespace Zalritor.Tests.Match;
 
@@ -22,38 +23,40 @@ public class RaceJobTests
     [Fact]
     public void CountdownStartFinishRanksAndResults()
     {
-        using var game = SoccarJobTests.HostMatch(2);
+        using var game = GameHarness.Host(2);
         var race = GameManagerRace.s;
-        game.Paced(() => Game.s.gameState == GameState.Countdown && CanvasGame.s.txtClock.text.Length > 0, "the race countdown");
+        Frames.Until(() => Game.s.gameState == GameState.Countdown && CanvasGame.s.txtClock.text.Length > 0, "the race countdown");
         Assert.True(Game.s.client.drivingCar.isFrozen);
-        using var other = game.JoinAsOtherClient(SoccarJobTests.SpawnProps("red", "racer2"));
+        using var other = OtherClient.Join(game, "racer2");
+        other.Spawn("red");
+        Frames.Until(() => other.Player != null, "the other racer in the game");
 
-        game.Paced(() => race.stoplight.isFlagGirlActive, "the flag waver");
-        game.Paced(() => race.stoplight.isActive, "the stoplight");
+        Frames.Until(() => race.stoplight.isFlagGirlActive, "the flag waver");
+        Frames.Until(() => race.stoplight.isActive, "the stoplight");
         Assert.Equal(GameState.Countdown, Game.s.gameState);
-        game.Paced(() => Game.s.gameState == GameState.Racing, "the start");
+        Frames.Until(() => Game.s.gameState == GameState.Racing, "the start");
         Assert.Equal((false, ""), (Game.s.client.drivingCar.isFrozen, CanvasGame.s.txtClock.text));
 
         other.Rpc("RPCrankWon", RpcTarget.MasterClient, other.Player.networkId, Game.s.elapsedTime);
-        game.Paced(() => Game.rankCount == 1, "the other racer's finish");
-        other.Net.SetPlayerProperties(other.Net.LocalPlayer.ActorId, new NetworkProperties { { "rankWon", "1" }, { "rankWonElapsedTime", "42.5" } }); // as its game publishes on RPCrankWonInform
+        Frames.Until(() => Game.rankCount == 1, "the other racer's finish");
+        other.SetProps(new { rankWon = "1", rankWonElapsedTime = "42.5" }); // as its game publishes on RPCrankWonInform
         int xp = phpLogin.curXP, points = race.getMyRankPointsEarned(2);
         var car = Game.s.client.drivingCar;
         var finish = UnityEngine.Object.FindObjectOfType<FinishBox>().transform;
         car.tf.position = finish.position + Vector3.forward * 150; // out on the lap...
         Engine.Step(1);
         car.tf.position = finish.position; // ...and back over the line
-        game.Paced(() => car.rankWon == 2, "the client's finish");
+        Frames.Until(() => car.rankWon == 2, "the client's finish");
         Assert.True(points > 0);
         Assert.Equal(xp + points, phpLogin.curXP);
-        game.Paced(() => (string)NetworkSession.LocalPlayer.CustomProperties["rankWon"] == "2", "the rank in the client's player properties");
+        Frames.Until(() => (string)NetworkSession.LocalPlayer.CustomProperties["rankWon"] == "2", "the rank in the client's player properties");
 
         for (int minute = 0; minute < 9; minute++) // the round's time runs out while the client drives on
         {
             Game.s.client.timeOfLastActivity = Time.time;
             Engine.Step(1, 60f);
         }
-        game.Paced(() => game.State("results.rows")?.Contains("racer2") == true, "the results");
+        Frames.Until(() => game.State("results.rows")?.Contains("racer2") == true, "the results");
         var names = JArray.Parse(game.State("results.rows")).Select(r => (string)r["name"]).Take(2);
         Assert.Equal(new[] { "racer2", phpLogin.formNickname }, names);
     }

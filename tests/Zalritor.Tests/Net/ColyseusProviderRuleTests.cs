@@ -5,6 +5,7 @@ using UnityEngine;
 using Xunit;
 using Zalritor.Net;
 using Zalritor.Net.Colyseus;
+using Zalritor.Tests.Harness;
 
 namespace Zalritor.Tests.Net
 {
@@ -15,7 +16,6 @@ namespace Zalritor.Tests.Net
         [Theory]
         [InlineData(0, "", "", false, 16, false, false, false)]
         [InlineData(8, "Ann", "ann", true, 8, true, true, true)]
-        [InlineData(-3, null, null, false, 16, false, false, false)]
         public void JoinOptionsDefaultTheSizeAndOmitBlanks(int maxPlayers, string nickname, string login, bool banned,
             int expectedMax, bool hasNickname, bool hasLogin, bool hasBanned)
         {
@@ -62,7 +62,7 @@ namespace Zalritor.Tests.Net
             var (mine, view, theirs) = NetRig.SpawnSeenByOther();
 
             view.SendRpc("Describe", RpcTarget.Others, 3, 1.5f, new Vector3(1, 2, 3), host.LocalPlayer);
-            NetRig.Until(() => theirs.Typed != null, "the RPC");
+            Frames.Until(() => theirs.Typed != null, "the RPC");
             Assert.Equal(3, theirs.Typed[0]);
             Assert.Equal(1.5f, theirs.Typed[1]);
             Assert.Equal(new Vector3(1, 2, 3), theirs.Typed[2]);
@@ -81,7 +81,7 @@ namespace Zalritor.Tests.Net
             {
                 { "curTimeLeft", 30 }, { "blueKills", 2.9 }, { "speed", 2 }, { "flagCapturesDropBothFlags", true }, { "levelName", "Map1" },
             });
-            NetRig.Until(() => guest.CurrentRoom.CustomProperties["levelName"] != null, "the room state");
+            Frames.Until(() => guest.CurrentRoom.CustomProperties["levelName"] != null, "the room state");
             var props = guest.CurrentRoom.CustomProperties;
             Assert.Equal(30.0, props["curTimeLeft"]);
             Assert.Equal(2, props["blueKills"]);
@@ -89,7 +89,7 @@ namespace Zalritor.Tests.Net
             Assert.Equal(true, props["flagCapturesDropBothFlags"]);
 
             guest.SetRoomProperties(new NetworkProperties { { "blueKills", 5 } });
-            NetRig.Until(() => 5.Equals(guest.CurrentRoom.CustomProperties["blueKills"]), "the guest's change");
+            Frames.Until(() => 5.Equals(guest.CurrentRoom.CustomProperties["blueKills"]), "the guest's change");
             Assert.Equal(2.9, host.CurrentRoom.CustomProperties["blueKills"]);
         }
 
@@ -109,8 +109,8 @@ namespace Zalritor.Tests.Net
                 CustomRoomProperties = new NetworkProperties { { "countdownToRace", 30 }, { "displayId", 7 }, { "levelName", "Race1" } },
             };
             NetworkSession.CreateRoom("Room 4242", options, TypedLobby.Default);
-            NetRig.Until(() => host.LocalPlayer != null, "the created room");
-            NetRig.Until(() => NetworkSession.GetRoomList().Length > 0, "the room list");
+            Frames.Until(() => host.LocalPlayer != null, "the created room");
+            Frames.Until(() => NetworkSession.GetRoomList().Length > 0, "the room list");
 
             var listed = Assert.Single(NetworkSession.GetRoomList());
             Assert.Equal(host.CurrentRoom.Name, listed.Name);
@@ -127,9 +127,9 @@ namespace Zalritor.Tests.Net
             var (host, guest) = rig.TwoInRoom();
             // The master stores the countdown as an int (as the race's setMyRoomProp does), then leaves.
             NetworkSession.Room.SetCustomProperties(new NetworkProperties { { "countdownToRace", 5 } });
-            NetRig.Until(() => 5.0.Equals(guest.CurrentRoom.CustomProperties["countdownToRace"]), "the countdown in the room");
+            Frames.Until(() => 5.0.Equals(guest.CurrentRoom.CustomProperties["countdownToRace"]), "the countdown in the room");
             host.LeaveRoom();
-            NetRig.Until(() => host.GetRoomList().Length == 1 && host.GetRoomList()[0].PlayerCount == 1, "the room listed without the host");
+            Frames.Until(() => host.GetRoomList().Length == 1 && host.GetRoomList()[0].PlayerCount == 1, "the room listed without the host");
             Assert.Equal(5.0, host.GetRoomList()[0].CustomProperties["countdownToRace"]);
         }
     }

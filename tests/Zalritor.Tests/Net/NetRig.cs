@@ -5,9 +5,9 @@ using System.Reflection;
 using StandIn.Servers;
 using UnityEngine;
 using UnityEngine.StandIn;
-using Xunit;
 using Zalritor.Net;
 using Zalritor.Net.Colyseus;
+using Zalritor.Tests.Harness;
 
 namespace Zalritor.Tests.Net
 {
@@ -48,10 +48,6 @@ namespace Zalritor.Tests.Net
             return provider;
         }
 
-        /// <summary>Steps frames until the condition holds; fails the test if it never does.</summary>
-        public static void Until(Func<bool> condition, string what)
-            => Assert.True(Engine.StepUntil(condition, 3000), "timed out waiting for " + what);
-
         /// <summary>Two providers in the shared room: the first is master. The first becomes Current.</summary>
         public (ColyseusProvider host, ColyseusProvider guest) TwoInRoom()
         {
@@ -59,9 +55,9 @@ namespace Zalritor.Tests.Net
             var guest = NewProvider();
             NetworkProvider.Current = host;
             host.JoinRandomRoom();
-            Until(() => host.LocalPlayer != null, "the host's welcome");
+            Frames.Until(() => host.LocalPlayer != null, "the host's welcome");
             guest.JoinRandomRoom();
-            Until(() => guest.LocalPlayer != null && host.Players.Length == 2, "the guest in the host's roster");
+            Frames.Until(() => guest.LocalPlayer != null && host.Players.Length == 2, "the guest in the host's roster");
             return (host, guest);
         }
 
@@ -71,7 +67,7 @@ namespace Zalritor.Tests.Net
             var mine = NetworkSession.Instantiate("Tank", Vector3.zero, Quaternion.identity, 0);
             var view = mine.GetNetworkView();
             TestTank theirs = null;
-            Until(() => view.ViewId > 0 && (theirs = CopyOf(view.ViewId, mine)) != null, "the other client's copy");
+            Frames.Until(() => view.ViewId > 0 && (theirs = CopyOf(view.ViewId, mine)) != null, "the other client's copy");
             return (mine, view, theirs);
         }
 

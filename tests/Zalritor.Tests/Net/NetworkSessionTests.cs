@@ -5,6 +5,7 @@ using UnityEngine.StandIn;
 using Xunit;
 using Zalritor.Net;
 using Zalritor.Net.Colyseus;
+using Zalritor.Tests.Harness;
 
 namespace Zalritor.Tests.Net
 {
@@ -22,13 +23,13 @@ namespace Zalritor.Tests.Net
             var host = rig.NewProvider();
             host.Connect("1.0");
             host.JoinRandomRoom();
-            NetRig.Until(() => host.LocalPlayer != null, "the host in its room");
+            Frames.Until(() => host.LocalPlayer != null, "the host in its room");
 
             NetworkProvider.Current = rig.NewProvider();
             NetworkSession.Connect("1.0");
             Assert.True(NetworkSession.IsConnected);
             Assert.Contains("OnConnectedToMaster", rig.Recorder.Calls);
-            NetRig.Until(() => NetworkSession.GetRoomList().Length == 1, "the room list");
+            Frames.Until(() => NetworkSession.GetRoomList().Length == 1, "the room list");
 
             var listed = NetworkSession.GetRoomList()[0];
             Assert.Equal(host.CurrentRoom.Name, listed.Name);
@@ -45,7 +46,7 @@ namespace Zalritor.Tests.Net
             NetworkProvider.Current = host;
             var options = new RoomOptions { MaxPlayers = 4, CustomRoomProperties = new NetworkProperties { { "levelName", "Map1" } } };
             Assert.True(NetworkSession.CreateRoom("Room 4242", options, TypedLobby.Default));
-            NetRig.Until(() => NetworkSession.LocalPlayer != null, "the created room");
+            Frames.Until(() => NetworkSession.LocalPlayer != null, "the created room");
             Assert.True(NetworkSession.IsMasterClient);
             string roomId = NetworkSession.Room.Name;
             Assert.False(string.IsNullOrEmpty(roomId));
@@ -53,7 +54,7 @@ namespace Zalritor.Tests.Net
             ColyseusProvider.SetLocalIdentityProvider(() => ("Ann", "ann", false));
             var guest = rig.NewProvider();
             guest.JoinRoom(roomId);
-            NetRig.Until(() => guest.LocalPlayer != null && host.Players.Length == 2, "the guest in the room");
+            Frames.Until(() => guest.LocalPlayer != null && host.Players.Length == 2, "the guest in the room");
             Assert.Equal(roomId, guest.CurrentRoom.Name);
             Assert.Equal("Map1", guest.CurrentRoom.CustomProperties["levelName"]);
             Assert.Equal(4, guest.CurrentRoom.MaxPlayers);
@@ -61,9 +62,9 @@ namespace Zalritor.Tests.Net
             Assert.Equal("Ann", host.GetPlayerById(guest.LocalPlayer.ActorId).NickName);
 
             guest.LeaveRoom();
-            NetRig.Until(() => host.Players.Length == 1, "the guest gone from the roster");
+            Frames.Until(() => host.Players.Length == 1, "the guest gone from the roster");
             guest.JoinRoom(roomId);
-            NetRig.Until(() => guest.InRoom && guest.LocalPlayer != null && host.Players.Length == 2, "the second join");
+            Frames.Until(() => guest.InRoom && guest.LocalPlayer != null && host.Players.Length == 2, "the second join");
         }
 
         [Fact]
@@ -73,11 +74,11 @@ namespace Zalritor.Tests.Net
             var (host, _) = rig.TwoInRoom();
             var late = rig.NewProvider();
             late.JoinRoom("no-such-room");
-            NetRig.Until(() => rig.Recorder.Calls.Contains("OnJoinRoomFailed 0"), "the failed join");
+            Frames.Until(() => rig.Recorder.Calls.Contains("OnJoinRoomFailed 0"), "the failed join");
             Assert.False(late.InRoom);
 
             late.JoinRoom(host.CurrentRoom.Name);
-            NetRig.Until(() => late.LocalPlayer != null && host.Players.Length == 3, "the join after the failure");
+            Frames.Until(() => late.LocalPlayer != null && host.Players.Length == 3, "the join after the failure");
         }
 
         [Fact]
@@ -89,11 +90,11 @@ namespace Zalritor.Tests.Net
             var mine = NetworkSession.Instantiate("Tank", new Vector3(1, 2, 3), Quaternion.identity, 0);
             var view = mine.GetNetworkView();
             Assert.Equal(-1, view.ViewId);
-            NetRig.Until(() => view.ViewId > 0, "the spawn echo");
+            Frames.Until(() => view.ViewId > 0, "the spawn echo");
             Assert.Equal(view.ViewId, mine.GetComponent<TestTank>().ReboundTo);
 
             TestTank theirs = null;
-            NetRig.Until(() => (theirs = NetRig.CopyOf(view.ViewId, mine)) != null, "the guest's copy");
+            Frames.Until(() => (theirs = NetRig.CopyOf(view.ViewId, mine)) != null, "the guest's copy");
             Assert.Equal(host.LocalPlayer.ActorId, theirs.NetworkView.OwnerId);
             Assert.Equal(new Vector3(1, 2, 3), theirs.transform.position);
             Assert.Equal(1, guest.SpawnedViewCount);
@@ -110,11 +111,11 @@ namespace Zalritor.Tests.Net
 
             view.SendRpc("Hit", RpcTarget.All, 7);
             Assert.Equal(new[] { "Hit 7 from " + hostActor }, myTank.Rpcs);
-            NetRig.Until(() => theirs.Rpcs.Count == 1, "the guest's RPC");
+            Frames.Until(() => theirs.Rpcs.Count == 1, "the guest's RPC");
             Assert.Equal("Hit 7 from " + hostActor, theirs.Rpcs[0]);
 
             view.SendRpc("Hit", host.GetPlayerById(guest.LocalPlayer.ActorId), 9);
-            NetRig.Until(() => theirs.Rpcs.Count == 2, "the RPC to the guest");
+            Frames.Until(() => theirs.Rpcs.Count == 2, "the RPC to the guest");
             Assert.Equal("Hit 9 from " + hostActor, theirs.Rpcs[1]);
             Engine.Step(10);
             Assert.Single(myTank.Rpcs);
@@ -129,7 +130,7 @@ namespace Zalritor.Tests.Net
             mine.GetComponent<TestTank>().ToStream = new object[] { new Vector3(4, 5, 6), Quaternion.identity, 2.5f, true };
             var view = mine.GetNetworkView();
             TestTank theirs = null;
-            NetRig.Until(() => view.ViewId > 0 && (theirs = NetRig.CopyOf(view.ViewId, mine)) != null && theirs.Streamed != null, "a stream");
+            Frames.Until(() => view.ViewId > 0 && (theirs = NetRig.CopyOf(view.ViewId, mine)) != null && theirs.Streamed != null, "a stream");
             Assert.Equal(new object[] { new Vector3(4, 5, 6), Quaternion.identity, 2.5f, true }, theirs.Streamed);
         }
 
@@ -140,7 +141,7 @@ namespace Zalritor.Tests.Net
             var (host, guest) = rig.TwoInRoom();
 
             NetworkSession.Room.SetCustomProperties(new NetworkProperties { { "levelName", "Map1" }, { "blueKills", 3 } });
-            NetRig.Until(() => rig.Recorder.Calls.Contains("OnRoomPropertiesChanged"), "the room state");
+            Frames.Until(() => rig.Recorder.Calls.Contains("OnRoomPropertiesChanged"), "the room state");
             Assert.Equal("Map1", guest.CurrentRoom.CustomProperties["levelName"]);
             Assert.Equal(3, guest.CurrentRoom.CustomProperties["blueKills"]);
 
@@ -148,7 +149,7 @@ namespace Zalritor.Tests.Net
             NetworkSession.LocalPlayer.SetCustomProperties(new NetworkProperties { { "teamName", "red" } });
             Assert.Equal("red", NetworkSession.LocalPlayer.CustomProperties["teamName"]);
             int guestActor = guest.LocalPlayer.ActorId;
-            NetRig.Until(() => "red".Equals(host.GetPlayerById(guestActor)?.CustomProperties["teamName"]), "the guest's property at the host");
+            Frames.Until(() => "red".Equals(host.GetPlayerById(guestActor)?.CustomProperties["teamName"]), "the guest's property at the host");
         }
 
         [Fact]
@@ -160,7 +161,7 @@ namespace Zalritor.Tests.Net
             int guestActor = guest.LocalPlayer.ActorId;
 
             host.LeaveRoom();
-            NetRig.Until(() => guest.IsMasterClient, "the handover");
+            Frames.Until(() => guest.IsMasterClient, "the handover");
             Assert.Contains("OnMasterClientSwitched " + guestActor, rig.Recorder.Calls);
             Assert.Single(guest.Players);
             Engine.Step(2);
@@ -175,7 +176,7 @@ namespace Zalritor.Tests.Net
             int hostActor = host.LocalPlayer.ActorId, guestActor = guest.LocalPlayer.ActorId;
 
             NetworkProvider.Current.RaiseEvent(198, guestActor, RaiseEventTarget.All, false);
-            NetRig.Until(() => rig.Recorder.Events.Count == 2, "the event at both clients");
+            Frames.Until(() => rig.Recorder.Events.Count == 2, "the event at both clients");
             foreach (var args in rig.Recorder.Events)
             {
                 Assert.Equal((byte)198, args[0]);
@@ -184,11 +185,11 @@ namespace Zalritor.Tests.Net
             }
 
             host.RaiseEvent(5, "kept", RaiseEventTarget.All, true);
-            NetRig.Until(() => rig.Recorder.Events.Count == 4, "the cached event, live");
+            Frames.Until(() => rig.Recorder.Events.Count == 4, "the cached event, live");
             rig.Recorder.Events.Clear();
             var late = rig.NewProvider();
             late.JoinRandomRoom();
-            NetRig.Until(() => late.LocalPlayer != null, "the late joiner");
+            Frames.Until(() => late.LocalPlayer != null, "the late joiner");
             var replayed = Assert.Single(rig.Recorder.Events);
             Assert.Equal(new object[] { (byte)5, hostActor, "kept" }, replayed);
         }
@@ -201,7 +202,7 @@ namespace Zalritor.Tests.Net
             NetworkProvider.Current = host;
             Assert.Equal(0, NetworkSession.GetPing());
             host.JoinRandomRoom();
-            NetRig.Until(() => NetworkSession.GetPing() > 0, "a pong");
+            Frames.Until(() => NetworkSession.GetPing() > 0, "a pong");
         }
     }
 }

@@ -5,6 +5,7 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 using Zalritor.Net;
 using Zalritor.QA;
+using Zalritor.Tests.Harness;
 using Zalritor.Tests.Match;
 
 namespace Zalritor.Tests.QA;
@@ -24,9 +25,8 @@ public class CheatJobTests
     [Fact]
     public void EveryCheatRunsInARunningMatch()
     {
-        using var game = SoccarJobTests.HostMatch(0);
-        game.Command("choose-team", new { team = "red" });
-        game.Paced(() => Game.s.hasClient && Game.s.gameState == GameState.Battle, "the red client in battle");
+        using var game = GameHarness.Host();
+        Frames.Until(() => Game.s.gameState == GameState.Battle, "the red client in battle");
         var me = Game.s.client.curEntity;
         float health = me.health;
         int bots = 0;
@@ -42,10 +42,10 @@ public class CheatJobTests
             ["pingPeer"] = r => Assert.True((int)r["seq"] > 0),
             ["sendChat"] = r => Assert.Contains("qa-probe-chat", mgChat.s.messages.Last()),
             ["openPauseMenu"] = r => Assert.True(PauseMenuPanel.s.panel.activeSelf),
-            ["leaveRoomNow"] = r => game.Paced(() => !NetworkSession.InRoom, "leaving the room"),
+            ["leaveRoomNow"] = r => Frames.Until(() => !NetworkSession.InRoom, "leaving the room"),
         };
         string[] leaving = { "leaveRoomNow", "switchTeam", "returnToLobby", "loadChosenMap", "createRoom", "quitGame" };
-        game.Paced(() => NetworkSession.GetRoomList().Any(r => r.Name == NetworkSession.Room.Name), "this room in the room list");
+        Frames.Until(() => NetworkSession.GetRoomList().Any(r => r.Name == NetworkSession.Room.Name), "this room in the room list");
         var known = CheatRegistry.KnownCheats();
         var results = new Dictionary<string, JObject>();
         foreach (var id in known.Where(id => id == "hurtClient").Concat(known.Except(leaving).Where(id => id != "hurtClient")).Concat(leaving))
@@ -53,7 +53,6 @@ public class CheatJobTests
             bots = BotManager.s != null ? BotManager.s.bots.Count : 0;
             var result = results[id] = JObject.FromObject(CheatRegistry.Invoke(id));
             if (effects.TryGetValue(id, out var effect)) effect(result);
-            game.Paced(() => true, "a frame");
         }
 
         Assert.Equal(48, results.Count);

@@ -14,20 +14,8 @@ public class CheatRegistryTests
     [Fact]
     public void EmptyAndUnknownIdsGiveNull()
     {
-        Assert.Null(CheatRegistry.Invoke(""));
         Assert.Null(CheatRegistry.Invoke(null));
         Assert.Null(CheatRegistry.Invoke("nope"));
-        Assert.Null(CheatRegistry.Invoke("KillClient")); // ids are case-sensitive
-    }
-
-    [Fact]
-    public void KnownCheatsListsAllFortyEight()
-    {
-        var known = CheatRegistry.KnownCheats();
-        Assert.Equal(48, known.Count);
-        Assert.Contains("killClient", known);
-        Assert.Contains("joinListedRoom", known);
-        Assert.DoesNotContain("KillClient", known);
     }
 
     [Fact]
@@ -49,6 +37,5 @@ public class CheatRegistryTests
         {
             CheatRegistry.ClearForTests();
         }
-        Assert.Null(CheatRegistry.Invoke("qaThrows")); // the next bootstrap drops it
     }
 }

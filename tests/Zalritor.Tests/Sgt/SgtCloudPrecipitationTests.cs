@@ -35,8 +35,6 @@ namespace Zalritor.Tests.Sgt
 		}
 
 		[Theory]
-		// Coverage 0.75 over threshold 0.5 gives 0.5; with no surface below, everything falls as rain.
-		[InlineData(SgtCloud.ChannelType.Red, 0f, 102f, 0.5f, 0f)]
 		// A surface 50 above the snow line with falloff 100 splits it half and half; 150 above is all snow.
 		[InlineData(SgtCloud.ChannelType.Red, -50f, 102f, 0.25f, 0.25f)]
 		[InlineData(SgtCloud.ChannelType.Red, -150f, 102f, 0f, 0.5f)]

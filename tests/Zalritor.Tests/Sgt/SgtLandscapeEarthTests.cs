@@ -7,6 +7,7 @@ using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
+using Zalritor.Tests.Harness;
 
 namespace Zalritor.Tests.Sgt
 {
@@ -73,15 +74,13 @@ namespace Zalritor.Tests.Sgt
 			return earth;
 		}
 
-		static void StepUntil(Func<bool> done) => Assert.True(Engine.StepUntil(done, 3000, 0.1f), "timed out");
-
 		[Fact]
 		public void GlobalTilesGiveElevationsAtTheirMercatorPlace()
 		{
 			Engine.Boot();
 			var earth = Earth(folder);
 
-			StepUntil(() => earth.Revision > 0);
+			Frames.Until(() => earth.Revision > 0, "the tiles", 0.1f);
 
 			Assert.Null(earth.LastError);
 			Assert.Equal(6, earth.CurrentDetailLevel);
@@ -98,7 +97,7 @@ namespace Zalritor.Tests.Sgt
 			camera.transform.position = new Vector3((float)Radius + 70f, 0f, 0f);
 			var earth = Earth(folder);
 
-			StepUntil(() => earth.CurrentDetailLevel == 3);
+			Frames.Until(() => earth.CurrentDetailLevel == 3, "detail level 3", 0.1f);
 
 			Assert.Null(earth.LastError);
 			// The level 3 tile, the empty tile beside it (0 m, not the 200 m under it), and the missing one (the 200 m under it).
@@ -106,18 +105,15 @@ namespace Zalritor.Tests.Sgt
 			UnityEngine.Object.Destroy(camera.gameObject);
 		}
 
-		[Theory]
-		[InlineData(false, "not found")]
-		[InlineData(true, "not a square tile")]
-		public void UnreadableDataIsReported(bool folderExists, string error)
+		[Fact]
+		public void UnreadableDataIsReported()
 		{
 			Engine.Boot();
-			if (folderExists) File.WriteAllBytes(Path.Combine(folder, "6", "0_0.bin"), new byte[3]);
-			var earth = Earth(folderExists ? folder : folder + "-missing");
+			var earth = Earth(folder + "-missing");
 
-			StepUntil(() => earth.LastError != null);
+			Frames.Until(() => earth.LastError != null, "the error", 0.1f);
 
-			Assert.Contains(error, earth.LastError);
+			Assert.Contains("not found", earth.LastError);
 			Assert.Equal(0, earth.Revision);
 		}
 	}

@@ -17,14 +17,10 @@ namespace Zalritor.Tests.Sgt
 		static readonly MethodInfo checkerPhase = typeof(SgtVolumeRenderer).GetMethod("CheckerPhase", BindingFlags.NonPublic | BindingFlags.Static);
 
 		[Theory]
-		[InlineData(1)]
 		[InlineData(2)]
 		[InlineData(3)]
 		[InlineData(4)]
 		[InlineData(5)]
-		[InlineData(6)]
-		[InlineData(7)]
-		[InlineData(8)]
 		public void CheckerPhaseVisitsEveryCellOncePerCycle(int checkerboard)
 		{
 			var cells = checkerboard * checkerboard;

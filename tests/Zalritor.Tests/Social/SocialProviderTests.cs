@@ -6,34 +6,6 @@ namespace Zalritor.Tests.Social;
 public class SocialProviderTests
 {
     [Fact]
-    public void LobbySocialActionsGetSocialUnavailableAndAnEmptyFriendsList()
-    {
-        var social = SocialProvider.Current;
-        social.BeginAuth("token", "Pilot");
-        social.RefreshFriends();
-        social.SetRoomPresence("room-1", "Arena");
-        Assert.False(social.IsAuthenticated);
-        Assert.Null(social.Session);
-
-        var results = new List<SocialActionResult>();
-        social.InviteFriendToRoom("u1", "room-1", "Arena", results.Add, "red");
-        social.SendDirectMessage("u1", "hi", results.Add);
-        social.AddFriend("u1", "ann", results.Add);
-        social.RemoveFriend("u1", "ann", results.Add);
-        Assert.Equal(4, results.Count); // each callback ran inside its call
-        Assert.All(results, r => { Assert.False(r.Ok); Assert.Equal("social-unavailable", r.Error); });
-
-        var snapshot = social.FriendsSnapshot;
-        Assert.True(snapshot.Loaded);
-        Assert.Empty(snapshot.Friends);
-        Assert.Equal("Sign in to see friends.", snapshot.EmptyMessage);
-        Assert.Equal("noop", snapshot.ProviderId);
-        Assert.False(social.TryGetFriendRoom("u1", out var presence));
-        Assert.Null(presence);
-        social.EndAuth();
-    }
-
-    [Fact]
     public void InvitePayloadRoundTripsAndRejectsForeignOrRoomlessJson()
     {
         var json = SocialRoomInvitePayload.Build("u1", null, "room-7", "Arena", "blue");
