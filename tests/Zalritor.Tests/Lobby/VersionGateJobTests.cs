@@ -57,8 +57,7 @@ namespace Zalritor.Tests.Lobby
             finally
             {
                 ForcedUpdateController.InstallDir = installDir;
-                LobbyUIBridge.SetVersionGate(false);
-                typeof(phpLogin).GetField("_forcedUpdateStarted", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+                VersionGateRulesTests.ResetGate();
                 Directory.Delete(root, true);
             }
         }

@@ -53,7 +53,7 @@ namespace Zalritor.Tests.Lobby
             }
         }
 
-        static void ResetGate()
+        internal static void ResetGate()
         {
             LobbyUIBridge.SetVersionGate(false);
             typeof(phpLogin).GetField("_forcedUpdateStarted", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
