@@ -51,7 +51,7 @@ namespace Zalritor {
             if (!Application.isEditor)
                 return;
 
-            if (infiniTurbo) {
+            if (infiniTurbo && Game.s.client != null && Game.s.client.curEntity != null) {
                 // Written every frame, so whichever entity the client currently drives gets a zero
                 // burn rate.
                 Game.s.client.curEntity.turboJuiceBurnRate = 0f;
@@ -120,7 +120,7 @@ namespace Zalritor {
             if (Input.GetKeyDown(KeyCode.M) && shift)
                 MaxUpgrades();
 
-            if (Input.GetKeyDown(KeyCode.C) && shiftOrAlt)
+            if (Input.GetKeyDown(KeyCode.C) && shiftOrAlt && !(Input.GetKey(KeyCode.LeftControl) && shift))
                 ToggleConsole();
 
             if (Input.GetKey(KeyCode.LeftControl) && Input.GetKeyDown(KeyCode.C) && shift)

@@ -759,9 +759,9 @@ namespace Zalritor
                 return;
             }
 
-            // Runs before the name is lowered, so only exactly "blue" picks entity 1.
+            // Runs before the name is lowered, so "blue" in any case picks entity 1.
             if (assignEntityChoiceByTeamChoice || ((!GameData.s.settings.hasGarage) && Game.chosenCarNum == 0))
-            { Game.chosenCarNum = (chooseTeamName == "blue") ? 1 : 2; }
+            { Game.chosenCarNum = (chooseTeamName.ToLower() == "blue") ? 1 : 2; }
 
             chooseTeamName = chooseTeamName.ToLower();
             print("startClient()  chooseTeamName="+chooseTeamName);
@@ -1342,7 +1342,8 @@ namespace Zalritor
 
             CanvasGame.s.tXPmsg.text = (inform);
             CanvasGame.s.tXPmsg.enabled = true;
-            // Each call schedules its own clear, so an earlier timer can clear a newer message.
+            // A newer message cancels the earlier clear, so each message shows for the full 3.5s.
+            CancelInvoke("clearXPmsg");
             Invoke("clearXPmsg", 3.5f);
         }
 
@@ -1358,7 +1359,7 @@ namespace Zalritor
         }
 
         /// <summary>
-        /// Sorts in descending order of XP earned. Equal scores return +1, never 0.
+        /// Sorts in descending order of XP earned. Equal scores return 0.
         /// </summary>
         public class PlayerCompare : Comparer<Player>
         {
@@ -1373,7 +1374,7 @@ namespace Zalritor
 
                     if (tieBreakResult == 0)
                     {
-                        return +1;
+                        return 0;
                     }
 
                     return tieBreakResult;

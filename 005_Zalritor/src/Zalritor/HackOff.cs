@@ -134,7 +134,7 @@ namespace Zalritor {
 				form.AddField("chat", chatText);
 			}
 
-			UnityWebRequest www = UnityWebRequest.Post(phpLogin.URL_reportPlayer, form);
+			using UnityWebRequest www = UnityWebRequest.Post(phpLogin.URL_reportPlayer, form);
 			yield return www.SendWebRequest();
 			isSendingReport = false;
 			if (www.hasError()) {
@@ -257,7 +257,7 @@ namespace Zalritor {
 			form.AddField("analyzeLogin", (string)NetworkView.Owner.CustomProperties["login"]);
 			form.AddField("analysis", analysisTxt);
 
-			UnityWebRequest www = UnityWebRequest.Post(phpLogin.URL_analyzePlayer, form);
+			using UnityWebRequest www = UnityWebRequest.Post(phpLogin.URL_analyzePlayer, form);
 			yield return www.SendWebRequest();
 			isSendingReport = false;
 			if (www.hasError()) {

@@ -42,6 +42,7 @@ namespace Zalritor {
 			// Gives Game and then the client one extra half second each before the form is built.
 			if(g == null) {
 				yield return new WaitForSeconds(0.5f);
+				g = Game.s;
 			}
 			if(!g.hasClient) {
 				yield return new WaitForSeconds(0.5f);
@@ -85,7 +86,7 @@ namespace Zalritor {
 			string website = phpLogin.BuildPhpPath(GameData.s.settings.host, GameData.s.settings.phpRoot, GameData.s.settings.title, GameData.s.settings.phpFolder) + "reportPlayer.php";
 
 
-			UnityWebRequest www = UnityWebRequest.Post(website, form);
+			using UnityWebRequest www = UnityWebRequest.Post(website, form);
 			yield return www.SendWebRequest();
 			isSendingReport = false;
 			// Goes to the banned scene once the request completes, whatever the response.

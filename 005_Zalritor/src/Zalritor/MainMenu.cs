@@ -108,7 +108,7 @@ namespace Zalritor
         /// </summary>
         public int SetRoomMaxLevel(int maxLevel)
         {
-            if(chosenRoomMinLevel != -1 && maxLevel < chosenRoomMinLevel)
+            if(maxLevel != -1 && chosenRoomMinLevel != -1 && maxLevel < chosenRoomMinLevel)
                 maxLevel = chosenRoomMinLevel;
 
             chosenRoomMaxLevel = maxLevel;

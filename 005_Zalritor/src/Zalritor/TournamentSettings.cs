@@ -18,7 +18,7 @@ namespace Zalritor {
 		/// <summary>
 		/// Rebuilt on every inspector edit, so hand edits to ranks are lost. 8 badges with
 		/// subdivides 3 give 22 steps, and 2000 / 22 = 90 (int division). Each badge adds "Name
-		/// 1..3" 90 apart. The last badge adds only "Tank Legend 1", at 1890.
+		/// 1..subdivides" 90 apart. The last badge adds only "Tank Legend 1", at 1890.
 		/// </summary>
 		void OnValidate() {
 			ranks = new List<Rank>();
@@ -27,7 +27,7 @@ namespace Zalritor {
 			var curMMR = 0f;
 			for (var i = 0; i < rankBadges.Length; i++) {
 				var rankBadge = rankBadges[i];
-				for (var ii = 1; ii <= 3; ii++) {
+				for (var ii = 1; ii <= subdivides; ii++) {
 					var name = string.Format("{0} {1}", rankBadge, ii);
 					ranks.Add(new Rank { name = name, MMR = curMMR });
 					if (i == rankBadges.Length - 1) break;

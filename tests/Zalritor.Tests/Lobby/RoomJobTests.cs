@@ -54,5 +54,20 @@ namespace Zalritor.Tests.Lobby
                 Frames.Until(() => http.GetStringAsync(game.Servers.BaseUrl + "/rooms").Result.Contains("\"levelName\":\"Arena\""), "the hosted room listed");
             }
         }
+
+        /// <summary>create-room with a minimum level and max level -1 (no maximum) hosts a room whose maxLevel stays -1.</summary>
+        [Fact]
+        public void CreateRoomWithAMinimumAndNoMaximumListsNoMaximum()
+        {
+            using var game = GameHarness.Guest();
+            game.Command("create-room", new { mapIndex = 0, minLevel = 5, maxLevel = -1 });
+            Frames.Until(() => SceneManager.GetActiveScene().name == "Garage", "the garage");
+            game.Command("garage-go");
+            Frames.Until(() => NetworkSession.InRoom, "the hosted room");
+            using var http = new HttpClient();
+            JToken listed = null;
+            Frames.Until(() => (listed = JArray.Parse(http.GetStringAsync(game.Servers.BaseUrl + "/rooms").Result).FirstOrDefault()?["metadata"]) != null, "the hosted room listed");
+            Assert.Equal((5, -1), ((int)listed["minLevel"], (int)listed["maxLevel"]));
+        }
     }
 }
