@@ -147,9 +147,13 @@ namespace Zalritor.QA
             {
                 foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
                 {
-                    foreach (Type t in asm.GetTypes())
+                    // An assembly with a type that fails to load still offers the types that did.
+                    Type[] types;
+                    try { types = asm.GetTypes(); }
+                    catch (ReflectionTypeLoadException ex) { types = ex.Types; }
+                    foreach (Type t in types)
                     {
-                        if (t.Name == shortName) { found = t; break; }
+                        if (t != null && t.Name == shortName) { found = t; break; }
                     }
                     if (found != null) { break; }
                 }

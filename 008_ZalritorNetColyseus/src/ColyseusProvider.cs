@@ -464,7 +464,7 @@ namespace Zalritor.Net.Colyseus
                         foreach (var prop in meta.Properties())
                         {
                             if (prop.Value == null || prop.Value.Type == JTokenType.Null) continue;
-                            object v = ((JValue)prop.Value).Value;
+                            object v = prop.Value;
                             // Listed values take the types the same keys get by name, never the
                             // types stored by the room this client last stood in.
                             v = NormalizePropValue(prop.Name, v, listed: true);
@@ -738,9 +738,9 @@ namespace Zalritor.Net.Colyseus
             // The initial roster raises no OnPlayerConnected or OnPlayerDisconnected and despawns
             // nothing.
             UpdateRoster(w.roster, w.master, suppressCallbacks: true);
-            // Must run after UpdateRoster has set _masterActorId. ApplyRoomProps skips everything
-            // when this client is master.
-            ApplyRoomProps(w.roomProps);
+            // Applied for the master too: the welcome carries the room's starting properties,
+            // which the master holds nowhere else.
+            ApplyRoomProps(w.roomProps, welcome: true);
             // A missing maxPlayers field deserializes to 0 and is stored as 0.
             _currentRoom.MaxPlayers = w.maxPlayers;
 
@@ -768,13 +768,13 @@ namespace Zalritor.Net.Colyseus
             int? previousMaster = _masterActorId;
             UpdateRoster(r.players, r.master);
             // A null master never dispatches. A change from null to a value does. The argument is
-            // the local player, unlike OnMasterSwitched, which passes the new master.
+            // the new master, as in OnMasterSwitched.
             if (r.master.HasValue && r.master.Value != previousMaster)
             {
                 // OnPlayerConnected / OnPlayerDisconnected are dispatched inline by
                 // UpdateRoster above (it owns the dictionary diff). The dispatch below
                 // covers the master handoff.
-                DispatchNetworkMessage("OnMasterClientSwitched", LocalPlayer);
+                DispatchNetworkMessage("OnMasterClientSwitched", GetPlayerById(r.master.Value));
             }
         }
 
@@ -1128,12 +1128,13 @@ namespace Zalritor.Net.Colyseus
             foreach (var actorId in prev) if (!cur.Contains(actorId)) removed.Add(actorId);
         }
 
-        void ApplyRoomProps(Dictionary<string, object> props)
+        void ApplyRoomProps(Dictionary<string, object> props, bool welcome = false)
         {
             // A null props object (field absent) leaves the room properties untouched.
             if (props == null) return;
-            // Applied only when this client is not master.
-            if (IsMasterClient) return;
+            // Past the welcome, applied only when this client is not master: the master writes
+            // the room's properties, and the echo of an earlier write must not undo a later one.
+            if (IsMasterClient && !welcome) return;
             // Normalize each incoming prop back to the C# primitive the current key
             // already holds (or a type derived from the key name) so downstream
             // `is int` / `int.TryParse` / etc. stay stable across hops.
@@ -1148,7 +1149,8 @@ namespace Zalritor.Net.Colyseus
             {
                 // Json.Net nulls and empty JValues both normalize to a C# null.
                 if (token.Type == JTokenType.Null) return null;
-                incoming = ((JValue)token).Value;
+                // Nested objects and arrays pass through as tokens.
+                incoming = token is JValue value ? value.Value : token;
                 if (incoming == null) return null;
             }
             // Use whatever's already stored for `key` as authoritative; only if the

@@ -106,7 +106,10 @@ namespace Zalritor.Tests.Net
             var options = new RoomOptions
             {
                 MaxPlayers = 1,
-                CustomRoomProperties = new NetworkProperties { { "countdownToRace", 30 }, { "displayId", 7 }, { "levelName", "Race1" } },
+                CustomRoomProperties = new NetworkProperties
+                {
+                    { "countdownToRace", 30 }, { "displayId", 7 }, { "levelName", "Race1" }, { "teams", new[] { "red", "blue" } },
+                },
             };
             NetworkSession.CreateRoom("Room 4242", options, TypedLobby.Default);
             Frames.Until(() => host.LocalPlayer != null, "the created room");
@@ -118,6 +121,8 @@ namespace Zalritor.Tests.Net
             Assert.Equal(30.0, listed.CustomProperties["countdownToRace"]);
             Assert.Equal(7, listed.CustomProperties["displayId"]);
             Assert.Equal("Race1", listed.CustomProperties["levelName"]);
+            Assert.NotNull(listed.CustomProperties["teams"]);
+            Assert.NotNull(host.CurrentRoom.CustomProperties["teams"]);
         }
 
         [Fact]

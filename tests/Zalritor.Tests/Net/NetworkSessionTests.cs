@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 using Zalritor.Net;
 using Zalritor.Net.Colyseus;
+using Zalritor.Net.Colyseus.Wire;
 using Zalritor.Tests.Harness;
 
 namespace Zalritor.Tests.Net
@@ -48,6 +51,7 @@ namespace Zalritor.Tests.Net
             Assert.True(NetworkSession.CreateRoom("Room 4242", options, TypedLobby.Default));
             Frames.Until(() => NetworkSession.LocalPlayer != null, "the created room");
             Assert.True(NetworkSession.IsMasterClient);
+            Assert.Equal("Map1", NetworkSession.Room.CustomProperties["levelName"]);
             string roomId = NetworkSession.Room.Name;
             Assert.False(string.IsNullOrEmpty(roomId));
 
@@ -166,6 +170,24 @@ namespace Zalritor.Tests.Net
             Assert.Single(guest.Players);
             Engine.Step(2);
             Assert.True(theirs == null, "the leaver's view is despawned");
+        }
+
+        [Fact]
+        public void ARosterNamingAnotherMasterPassesThatPlayer()
+        {
+            using var rig = new NetRig();
+            var (host, guest) = rig.TwoInRoom();
+            int hostActor = host.LocalPlayer.ActorId, guestActor = guest.LocalPlayer.ActorId;
+
+            // The room handed over through the roster alone, without a masterSwitched message.
+            var roster = new Dictionary<string, object>
+            {
+                ["players"] = new[] { new RosterEntry { actorId = hostActor }, new RosterEntry { actorId = guestActor } },
+                ["master"] = guestActor,
+            };
+            typeof(ColyseusProvider).GetMethod("OnRoster", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(host, new object[] { roster });
+            Assert.False(host.IsMasterClient);
+            Assert.Contains("OnMasterClientSwitched " + guestActor, rig.Recorder.Calls);
         }
 
         [Fact]
