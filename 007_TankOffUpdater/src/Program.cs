@@ -118,10 +118,8 @@ internal static class Program
         try
         {
             var self = Environment.ProcessPath ?? Process.GetCurrentProcess().MainModule!.FileName!;
-            Process.Start(new ProcessStartInfo
+            Process.Start(new ProcessStartInfo(self, originalArgs.Append("--elevated"))
             {
-                FileName = self,
-                Arguments = string.Join(' ', originalArgs.Select(Quote)) + " --elevated",
                 UseShellExecute = true,
                 Verb = "runas",
             });
@@ -150,8 +148,6 @@ internal static class Program
         }
         catch { return false; }
     }
-
-    private static string Quote(string s) => s.Contains(' ') ? $"\"{s}\"" : s;
 
     private static string ThisVersion() => typeof(Program).Assembly.GetName().Version?.ToString() ?? "?";
 }

@@ -164,8 +164,9 @@ public static class UpdateCore
                 catch (IOException) { return false; }     // aside slot taken / still locked
                 catch (UnauthorizedAccessException) { return false; }
 
-                // Drop the new image in place.
-                CopyWithRetry(srcPath, dstPath);
+                // Drop the new image in place; if that fails, put the original back.
+                try { CopyWithRetry(srcPath, dstPath); }
+                catch { File.Move(aside, dstPath, overwrite: true); return false; }
                 return true;
             }
             return false;

@@ -81,6 +81,28 @@ public class UpdateCoreTests
     }
 
     [Fact]
+    public void OwnImageIsPutBackWhenTheNewOneCannotBeWritten()
+    {
+        using var t = new TempTree();
+        t.Write("a.txt", "old a");
+        t.Write("bin/updater", "running updater");
+        var zip = t.Zip(("a.txt", "new a"), ("bin/updater", "new updater"));
+        UpdateCore.ApplyResult res;
+        // a.txt held open stalls the apply on it (root files come first) until the new image is held open too
+        using (var game = File.Open(t.Path("a.txt"), FileMode.Open, FileAccess.Read, FileShare.Read))
+        {
+            var apply = Task.Run(() => Apply(t, zip, exeName: null, selfImage: t.Path("bin/updater")));
+            while (!File.Exists(t.Path(".update-backup/a.txt"))) Thread.Sleep(10);
+            using var newImage = File.Open(t.Path(".update-staging/bin/updater"), FileMode.Open, FileAccess.Read, FileShare.None);
+            game.Dispose();
+            res = apply.Result;
+        }
+
+        Assert.Equal("running updater", t.Read("bin/updater"));
+        Assert.Equal(["bin/updater"], res.Skipped);
+    }
+
+    [Fact]
     public void SweepDeletesOldImagesOfThatNameInTheRootOnly()
     {
         using var t = new TempTree();
