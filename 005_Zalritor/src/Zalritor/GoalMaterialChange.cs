@@ -21,6 +21,16 @@ namespace Zalritor {
 		}
 
 		/// <summary>
+		/// Start subscribes first; a goal re-enabled later subscribes again here.
+		/// </summary>
+		void OnEnable() {
+			if(renderer && SoccarBall.s) { 
+				SoccarBall.s.onGoal      += changeMat;
+				SoccarBall.s.onNextRound += revertMat;
+			}
+		}
+
+		/// <summary>
 		/// Unsubscribes so the ball's goal events stop reaching this object while it is disabled.
 		/// </summary>
 		void OnDisable() {

@@ -64,10 +64,10 @@ namespace Zalritor {
 				}
 				else return;
 			}
-			// Only the NetSphere child of a player root counts as the car entering or leaving.
+			// Only the NetSphere child of the client car's player root counts as the car entering or leaving.
 			if(col.transform.root.tag != "Player") return;
 	        if(col.transform.name != "NetSphere") return;
-	        if(!car) return;
+	        if(!car || col.transform.root != car.transform.root) return;
 	        
 	        car.isInLake = true;
 		}
@@ -75,6 +75,7 @@ namespace Zalritor {
 		void OnTriggerExit(Collider col) {
 			if(col.transform.root.tag != "Player") return;
 	        if(col.transform.name != "NetSphere") return;
+	        if(!car || col.transform.root != car.transform.root) return;
 	        
 	        car.isInLake = false;
 		}

@@ -338,7 +338,7 @@ public class SoccarBall : MonoBehaviour {
 			float curRayLen = (prevPos - pos).magnitude;
 
 			RaycastHit curHit;
-			int mask = 1 << (LayerMask.NameToLayer("Ground") | LayerMask.NameToLayer("Default"));
+			int mask = (1 << LayerMask.NameToLayer("Ground")) | (1 << LayerMask.NameToLayer("Default"));
 			if(Physics.SphereCast (new Ray(prevPos, 
 			                             (pos-prevPos).normalized), 
 			                       col.radius, 
@@ -474,7 +474,7 @@ public class SoccarBall : MonoBehaviour {
 		if(cFixedUpdate%8==0){
 			RaycastHit hit;
 			Vector3 abovePos = Vector3.up;
-			if(Physics.Raycast(abovePos, tf.position,
+			if(Physics.Raycast(abovePos, tf.position-abovePos,
 			                   out hit, 
 			                   (tf.position-abovePos).magnitude, 
 			                   1 << LayerMask.NameToLayer("Ground"))){

@@ -415,7 +415,7 @@ public class mgNetPlayer : NetworkBehaviour {
 		Player pWhoDropped = g.getPlayerWithNetworkId(droppingPlayerNetworkId);
 
 		//MasterClient: Update Room Props
-		if (NetworkSession.IsMasterClient) GameManager.s.updateRoomPropFlagOwner(flagName, null);
+		if (NetworkSession.IsMasterClient) GameManager.s.UpdateRoomPropDropFlag(pWhoDropped, flagName);
 
 		//EVERYONE: drop flag 
 		if (flag.isAttachedToPentity && flag.ownerPentity.player== pWhoDropped)
@@ -460,7 +460,7 @@ public class mgNetPlayer : NetworkBehaviour {
 			// Validate with room prop
 			var rpFlagOwner = (string)NetworkSession.Room.CustomProperties[Zalritor.Core.Keys.NetworkPropertyKeys.FlagOwner(verifiedFlag.teamNameTxt)];
             db.log("I am MasterClient .. flagOwner Room Prop = " + rpFlagOwner);
-            if(rpFlagOwner.Length > 0)
+            if(!string.IsNullOrEmpty(rpFlagOwner))
             {
 				if(winningNetworkId == int.Parse(rpFlagOwner))
                 {
@@ -538,7 +538,7 @@ public class mgNetPlayer : NetworkBehaviour {
         g.updateTeamStats();
     }
 	[NetworkRpc]
-	void RPCrankWon(string rankWonCarName, double elapsedTime)
+	void RPCrankWon(int rankWonCarName, double elapsedTime)
     {
         print("MasterClient=> RPCrankWon: "+rankWonCarName+" ... elapsedTime:"+elapsedTime);
 
@@ -573,7 +573,9 @@ public class mgNetPlayer : NetworkBehaviour {
 		}
 
 
-		mgCar driveable=g.getPlayerWithNetworkId(rankWonCarNetworkId).drivingCar;
+		Player rankPlayer=g.getPlayerWithNetworkId(rankWonCarNetworkId);
+		mgCar driveable=rankPlayer!=null ? rankPlayer.drivingCar : null;
+		if (driveable==null) return; // the racer left or is out of its car
 		driveable.rankWon = rankNum;
 		driveable.rankWonElapsedTime = elapsedTime;
 

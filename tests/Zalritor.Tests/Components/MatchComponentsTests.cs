@@ -61,8 +61,29 @@ namespace Zalritor.Tests.Components
             Assert.True(car.isInLake);
             Assert.Equal(lake.waterSurfaceTF.position.y - lake.maxDepth, car.tf.position.y);
             Assert.Equal(lake.maxDepth, car.underwaterDepth);
+            var otherSphere = new GameObject("NetSphere").AddComponent<SphereCollider>(); // another player's car
+            otherSphere.transform.parent = new GameObject("OtherCar") { tag = "Player" }.transform;
+            lake.SendMessage("OnTriggerExit", otherSphere);
+            Assert.True(car.isInLake);
             lake.SendMessage("OnTriggerExit", sphere);
             Assert.False(car.isInLake);
+            lake.SendMessage("OnTriggerEnter", otherSphere);
+            Assert.False(car.isInLake);
+        }
+
+        [Fact]
+        public void AGoalReEnabledDuringTheMatchStillShowsTheScore()
+        {
+            using var game = GameHarness.Host(1);
+            Frames.Until(() => Game.s.gameState == GameState.Battle, "the battle");
+            var goal = Object.FindObjectOfType<GoalMaterialChange>();
+            goal.goalMat.color = Color.red;
+            var mat = goal.GetComponent<MeshRenderer>().materials[goal.matIndex];
+            goal.gameObject.SetActive(false);
+            goal.gameObject.SetActive(true);
+
+            SoccarBall.s.hitGoal(TeamName.Blue);
+            Assert.Equal(Color.red, mat.color);
         }
 
         [Fact]

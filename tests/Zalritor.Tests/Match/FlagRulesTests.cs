@@ -58,6 +58,7 @@ public class FlagRulesTests
         var ctf = new Ctf();
         using var rig = ctf.Rig;
         ctf.Red.attachTo(ctf.Other.curEntity, "test");
+        rig.Net.Room.CustomProperties["flagOwner_red"] = "2001"; // as the master recorded the grab
 
         MatchRig.Rpc(ctf.Other.netPlayer, "RPCdropFlag", ctf.Me.networkId, "red");
         Assert.True(ctf.Red.isAttachedToPentity);

@@ -62,6 +62,33 @@ public class RaceJobTests
     }
 
     /// <summary>
+    /// The master's side of the start and of a finish: a start time that only becomes known while
+    /// the countdown polls goes to the room under the key the other racers read; another racer's
+    /// finish (its network id and time) is forwarded with its place under that id, its time kept.
+    /// </summary>
+    [Fact]
+    public void MasterPublishesALateStartTimeAndForwardsAFinishersIdPlaceAndTime()
+    {
+        using var rig = new MatchRig();
+        var race = rig.AddManager<GameManagerRace>();
+        race.enabled = false; // its Start would create the room
+        var me = rig.AddPlayer(1, "red", isClient: true);
+        me.gameObject.AddComponent<CarCam>();
+        var other = rig.AddPlayer(2, "red");
+        CanvasGame.s.txtClock = new GameObject("Clock").AddComponent<UnityEngine.UI.Text>();
+
+        race.StartCoroutine("startRaceCountdown"); // network time is still 0
+        rig.Net.Clock = 5;
+        Engine.Step(3, 0.1f);
+        Assert.Equal(5.0, rig.Net.Room.CustomProperties["startTimeRaceCountdown"]);
+
+        Game.rankCount = 0;
+        MatchRig.Rpc(other.netPlayer, "RPCrankWon", other.networkId, 42.5);
+        Assert.Equal(new object[] { other.networkId, 1, 42.5 }, rig.Net.Rpcs.Single(r => r.Method == "RPCrankWonInform").Args);
+        Game.rankCount = 0;
+    }
+
+    /// <summary>
     /// A single-player win moves the login's records on: races won, the map's phases completed
     /// (up to the chosen phase, with kill-all then preselected) and races done (up to the map's
     /// number). A second place changes nothing; a second win only adds to races won.
