@@ -69,6 +69,10 @@ namespace Zalritor {
 			phpLogin.OnLoggedOut.AddListener(()=>
 			{
 				lastMsgID = 0;
+				foreach (MsgBtn b in msgBtns) if (b != null) Destroy(b.gameObject);
+				msgBtns.Clear();
+				lobbyMail.Clear();
+				isMod = false;
 				chatPanel.SetActive(false);
 			});
 		}
@@ -134,6 +138,7 @@ namespace Zalritor {
 			}
 
 			string response = www.text();
+			www.Dispose();
 
 			isMod = response == "true";
 			phpLogin.chatBanned = response == "chatBanned";
@@ -179,9 +184,10 @@ namespace Zalritor {
 			if (www.hasError())
 			{
 				print(phpChat + " : " + www.error + " : " + www.downloadHandler.text);
-
+				www.Dispose();
 				yield break;
 			}
+			www.Dispose();
 
 			switch(command)
 			{
@@ -196,7 +202,7 @@ namespace Zalritor {
 				case "block":
 					for( int i = 0; i < msgBtns.Count; ++i )
 					{
-						if (msgBtns[i].login == msgBtn.login)
+						if (msgBtns[i] != null && msgBtns[i].login == msgBtn.login)
 						{
 							Destroy( msgBtns[i].gameObject);
 						}
@@ -377,7 +383,7 @@ namespace Zalritor {
 			form.AddField("command", 			"sendLobbyChat");
 			form.AddField("formLogin", 			phpLogin.formLogin);
 			form.AddField("formNickname",		phpLogin.formNickname);
-			bool 	isPC 						= true;
+			bool 	isPC 						= Application.platform != RuntimePlatform.WebGLPlayer;
 			form.AddField("gameVersion",		(isPC?"PC":"WebGL")+"-"+Game.displayVersion);
 
 			form.AddField("myMessagesTxt",		myMsg);
@@ -390,6 +396,7 @@ namespace Zalritor {
 			{
 				print(www.error + ":" + www.text());
 			}
+			www.Dispose();
 
 			StartCoroutine(getLobbyChat());
 		}
@@ -421,6 +428,7 @@ namespace Zalritor {
 				www.Dispose();
 				yield break;
 			}
+			www.Dispose();
 
 			startGetLobbyNicknames();
 			startGetLobbyChat();
@@ -449,6 +457,7 @@ namespace Zalritor {
 			}
 
 			string date = www.text();
+			www.Dispose();
 
 			lobbyNicknames = date.Split("~"[0]);
 			string all = "";
@@ -493,6 +502,7 @@ namespace Zalritor {
 				www.Dispose();
 				yield break;
 			}
+			www.Dispose();
 		}
 
 		void SendChat()

@@ -444,7 +444,7 @@ namespace Zalritor
 			loggingDisconnect = true;
 			print ("LOGGING DISCONNECT: " + disconnectCause);
 			WWWForm form = new WWWForm ();
-			bool PC = true;
+			bool PC = Application.platform != RuntimePlatform.WebGLPlayer;
 			form.AddField ("gameVersion", (PC ? "PC" : "WebGL") + "-" + Game.displayVersion);
 			form.AddField ("formLogin", formLogin);
 			form.AddField ("formNickname", formNickname);
@@ -458,6 +458,7 @@ namespace Zalritor
 				print ("SUCCESSFULLY LOGGED DISCONNECT: " + disconnectCause);
 				disconnectCause = "";
 			}
+			www.Dispose ();
 			yield return new WaitForSeconds (1f);
 			loggingDisconnect = false;
 		}
@@ -638,7 +639,7 @@ namespace Zalritor
 				}
 			timeOfLastLoginAttempt = Time.time;
 			WWWForm form = new WWWForm ();
-			bool PC = true;
+			bool PC = Application.platform != RuntimePlatform.WebGLPlayer;
 			form.AddField ("gameVersion", (PC ? "PC" : "WebGL") + "-" + Game.displayVersion);
 			if (isGuest) {
 				// Session purpose: Guest auth uses fixed credentials with nickname request enabled.
@@ -711,6 +712,7 @@ namespace Zalritor
 							logged = false;
 							loggedWithIP = "";
 							lockForms = true;
+							www.Dispose ();
 							yield break;
 						} else {
 							print ("WARNING: www.text()==" + www.text ());
@@ -725,6 +727,7 @@ namespace Zalritor
 				updateXPstats ();
 				StartCoroutine (savePlayerCountryCode ());
 				SuperChat.s.startAddLobbyPlayer ();
+				www.Dispose ();
 			} else {
 				print ("readSavedPlayerData returned false!");
 				switch (www.text ()) {
@@ -734,6 +737,7 @@ namespace Zalritor
 					logged = false;
 					loggedWithIP = "";
 					lockForms = true;
+					www.Dispose ();
 					yield break;
 				case "crazyTokenInvalid":
 					// The CrazyGames token was rejected by the server. Tell the player to reload.
@@ -880,9 +884,10 @@ namespace Zalritor
 				form.AddField ("loginName", formLogin);
 			UnityWebRequest www = UnityWebRequest.Post (URL_getRank, form);
 			yield return www.SendWebRequest ();
-			if (www.hasError ())
+			if (www.hasError ()) {
 				print (www.error);
-			else {
+				www.Dispose ();
+			} else {
 				int rank = Int32.Parse (www.text ());
 				www.Dispose ();
 				curRank = rank;
@@ -1035,6 +1040,7 @@ namespace Zalritor
 			yield return www.SendWebRequest ();
 			if (www.hasError ())
 				print ("countryCode DB ERROR:" + www.error + ":" + www.text ());
+			www.Dispose ();
 		}
 
 		public struct PlayerLoginData

@@ -16,7 +16,7 @@ namespace Zalritor.Tests.Lobby
         internal static string IdOf(GameHarness game, string text)
             => (string)JArray.Parse(game.State("lobby.chat")).First(r => ((string)r["message"]).Contains(text))["id"];
 
-        /// <summary>A line is sent and shown; a moderator removes it and the staff mail reaches the page, which marks it read.</summary>
+        /// <summary>A line is sent and shown; a moderator removes it and the staff mail reaches the page, which marks it read; the next account does not get it.</summary>
         [Fact]
         public void ChatLineThenStaffMailMarkedRead()
         {
@@ -33,9 +33,38 @@ namespace Zalritor.Tests.Lobby
             var mail = JArray.Parse(Php.Post("chat.php", ("command", "getLobbyMail"), ("formLogin", "chatter"), ("formPassword", "pw")));
             game.Command("mark-lobby-mail-read", new { ids = (string)mail[0]["id"] });
             Frames.Until(() => Php.Post("chat.php", ("command", "getLobbyMail"), ("formLogin", "chatter"), ("formPassword", "pw")) == "Nothing New", "the mail read");
+
+            SignInAgain(game, "other");
+            Assert.DoesNotContain("removed your message", game.State("lobby.social.directMessages"));
         }
 
-        /// <summary>A moderator deletes a line, kicks, bans and blocks players from the page; rows go and the server acts.</summary>
+        /// <summary>Logs out and signs in with another account through the page.</summary>
+        static void SignInAgain(GameHarness game, string login)
+        {
+            game.Command("logout");
+            Frames.Until(() => game.State("auth.logged") == "false", "logged out");
+            Php.Register(login, "pw", login + "Nick");
+            game.Command("login", new { username = login, password = "pw" });
+            Frames.Until(() => game.State("auth.logged") == "true", login + " signed in");
+        }
+
+        /// <summary>More staff mail than the 50 direct-message rows hold: once closed, the mail thread stays closed.</summary>
+        [Fact]
+        public void StaffMailBeyondTheRowCapStaysClosed()
+        {
+            using var game = Lobbies.SignIn("chatter");
+            Php.Register("adminuser", "pw", "Staff");
+            for (int i = 0; i < 51; i++)
+                Php.Post("chat.php", ("command", "kick"), ("formLogin", "adminuser"), ("formPassword", "pw"), ("msgLogin", "chatter"));
+            Frames.Until(() => game.State("lobby.dmActive") == "true" && JArray.Parse(game.State("lobby.social.directMessages") ?? "[]").Count == 50, "the staff mail thread");
+
+            game.Command("close-direct-message");
+            int frames = 0;
+            Frames.Until(() => ++frames > 60, "a second of frames");
+            Assert.Equal("false", game.State("lobby.dmActive"));
+        }
+
+        /// <summary>A moderator deletes a line, kicks, bans and blocks players from the page; rows go and the server acts; the next account is no moderator.</summary>
         [Fact]
         public void ModeratorDeletesKicksBansAndBlocks()
         {
@@ -59,6 +88,9 @@ namespace Zalritor.Tests.Lobby
             Assert.Contains("line from rude", left); // blocking hides a player for the blocker only
             Assert.Equal("banned", Php.Post("playerLogin.php", ("formLogin", "pest"), ("formPassword", "pw")));
             Assert.Contains("\"blockedLogins\":\"rude\"", Php.Post("playerLogin.php", ("formLogin", "adminuser"), ("formPassword", "pw")));
+
+            SignInAgain(game, "rude");
+            Assert.Equal("false", game.State("lobby.isMod"));
         }
     }
 }

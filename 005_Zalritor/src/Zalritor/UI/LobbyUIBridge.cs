@@ -53,6 +53,7 @@ namespace Zalritor.UI
         private string _socialToast;
         private readonly ProfileMediaHydrationGate _profileMediaHydrationGate = new ProfileMediaHydrationGate();
         private readonly List<DirectMessageRow> _directMessages = new List<DirectMessageRow>();
+        private readonly HashSet<string> _mergedMailIds = new HashSet<string>();
         private string _activeDirectFriendId = "";
         private string _avatarUrl;
         private string _bannerUrl;
@@ -145,6 +146,7 @@ namespace Zalritor.UI
         private void ClearAccountScopedSocialState() {
             _inviteQueue.Clear();
             _directMessages.Clear();
+            _mergedMailIds.Clear();
             _activeDirectFriendId = "";
             _dmActive = false;
             _socialToast = null;
@@ -1586,12 +1588,9 @@ namespace Zalritor.UI
                 // The prefix gives each staff sender's mail its own thread id, separate from
                 // social user ids.
                 string userId = LobbyMailUserIdPrefix + mail.FromLogin;
-                bool exists = false;
-                // Deduped by mail id, since this merge runs from StageFriends on every publish.
-                foreach (DirectMessageRow row in _directMessages) {
-                    if (row != null && row.MailId == mail.Id) { exists = true; break; }
-                }
-                if (exists) continue;
+                // Deduped by mail id, since this merge runs from StageFriends on every publish; the
+                // ids are kept apart from the rows, so a mail the 50-row cap dropped is not re-added.
+                if (!_mergedMailIds.Add(mail.Id)) continue;
                 AddDirectMessage(new DirectMessageRow {
                     UserId = userId,
                     SenderId = mail.FromLogin ?? "",
