@@ -8,7 +8,7 @@ namespace UnityEngine
     {
         internal GameObject gameObjectRef;
 
-        public GameObject gameObject => gameObjectRef;
+        public GameObject gameObject => destroyed ? throw new MissingReferenceException("The object of type " + GetType().Name + " has been destroyed but you are still trying to access it.") : gameObjectRef;
         public override string name { get => gameObjectRef != null ? gameObjectRef.name : base.name; set { if (gameObjectRef != null) gameObjectRef.name = value; else base.name = value; } }
         public Transform transform => gameObjectRef?.transform;
 

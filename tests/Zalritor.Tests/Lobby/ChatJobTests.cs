@@ -64,7 +64,7 @@ namespace Zalritor.Tests.Lobby
             Assert.Equal("false", game.State("lobby.dmActive"));
         }
 
-        /// <summary>A moderator deletes a line, kicks, bans and blocks players from the page; rows go and the server acts; the next account is no moderator.</summary>
+        /// <summary>A moderator deletes lines, kicks (one whose line is already deleted), bans and blocks players from the page; rows go and the server acts; the next account is no moderator.</summary>
         [Fact]
         public void ModeratorDeletesKicksBansAndBlocks()
         {
@@ -74,13 +74,16 @@ namespace Zalritor.Tests.Lobby
                 Php.Register(p, "pw", p + "Nick");
                 Say(p, "line from " + p);
             }
-            Frames.Until(() => game.State("lobby.chat")?.Contains("line from rude") == true && game.State("lobby.isMod") == "true", "the lines, as moderator");
+            Say("troll", "more from troll");
+            Frames.Until(() => game.State("lobby.chat")?.Contains("more from troll") == true && game.State("lobby.isMod") == "true", "the lines, as moderator");
 
+            game.Command("delete-msg", new { id = IdOf(game, "line from troll") });
+            Frames.Until(() => !game.State("lobby.chat").Contains("line from troll"), "the deleted row gone");
             game.Command("delete-msg", new { id = IdOf(game, "line from spammer") });
             game.Command("kick-user", new { login = "troll" });
             game.Command("ban-user", new { login = "pest" });
             game.Command("block-user", new { login = "rude" });
-            Frames.Until(() => !game.State("lobby.chat").Contains("line from"), "every row gone");
+            Frames.Until(() => !game.State("lobby.chat").Contains("line from") && !game.State("lobby.chat").Contains("more from"), "every row gone");
 
             string left = Php.Post("chat.php", ("command", "getLobbyChat"), ("formLogin", "rude"), ("lastMsgID", "0"), ("game", "tankoff"), ("context", ChatScope.ContextFor(false)), ("room", ""));
             Assert.DoesNotContain("spammer", left);
