@@ -43,9 +43,7 @@ namespace Zalritor.Tests.Lobby
         {
             game.Command("logout");
             Frames.Until(() => game.State("auth.logged") == "false", "logged out");
-            Php.Register(login, "pw", login + "Nick");
-            game.Command("login", new { username = login, password = "pw" });
-            Frames.Until(() => game.State("auth.logged") == "true", login + " signed in");
+            Lobbies.SignIn(game, login);
         }
 
         /// <summary>More staff mail than the 50 direct-message rows hold: once closed, the mail thread stays closed.</summary>
