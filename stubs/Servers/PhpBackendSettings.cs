@@ -36,7 +36,7 @@ namespace StandIn.Servers
         public static PhpBackendSettings Load(string serversJson)
         {
             var s = new PhpBackendSettings();
-            string gameSettings = "005_Zalritor/Player/Assets/GameSettings.json";
+            string gameSettings = "src/Zalritor/Start/Assets/GameSettings.json";
             if (File.Exists(serversJson))
             {
                 using var doc = JsonDocument.Parse(File.ReadAllText(serversJson));
