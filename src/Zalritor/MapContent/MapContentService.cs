@@ -126,7 +126,7 @@ namespace Zalritor.MapContent {
                 default: return MapContentOperation.Completed(mapName, MapContentStatus.Failed, "unknown-map");
             }
         }
-        public static MapContentOperation Ensure(IMapContentSource map) => map != null ? Ensure(map.ContentName, map.Delivery) : Ensure((string)null, MapDelivery.BuiltIn);
+        public static MapContentOperation Ensure(IMapContentSource map) => map != null ? Ensure(map.ContentName, map.Delivery) : Ensure(null, MapDelivery.BuiltIn);
         /// <summary>
         /// Null when there is no failed download to retry; otherwise the recorded map is retried as
         /// Streamed.
