@@ -75,7 +75,7 @@ public static class UpdateCore
         // Collect every file in the extracted payload (relative).
         var rels = Directory.EnumerateFiles(payloadDir, "*", SearchOption.AllDirectories)
                             .Select(f => Path.GetRelativePath(payloadDir, f))
-                            .Where(rel => !IsControlPath(rel)) // 1) skip our own bookkeeping
+                            .Where(rel => !IsControlPath(rel)) // skip our own bookkeeping
                             .ToList();
 
         var selfImage = string.IsNullOrEmpty(selfImagePath) ? null : Path.GetFullPath(selfImagePath);
@@ -106,8 +106,7 @@ public static class UpdateCore
                 if (isSelf)
                 {
                     // Our own running image is locked: move it aside and drop the new one in its place.
-                    var placed = TrySwapSelfImage(src, dst);
-                    if (!placed)
+                    if (!TrySwapSelfImage(src, dst))
                     {
                         skipped.Add(rel);   // old updater keeps running; the new one arrives next launch
                         continue;
@@ -122,7 +121,7 @@ public static class UpdateCore
         }
         catch
         {
-            // 3) rollback: restore from backup whatever we touched, leave the install consistent.
+            // rollback: restore from backup whatever we touched, leave the install consistent.
             Rollback(backupDir, installDir, written);
             throw;
         }
