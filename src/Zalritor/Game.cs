@@ -478,10 +478,10 @@ namespace Zalritor {
 			form.AddField("deaths", phpLogin.curDeaths);
 			form.AddField("flagsCaptured", phpLogin.curFlagsCaptured);
 			form.AddField("gameVersion", displayVersion);
-			if (Tier3MatchResult.HasStaged) {
-				form.AddField("matchId", Tier3MatchResult.MatchId);
-				form.AddField("xpDelta", Tier3MatchResult.XpDelta);
-				Tier3MatchResult.Clear();
+			if (StagedMatchResult.HasStaged) {
+				form.AddField("matchId", StagedMatchResult.MatchId);
+				form.AddField("xpDelta", StagedMatchResult.XpDelta);
+				StagedMatchResult.Clear();
 			}
 			UnityWebRequest www = UnityWebRequest.Post(phpLogin.URL_playerUpdate, form);
 			yield return www.SendWebRequest();

@@ -248,9 +248,9 @@ namespace Zalritor
         /// </summary>
         public void OnMatchResultColyseus(Dictionary<string, object> dict)
         {
-            print(Zalritor.Core.Net.Tier3MatchResult.TryParseStore(dict)
-                ? "[Tier3] matchResult staged: matchId=" + Zalritor.Core.Net.Tier3MatchResult.MatchId + " xpDelta="
-                  + Zalritor.Core.Net.Tier3MatchResult.XpDelta
+            print(Zalritor.Core.Net.StagedMatchResult.TryParseStore(dict)
+                ? "[Tier3] matchResult staged: matchId=" + Zalritor.Core.Net.StagedMatchResult.MatchId + " xpDelta="
+                  + Zalritor.Core.Net.StagedMatchResult.XpDelta
                 : "[Tier3] matchResult rejected (malformed/incomplete) — score POST falls through to legacy.");
         }
 

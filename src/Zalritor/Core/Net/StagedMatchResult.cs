@@ -7,7 +7,7 @@ namespace Zalritor.Core.Net {
 	/// staged, the next XP save names the match so the backend can apply the server's XP instead
 	/// of the client's total.
 	/// </summary>
-	public static class Tier3MatchResult {
+	public static class StagedMatchResult {
 		public static string MatchId { get; private set; }
 		public static int XpDelta { get; private set; }
 		public static bool HasStaged => !string.IsNullOrEmpty(MatchId);
