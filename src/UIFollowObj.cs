@@ -37,16 +37,14 @@ public class UIFollowObj:MonoBehaviour{
     }
 
     void LateUpdate(){
-        // Despite its name, this is true when the target is in front of the camera (positive local
-        // z).
-        bool behindCamera=camTF.InverseTransformPoint(followTF.position).z>0;
-        if(behindCamera){
+        bool inFrontOfCamera=camTF.InverseTransformPoint(followTF.position).z>0;
+        if(inFrontOfCamera){
             var dist=Vector3.Distance(followTF.position, camTF.position);
             Vector3 pos=followTF.position+(useCamLocalOffsetY?camTF.up*height:Vector3.up*height)*(1+dist*distRaiseYCoef);
-            Vector2 ViewportPosition=RectTransformUtility.WorldToScreenPoint(cam, pos);
+            Vector2 screenPos=RectTransformUtility.WorldToScreenPoint(cam, pos);
             // Turns screen pixels into an offset from the canvas centre; (960,540) on a 1920x1080
             // canvas gives (0,0).
-            rect.anchoredPosition=ViewportPosition-canvasRect.sizeDelta/2;
+            rect.anchoredPosition=screenPos-canvasRect.sizeDelta/2;
             // At dist 1000 this gives 0.7; at 3000 it gives 0.1, clamped up to 0.4.
             float scale=1-dist*distScaleCoef;
             scale=Mathf.Clamp(scale, minScale, maxScale);
