@@ -76,10 +76,10 @@ namespace Zalritor
 			}
 			
 			if (car.turboActive) {
-				float reverseRecovery = Mathf.Abs(car.relativeVelocity.z);
+				float absForwardSpeed = Mathf.Abs(car.relativeVelocity.z);
 				// Air turbo weakens with forward or backward speed. At |z| 0 the factor is 10x
 				// airTurboCoef, and at |z| 90 it is 1x.
-				float airTurboCoef = car.airTurboCoef * 100 / (reverseRecovery + 10);
+				float airTurboCoef = car.airTurboCoef * 100 / (absForwardSpeed + 10);
 				float coef = car.wheelsOnGround > 0 ? 1 : airTurboCoef;
 				Vector3 accel = car.tf.forward * rb.mass * coef * car.turboThrottleCoef;
 				if (car.wheelsOnGround > 0) {
