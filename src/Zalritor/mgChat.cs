@@ -90,11 +90,11 @@ namespace Zalritor
 
         public void AddMessage(string msg)
         {
-            foreach (var t in blockedNicks)
+            foreach (var nick in blockedNicks)
             {
                 // Matching is by substring "[nick]"; blocked lines are never stored, so unblocking
                 // will not restore them.
-                if (msg.Contains("[" + t + "]"))
+                if (msg.Contains("[" + nick + "]"))
                 {
                     print("BLOCKED: " + msg);
                     return;
