@@ -135,17 +135,17 @@ namespace Zalritor
                 if (t == null) continue;
                 t.drawInstanced = WebGLQualityLadder.ResolveDrawInstanced(
                     t.drawInstanced, SystemInfo.supportsInstancing);
-                var keeper = t.materialTemplate;
-                if (keeper != null)
+                var mat = t.materialTemplate;
+                if (mat != null)
                 {
-                    keeper.DisableKeyword("_TERRAIN_8_LAYERS");
-                    keeper.DisableKeyword("_NORMALMAP");
-                    keeper.DisableKeyword("_MASKMAP");
-                    keeper.DisableKeyword("_TERRAIN_BLEND_HEIGHT");
-                    if (keeper.HasProperty("_EnableHeightBlend"))
-                        keeper.SetFloat("_EnableHeightBlend", 0f);
-                    if (keeper.HasProperty("_EnableInstancedPerPixelNormal"))
-                        keeper.SetFloat("_EnableInstancedPerPixelNormal", 0f);
+                    mat.DisableKeyword("_TERRAIN_8_LAYERS");
+                    mat.DisableKeyword("_NORMALMAP");
+                    mat.DisableKeyword("_MASKMAP");
+                    mat.DisableKeyword("_TERRAIN_BLEND_HEIGHT");
+                    if (mat.HasProperty("_EnableHeightBlend"))
+                        mat.SetFloat("_EnableHeightBlend", 0f);
+                    if (mat.HasProperty("_EnableInstancedPerPixelNormal"))
+                        mat.SetFloat("_EnableInstancedPerPixelNormal", 0f);
                 }
                 var tdata = t.terrainData;
                 if (tdata != null && tdata.terrainLayers != null && tdata.terrainLayers.Length > 4)
