@@ -313,7 +313,6 @@ namespace Zalritor.Net.Colyseus
         public void SendRpc(NetworkView view, string methodName, RpcTarget target, object[] parameters)
         {
             if (view == null) return;
-            string tStr = TargetToWire(target);
             // Invoke locally for All / AllBuffered; the server excludes the sender
             // for those targets.
             if (target == RpcTarget.All || target == RpcTarget.AllBuffered)
@@ -322,7 +321,7 @@ namespace Zalritor.Net.Colyseus
             {
                 viewId = view.ViewId,
                 methodName = methodName,
-                target = tStr,
+                target = TargetToWire(target),
                 args = RpcArguments.ToWire(parameters),
             });
         }
@@ -464,11 +463,9 @@ namespace Zalritor.Net.Colyseus
                         foreach (var prop in meta.Properties())
                         {
                             if (prop.Value == null || prop.Value.Type == JTokenType.Null) continue;
-                            object v = prop.Value;
                             // Listed values take the types the same keys get by name, never the
                             // types stored by the room this client last stood in.
-                            v = NormalizePropValue(prop.Name, v, listed: true);
-                            info.CustomProperties[prop.Name] = v;
+                            info.CustomProperties[prop.Name] = NormalizePropValue(prop.Name, prop.Value, listed: true);
                         }
                     list.Add(info);
                 }
@@ -614,7 +611,7 @@ namespace Zalritor.Net.Colyseus
             PendingJoinCleanup.Reap(joinTask, room => room.Leave(true));
         }
 
-        // -------------------- Local-account identity (add-on) -------------------
+        // -------------------- Local-account identity -------------------
         // Optional nickname/login/chatBanned stamped onto every outgoing join.
         // With no provider registered the join options stay unchanged.
         static Func<(string nickname, string login, bool chatBanned)> _localIdentityProvider;
@@ -1336,7 +1333,7 @@ namespace Zalritor.Net.Colyseus
             var d = new Dictionary<string, object>();
             if (t == null) return d;
             // Keys are stringified, so a non-string key such as 5 is sent as "5".
-            foreach (DictionaryEntry kvp in (Hashtable)t) d[kvp.Key.ToString()] = kvp.Value;
+            foreach (DictionaryEntry kvp in t) d[kvp.Key.ToString()] = kvp.Value;
             return d;
         }
 
