@@ -45,7 +45,7 @@ namespace Zalritor.Net.Colyseus
         /// </summary>
         public static NetworkPlayer PlayerFromWire(JToken token)
         {
-            var player = new NetworkPlayer
+            return new NetworkPlayer
             {
                 ActorId = token.Value<int?>("ID") ?? token.Value<int?>("ActorId") ?? 0,
                 NickName = token.Value<string>("NickName") ?? token.Value<string>("name") ?? "",
@@ -56,7 +56,6 @@ namespace Zalritor.Net.Colyseus
                     ?? token["customProperties"]?.ToObject<NetworkProperties>()
                     ?? new NetworkProperties(),
             };
-            return player;
         }
     }
 }
