@@ -343,7 +343,7 @@ namespace Zalritor.Net.Colyseus
 
         /// <summary>Asks the server to transfer ownership of the view; the server
         /// answers with an "ownership" message.</summary>
-        public void OnOwnershipTransferred(NetworkView view, int newOwnerId)
+        public void TransferOwnership(NetworkView view, int newOwnerId)
         {
             if (view == null) return;
             SendAsync("transferOwnership", new TransferOwnershipOut { viewId = view.ViewId, newOwnerActorId = newOwnerId });
@@ -1241,9 +1241,9 @@ namespace Zalritor.Net.Colyseus
             // Foo(int) and argCount 2 picks the second, since its info parameter is not counted.
             // With only Foo(int) and Foo(int, string), argCount 3 falls back to Foo(int, string).
             if (type == null) return null;
-            MethodInfo exact = null, covering = null, last = null;
+            MethodInfo exact = null, covering = null, largest = null;
             int coverParams = int.MaxValue;
-            int anyParams = -1;
+            int largestParams = -1;
 
             foreach (var m in type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
             {
@@ -1257,9 +1257,9 @@ namespace Zalritor.Net.Colyseus
                 // GetMethods does not guarantee an order.
                 if (wire == argCount && exact == null) exact = m;
                 if (wire >= argCount && wire < coverParams) { coverParams = wire; covering = m; }
-                if (wire > anyParams) { anyParams = wire; last = m; }
+                if (wire > largestParams) { largestParams = wire; largest = m; }
             }
-            return exact ?? covering ?? last;
+            return exact ?? covering ?? largest;
         }
 
         /// <summary>
@@ -1328,12 +1328,12 @@ namespace Zalritor.Net.Colyseus
             _ => "All",
         };
 
-        static Dictionary<string, object> PropertiesToDictionary(NetworkProperties t)
+        static Dictionary<string, object> PropertiesToDictionary(NetworkProperties properties)
         {
             var d = new Dictionary<string, object>();
-            if (t == null) return d;
+            if (properties == null) return d;
             // Keys are stringified, so a non-string key such as 5 is sent as "5".
-            foreach (DictionaryEntry kvp in t) d[kvp.Key.ToString()] = kvp.Value;
+            foreach (DictionaryEntry kvp in properties) d[kvp.Key.ToString()] = kvp.Value;
             return d;
         }
 
