@@ -313,7 +313,6 @@ namespace Zalritor.Net.Colyseus
         public void SendRpc(NetworkView view, string methodName, RpcTarget target, object[] parameters)
         {
             if (view == null) return;
-            string tStr = TargetToWire(target);
             // Invoke locally for All / AllBuffered; the server excludes the sender
             // for those targets.
             if (target == RpcTarget.All || target == RpcTarget.AllBuffered)
@@ -322,7 +321,7 @@ namespace Zalritor.Net.Colyseus
             {
                 viewId = view.ViewId,
                 methodName = methodName,
-                target = tStr,
+                target = TargetToWire(target),
                 args = RpcArguments.ToWire(parameters),
             });
         }
@@ -344,7 +343,7 @@ namespace Zalritor.Net.Colyseus
 
         /// <summary>Asks the server to transfer ownership of the view; the server
         /// answers with an "ownership" message.</summary>
-        public void OnOwnershipTransferred(NetworkView view, int newOwnerId)
+        public void TransferOwnership(NetworkView view, int newOwnerId)
         {
             if (view == null) return;
             SendAsync("transferOwnership", new TransferOwnershipOut { viewId = view.ViewId, newOwnerActorId = newOwnerId });
@@ -464,11 +463,9 @@ namespace Zalritor.Net.Colyseus
                         foreach (var prop in meta.Properties())
                         {
                             if (prop.Value == null || prop.Value.Type == JTokenType.Null) continue;
-                            object v = prop.Value;
                             // Listed values take the types the same keys get by name, never the
                             // types stored by the room this client last stood in.
-                            v = NormalizePropValue(prop.Name, v, listed: true);
-                            info.CustomProperties[prop.Name] = v;
+                            info.CustomProperties[prop.Name] = NormalizePropValue(prop.Name, prop.Value, listed: true);
                         }
                     list.Add(info);
                 }
@@ -614,7 +611,7 @@ namespace Zalritor.Net.Colyseus
             PendingJoinCleanup.Reap(joinTask, room => room.Leave(true));
         }
 
-        // -------------------- Local-account identity (add-on) -------------------
+        // -------------------- Local-account identity -------------------
         // Optional nickname/login/chatBanned stamped onto every outgoing join.
         // With no provider registered the join options stay unchanged.
         static Func<(string nickname, string login, bool chatBanned)> _localIdentityProvider;
@@ -1244,9 +1241,9 @@ namespace Zalritor.Net.Colyseus
             // Foo(int) and argCount 2 picks the second, since its info parameter is not counted.
             // With only Foo(int) and Foo(int, string), argCount 3 falls back to Foo(int, string).
             if (type == null) return null;
-            MethodInfo exact = null, covering = null, last = null;
+            MethodInfo exact = null, covering = null, largest = null;
             int coverParams = int.MaxValue;
-            int anyParams = -1;
+            int largestParams = -1;
 
             foreach (var m in type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
             {
@@ -1260,9 +1257,9 @@ namespace Zalritor.Net.Colyseus
                 // GetMethods does not guarantee an order.
                 if (wire == argCount && exact == null) exact = m;
                 if (wire >= argCount && wire < coverParams) { coverParams = wire; covering = m; }
-                if (wire > anyParams) { anyParams = wire; last = m; }
+                if (wire > largestParams) { largestParams = wire; largest = m; }
             }
-            return exact ?? covering ?? last;
+            return exact ?? covering ?? largest;
         }
 
         /// <summary>
@@ -1331,12 +1328,12 @@ namespace Zalritor.Net.Colyseus
             _ => "All",
         };
 
-        static Dictionary<string, object> PropertiesToDictionary(NetworkProperties t)
+        static Dictionary<string, object> PropertiesToDictionary(NetworkProperties properties)
         {
             var d = new Dictionary<string, object>();
-            if (t == null) return d;
+            if (properties == null) return d;
             // Keys are stringified, so a non-string key such as 5 is sent as "5".
-            foreach (DictionaryEntry kvp in (Hashtable)t) d[kvp.Key.ToString()] = kvp.Value;
+            foreach (DictionaryEntry kvp in properties) d[kvp.Key.ToString()] = kvp.Value;
             return d;
         }
 
