@@ -125,12 +125,12 @@ namespace Zalritor {
 				if (cam != null) return cam;
 			}
 			if (Camera.main != null) return Camera.main;
-			var allGo = Object.FindObjectsOfType<Camera>(true);
-			for (int i = 0; i < allGo.Length; i++) {
-				if (allGo[i] != null && allGo[i].CompareTag("MainCamera")) return allGo[i];
+			var cams = Object.FindObjectsOfType<Camera>(true);
+			for (int i = 0; i < cams.Length; i++) {
+				if (cams[i] != null && cams[i].CompareTag("MainCamera")) return cams[i];
 			}
-			if (allGo == null || allGo.Length == 0) return null;
-			return allGo[0];
+			if (cams == null || cams.Length == 0) return null;
+			return cams[0];
 		}
 
 		static void PinGarageCar() {
