@@ -249,13 +249,13 @@ namespace Zalritor {
             if (FlagManager.s == null)
                 return;
 
-            Flag enemyBase = Game.s.client.enemyTeamName == "blue" ? FlagManager.s.flagBlue : FlagManager.s.flagRed;
-            if (enemyBase == null)
+            Flag enemyFlag = Game.s.client.enemyTeamName == "blue" ? FlagManager.s.flagBlue : FlagManager.s.flagRed;
+            if (enemyFlag == null)
                 return;
 
             // Moves the transform directly, with no change to velocity. The enemy flag's position
             // stands in for the enemy base.
-            Game.s.client.curEntity.transform.position = enemyBase.transform.position;
+            Game.s.client.curEntity.transform.position = enemyFlag.transform.position;
             print("GameEditor: Teleported client to enemy base");
         }
 
@@ -455,13 +455,12 @@ namespace Zalritor {
             // Reports "no-game" when Game.s is absent, so the dump still returns when no game
             // exists.
             string gameState = Game.s != null ? Game.s.gameState.ToString() : "no-game";
-            bool active = botManager.isActive;
             return new {
                 ok = true,
                 action = "getBotState",
                 botCount = list.Count,
                 gameState = gameState,
-                isActive = active,
+                isActive = botManager.isActive,
                 enabled = botManager.enabled,
                 timeScale = Time.timeScale,
                 gameActive = Game.s != null && Game.s.gameActive,
