@@ -51,10 +51,10 @@ namespace Zalritor {
 					yield return new WaitForSeconds(.5f);
 				}
 				else {
-				long utcTicks = (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond);
+				long nowMs = (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond);
 				// Uses wall-clock milliseconds, so frame rate and timeScale do not skew the
 				// sample.
-				float deltaTime = Mathf.RoundToInt((utcTicks - 
+				float deltaTime = Mathf.RoundToInt((nowMs - 
 					 timeOfLastSample)) * 0.001f;
 				Vector3 newAvgSpeedPos = player.drivingCar.tf.position;
 				// Only horizontal movement counts, so jumps and falls add no speed.
@@ -70,7 +70,7 @@ namespace Zalritor {
 				}
 				
 				prevAvgSpeedSamples[cPrevAvgSpeedSamples - 1] = Mathf.FloorToInt(newDistTraveled / deltaTime);
-				timeOfLastSample = utcTicks;
+				timeOfLastSample = nowMs;
 
 				avgSpeed = 0;
 				for (int i = 0; i < 10; i++)  {
@@ -172,7 +172,7 @@ namespace Zalritor {
 			// stats.
 			mgCar client = g.client.curEntity as mgCar;
 			RTCTankController tc = client.GetComponent<RTCTankController>();
-			mgProjectile weaponsLauncher = client.gun.weaponLauncher.projectilePrefab.GetComponent<mgProjectile>();
+			mgProjectile proj = client.gun.weaponLauncher.projectilePrefab.GetComponent<mgProjectile>();
 			string reportLogin = (string)NetworkView.Owner.CustomProperties["login"];
 			
 			string txt = "============ "+g.client.nickname+" ============"+
@@ -220,8 +220,8 @@ namespace Zalritor {
 					"\n\n ==== GUN ===="+
 					"\n baseShootDelay: "+client.baseShootDelay+
 					"\n gunRechargeUpgrade: "+client.gunRechargeUpgrade+
-					"\n proj.damage: "+weaponsLauncher.damage+
-					"\n proj.speed: "+weaponsLauncher.speed;
+					"\n proj.damage: "+proj.damage+
+					"\n proj.speed: "+proj.speed;
 
 					// The tank section appears only when the car has an RTCTankController, and
 					// reads only the first left wheel.
