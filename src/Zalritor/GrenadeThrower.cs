@@ -147,17 +147,17 @@ namespace Zalritor
 					{
 						preparingToThrow = true;
 
-						var curGun = gunventoryClient.currentGunID;
+						var curGunID = gunventoryClient.currentGunID;
 						// The last gun slot is taken to be the grenade-throwing gun.
-						var tankThrowGunID = gunventoryClient.gunContainer.guns.Length - 1;
+						var throwGunID = gunventoryClient.gunContainer.guns.Length - 1;
 						float delay = 0;
-						if (curGun != tankThrowGunID)
+						if (curGunID != throwGunID)
 						{
 							// Gives the gun switch 0.9 s before throwing. startRevertGun restores
 							// the previous gun afterwards.
 							delay = 0.9f;
-							gunventoryClient.changeGun(tankThrowGunID);
-							gunventoryClient.startRevertGun(curGun);
+							gunventoryClient.changeGun(throwGunID);
+							gunventoryClient.startRevertGun(curGunID);
 						}
 						Invoke("tryThrowGrenade", delay);
 					}
