@@ -80,16 +80,16 @@ namespace Zalritor {
 			return GetSpriteFromDic(reticleSpritesDict, name, lobbySettings.defaultReticle.name);
 		}
 		void RefreshReticleSprites() {
-			foreach (var s in reticleSprites) {
-				if (s != null && !reticleSpritesDict.ContainsKey(s.name)) {
-					reticleSpritesDict.Add(s.name, s);
+			foreach (var sprite in reticleSprites) {
+				if (sprite != null && !reticleSpritesDict.ContainsKey(sprite.name)) {
+					reticleSpritesDict.Add(sprite.name, sprite);
 				}
 			}
 		}
 		void RefreshFlagSprites() {
-			foreach (var s in lobbySettings.flagSprites) {
-				if (s != null && !flagSpritesDict.ContainsKey(s.name)) {
-					flagSpritesDict.Add(s.name, s);
+			foreach (var sprite in lobbySettings.flagSprites) {
+				if (sprite != null && !flagSpritesDict.ContainsKey(sprite.name)) {
+					flagSpritesDict.Add(sprite.name, sprite);
 				}
 			}
 		}
@@ -99,15 +99,15 @@ namespace Zalritor {
 		/// and returns null.
 		/// </summary>
 		Sprite GetSpriteFromDic(Dictionary<string, Sprite> spriteDic, string name, string fallbackName) {
-			Sprite s;
-			spriteDic.TryGetValue(name, out s);
-			if (s != null) {
-				return s;
+			Sprite sprite;
+			spriteDic.TryGetValue(name, out sprite);
+			if (sprite != null) {
+				return sprite;
 			}
 			//try defaults
-			spriteDic.TryGetValue(fallbackName, out s);
-			if (s != null) {
-				return s;
+			spriteDic.TryGetValue(fallbackName, out sprite);
+			if (sprite != null) {
+				return sprite;
 			}
 			
 			Debug.LogError("OOPS!  Fallback sprite named " + fallbackName + " is missing from: " + spriteDic);
