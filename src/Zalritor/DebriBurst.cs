@@ -17,9 +17,9 @@ namespace Zalritor {
 				var rndX = Random.Range(-area, area);
 				var rndY = Random.Range(-area, area);
 				var rndZ = Random.Range(-area, area);
-				var rdnPos = new Vector3(rndX, rndY, rndZ);
-				var pos = tr.position + rdnPos;
-				DebriManager.s.spawnDebri(pos, chunkSize * (Random.value + 0.1f), (tr.up * velocity + rdnPos * rndVelMag) * (Random.value + 0.1f));
+				var rndPos = new Vector3(rndX, rndY, rndZ);
+				var pos = tr.position + rndPos;
+				DebriManager.s.spawnDebri(pos, chunkSize * (Random.value + 0.1f), (tr.up * velocity + rndPos * rndVelMag) * (Random.value + 0.1f));
 			}
 		}
 	}

@@ -10,7 +10,7 @@ namespace Zalritor {
 		private float dieDelay;
 		private bool isActive = true;
 		mgProjectile mgProj;
-		PlayerEntity car;
+		PlayerEntity entity;
 		Player player;
 
 		public GameObject[] hideOnExplodeObjs;
@@ -29,8 +29,8 @@ namespace Zalritor {
 			// The timed explosion fires whether or not the area check ever starts.
 			Invoke("explode", explodeDelay);
 
-			car = GetComponent<PlayerEntity>();
-			car.init();
+			entity = GetComponent<PlayerEntity>();
+			entity.init();
 			player = GetComponent<Player>();
 			// The counter is shared by all mines and starts at 100, so the first mine's player id
 			// is 101.
@@ -38,7 +38,7 @@ namespace Zalritor {
 			id = projID;
 			player.init(false, id, id, g.client.teamName, 1, false);
 			player.isBot = true;
-			car.insertPlayer(player, false);
+			entity.insertPlayer(player, false);
 			gameObject.tag = "Concrete";
 			mgProj = GetComponent<mgProjectile>();
 

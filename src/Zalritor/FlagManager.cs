@@ -28,8 +28,8 @@ namespace Zalritor {
 		}
 
 		static void place(Flag flag, Transform[] spots, object posNum) {
-			if (flag == null || spots == null || !(posNum is int num) || num < 1 || num > spots.Length || spots[num - 1] == null) return;
-			flag.setBase(spots[num - 1]);
+			if (flag == null || spots == null || !(posNum is int spotNum) || spotNum < 1 || spotNum > spots.Length || spots[spotNum - 1] == null) return;
+			flag.setBase(spots[spotNum - 1]);
 		}
 
 		/// <summary>
