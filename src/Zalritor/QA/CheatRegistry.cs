@@ -73,7 +73,7 @@ namespace Zalritor.QA
             }
         }
 
-        /// <summary>Names this tier can currently dispatch (tests + diagnostics).</summary>
+        /// <summary>Names the registry can currently dispatch (tests + diagnostics).</summary>
         public static IReadOnlyCollection<string> KnownCheats()
         {
             EnsureBootstrapped();
@@ -337,7 +337,7 @@ namespace Zalritor.QA
             _pauseMenuOpenMethod = null;
             _pauseMenuReturnToLobbyMethod = null;
 
-            // Bridges onto the dev-cheat tier.
+            // Bridges onto GameEditor's dev-cheat methods.
             RegisterEditorCheat("killClient", "KillClient");
             RegisterEditorCheat("toggleClientKinematic", "ToggleClientKinematic");
             RegisterEditorCheat("hurtClient", "HurtClient");
@@ -1177,7 +1177,7 @@ namespace Zalritor.QA
                     return new { success = false, reason = "no-method", name = cheatId };
                 }
                 // The editor method's return value is discarded and a fixed success object is
-                // returned. In contrast, the Spawn/AgentMatch/Ping wrappers below return the
+                // returned. In contrast, the Spawn/AgentMatch/Ping wrappers in Bootstrap return the
                 // method's result as is, and a void method there yields null.
                 method.Invoke(editor, null);
                 return new { success = true, name = cheatId };
