@@ -596,7 +596,7 @@ namespace Zalritor.QA
                 // GetTurbo is missing, or GetTurbo returns null.
                 bool turboHeld = input != null && (bool)(turbo == null
                     ? (object)false : turbo.Invoke(input, null) ?? (object)false);
-                PropertyInfo controller = carType.GetProperty("throttle");
+                PropertyInfo throttleProp = carType.GetProperty("throttle");
                 // client is non-null here because current was read from it. teamName comes back
                 // null if the field is missing or holds null.
                 string teamName = client.GetType().GetField("teamName")?.GetValue(client) as string;
@@ -605,7 +605,7 @@ namespace Zalritor.QA
                     success = true,
                     name = current.name,
                     teamName,
-                    throttle = (float)(controller == null ? (object)0f : controller.GetValue(current) ?? (object)0f),
+                    throttle = (float)(throttleProp == null ? (object)0f : throttleProp.GetValue(current) ?? (object)0f),
                     turboHeld,
                     turboDesired = (bool)desiredField.GetValue(current),
                     turboActive = (bool)activeField.GetValue(current),
@@ -680,16 +680,16 @@ namespace Zalritor.QA
                     BindingFlags.Static | BindingFlags.Public);
                 FieldInfo fireField = shellType.GetField("lastFireTime",
                     BindingFlags.Static | BindingFlags.Public);
-                FieldInfo fireCount = shellType.GetField("qaFireCount",
+                FieldInfo fireCountField = shellType.GetField("qaFireCount",
                     BindingFlags.Static | BindingFlags.Public);
-                FieldInfo explodeCount = shellType.GetField("qaExplodeCount",
+                FieldInfo explodeCountField = shellType.GetField("qaExplodeCount",
                     BindingFlags.Static | BindingFlags.Public);
                 // Each missing static field falls back to -1 for the floats and 0 for the
                 // counters. The casts require float and int exactly.
                 float travelDist = (float)((distField == null ? null : distField.GetValue(null)) ?? (object)(-1f));
                 float fireTime = (float)((fireField == null ? null : fireField.GetValue(null)) ?? (object)(-1f));
-                int fires = (int)((fireCount == null ? null : fireCount.GetValue(null)) ?? (object)0);
-                int explodes = (int)((explodeCount == null ? null : explodeCount.GetValue(null)) ?? (object)0);
+                int fires = (int)((fireCountField == null ? null : fireCountField.GetValue(null)) ?? (object)0);
+                int explodes = (int)((explodeCountField == null ? null : explodeCountField.GetValue(null)) ?? (object)0);
                 return new
                 {
                     success = true,
