@@ -395,28 +395,28 @@ namespace Zalritor.QA
                 object editor = GetEditor();
                 if (editor == null) { return new { success = false, name = "startAgentMatch", reason = "no-editor" }; }
                 MethodInfo method = _editorType.GetMethod("StartAgentMatchCheat", BindingFlags.Public | BindingFlags.Instance);
-                return method == null ? (object)new { success = false, name = "startAgentMatch", reason = "no-method" } : method.Invoke(editor, null);
+                return method == null ? new { success = false, name = "startAgentMatch", reason = "no-method" } : method.Invoke(editor, null);
             });
             Register("beginAgentMatch", () =>
             {
                 object editor = GetEditor();
                 if (editor == null) { return new { success = false, name = "beginAgentMatch", reason = "no-editor" }; }
                 MethodInfo method = _editorType.GetMethod("BeginAgentMatchCheat", BindingFlags.Public | BindingFlags.Instance);
-                return method == null ? (object)new { success = false, name = "beginAgentMatch", reason = "no-method" } : method.Invoke(editor, null);
+                return method == null ? new { success = false, name = "beginAgentMatch", reason = "no-method" } : method.Invoke(editor, null);
             });
             Register("stopAgentMatch", () =>
             {
                 object editor = GetEditor();
                 if (editor == null) { return new { success = false, name = "stopAgentMatch", reason = "no-editor" }; }
                 MethodInfo method = _editorType.GetMethod("StopAgentMatchCheat", BindingFlags.Public | BindingFlags.Instance);
-                return method == null ? (object)new { success = false, name = "stopAgentMatch", reason = "no-method" } : method.Invoke(editor, null);
+                return method == null ? new { success = false, name = "stopAgentMatch", reason = "no-method" } : method.Invoke(editor, null);
             });
             Register("getAgentMatchState", () =>
             {
                 object editor = GetEditor();
                 if (editor == null) { return new { success = false, name = "getAgentMatchState", reason = "no-editor" }; }
                 MethodInfo method = _editorType.GetMethod("GetAgentMatchStateCheat", BindingFlags.Public | BindingFlags.Instance);
-                return method == null ? (object)new { success = false, name = "getAgentMatchState", reason = "no-method" } : method.Invoke(editor, null);
+                return method == null ? new { success = false, name = "getAgentMatchState", reason = "no-method" } : method.Invoke(editor, null);
             });
             Register("spawnBotsVsDummy", () =>
             {
@@ -505,7 +505,7 @@ namespace Zalritor.QA
                 // _client is not added.
                 System.Collections.IEnumerable rosterRaw =
                     _gameOtherPlayersField.GetValue(game) as System.Collections.IEnumerable;
-                var roster = new System.Collections.Generic.List<(int actorId, bool isBot, string nickname)>();
+                var roster = new List<(int actorId, bool isBot, string nickname)>();
                 if (rosterRaw != null)
                 {
                     foreach (object player in rosterRaw)
@@ -595,7 +595,7 @@ namespace Zalritor.QA
                 // turboHeld is false whenever the InputManager singleton, its "s" field or
                 // GetTurbo is missing, or GetTurbo returns null.
                 bool turboHeld = input != null && (bool)(turbo == null
-                    ? (object)false : turbo.Invoke(input, null) ?? (object)false);
+                    ? false : turbo.Invoke(input, null) ?? false);
                 PropertyInfo throttleProp = carType.GetProperty("throttle");
                 // client is non-null here because current was read from it. teamName comes back
                 // null if the field is missing or holds null.
@@ -605,12 +605,12 @@ namespace Zalritor.QA
                     success = true,
                     name = current.name,
                     teamName,
-                    throttle = (float)(throttleProp == null ? (object)0f : throttleProp.GetValue(current) ?? (object)0f),
+                    throttle = (float)(throttleProp == null ? 0f : throttleProp.GetValue(current) ?? 0f),
                     turboHeld,
                     turboDesired = (bool)desiredField.GetValue(current),
                     turboActive = (bool)activeField.GetValue(current),
-                    isOnRunway = jet != null && (bool)(runwayField == null ? (object)false : runwayField.GetValue(jet) ?? (object)false),
-                    autoTurboOnRunway = jet != null && (bool)(autoField == null ? (object)false : autoField.GetValue(jet) ?? (object)false),
+                    isOnRunway = jet != null && (bool)(runwayField == null ? false : runwayField.GetValue(jet) ?? false),
+                    autoTurboOnRunway = jet != null && (bool)(autoField == null ? false : autoField.GetValue(jet) ?? false),
                     materialNames,
                     textureNames
                 };
@@ -663,8 +663,8 @@ namespace Zalritor.QA
                     success = true,
                     name = "getResultsState",
                     gameState = state == null ? "unknown" : state.ToString(),
-                    curTimeLeft = (double)((timeField == null ? null : timeField.GetValue(game)) ?? (object)(-1.0)),
-                    winningTeam = (string)((winnerField == null ? null : winnerField.GetValue(game)) ?? (object)""),
+                    curTimeLeft = (double)((timeField == null ? null : timeField.GetValue(game)) ?? -1.0),
+                    winningTeam = (string)((winnerField == null ? null : winnerField.GetValue(game)) ?? ""),
                     screenPresent = screen != null,
                     screenActive = screen != null && screen.gameObject.activeInHierarchy
                 };
@@ -686,10 +686,10 @@ namespace Zalritor.QA
                     BindingFlags.Static | BindingFlags.Public);
                 // Each missing static field falls back to -1 for the floats and 0 for the
                 // counters. The casts require float and int exactly.
-                float travelDist = (float)((distField == null ? null : distField.GetValue(null)) ?? (object)(-1f));
-                float fireTime = (float)((fireField == null ? null : fireField.GetValue(null)) ?? (object)(-1f));
-                int fires = (int)((fireCountField == null ? null : fireCountField.GetValue(null)) ?? (object)0);
-                int explodes = (int)((explodeCountField == null ? null : explodeCountField.GetValue(null)) ?? (object)0);
+                float travelDist = (float)((distField == null ? null : distField.GetValue(null)) ?? -1f);
+                float fireTime = (float)((fireField == null ? null : fireField.GetValue(null)) ?? -1f);
+                int fires = (int)((fireCountField == null ? null : fireCountField.GetValue(null)) ?? 0);
+                int explodes = (int)((explodeCountField == null ? null : explodeCountField.GetValue(null)) ?? 0);
                 return new
                 {
                     success = true,
@@ -889,8 +889,8 @@ namespace Zalritor.QA
             {
                 object chat = GetChat();
                 if (chat == null) { return new { success = false, name = "getChatState", reason = "no-chat" }; }
-                System.Collections.Generic.List<string> lines =
-                    _chatMessagesField == null ? null : _chatMessagesField.GetValue(chat) as System.Collections.Generic.List<string>;
+                List<string> lines =
+                    _chatMessagesField == null ? null : _chatMessagesField.GetValue(chat) as List<string>;
                 if (lines == null) { return new { success = false, name = "getChatState", reason = "no-messages-field" }; }
                 return new
                 {
@@ -929,7 +929,7 @@ namespace Zalritor.QA
                 // enum, value 0 of that enum is passed; otherwise a boxed int 0 is passed. A
                 // SendChat with a different parameter count makes the invoke throw.
                 object kind = sendParams.Length == 1 && sendParams[0].ParameterType.IsEnum
-                    ? Enum.ToObject(sendParams[0].ParameterType, 0) : (object)0;
+                    ? Enum.ToObject(sendParams[0].ParameterType, 0) : 0;
                 _chatSendMethod.Invoke(chat, new object[] { kind });
                 return new { success = true, name = "sendChat" };
             });
@@ -984,7 +984,7 @@ namespace Zalritor.QA
                         noOwnerCount++;
                     }
                 }
-                int distinct = new System.Collections.Generic.HashSet<int>(owners).Count;
+                int distinct = new HashSet<int>(owners).Count;
                 bool hasDuplicate = owners.Count != distinct;
                 return new
                 {
