@@ -73,7 +73,7 @@ namespace Zalritor.QA
             }
         }
 
-        /// <summary>Names this tier can currently dispatch (tests + diagnostics).</summary>
+        /// <summary>Names the registry can currently dispatch (tests + diagnostics).</summary>
         public static IReadOnlyCollection<string> KnownCheats()
         {
             EnsureBootstrapped();
@@ -337,7 +337,7 @@ namespace Zalritor.QA
             _pauseMenuOpenMethod = null;
             _pauseMenuReturnToLobbyMethod = null;
 
-            // Bridges onto the dev-cheat tier.
+            // Bridges onto GameEditor's dev-cheat methods.
             RegisterEditorCheat("killClient", "KillClient");
             RegisterEditorCheat("toggleClientKinematic", "ToggleClientKinematic");
             RegisterEditorCheat("hurtClient", "HurtClient");
@@ -395,28 +395,28 @@ namespace Zalritor.QA
                 object editor = GetEditor();
                 if (editor == null) { return new { success = false, name = "startAgentMatch", reason = "no-editor" }; }
                 MethodInfo method = _editorType.GetMethod("StartAgentMatchCheat", BindingFlags.Public | BindingFlags.Instance);
-                return method == null ? (object)new { success = false, name = "startAgentMatch", reason = "no-method" } : method.Invoke(editor, null);
+                return method == null ? new { success = false, name = "startAgentMatch", reason = "no-method" } : method.Invoke(editor, null);
             });
             Register("beginAgentMatch", () =>
             {
                 object editor = GetEditor();
                 if (editor == null) { return new { success = false, name = "beginAgentMatch", reason = "no-editor" }; }
                 MethodInfo method = _editorType.GetMethod("BeginAgentMatchCheat", BindingFlags.Public | BindingFlags.Instance);
-                return method == null ? (object)new { success = false, name = "beginAgentMatch", reason = "no-method" } : method.Invoke(editor, null);
+                return method == null ? new { success = false, name = "beginAgentMatch", reason = "no-method" } : method.Invoke(editor, null);
             });
             Register("stopAgentMatch", () =>
             {
                 object editor = GetEditor();
                 if (editor == null) { return new { success = false, name = "stopAgentMatch", reason = "no-editor" }; }
                 MethodInfo method = _editorType.GetMethod("StopAgentMatchCheat", BindingFlags.Public | BindingFlags.Instance);
-                return method == null ? (object)new { success = false, name = "stopAgentMatch", reason = "no-method" } : method.Invoke(editor, null);
+                return method == null ? new { success = false, name = "stopAgentMatch", reason = "no-method" } : method.Invoke(editor, null);
             });
             Register("getAgentMatchState", () =>
             {
                 object editor = GetEditor();
                 if (editor == null) { return new { success = false, name = "getAgentMatchState", reason = "no-editor" }; }
                 MethodInfo method = _editorType.GetMethod("GetAgentMatchStateCheat", BindingFlags.Public | BindingFlags.Instance);
-                return method == null ? (object)new { success = false, name = "getAgentMatchState", reason = "no-method" } : method.Invoke(editor, null);
+                return method == null ? new { success = false, name = "getAgentMatchState", reason = "no-method" } : method.Invoke(editor, null);
             });
             Register("spawnBotsVsDummy", () =>
             {
@@ -505,7 +505,7 @@ namespace Zalritor.QA
                 // _client is not added.
                 System.Collections.IEnumerable rosterRaw =
                     _gameOtherPlayersField.GetValue(game) as System.Collections.IEnumerable;
-                var roster = new System.Collections.Generic.List<(int actorId, bool isBot, string nickname)>();
+                var roster = new List<(int actorId, bool isBot, string nickname)>();
                 if (rosterRaw != null)
                 {
                     foreach (object player in rosterRaw)
@@ -595,8 +595,8 @@ namespace Zalritor.QA
                 // turboHeld is false whenever the InputManager singleton, its "s" field or
                 // GetTurbo is missing, or GetTurbo returns null.
                 bool turboHeld = input != null && (bool)(turbo == null
-                    ? (object)false : turbo.Invoke(input, null) ?? (object)false);
-                PropertyInfo controller = carType.GetProperty("throttle");
+                    ? false : turbo.Invoke(input, null) ?? false);
+                PropertyInfo throttleProp = carType.GetProperty("throttle");
                 // client is non-null here because current was read from it. teamName comes back
                 // null if the field is missing or holds null.
                 string teamName = client.GetType().GetField("teamName")?.GetValue(client) as string;
@@ -605,12 +605,12 @@ namespace Zalritor.QA
                     success = true,
                     name = current.name,
                     teamName,
-                    throttle = (float)(controller == null ? (object)0f : controller.GetValue(current) ?? (object)0f),
+                    throttle = (float)(throttleProp == null ? 0f : throttleProp.GetValue(current) ?? 0f),
                     turboHeld,
                     turboDesired = (bool)desiredField.GetValue(current),
                     turboActive = (bool)activeField.GetValue(current),
-                    isOnRunway = jet != null && (bool)(runwayField == null ? (object)false : runwayField.GetValue(jet) ?? (object)false),
-                    autoTurboOnRunway = jet != null && (bool)(autoField == null ? (object)false : autoField.GetValue(jet) ?? (object)false),
+                    isOnRunway = jet != null && (bool)(runwayField == null ? false : runwayField.GetValue(jet) ?? false),
+                    autoTurboOnRunway = jet != null && (bool)(autoField == null ? false : autoField.GetValue(jet) ?? false),
                     materialNames,
                     textureNames
                 };
@@ -663,8 +663,8 @@ namespace Zalritor.QA
                     success = true,
                     name = "getResultsState",
                     gameState = state == null ? "unknown" : state.ToString(),
-                    curTimeLeft = (double)((timeField == null ? null : timeField.GetValue(game)) ?? (object)(-1.0)),
-                    winningTeam = (string)((winnerField == null ? null : winnerField.GetValue(game)) ?? (object)""),
+                    curTimeLeft = (double)((timeField == null ? null : timeField.GetValue(game)) ?? -1.0),
+                    winningTeam = (string)((winnerField == null ? null : winnerField.GetValue(game)) ?? ""),
                     screenPresent = screen != null,
                     screenActive = screen != null && screen.gameObject.activeInHierarchy
                 };
@@ -680,16 +680,16 @@ namespace Zalritor.QA
                     BindingFlags.Static | BindingFlags.Public);
                 FieldInfo fireField = shellType.GetField("lastFireTime",
                     BindingFlags.Static | BindingFlags.Public);
-                FieldInfo fireCount = shellType.GetField("qaFireCount",
+                FieldInfo fireCountField = shellType.GetField("qaFireCount",
                     BindingFlags.Static | BindingFlags.Public);
-                FieldInfo explodeCount = shellType.GetField("qaExplodeCount",
+                FieldInfo explodeCountField = shellType.GetField("qaExplodeCount",
                     BindingFlags.Static | BindingFlags.Public);
                 // Each missing static field falls back to -1 for the floats and 0 for the
                 // counters. The casts require float and int exactly.
-                float travelDist = (float)((distField == null ? null : distField.GetValue(null)) ?? (object)(-1f));
-                float fireTime = (float)((fireField == null ? null : fireField.GetValue(null)) ?? (object)(-1f));
-                int fires = (int)((fireCount == null ? null : fireCount.GetValue(null)) ?? (object)0);
-                int explodes = (int)((explodeCount == null ? null : explodeCount.GetValue(null)) ?? (object)0);
+                float travelDist = (float)((distField == null ? null : distField.GetValue(null)) ?? -1f);
+                float fireTime = (float)((fireField == null ? null : fireField.GetValue(null)) ?? -1f);
+                int fires = (int)((fireCountField == null ? null : fireCountField.GetValue(null)) ?? 0);
+                int explodes = (int)((explodeCountField == null ? null : explodeCountField.GetValue(null)) ?? 0);
                 return new
                 {
                     success = true,
@@ -889,8 +889,8 @@ namespace Zalritor.QA
             {
                 object chat = GetChat();
                 if (chat == null) { return new { success = false, name = "getChatState", reason = "no-chat" }; }
-                System.Collections.Generic.List<string> lines =
-                    _chatMessagesField == null ? null : _chatMessagesField.GetValue(chat) as System.Collections.Generic.List<string>;
+                List<string> lines =
+                    _chatMessagesField == null ? null : _chatMessagesField.GetValue(chat) as List<string>;
                 if (lines == null) { return new { success = false, name = "getChatState", reason = "no-messages-field" }; }
                 return new
                 {
@@ -929,7 +929,7 @@ namespace Zalritor.QA
                 // enum, value 0 of that enum is passed; otherwise a boxed int 0 is passed. A
                 // SendChat with a different parameter count makes the invoke throw.
                 object kind = sendParams.Length == 1 && sendParams[0].ParameterType.IsEnum
-                    ? Enum.ToObject(sendParams[0].ParameterType, 0) : (object)0;
+                    ? Enum.ToObject(sendParams[0].ParameterType, 0) : 0;
                 _chatSendMethod.Invoke(chat, new object[] { kind });
                 return new { success = true, name = "sendChat" };
             });
@@ -984,7 +984,7 @@ namespace Zalritor.QA
                         noOwnerCount++;
                     }
                 }
-                int distinct = new System.Collections.Generic.HashSet<int>(owners).Count;
+                int distinct = new HashSet<int>(owners).Count;
                 bool hasDuplicate = owners.Count != distinct;
                 return new
                 {
@@ -1177,7 +1177,7 @@ namespace Zalritor.QA
                     return new { success = false, reason = "no-method", name = cheatId };
                 }
                 // The editor method's return value is discarded and a fixed success object is
-                // returned. In contrast, the Spawn/AgentMatch/Ping wrappers below return the
+                // returned. In contrast, the Spawn/AgentMatch/Ping wrappers in Bootstrap return the
                 // method's result as is, and a void method there yields null.
                 method.Invoke(editor, null);
                 return new { success = true, name = cheatId };
