@@ -160,7 +160,7 @@ namespace SpaceGraphicsToolkit.Cloud
 			// Remaps coverage above the threshold to 0..1. For example, threshold 0.5 and coverage
 			// 0.75 give 0.25 / 0.5 = 0.5. The 0.0001 floor prevents division by zero when the
 			// threshold is 1.
-			var coverageThreshold = Mathf.Clamp01((coverage - this.coverageThreshold) / Mathf.Max(0.0001f, 1.0f - this.coverageThreshold));
+			var coverageAmount = Mathf.Clamp01((coverage - this.coverageThreshold) / Mathf.Max(0.0001f, 1.0f - this.coverageThreshold));
 
 			// Ground radius is the sky's inner mesh radius when a sky exists, otherwise the
 			// cloud's inner radius.
@@ -173,24 +173,24 @@ namespace SpaceGraphicsToolkit.Cloud
 			if (rayDir == Vector3.zero) rayDir = Vector3.down;
 
 			var originDist   = Vector3.Distance(worldPos, cloudCenter);
-			var rayOutHitHit = 0.0f;
+			var surfaceHeight = 0.0f;
 
 			// Casts from the query point toward the centre, no further than the centre, so the
 			// first collider hit is the surface below. Its height above the ground radius decides
 			// snow versus rain.
-			if (Physics.Raycast(worldPos, rayDir, out RaycastHit rayOutHit, originDist, depthMask))
+			if (Physics.Raycast(worldPos, rayDir, out RaycastHit hit, originDist, depthMask))
 			{
-				var rayOutHitDist = Vector3.Distance(rayOutHit.point, cloudCenter);
-				rayOutHitHit      = Mathf.Max(0.0f, rayOutHitDist - coreRadius);
+				var hitDistance = Vector3.Distance(hit.point, cloudCenter);
+				surfaceHeight   = Mathf.Max(0.0f, hitDistance - coreRadius);
 			}
 
 			// Without a hit the height stays 0, so with the default SnowMinHeight of 0 everything
 			// falls as rain. For example, a surface 150 above the ground with SnowMinHeight 0 and
 			// falloff 100 gives 1.5, which clamps to 1, so all snow.
-			var snowMinHeightThreshold = Mathf.Clamp01((rayOutHitHit - this.snowMinHeight) / Mathf.Max(0.0001f, this.snowMinHeightFalloff));
+			var snowShare = Mathf.Clamp01((surfaceHeight - this.snowMinHeight) / Mathf.Max(0.0001f, this.snowMinHeightFalloff));
 
 			// Rain takes whatever share snow leaves, so the two always add to 1 before scaling.
-			var rainDepthThreshold = 1.0f - snowMinHeightThreshold;
+			var rainShare = 1.0f - snowShare;
 
 			// Without a matching layer, the midpoint between inner and outer radius is used.
 			var avgLayerRadius = 0.5f;
@@ -215,8 +215,8 @@ namespace SpaceGraphicsToolkit.Cloud
 			var layerMask   = innerMask * outerMask;
 
 			// The amount sliders scale the result, so values above 1 are possible.
-			outRain = coverageThreshold * rainDepthThreshold * rainAmount * layerMask;
-			outSnow = coverageThreshold * snowMinHeightThreshold * snowAmount * layerMask;
+			outRain = coverageAmount * rainShare * rainAmount * layerMask;
+			outSnow = coverageAmount * snowShare * snowAmount * layerMask;
 		}
 
 		/// <summary>
