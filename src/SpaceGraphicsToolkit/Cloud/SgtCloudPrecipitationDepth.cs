@@ -156,7 +156,7 @@ namespace SpaceGraphicsToolkit.Cloud
 				// layer 1000, camera 990 from the centre and Range 10 give 20.
 				float rayLength = cloudOuterRadius - camDist + range;
 
-				for (int l = 0; l < raysToCast; l++)
+				for (int i = 0; i < raysToCast; i++)
 				{
 					// Walks pixels row by row and wraps. For example, 64 squared is 4096 pixels,
 					// refreshed in about 8 seconds at 500 rays per second.
@@ -259,17 +259,17 @@ namespace SpaceGraphicsToolkit.Cloud
 			Vector3 worldCenter = transform.TransformPoint(gridLocalCenter);
 			Quaternion worldRot = transform.rotation * gridLocalRotation;
 
-			Matrix4x4 T = Matrix4x4.Translate(new Vector3(0.5f, 0.5f, 0f));
+			Matrix4x4 translate = Matrix4x4.Translate(new Vector3(0.5f, 0.5f, 0f));
 			Matrix4x4 scale = Matrix4x4.Scale(new Vector3(1f / size, 1f / size, 1f));
 			Matrix4x4 invTRS = Matrix4x4.TRS(worldCenter, worldRot, Vector3.one).inverse;
 			
 			// Maps a world point into grid space, with xy scaled and shifted into 0..1 texture
 			// coordinates (e.g. +Range on x gives 1). The z component stays the distance along the
 			// ray in world units.
-			Matrix4x4 m = T * scale * invTRS;
+			Matrix4x4 depthMatrix = translate * scale * invTRS;
 
 			Shader.SetGlobalTexture(_SGT_PrecipitationDepthTex, depthTex);
-			Shader.SetGlobalMatrix(_SGT_PrecipitationDepthMatrix, m);
+			Shader.SetGlobalMatrix(_SGT_PrecipitationDepthMatrix, depthMatrix);
 			Shader.SetGlobalFloat(_SGT_PrecipitationExists, 1.0f);
 		}
 	}
