@@ -485,7 +485,7 @@ namespace SpaceGraphicsToolkit.Volumetrics
 			// Unity camera space looks down -z, so z is negated to make depth positive in front of
 			// the camera.
 			var obsPos = new double3(obsPosF.x, obsPosF.y, -obsPosF.z);
-			var depth = (double)obsPos.z;
+			var depth = obsPos.z;
 
 			var nearPlaneDist = (double)cam.nearClipPlane;
 			var farPlaneDist = (double)cam.farClipPlane;
@@ -621,8 +621,8 @@ namespace SpaceGraphicsToolkit.Volumetrics
 			}
 
 			// Calculate and cache stuff
-			var s           = Vector3.Scale(transform.lossyScale, size);
-			var maxScale    = Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
+			var lossyScale  = Vector3.Scale(transform.lossyScale, size);
+			var maxScale    = Mathf.Max(Mathf.Abs(lossyScale.x), Mathf.Max(Mathf.Abs(lossyScale.y), Mathf.Abs(lossyScale.z)));
 			var boundRadius = radius * maxScale;
 			var localToWorld = transform.localToWorldMatrix * Matrix4x4.Scale(size * radius);
 			var worldToLocal = localToWorld.inverse;
@@ -745,11 +745,11 @@ namespace SpaceGraphicsToolkit.Volumetrics
 			RenderMRT(colorRT, depthRT, 0);
 
 			// Denoise
-			var resultWC = RenderTexture.GetTemporary(descriptorFull);
-			var resultDC = RenderTexture.GetTemporary(descriptorFullDepth);
+			var resultColorRT = RenderTexture.GetTemporary(descriptorFull);
+			var resultDepthRT = RenderTexture.GetTemporary(descriptorFullDepth);
 			// Bilinear filtering smooths the upscaled draw onto the quad.
-			resultWC.filterMode = resultDC.filterMode = FilterMode.Bilinear;
-			resultWC.wrapMode = resultDC.wrapMode = TextureWrapMode.Clamp;
+			resultColorRT.filterMode = resultDepthRT.filterMode = FilterMode.Bilinear;
+			resultColorRT.wrapMode = resultDepthRT.wrapMode = TextureWrapMode.Clamp;
 
 			clonedSettingsMaterial.SetTexture(_SGT_ColorMap, colorRT);
 			clonedSettingsMaterial.SetTexture(_SGT_DepthMap, depthRT);
@@ -781,7 +781,7 @@ namespace SpaceGraphicsToolkit.Volumetrics
 				clonedSettingsMaterial.SetVector(_SGT_OldQuadCorner3, currentCorners[3]);
 			}
 
-			RenderMRT(resultWC, resultDC, 1);
+			RenderMRT(resultColorRT, resultDepthRT, 1);
 
 			// Release texture back to pool
 			RenderTexture.ReleaseTemporary(colorRT);
@@ -801,8 +801,8 @@ namespace SpaceGraphicsToolkit.Volumetrics
 			}
 
 			// Store results
-			historyColorRT   = resultWC;
-			historyDepthRT   = resultDC;
+			historyColorRT   = resultColorRT;
+			historyDepthRT   = resultDepthRT;
 			oldLocalToWorld  = localToWorld;
 			oldWorldToLocal  = worldToLocal;
 			oldWorldCameraPos = cam.transform.position;
@@ -831,7 +831,7 @@ namespace SpaceGraphicsToolkit.Volumetrics
 				}
 
 				// The box spans twice the radius along each scaled axis.
-				bounds = new Bounds(transform.position, s * radius * 2);
+				bounds = new Bounds(transform.position, lossyScale * radius * 2);
 
 				// Identity because the corners are already in world space.
 				properties.SetMatrix(_SGT_ObjectToWorld, Matrix4x4.identity);
