@@ -13,7 +13,7 @@ namespace SpaceGraphicsToolkit
 	// coarser level; the optional "albedo.png" is the colour image of the whole globe.
 	public static class EarthTilePack
 	{
-		const int GlobalLevel = 6;
+		public const int GlobalLevel = 6;
 
 		public static int Width(int level) => 8 << (GlobalLevel - level);
 

@@ -40,7 +40,7 @@ namespace SpaceGraphicsToolkit
 		private float elevationExaggeration = 1f;
 
 		public string DataFolder => dataFolder;
-		public int CurrentDetailLevel { get; private set; } = 6;
+		public int CurrentDetailLevel { get; private set; } = EarthTilePack.GlobalLevel;
 		public int ResidentTiles => offsets.IsCreated ? offsets.Count() : 0;
 		public int LastTileReads { get; private set; }
 		public int Revision { get; private set; }
@@ -101,7 +101,7 @@ namespace SpaceGraphicsToolkit
 			}
 
 			if (string.IsNullOrWhiteSpace(activeFolder)) return;
-			var desired = current == null ? new EarthTilePack.Window(6, 0, 0) : FindWindow(sphere);
+			var desired = current == null ? new EarthTilePack.Window(EarthTilePack.GlobalLevel, 0, 0) : FindWindow(sphere);
 			var now = Time.realtimeSinceStartupAsDouble;
 			if (loading != null && loading.IsCompleted && now >= nextPublication)
 			{
@@ -163,19 +163,19 @@ namespace SpaceGraphicsToolkit
 		static EarthTilePack.Window FindWindow(SgtSphereLandscape sphere)
 		{
 			var observer = default(Vector3);
-			if (sphere.TryGetFirstObserverWorldPosition(ref observer) == false) return new EarthTilePack.Window(6, 0, 0);
+			if (sphere.TryGetFirstObserverWorldPosition(ref observer) == false) return new EarthTilePack.Window(EarthTilePack.GlobalLevel, 0, 0);
 			double3 localPosition = (float3)sphere.transform.InverseTransformPoint(observer);
 			double distance = math.length(localPosition);
 			// With no observer, or with the observer at the centre, the global window is used.
-			if (distance < 1.0) return new EarthTilePack.Window(6, 0, 0);
+			if (distance < 1.0) return new EarthTilePack.Window(EarthTilePack.GlobalLevel, 0, 0);
 			// Distance from the surface defines the screen-space scale of a true
 			// tangent sample. Keep two local samples spanning the selected source tile.
 			double finestWidth = sphere.Radius * ((math.PI * 2.0) / EarthTilePack.Width(0));
 			double altitude = math.max(0.0, distance - sphere.Radius);
 			// Each level doubles the altitude band. For example, an altitude of 8 half-widths of a
 			// finest sample gives log2(8) = 3, so level 3. The max(1.0) keeps log2 non-negative.
-			int level = math.clamp((int)math.floor(math.log2(math.max(1.0, altitude / (finestWidth * 0.5)))), 0, 6);
-			if (level == 6) return new EarthTilePack.Window(level, 0, 0);
+			int level = math.clamp((int)math.floor(math.log2(math.max(1.0, altitude / (finestWidth * 0.5)))), 0, EarthTilePack.GlobalLevel);
+			if (level == EarthTilePack.GlobalLevel) return new EarthTilePack.Window(level, 0, 0);
 			double2 projected = Project(localPosition / distance) * EarthTilePack.Width(level);
 			return new EarthTilePack.Window(level, (int)math.floor(projected.x), (int)math.floor(projected.y));
 		}
@@ -214,7 +214,7 @@ namespace SpaceGraphicsToolkit
 			resolutions = new NativeArray<int>(snapshot.Resolutions, Allocator.Persistent);
 			samples = new NativeArray<ushort>(values, Allocator.Persistent);
 			int cursor = 0;
-			CurrentDetailLevel = 6;
+			CurrentDetailLevel = EarthTilePack.GlobalLevel;
 			foreach (var pair in snapshot.Tiles)
 			{
 				if (pair.Value == null) continue;
@@ -262,7 +262,7 @@ namespace SpaceGraphicsToolkit
 			nextPublication = 0.0;
 			LastError = null;
 			LastTileReads = 0;
-			CurrentDetailLevel = 6;
+			CurrentDetailLevel = EarthTilePack.GlobalLevel;
 		}
 
 		static void DestroyTexture(Texture2D texture)
@@ -298,14 +298,14 @@ namespace SpaceGraphicsToolkit
 				double height = 0.0;
 				// Foundation is global; finer variable-resolution local tiles are
 				// faded in by the same topology tests used for feature LOD.
-				for (int level = 6; level >= Finest; --level)
+				for (int level = EarthTilePack.GlobalLevel; level >= Finest; --level)
 				{
 					int tileResolution = Resolutions[level];
 					if (tileResolution == 0) continue;
 					int width = EarthTilePack.Width(level);
 					double2 cell = projected * width;
 					double fade;
-					if (level == 6)
+					if (level == EarthTilePack.GlobalLevel)
 					{
 						// The global level fades out over half a cell inside its north and south
 						// limits.
@@ -388,7 +388,7 @@ namespace SpaceGraphicsToolkit
 			public void Execute()
 			{
 				int level = Sampler.Finest;
-				while (level < 6 && Sampler.Resolutions[level] == 0) ++level;
+				while (level < EarthTilePack.GlobalLevel && Sampler.Resolutions[level] == 0) ++level;
 				double angleStep = (math.PI * 2.0) / (EarthTilePack.Width(level) * Sampler.Resolutions[level]);
 				for (int i = 0; i < Normals.Length; ++i)
 				{
