@@ -207,12 +207,12 @@ namespace SpaceGraphicsToolkit
 
 			snapshot.Albedo = null;
 			// Sizes one contiguous buffer. The offsets index into it.
-			int values = 0;
-			foreach (var tile in snapshot.Tiles.Values) if (tile != null) values += tile.Length;
+			int sampleCount = 0;
+			foreach (var tile in snapshot.Tiles.Values) if (tile != null) sampleCount += tile.Length;
 			ReleaseNativeData();
 			offsets = new NativeParallelHashMap<int, int>(snapshot.Tiles.Count, Allocator.Persistent);
 			resolutions = new NativeArray<int>(snapshot.Resolutions, Allocator.Persistent);
-			samples = new NativeArray<ushort>(values, Allocator.Persistent);
+			samples = new NativeArray<ushort>(sampleCount, Allocator.Persistent);
 			int cursor = 0;
 			CurrentDetailLevel = EarthTilePack.GlobalLevel;
 			foreach (var pair in snapshot.Tiles)
@@ -356,9 +356,9 @@ namespace SpaceGraphicsToolkit
 				int index = offset + localY * resolution + localX;
 				// Samples are biased unsigned values, so 32768 is 0 m. At level 3, a raw value of
 				// 33768 gives 1000 × 2 = 2000.
-				double metres = Samples[index] - 32768;
-				double depthScale = level == 0 ? 0.5 : level == 1 ? 1.0 : 2.0;
-				return metres * depthScale;
+				double steps = Samples[index] - 32768;
+				double metresPerStep = level == 0 ? 0.5 : level == 1 ? 1.0 : 2.0;
+				return steps * metresPerStep;
 			}
 		}
 
