@@ -193,17 +193,17 @@ namespace SpaceGraphicsToolkit.Cloud
 			var rainShare = 1.0f - snowShare;
 
 			// Without a matching layer, the midpoint between inner and outer radius is used.
-			var avgLayerRadius = 0.5f;
+			var layerMidpoint = 0.5f;
 
 			if (cachedCloud.CloudLayers != null && cloudLayerIndex >= 0 && cloudLayerIndex < cachedCloud.CloudLayers.Count)
 			{
 				var cloudLayer = cachedCloud.CloudLayers[cloudLayerIndex];
-				avgLayerRadius = (cloudLayer.Bottom + cloudLayer.Top) * 0.5f;
+				layerMidpoint = (cloudLayer.Bottom + cloudLayer.Top) * 0.5f;
 			}
 
 			// Bottom and Top act as fractions between InnerRadius and OuterRadius, and Mathf.Lerp
 			// clamps them to that span.
-			var layerRadius = Mathf.Lerp(cachedCloud.InnerRadius, cachedCloud.OuterRadius, avgLayerRadius);
+			var layerRadius = Mathf.Lerp(cachedCloud.InnerRadius, cachedCloud.OuterRadius, layerMidpoint);
 			var dist        = localPosition.magnitude;
 			// The fade width is 10% of the gap between ground and layer; for example, ground 100
 			// and layer 110 give 1. The floor keeps both smoothstep edges apart.

@@ -64,20 +64,20 @@ namespace SpaceGraphicsToolkit.Cloud
 		/// <summary>
 		/// Returns the radius of the selected layer's midpoint, or 0 without a parent cloud.
 		/// </summary>
-		private float GetCloudOuterRadius()
+		private float GetLayerRadius()
 		{
 			if (cachedCloud == null)
 				return 0.0f;
 
-			var avgLayerRadius = 0.5f;
+			var layerMidpoint = 0.5f;
 
 			if (cachedCloud.CloudLayers != null && cloudLayerIndex >= 0 && cloudLayerIndex < cachedCloud.CloudLayers.Count)
 			{
 				var cloudLayer = cachedCloud.CloudLayers[cloudLayerIndex];
-				avgLayerRadius = (cloudLayer.Bottom + cloudLayer.Top) * 0.5f;
+				layerMidpoint = (cloudLayer.Bottom + cloudLayer.Top) * 0.5f;
 			}
 
-			return Mathf.Lerp(cachedCloud.InnerRadius, cachedCloud.OuterRadius, avgLayerRadius);
+			return Mathf.Lerp(cachedCloud.InnerRadius, cachedCloud.OuterRadius, layerMidpoint);
 		}
 
 		protected virtual void OnEnable()
@@ -148,13 +148,13 @@ namespace SpaceGraphicsToolkit.Cloud
 				Vector3 worldCenter = transform.TransformPoint(gridLocalCenter);
 				Quaternion worldRot = transform.rotation * gridLocalRotation;
 				Vector3 cloudCenter = transform.position;
-				float cloudOuterRadius = GetCloudOuterRadius();
+				float layerRadius = GetLayerRadius();
 				// Uses the camera position from the last rebuild, so every pixel shares one ray
 				// length until the next rebase.
 				float camDist = Vector3.Distance(lastCameraPosition, cloudCenter);
 				// Reaches from the layer radius down to the camera depth plus Range. For example,
 				// layer 1000, camera 990 from the centre and Range 10 give 20.
-				float rayLength = cloudOuterRadius - camDist + range;
+				float rayLength = layerRadius - camDist + range;
 
 				for (int i = 0; i < raysToCast; i++)
 				{
@@ -182,10 +182,10 @@ namespace SpaceGraphicsToolkit.Cloud
 			Vector3 dir = (cloudPos - camPos).normalized;
 			if (dir == Vector3.zero) dir = Vector3.down;
 			
-			float cloudOuterRadius = GetCloudOuterRadius();
+			float layerRadius = GetLayerRadius();
 			// The grid centre sits on the layer radius straight above the camera and faces the
 			// cloud centre, so its rays point down.
-			Vector3 worldCenter = cloudPos - dir * cloudOuterRadius;
+			Vector3 worldCenter = cloudPos - dir * layerRadius;
 			
 			// Stored in local space so the grid follows the cloud when it moves or turns.
 			gridLocalCenter = transform.InverseTransformPoint(worldCenter);
@@ -198,7 +198,7 @@ namespace SpaceGraphicsToolkit.Cloud
 			Quaternion worldRot = transform.rotation * gridLocalRotation;
 			
 			float camDist = Vector3.Distance(camPos, cloudPos);
-			float rayLength = cloudOuterRadius - camDist + range;
+			float rayLength = layerRadius - camDist + range;
 
 			for (int y = 0; y < depthResolution; y += blockSize)
 			{
