@@ -252,7 +252,7 @@ namespace Zalritor.UI
                 : "";
             // Outside a room both the room and the map are advertised as empty.
             var mapName = NetworkSession.InRoom && NetworkSession.Room != null
-                ? ((Hashtable)NetworkSession.Room.CustomProperties)["levelName"] as string ?? ""
+                ? NetworkSession.Room.CustomProperties["levelName"] as string ?? ""
                 : "";
             // string.Equals treats null and "" as different. After a logout resets these to null,
             // the next check always advertises once, even outside a room.
@@ -461,23 +461,23 @@ namespace Zalritor.UI
                 totalPlayers += room.PlayerCount;
                 var wireId = RoomIdGenerator.ResolveJoinId(room);
                 if (wireId.Length == 0) continue;
-                var mapName = ((Hashtable)room.CustomProperties)["levelName"] as string ?? "";
+                var mapName = room.CustomProperties["levelName"] as string ?? "";
                 if (!GameData.s.hasMap(mapName)) continue;
-                if (((Hashtable)room.CustomProperties)["countdownToRace"] != null &&
-                    (int)(double)((Hashtable)room.CustomProperties)["countdownToRace"] < 11) continue;
+                if (room.CustomProperties["countdownToRace"] != null &&
+                    (int)(double)room.CustomProperties["countdownToRace"] < 11) continue;
 
-                int? displayId = RoomIdGenerator.CoerceDisplayId(((Hashtable)room.CustomProperties)["displayId"]);
+                int? displayId = RoomIdGenerator.CoerceDisplayId(room.CustomProperties["displayId"]);
                 string displayLabel = displayId.HasValue ? displayId.Value.ToString() : room.Name;
                 int minLevel = 0;
-                if (((Hashtable)room.CustomProperties)["minLevel"] != null)
-                    minLevel = (int)((Hashtable)room.CustomProperties)["minLevel"];
+                if (room.CustomProperties["minLevel"] != null)
+                    minLevel = (int)room.CustomProperties["minLevel"];
                 int maxLevel = -1;
-                if (((Hashtable)room.CustomProperties)["maxLevel"] != null)
-                    maxLevel = (int)((Hashtable)room.CustomProperties)["maxLevel"];
+                if (room.CustomProperties["maxLevel"] != null)
+                    maxLevel = (int)room.CustomProperties["maxLevel"];
 
                 int advNetVer = 0;
-                if (((Hashtable)room.CustomProperties)["netVersion"] != null)
-                    advNetVer = (int)((Hashtable)room.CustomProperties)["netVersion"];
+                if (room.CustomProperties["netVersion"] != null)
+                    advNetVer = (int)room.CustomProperties["netVersion"];
 
                 bool hasMinReq = minLevel > 0;
                 int actualNetVer = GameData.s.getMapInfo(mapName).GetNetVersion(hasMinReq);
@@ -490,7 +490,7 @@ namespace Zalritor.UI
                 // Fail-SAFE for missing-content rooms (no mapContentId / digest in CP) —
                 // hide so dead map deps are never shown as joinable.
                 if (!SceneRouter.IsRoomContentListable(
-                        ((Hashtable)room.CustomProperties)["mapContentId"], mapName)) continue;
+                        room.CustomProperties["mapContentId"], mapName)) continue;
 
                 int pc = room.PlayerCount;
                 // Shown capacity is two below the network room's MaxPlayers: MaxPlayers 10 shows 8
@@ -504,7 +504,7 @@ namespace Zalritor.UI
                 string playersJson = BuildPlayersJson(room, pc);
 
                 int mates = LobbyRoomMates.CountFromCsv(
-                    ((Hashtable)room.CustomProperties)["roomNicknames"] as string,
+                    room.CustomProperties["roomNicknames"] as string,
                     friendNicks);
 
                 string levelReq = FormatLevelReq(minLevel, maxLevel);
@@ -568,7 +568,7 @@ namespace Zalritor.UI
             if (NetworkSession.InRoom && NetworkSession.Players != null) {
                 string roomMap = NetworkSession.Room == null
                     ? ""
-                    : ((Hashtable)NetworkSession.Room.CustomProperties)["levelName"] as string ?? "";
+                    : NetworkSession.Room.CustomProperties["levelName"] as string ?? "";
                 bool onMap = GameData.s != null && GameData.s.hasMap(roomMap);
                 string location = onMap ? roomMap : "Lobby";
                 // Only join a room the player is actually SEATED in. WatchRoom() toggles
@@ -604,12 +604,12 @@ namespace Zalritor.UI
                 foreach (var room in rooms) {
                     if (room == null) continue;
                     string id = RoomIdGenerator.ResolveJoinId(room);
-                    string map = ((Hashtable)room.CustomProperties)["levelName"] as string ?? "";
+                    string map = room.CustomProperties["levelName"] as string ?? "";
                     int pc = room.PlayerCount;
                     int mpc = room.MaxPlayers - 2;
                     bool full = pc >= mpc;
                     // The room's own advertised roster; no player database needed.
-                    string[] names = (((Hashtable)room.CustomProperties)["roomNicknames"] as string ?? "")
+                    string[] names = (room.CustomProperties["roomNicknames"] as string ?? "")
                         .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     // Names beyond the player count are ignored and a negative count reads as
                     // zero; 5 names with PlayerCount 3 yields the first 3.
@@ -655,7 +655,7 @@ namespace Zalritor.UI
 
         private static string BuildPlayersJson(RoomInfo room, int playerCount) {
             if (playerCount <= 0) return "[]";
-            var csv = ((Hashtable)room.CustomProperties)["roomNicknames"] as string;
+            var csv = room.CustomProperties["roomNicknames"] as string;
             if (string.IsNullOrEmpty(csv)) return "[]";
             var names = new List<string>();
             foreach (var part in csv.Split(',')) {
@@ -1059,7 +1059,7 @@ namespace Zalritor.UI
             // The listed room's levelName is preferred over the payload map; usedAuthoritativeMap
             // is true when the payload map was set aside.
             var authoritativeMap = RoomIdGenerator.ResolveAuthoritativeMap(
-                ((Hashtable)foundRoom.CustomProperties)["levelName"] as string,
+                foundRoom.CustomProperties["levelName"] as string,
                 map,
                 out bool usedAuthoritativeMap);
             if (authoritativeMap.Length == 0) {
@@ -1069,8 +1069,8 @@ namespace Zalritor.UI
             if (usedAuthoritativeMap) {
                 Debug.LogWarning($"[LobbyUIBridge] join-room '{id}' ignored stale payload map '{map}' and selected authoritative map '{authoritativeMap}'.");
             }
-            if (((Hashtable)foundRoom.CustomProperties)["maxLevel"] != null)
-                maxLevel = (int)((Hashtable)foundRoom.CustomProperties)["maxLevel"];
+            if (foundRoom.CustomProperties["maxLevel"] != null)
+                maxLevel = (int)foundRoom.CustomProperties["maxLevel"];
             // Client-side level gate: backend filters rooms but we double-check.
             if (JoinGate.IsBlockedByLevel(phpLogin.curLevel, minLevel)) {
                 Debug.Log($"[LobbyUIBridge] join-room '{id}' BLOCKED by level gate (curLevel {phpLogin.curLevel} < minLevel {minLevel})");
@@ -1124,7 +1124,7 @@ namespace Zalritor.UI
             var candidates = new List<RoomListSelector.Candidate>(rooms.Length);
             foreach (var room in rooms) {
                 if (IsJoinableRoom(room, out _)) {
-                    var mapName = ((Hashtable)room.CustomProperties)["levelName"] as string ?? "";
+                    var mapName = room.CustomProperties["levelName"] as string ?? "";
                     candidates.Add(new RoomListSelector.Candidate {
                         roomId = RoomIdGenerator.ResolveJoinId(room),
                         mapName = mapName,
@@ -1171,7 +1171,7 @@ namespace Zalritor.UI
                 return;
             }
             string roomId = NetworkSession.Room.Name;
-            string mapName = ((Hashtable)NetworkSession.Room.CustomProperties)["levelName"] as string ?? "";
+            string mapName = NetworkSession.Room.CustomProperties["levelName"] as string ?? "";
             // With no team name, invites carry the display nickname.
             string senderTeam = string.IsNullOrEmpty(_teamName) ? ResolveDisplayNickname() : _teamName;
             SocialProvider.Current.InviteFriendToRoom(target, roomId, mapName, (result) => {
@@ -1403,24 +1403,24 @@ namespace Zalritor.UI
         /// </summary>
         private bool IsJoinableRoom(RoomInfo room, out int minLevel) {
             minLevel = 0;
-            var mapName = ((Hashtable)room.CustomProperties)["levelName"] as string ?? "";
+            var mapName = room.CustomProperties["levelName"] as string ?? "";
             if (!GameData.s.hasMap(mapName)) return false;
-            if (((Hashtable)room.CustomProperties)["countdownToRace"] != null &&
-                (int)(double)((Hashtable)room.CustomProperties)["countdownToRace"] < 11) return false;
+            if (room.CustomProperties["countdownToRace"] != null &&
+                (int)(double)room.CustomProperties["countdownToRace"] < 11) return false;
 
-            if (((Hashtable)room.CustomProperties)["minLevel"] != null)
-                minLevel = (int)((Hashtable)room.CustomProperties)["minLevel"];
-            if (((Hashtable)room.CustomProperties)["maxLevel"] != null)
-                _ = (int)((Hashtable)room.CustomProperties)["maxLevel"];
+            if (room.CustomProperties["minLevel"] != null)
+                minLevel = (int)room.CustomProperties["minLevel"];
+            if (room.CustomProperties["maxLevel"] != null)
+                _ = (int)room.CustomProperties["maxLevel"];
 
             int advNetVer = 0;
-            if (((Hashtable)room.CustomProperties)["netVersion"] != null)
-                advNetVer = (int)((Hashtable)room.CustomProperties)["netVersion"];
+            if (room.CustomProperties["netVersion"] != null)
+                advNetVer = (int)room.CustomProperties["netVersion"];
             bool hasMinReq = minLevel > 0;
             int actualNetVer = GameData.s.getMapInfo(mapName).GetNetVersion(hasMinReq);
             if (advNetVer != actualNetVer) return false;
             if (!SceneRouter.IsRoomContentListable(
-                    ((Hashtable)room.CustomProperties)["mapContentId"], mapName)) return false;
+                    room.CustomProperties["mapContentId"], mapName)) return false;
             int playerCount = room.PlayerCount;
             int maxPlayers = room.MaxPlayers - 2;
             bool full = playerCount >= maxPlayers;
@@ -2187,7 +2187,7 @@ namespace Zalritor.UI
                 yield return null;
             if (!NetworkSession.InRoom || NetworkSession.Room == null) yield break;
             string roomId = NetworkSession.Room.Name;
-            string mapName = ((Hashtable)NetworkSession.Room.CustomProperties)["levelName"] as string ?? "";
+            string mapName = NetworkSession.Room.CustomProperties["levelName"] as string ?? "";
             string senderTeam = string.IsNullOrEmpty(_teamName) ? ResolveDisplayNickname() : _teamName;
             // Iterates a copy, so slot changes made by callbacks during the loop cannot break the
             // enumeration.
