@@ -28,8 +28,8 @@ namespace Zalritor.UI
     {
         public static LobbyUIBridge s;
 
-        [Tooltip("MUST-NOT-LOSE gate: hide the legacy lobby canvas via CanvasGroup "
-               + "when the React overlay owns lobby chrome (Phase A default ON). "
+        [Tooltip("Hide the legacy lobby canvas via CanvasGroup "
+               + "when the React overlay owns lobby chrome (default ON). "
                + "No-ops in the Editor when UWB is disabled (UWB_DESKTOP_UI_DISABLE=1) "
                + "so Game View is not a black screen. Emergency rollback: set env "
                + "LOBBY_LEGACY_CANVAS=1 or uncheck this field. Never SetActive(false) — "
@@ -96,7 +96,7 @@ namespace Zalritor.UI
             UiSlugPaths.Resolve(GameData.s != null && GameData.s.settings != null
                 ? GameData.s.settings.uiSlug : "tank-off").SessionId;
 
-        /// <summary>Number of rooms currently visible in the last publish (for TC1 logging).</summary>
+        /// <summary>Number of rooms currently visible in the last publish.</summary>
         public int LastRoomCount { get; private set; }
 
         protected override void Awake() {
@@ -373,11 +373,11 @@ namespace Zalritor.UI
             Stage("player.rank", phpLogin.curRank.ToString());
             Stage("player.rankTitle", EscapeJson(PlayerRankTitles.ForLevel(level)));
             Stage("player.flag", EscapeJson(PlayerPrefs.GetString("CountryCode", "")));
-            // Staging contract: the client build id so tester screenshots are triageable.
+            // The client build id so tester screenshots are triageable.
             Stage("player.versionLabel", EscapeJson(Game.displayVersion ?? ""));
             // Whether the profile menu may offer a Quit row on this platform.
             Stage("platform.canQuit", CanQuitCurrentPlatform ? "true" : "false");
-            // Staging contract: connectionMs in the evidence envelope. Reads the net
+            // connectionMs in the evidence envelope. Reads the net
             // stack's own RTT measurement — no extra request.
             Stage("lobby.connectionMs", NetworkSession.GetPing().ToString());
             // Lifetime combat stats read from the profile row.
@@ -394,7 +394,7 @@ namespace Zalritor.UI
             // With no phpLogin instance the mode reads as "login".
             string mode = phpLogin.s != null ? phpLogin.s.guiMode : PhaseLogin;
             Stage("auth.guiMode", EscapeJson(mode));
-            // Redundant alias read by the lobby-scene-green gate (issue #8): guiMode is
+            // Redundant alias read by the lobby-scene-green gate: guiMode is
             // only ever dispatched on CHANGE, so a guest that lands directly in the lobby
             // never gets an auth.* frame at all and the gate false-fails.
             Stage("auth.mode", EscapeJson(mode));
@@ -419,13 +419,13 @@ namespace Zalritor.UI
             string crazyUser = crazyReady ? CrazyIdentityForLogin.Username : "";
             bool crazyHasToken = crazyReady && CrazyIdentityForLogin.HasToken;
             Stage("auth.crazy", CrazyAuthOverlayState.BuildAuthCrazyJson(crazyReady, crazyUser, crazyHasToken));
-            // #8: canonical CrazyGames AUTH_BANNER slot — lobby only (never in-race).
+            // Canonical CrazyGames AUTH_BANNER slot — lobby only (never in-race).
             string phase = phpLogin.logged ? PhaseLobby : PhaseLogin;
             bool inLobby = Game.s != null && Game.s.isInLobby;
             bool bannerSlot = crazy && CrazyAuthOverlayState.ShouldEnableBannerSlot(phase, inLobby);
             Stage("ads.bannerSlot", bannerSlot ? "{\"enabled\":true}" : "{\"enabled\":false}");
             Stage("ads.bannerSlot.enabled", bannerSlot ? "true" : "false");
-            // Staging contract: CrazyGames SDK state, observable without game state.
+            // CrazyGames SDK state, observable without game state.
             Stage("chrome.crazyGames", crazy ? "{\"enabled\":true}" : "{\"enabled\":false}");
             Stage("chrome.crazyGames.enabled", crazy ? "true" : "false");
             // Off the portal, OAuth is offered and exactly one of the login and new-account forms
@@ -572,7 +572,7 @@ namespace Zalritor.UI
                 bool onMap = GameData.s != null && GameData.s.hasMap(roomMap);
                 string location = onMap ? roomMap : "Lobby";
                 // Only join a room the player is actually SEATED in. WatchRoom() toggles
-                // inRoom before any seat exists; sending that is the FC-001 2002 JOIN_FAILED.
+                // inRoom before any seat exists; sending that is the 2002 JOIN_FAILED.
                 string roomId = onMap && NetworkSession.Room != null
                     ? RoomIdGenerator.ResolveJoinId(NetworkSession.Room)
                     : "";
@@ -702,7 +702,7 @@ namespace Zalritor.UI
         private void StageChat() {
             var scn = SuperChat.s;
             var chatRows = new List<string>();
-            // #2 Portal-mode: chat renderer suppressed at the data source.
+            // Portal mode: chat renderer suppressed at the data source.
             if (!PortalPolicy.ChatDisabled && scn != null && scn.msgBtns != null)
             {
                 foreach (MsgBtn btn in scn.msgBtns) {
@@ -751,7 +751,7 @@ namespace Zalritor.UI
             Stage("lobby.onlineCount", leaderRows.Count.ToString());
             Stage("lobby.isMod", scn != null && scn.isMod ? "true" : "false");
             Stage("lobby.chatBanned", phpLogin.chatBanned ? "true" : "false");
-            // #2 Portal-mode: chat hidden — tell React so it does not render the
+            // Portal mode: chat hidden — tell React so it does not render the
             // chat card even if it otherwise would.
             Stage("lobby.chatDisabled", PortalPolicy.ChatDisabled ? "true" : "false");
             Stage("lobby.threadView", EscapeJson(_chatThreads.View));
@@ -2027,7 +2027,7 @@ namespace Zalritor.UI
         }
 
         private void OnSendChatMessage(SimpleJson payload) {
-            // #2 Portal-mode: chat must stay silent — refuse even if a stale
+            // Portal mode: chat must stay silent — refuse even if a stale
             // DOM harness somehow fires a command.
             if (PortalPolicy.ChatDisabled) return;
             string text = payload?.GetString("text") ?? "";
