@@ -70,21 +70,20 @@ namespace Zalritor.UI
 
             var chosenNum = Game.chosenCarNum - 1; // the page's 0-based index of the game's 1-based car number
             var bucks = phpLogin.curMotorBucks;
-            // This local `s` shadows the static bridge field and holds the game settings. It is
-            // null when GameData is absent.
-            var s = GameData.s != null ? GameData.s.settings : null;
-            var carCount = s != null && s.carPrefabs != null ? s.carPrefabs.Length : 0;
+            // The game settings are null when GameData is absent.
+            var settings = GameData.s != null ? GameData.s.settings : null;
+            var carCount = settings != null && settings.carPrefabs != null ? settings.carPrefabs.Length : 0;
             // The maximum upgrade level defaults to 5 when no settings are loaded.
-            var maxUp = s != null ? s.maxUpgradeLevelPerStat : 5;
+            var maxUp = settings != null ? settings.maxUpgradeLevelPerStat : 5;
 
             Stage("garage.selectedTank", chosenNum.ToString());
             Stage("garage.credits", bucks.ToString());
             const bool classicBot = false;
             var rows = QA.GarageTankRows.Build(
                 carCount,
-                s != null ? s.reqLevelCars : null,
-                s != null ? s.reqRankCars : null,
-                s != null ? s.demoUnlockVehicleLevelLimit : 0,
+                settings != null ? settings.reqLevelCars : null,
+                settings != null ? settings.reqRankCars : null,
+                settings != null ? settings.demoUnlockVehicleLevelLimit : 0,
                 Game.curRank,
                 Game.curPlayerLevel,
                 Game.login,
@@ -164,16 +163,16 @@ namespace Zalritor.UI
 
                 var cmd = p.GetString("command") ?? p.GetString("action");
                 // The payload may be null. Each handler checks for that before reading fields.
-                var p2  = p.GetObject("payload");
+                var payload = p.GetObject("payload");
 
                 switch (cmd)
                 {
                     case "select-tank":
-                        OnSelectTank(p2);
+                        OnSelectTank(payload);
                         break;
 
                     case "garage-nav":
-                        OnGarageNav(p2);
+                        OnGarageNav(payload);
                         break;
 
                     case "garage-go":
@@ -181,11 +180,11 @@ namespace Zalritor.UI
                         break;
 
                     case "buy-upgrade":
-                        OnBuyUpgrade(p2);
+                        OnBuyUpgrade(payload);
                         break;
 
                     case "sell-upgrade":
-                        OnSellUpgrade(p2);
+                        OnSellUpgrade(payload);
                         break;
 
                     default:
