@@ -700,12 +700,12 @@ namespace Zalritor.UI
         }
 
         private void StageChat() {
-            var scn = SuperChat.s;
+            var chat = SuperChat.s;
             var chatRows = new List<string>();
             // Portal mode: chat renderer suppressed at the data source.
-            if (!PortalPolicy.ChatDisabled && scn != null && scn.msgBtns != null)
+            if (!PortalPolicy.ChatDisabled && chat != null && chat.msgBtns != null)
             {
-                foreach (MsgBtn btn in scn.msgBtns) {
+                foreach (MsgBtn btn in chat.msgBtns) {
                     if (btn == null) continue;
                     // Rows from blocked logins are dropped. A row without a login can't be blocked
                     // and is never "mine".
@@ -739,17 +739,17 @@ namespace Zalritor.UI
             }
             Stage("lobby.chat", "[" + string.Join(",", chatRows) + "]");
 
-            var leaderRows = new List<string>();
-            if (scn != null && scn.lobbyNicknames != null) {
-                foreach (var nick in scn.lobbyNicknames) {
+            var onlineRows = new List<string>();
+            if (chat != null && chat.lobbyNicknames != null) {
+                foreach (var nick in chat.lobbyNicknames) {
                     if (string.IsNullOrEmpty(nick)) continue;
                     string display = GuestNickname.IsUnassigned(nick) ? "Player" : nick;
-                    leaderRows.Add("{\"nickname\":" + EscapeJson(display) + "}");
+                    onlineRows.Add("{\"nickname\":" + EscapeJson(display) + "}");
                 }
             }
-            Stage("lobby.online", "[" + string.Join(",", leaderRows) + "]");
-            Stage("lobby.onlineCount", leaderRows.Count.ToString());
-            Stage("lobby.isMod", scn != null && scn.isMod ? "true" : "false");
+            Stage("lobby.online", "[" + string.Join(",", onlineRows) + "]");
+            Stage("lobby.onlineCount", onlineRows.Count.ToString());
+            Stage("lobby.isMod", chat != null && chat.isMod ? "true" : "false");
             Stage("lobby.chatBanned", phpLogin.chatBanned ? "true" : "false");
             // Portal mode: chat hidden — tell React so it does not render the
             // chat card even if it otherwise would.
@@ -1581,9 +1581,9 @@ namespace Zalritor.UI
         /// persistent inbox entry they can read, not only a toast.
         /// </summary>
         private void MergeLobbyMailIntoDirectMessages() {
-            var scn = SuperChat.s;
-            if (scn == null || scn.lobbyMail == null) return;
-            foreach (LobbyMailRow mail in scn.lobbyMail) {
+            var chat = SuperChat.s;
+            if (chat == null || chat.lobbyMail == null) return;
+            foreach (LobbyMailRow mail in chat.lobbyMail) {
                 if (mail == null || string.IsNullOrEmpty(mail.Id)) continue;
                 // The prefix gives each staff sender's mail its own thread id, separate from
                 // social user ids.
@@ -1808,14 +1808,14 @@ namespace Zalritor.UI
 
         private void OnLogin(SimpleJson payload) {
             if (phpLogin.s == null || payload == null) return;
-            string u = payload.GetString("username") ?? "";
-            string p = payload.GetString("password") ?? "";
-            string n = payload.GetString("nickname") ?? "";
+            string username = payload.GetString("username") ?? "";
+            string password = payload.GetString("password") ?? "";
+            string nickname = payload.GetString("nickname") ?? "";
             // Empty fields keep the previous form values, so a payload with only a password reuses
             // the stored login.
-            if (u.Length > 0) phpLogin.formLogin = u;
-            if (p.Length > 0) phpLogin.formPassword = p;
-            if (n.Length > 0) phpLogin.formNickname = n;
+            if (username.Length > 0) phpLogin.formLogin = username;
+            if (password.Length > 0) phpLogin.formPassword = password;
+            if (nickname.Length > 0) phpLogin.formNickname = nickname;
             UiSfxDirector.s?.OnLogin();
             phpLogin.s.startLogin();
         }
@@ -1879,13 +1879,13 @@ namespace Zalritor.UI
 
         private void OnRegister(SimpleJson payload) {
             if (phpLogin.s == null || payload == null) return;
-            string u = payload.GetString("username") ?? "";
-            string p = payload.GetString("password") ?? "";
-            string n = payload.GetString("nickname") ?? "";
+            string username = payload.GetString("username") ?? "";
+            string password = payload.GetString("password") ?? "";
+            string nickname = payload.GetString("nickname") ?? "";
             // Same rule as login: empty fields keep the stored values.
-            if (u.Length > 0) phpLogin.formLogin = u;
-            if (p.Length > 0) phpLogin.formPassword = p;
-            if (n.Length > 0) phpLogin.formNickname = n;
+            if (username.Length > 0) phpLogin.formLogin = username;
+            if (password.Length > 0) phpLogin.formPassword = password;
+            if (nickname.Length > 0) phpLogin.formNickname = nickname;
             // startLogin runs with guiMode already set to newAccount.
             OnSetLoginMode("newAccount");
             UiSfxDirector.s?.OnLogin();
@@ -2031,10 +2031,10 @@ namespace Zalritor.UI
             // DOM harness somehow fires a command.
             if (PortalPolicy.ChatDisabled) return;
             string text = payload?.GetString("text") ?? "";
-            var scn = SuperChat.s;
-            if (scn == null || text.Length == 0) return;
+            var chat = SuperChat.s;
+            if (chat == null || text.Length == 0) return;
             UiSfxDirector.s?.OnChatSend();
-            scn.SendChatText(text);
+            chat.SendChatText(text);
         }
 
         private void OnOpenChatThread(SimpleJson payload) {
@@ -2045,9 +2045,9 @@ namespace Zalritor.UI
             // Stays "null" when the root message isn't in the loaded chat list; the thread still
             // opens.
             string rootJson = "null";
-            var scn = SuperChat.s;
-            if (scn != null && scn.msgBtns != null) {
-                foreach (var btn in scn.msgBtns) {
+            var chat = SuperChat.s;
+            if (chat != null && chat.msgBtns != null) {
+                foreach (var btn in chat.msgBtns) {
                     if (btn == null || btn.id != rootId) continue;
                     string msg = ChatCore.ResolveDisplayMessage(
                         btn.msgText ?? "",
@@ -2100,18 +2100,18 @@ namespace Zalritor.UI
         }
 
         private void OnModAction(SimpleJson payload, string command) {
-            var scn = SuperChat.s;
-            if (scn == null) return;
+            var chat = SuperChat.s;
+            if (chat == null) return;
             string id = payload?.GetString("id") ?? "";
             string login = payload?.GetString("login") ?? "";
             // Delete targets the message id first. Kick and ban target the login, falling back to
             // the id only when no login is given.
             if (command == "delete" && id.Length > 0) {
-                scn.ModActionById(id, command);
+                chat.ModActionById(id, command);
             } else if (login.Length > 0) {
-                scn.ModActionByLogin(login, command);
+                chat.ModActionByLogin(login, command);
             } else if (id.Length > 0) {
-                scn.ModActionById(id, command);
+                chat.ModActionById(id, command);
             }
         }
 
@@ -2252,13 +2252,13 @@ namespace Zalritor.UI
                 if (slot == null || string.IsNullOrEmpty(slot.UserId)) continue;
                 string presence = "offline";
                 string nickname = slot.Nickname;
-                bool onlineFriend = false;
-                LobbyFriendRows.Row fr = default(LobbyFriendRows.Row);
+                bool isFriend = false;
+                LobbyFriendRows.Row friendRow = default(LobbyFriendRows.Row);
                 if (friends != null) {
                     foreach (var f in friends) {
                         if (f.UserId != slot.UserId) continue;
-                        fr = f;
-                        onlineFriend = true;
+                        friendRow = f;
+                        isFriend = true;
                         break;
                     }
                 }
@@ -2267,16 +2267,16 @@ namespace Zalritor.UI
                 // friend marked offline. "lobby" needs a matching friend row that is online;
                 // anything else is "offline".
                 if (SocialProvider.Current.TryGetFriendRoom(slot.UserId, out roomPresence)
-                    || (onlineFriend && (fr.Status == "in-game" || fr.Status == "live"))) {
+                    || (isFriend && (friendRow.Status == "in-game" || friendRow.Status == "live"))) {
                     presence = "room";
-                } else if (onlineFriend && !fr.Offline) {
+                } else if (isFriend && !friendRow.Offline) {
                     presence = "lobby";
                 }
                 // A real nickname from the friend row replaces an unassigned slot nickname; if
                 // both are unassigned, the row shows "Friend".
-                if (GuestNickname.IsUnassigned(nickname) && onlineFriend
-                    && !GuestNickname.IsUnassigned(fr.Nickname)) {
-                    nickname = fr.Nickname;
+                if (GuestNickname.IsUnassigned(nickname) && isFriend
+                    && !GuestNickname.IsUnassigned(friendRow.Nickname)) {
+                    nickname = friendRow.Nickname;
                 }
                 if (GuestNickname.IsUnassigned(nickname)) nickname = "Friend";
                 rows.Add(
