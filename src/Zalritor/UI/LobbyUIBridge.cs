@@ -362,8 +362,8 @@ namespace Zalritor.UI
                 phpLogin.s != null ? (phpLogin.s.AssignedNickname ?? "") : ""));
             Stage("player.level", level.ToString());
             Stage("player.motorBucks", phpLogin.curMotorBucks.ToString());
-            Stage("player.xp", Mathf.FloorToInt((float)phpLogin.xp).ToString());
-            Stage("player.xpNeeded", Mathf.FloorToInt((float)phpLogin.xpNeeded).ToString());
+            Stage("player.xp", Mathf.FloorToInt(phpLogin.xp).ToString());
+            Stage("player.xpNeeded", Mathf.FloorToInt(phpLogin.xpNeeded).ToString());
             Stage("player.logged", phpLogin.logged ? "true" : "false");
             string avatarUrl = string.IsNullOrEmpty(_avatarUrl)
                 ? CrazyIdentityForLogin.ProfilePictureUrl : _avatarUrl;
