@@ -326,10 +326,10 @@ namespace Zalritor.UI
                 var tcp = ScriptableObject.CreateInstance<TCPCommunicationLayer>();
                 // On failure the ports are left unassigned, so the TCP layer keeps its own default
                 // pair.
-                if (TryFindFreeLoopbackPortPair(TcpPreferredInPort, TcpPortPairRange, out var in_port, out var out_port))
+                if (TryFindFreeLoopbackPortPair(TcpPreferredInPort, TcpPortPairRange, out var inPort, out var outPort))
                 {
-                    tcp.inPort = in_port;
-                    tcp.outPort = out_port;
+                    tcp.inPort = inPort;
+                    tcp.outPort = outPort;
                 }
                 else
                 {
