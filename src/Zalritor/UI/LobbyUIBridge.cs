@@ -1097,7 +1097,7 @@ namespace Zalritor.UI
                 }
                 if (payload.GetFloat("minLevel") is float minL) MainMenu.s.SetRoomMinLevel((int)minL);
                 if (payload.GetFloat("maxLevel") is float maxL) MainMenu.s.SetRoomMaxLevel((int)maxL);
-                if (payload.GetString("roomName") is string n) MainMenu.s.SetCreateRoomName(n);
+                if (payload.GetString("roomName") is string roomName) MainMenu.s.SetCreateRoomName(roomName);
             }
             if (GameData.s != null) {
                 // An absent "private" means false. Every create without it, including the
