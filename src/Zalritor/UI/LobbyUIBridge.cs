@@ -492,16 +492,16 @@ namespace Zalritor.UI
                 if (!SceneRouter.IsRoomContentListable(
                         room.CustomProperties["mapContentId"], mapName)) continue;
 
-                int pc = room.PlayerCount;
+                int playerCount = room.PlayerCount;
                 // Shown capacity is two below the network room's MaxPlayers: MaxPlayers 10 shows 8
                 // seats and is full at 8 players. IsJoinableRoom and StageOccupants use the same
                 // offset.
-                int mp = room.MaxPlayers - 2;
-                bool full = pc >= mp;
+                int maxPlayers = room.MaxPlayers - 2;
+                bool full = playerCount >= maxPlayers;
                 // A locked room is still listed; the join path is what refuses it. maxLevel plays
                 // no part in this flag.
                 bool locked = phpLogin.curLevel < minLevel;
-                string playersJson = BuildPlayersJson(room, pc);
+                string playersJson = BuildPlayersJson(room, playerCount);
 
                 int mates = LobbyRoomMates.CountFromCsv(
                     room.CustomProperties["roomNicknames"] as string,
@@ -512,7 +512,7 @@ namespace Zalritor.UI
                 // String fields go through EscapeJson; the numbers are inserted raw, which stays
                 // valid JSON because they are ints.
                 rows.Add("{\"id\":" + EscapeJson(wireId) + ",\"label\":" + EscapeJson(displayLabel) + ",\"map\":" + EscapeJson(mapName) + "," +
-                         "\"players\":" + pc + ",\"maxPlayers\":" + mp + ",\"full\":" + (full ? "true" : "false") + "," +
+                         "\"players\":" + playerCount + ",\"maxPlayers\":" + maxPlayers + ",\"full\":" + (full ? "true" : "false") + "," +
                          "\"locked\":" + (locked ? "true" : "false") + "," +
                          "\"minLevel\":" + minLevel + ",\"maxLevel\":" + maxLevel + "," +
                          "\"levelReq\":" + EscapeJson(levelReq) + "," +
@@ -605,15 +605,15 @@ namespace Zalritor.UI
                     if (room == null) continue;
                     string id = RoomIdGenerator.ResolveJoinId(room);
                     string map = room.CustomProperties["levelName"] as string ?? "";
-                    int pc = room.PlayerCount;
-                    int mpc = room.MaxPlayers - 2;
-                    bool full = pc >= mpc;
+                    int playerCount = room.PlayerCount;
+                    int maxPlayers = room.MaxPlayers - 2;
+                    bool full = playerCount >= maxPlayers;
                     // The room's own advertised roster; no player database needed.
                     string[] names = (room.CustomProperties["roomNicknames"] as string ?? "")
                         .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     // Names beyond the player count are ignored and a negative count reads as
                     // zero; 5 names with PlayerCount 3 yields the first 3.
-                    int take = names.Length == 0 ? 0 : Math.Min(names.Length, Math.Max(pc, 0));
+                    int take = names.Length == 0 ? 0 : Math.Min(names.Length, Math.Max(playerCount, 0));
                     for (int i = 0; i < take; i++) {
                         string nick = names[i].Trim();
                         AddRow(new LobbyOccupantRows.Row {
@@ -762,11 +762,11 @@ namespace Zalritor.UI
 
         private void StageLeaders() {
             var menu = MainMenu.s;
-            float mul = Game.xpCoef;
+            float xpCoef = Game.xpCoef;
             float calcDivider = GameData.s != null && GameData.s.settings != null
                 ? GameData.s.settings.calcLevelDivider : 50f;
             var rows = LobbyLeaderRows.Parse(
-                menu != null ? menu.Leaders : null, mul, calcDivider);
+                menu != null ? menu.Leaders : null, xpCoef, calcDivider);
             for (int li = 0; li < rows.Count; li++) {
                 var row = rows[li];
                 if (GuestNickname.IsUnassigned(row.Nickname)) {
