@@ -28,8 +28,8 @@ namespace Zalritor.UI
     {
         public static LobbyUIBridge s;
 
-        [Tooltip("MUST-NOT-LOSE gate: hide the legacy lobby canvas via CanvasGroup "
-               + "when the React overlay owns lobby chrome (Phase A default ON). "
+        [Tooltip("Hide the legacy lobby canvas via CanvasGroup "
+               + "when the React overlay owns lobby chrome (default ON). "
                + "No-ops in the Editor when UWB is disabled (UWB_DESKTOP_UI_DISABLE=1) "
                + "so Game View is not a black screen. Emergency rollback: set env "
                + "LOBBY_LEGACY_CANVAS=1 or uncheck this field. Never SetActive(false) — "
@@ -96,7 +96,7 @@ namespace Zalritor.UI
             UiSlugPaths.Resolve(GameData.s != null && GameData.s.settings != null
                 ? GameData.s.settings.uiSlug : "tank-off").SessionId;
 
-        /// <summary>Number of rooms currently visible in the last publish (for TC1 logging).</summary>
+        /// <summary>Number of rooms currently visible in the last publish.</summary>
         public int LastRoomCount { get; private set; }
 
         protected override void Awake() {
@@ -252,7 +252,7 @@ namespace Zalritor.UI
                 : "";
             // Outside a room both the room and the map are advertised as empty.
             var mapName = NetworkSession.InRoom && NetworkSession.Room != null
-                ? ((Hashtable)NetworkSession.Room.CustomProperties)["levelName"] as string ?? ""
+                ? NetworkSession.Room.CustomProperties["levelName"] as string ?? ""
                 : "";
             // string.Equals treats null and "" as different. After a logout resets these to null,
             // the next check always advertises once, even outside a room.
@@ -362,8 +362,8 @@ namespace Zalritor.UI
                 phpLogin.s != null ? (phpLogin.s.AssignedNickname ?? "") : ""));
             Stage("player.level", level.ToString());
             Stage("player.motorBucks", phpLogin.curMotorBucks.ToString());
-            Stage("player.xp", Mathf.FloorToInt((float)phpLogin.xp).ToString());
-            Stage("player.xpNeeded", Mathf.FloorToInt((float)phpLogin.xpNeeded).ToString());
+            Stage("player.xp", Mathf.FloorToInt(phpLogin.xp).ToString());
+            Stage("player.xpNeeded", Mathf.FloorToInt(phpLogin.xpNeeded).ToString());
             Stage("player.logged", phpLogin.logged ? "true" : "false");
             string avatarUrl = string.IsNullOrEmpty(_avatarUrl)
                 ? CrazyIdentityForLogin.ProfilePictureUrl : _avatarUrl;
@@ -373,11 +373,11 @@ namespace Zalritor.UI
             Stage("player.rank", phpLogin.curRank.ToString());
             Stage("player.rankTitle", EscapeJson(PlayerRankTitles.ForLevel(level)));
             Stage("player.flag", EscapeJson(PlayerPrefs.GetString("CountryCode", "")));
-            // Staging contract: the client build id so tester screenshots are triageable.
+            // The client build id so tester screenshots are triageable.
             Stage("player.versionLabel", EscapeJson(Game.displayVersion ?? ""));
             // Whether the profile menu may offer a Quit row on this platform.
             Stage("platform.canQuit", CanQuitCurrentPlatform ? "true" : "false");
-            // Staging contract: connectionMs in the evidence envelope. Reads the net
+            // connectionMs in the evidence envelope. Reads the net
             // stack's own RTT measurement — no extra request.
             Stage("lobby.connectionMs", NetworkSession.GetPing().ToString());
             // Lifetime combat stats read from the profile row.
@@ -394,7 +394,7 @@ namespace Zalritor.UI
             // With no phpLogin instance the mode reads as "login".
             string mode = phpLogin.s != null ? phpLogin.s.guiMode : PhaseLogin;
             Stage("auth.guiMode", EscapeJson(mode));
-            // Redundant alias read by the lobby-scene-green gate (issue #8): guiMode is
+            // Redundant alias read by the lobby-scene-green gate: guiMode is
             // only ever dispatched on CHANGE, so a guest that lands directly in the lobby
             // never gets an auth.* frame at all and the gate false-fails.
             Stage("auth.mode", EscapeJson(mode));
@@ -419,13 +419,13 @@ namespace Zalritor.UI
             string crazyUser = crazyReady ? CrazyIdentityForLogin.Username : "";
             bool crazyHasToken = crazyReady && CrazyIdentityForLogin.HasToken;
             Stage("auth.crazy", CrazyAuthOverlayState.BuildAuthCrazyJson(crazyReady, crazyUser, crazyHasToken));
-            // #8: canonical CrazyGames AUTH_BANNER slot — lobby only (never in-race).
+            // Canonical CrazyGames AUTH_BANNER slot — lobby only (never in-race).
             string phase = phpLogin.logged ? PhaseLobby : PhaseLogin;
             bool inLobby = Game.s != null && Game.s.isInLobby;
             bool bannerSlot = crazy && CrazyAuthOverlayState.ShouldEnableBannerSlot(phase, inLobby);
             Stage("ads.bannerSlot", bannerSlot ? "{\"enabled\":true}" : "{\"enabled\":false}");
             Stage("ads.bannerSlot.enabled", bannerSlot ? "true" : "false");
-            // Staging contract: CrazyGames SDK state, observable without game state.
+            // CrazyGames SDK state, observable without game state.
             Stage("chrome.crazyGames", crazy ? "{\"enabled\":true}" : "{\"enabled\":false}");
             Stage("chrome.crazyGames.enabled", crazy ? "true" : "false");
             // Off the portal, OAuth is offered and exactly one of the login and new-account forms
@@ -461,23 +461,23 @@ namespace Zalritor.UI
                 totalPlayers += room.PlayerCount;
                 var wireId = RoomIdGenerator.ResolveJoinId(room);
                 if (wireId.Length == 0) continue;
-                var mapName = ((Hashtable)room.CustomProperties)["levelName"] as string ?? "";
+                var mapName = room.CustomProperties["levelName"] as string ?? "";
                 if (!GameData.s.hasMap(mapName)) continue;
-                if (((Hashtable)room.CustomProperties)["countdownToRace"] != null &&
-                    (int)(double)((Hashtable)room.CustomProperties)["countdownToRace"] < 11) continue;
+                if (room.CustomProperties["countdownToRace"] != null &&
+                    (int)(double)room.CustomProperties["countdownToRace"] < 11) continue;
 
-                int? displayId = RoomIdGenerator.CoerceDisplayId(((Hashtable)room.CustomProperties)["displayId"]);
+                int? displayId = RoomIdGenerator.CoerceDisplayId(room.CustomProperties["displayId"]);
                 string displayLabel = displayId.HasValue ? displayId.Value.ToString() : room.Name;
                 int minLevel = 0;
-                if (((Hashtable)room.CustomProperties)["minLevel"] != null)
-                    minLevel = (int)((Hashtable)room.CustomProperties)["minLevel"];
+                if (room.CustomProperties["minLevel"] != null)
+                    minLevel = (int)room.CustomProperties["minLevel"];
                 int maxLevel = -1;
-                if (((Hashtable)room.CustomProperties)["maxLevel"] != null)
-                    maxLevel = (int)((Hashtable)room.CustomProperties)["maxLevel"];
+                if (room.CustomProperties["maxLevel"] != null)
+                    maxLevel = (int)room.CustomProperties["maxLevel"];
 
                 int advNetVer = 0;
-                if (((Hashtable)room.CustomProperties)["netVersion"] != null)
-                    advNetVer = (int)((Hashtable)room.CustomProperties)["netVersion"];
+                if (room.CustomProperties["netVersion"] != null)
+                    advNetVer = (int)room.CustomProperties["netVersion"];
 
                 bool hasMinReq = minLevel > 0;
                 int actualNetVer = GameData.s.getMapInfo(mapName).GetNetVersion(hasMinReq);
@@ -490,21 +490,21 @@ namespace Zalritor.UI
                 // Fail-SAFE for missing-content rooms (no mapContentId / digest in CP) —
                 // hide so dead map deps are never shown as joinable.
                 if (!SceneRouter.IsRoomContentListable(
-                        ((Hashtable)room.CustomProperties)["mapContentId"], mapName)) continue;
+                        room.CustomProperties["mapContentId"], mapName)) continue;
 
-                int pc = room.PlayerCount;
+                int playerCount = room.PlayerCount;
                 // Shown capacity is two below the network room's MaxPlayers: MaxPlayers 10 shows 8
                 // seats and is full at 8 players. IsJoinableRoom and StageOccupants use the same
                 // offset.
-                int mp = room.MaxPlayers - 2;
-                bool full = pc >= mp;
+                int maxPlayers = room.MaxPlayers - 2;
+                bool full = playerCount >= maxPlayers;
                 // A locked room is still listed; the join path is what refuses it. maxLevel plays
                 // no part in this flag.
                 bool locked = phpLogin.curLevel < minLevel;
-                string playersJson = BuildPlayersJson(room, pc);
+                string playersJson = BuildPlayersJson(room, playerCount);
 
                 int mates = LobbyRoomMates.CountFromCsv(
-                    ((Hashtable)room.CustomProperties)["roomNicknames"] as string,
+                    room.CustomProperties["roomNicknames"] as string,
                     friendNicks);
 
                 string levelReq = FormatLevelReq(minLevel, maxLevel);
@@ -512,7 +512,7 @@ namespace Zalritor.UI
                 // String fields go through EscapeJson; the numbers are inserted raw, which stays
                 // valid JSON because they are ints.
                 rows.Add("{\"id\":" + EscapeJson(wireId) + ",\"label\":" + EscapeJson(displayLabel) + ",\"map\":" + EscapeJson(mapName) + "," +
-                         "\"players\":" + pc + ",\"maxPlayers\":" + mp + ",\"full\":" + (full ? "true" : "false") + "," +
+                         "\"players\":" + playerCount + ",\"maxPlayers\":" + maxPlayers + ",\"full\":" + (full ? "true" : "false") + "," +
                          "\"locked\":" + (locked ? "true" : "false") + "," +
                          "\"minLevel\":" + minLevel + ",\"maxLevel\":" + maxLevel + "," +
                          "\"levelReq\":" + EscapeJson(levelReq) + "," +
@@ -568,11 +568,11 @@ namespace Zalritor.UI
             if (NetworkSession.InRoom && NetworkSession.Players != null) {
                 string roomMap = NetworkSession.Room == null
                     ? ""
-                    : ((Hashtable)NetworkSession.Room.CustomProperties)["levelName"] as string ?? "";
+                    : NetworkSession.Room.CustomProperties["levelName"] as string ?? "";
                 bool onMap = GameData.s != null && GameData.s.hasMap(roomMap);
                 string location = onMap ? roomMap : "Lobby";
                 // Only join a room the player is actually SEATED in. WatchRoom() toggles
-                // inRoom before any seat exists; sending that is the FC-001 2002 JOIN_FAILED.
+                // inRoom before any seat exists; sending that is the 2002 JOIN_FAILED.
                 string roomId = onMap && NetworkSession.Room != null
                     ? RoomIdGenerator.ResolveJoinId(NetworkSession.Room)
                     : "";
@@ -604,16 +604,16 @@ namespace Zalritor.UI
                 foreach (var room in rooms) {
                     if (room == null) continue;
                     string id = RoomIdGenerator.ResolveJoinId(room);
-                    string map = ((Hashtable)room.CustomProperties)["levelName"] as string ?? "";
-                    int pc = room.PlayerCount;
-                    int mpc = room.MaxPlayers - 2;
-                    bool full = pc >= mpc;
+                    string map = room.CustomProperties["levelName"] as string ?? "";
+                    int playerCount = room.PlayerCount;
+                    int maxPlayers = room.MaxPlayers - 2;
+                    bool full = playerCount >= maxPlayers;
                     // The room's own advertised roster; no player database needed.
-                    string[] names = (((Hashtable)room.CustomProperties)["roomNicknames"] as string ?? "")
+                    string[] names = (room.CustomProperties["roomNicknames"] as string ?? "")
                         .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     // Names beyond the player count are ignored and a negative count reads as
                     // zero; 5 names with PlayerCount 3 yields the first 3.
-                    int take = names.Length == 0 ? 0 : Math.Min(names.Length, Math.Max(pc, 0));
+                    int take = names.Length == 0 ? 0 : Math.Min(names.Length, Math.Max(playerCount, 0));
                     for (int i = 0; i < take; i++) {
                         string nick = names[i].Trim();
                         AddRow(new LobbyOccupantRows.Row {
@@ -655,7 +655,7 @@ namespace Zalritor.UI
 
         private static string BuildPlayersJson(RoomInfo room, int playerCount) {
             if (playerCount <= 0) return "[]";
-            var csv = ((Hashtable)room.CustomProperties)["roomNicknames"] as string;
+            var csv = room.CustomProperties["roomNicknames"] as string;
             if (string.IsNullOrEmpty(csv)) return "[]";
             var names = new List<string>();
             foreach (var part in csv.Split(',')) {
@@ -700,12 +700,12 @@ namespace Zalritor.UI
         }
 
         private void StageChat() {
-            var scn = SuperChat.s;
+            var chat = SuperChat.s;
             var chatRows = new List<string>();
-            // #2 Portal-mode: chat renderer suppressed at the data source.
-            if (!PortalPolicy.ChatDisabled && scn != null && scn.msgBtns != null)
+            // Portal mode: chat renderer suppressed at the data source.
+            if (!PortalPolicy.ChatDisabled && chat != null && chat.msgBtns != null)
             {
-                foreach (MsgBtn btn in scn.msgBtns) {
+                foreach (MsgBtn btn in chat.msgBtns) {
                     if (btn == null) continue;
                     // Rows from blocked logins are dropped. A row without a login can't be blocked
                     // and is never "mine".
@@ -739,19 +739,19 @@ namespace Zalritor.UI
             }
             Stage("lobby.chat", "[" + string.Join(",", chatRows) + "]");
 
-            var leaderRows = new List<string>();
-            if (scn != null && scn.lobbyNicknames != null) {
-                foreach (var nick in scn.lobbyNicknames) {
+            var onlineRows = new List<string>();
+            if (chat != null && chat.lobbyNicknames != null) {
+                foreach (var nick in chat.lobbyNicknames) {
                     if (string.IsNullOrEmpty(nick)) continue;
                     string display = GuestNickname.IsUnassigned(nick) ? "Player" : nick;
-                    leaderRows.Add("{\"nickname\":" + EscapeJson(display) + "}");
+                    onlineRows.Add("{\"nickname\":" + EscapeJson(display) + "}");
                 }
             }
-            Stage("lobby.online", "[" + string.Join(",", leaderRows) + "]");
-            Stage("lobby.onlineCount", leaderRows.Count.ToString());
-            Stage("lobby.isMod", scn != null && scn.isMod ? "true" : "false");
+            Stage("lobby.online", "[" + string.Join(",", onlineRows) + "]");
+            Stage("lobby.onlineCount", onlineRows.Count.ToString());
+            Stage("lobby.isMod", chat != null && chat.isMod ? "true" : "false");
             Stage("lobby.chatBanned", phpLogin.chatBanned ? "true" : "false");
-            // #2 Portal-mode: chat hidden — tell React so it does not render the
+            // Portal mode: chat hidden — tell React so it does not render the
             // chat card even if it otherwise would.
             Stage("lobby.chatDisabled", PortalPolicy.ChatDisabled ? "true" : "false");
             Stage("lobby.threadView", EscapeJson(_chatThreads.View));
@@ -762,11 +762,11 @@ namespace Zalritor.UI
 
         private void StageLeaders() {
             var menu = MainMenu.s;
-            float mul = Game.xpCoef;
+            float xpCoef = Game.xpCoef;
             float calcDivider = GameData.s != null && GameData.s.settings != null
                 ? GameData.s.settings.calcLevelDivider : 50f;
             var rows = LobbyLeaderRows.Parse(
-                menu != null ? menu.Leaders : null, mul, calcDivider);
+                menu != null ? menu.Leaders : null, xpCoef, calcDivider);
             for (int li = 0; li < rows.Count; li++) {
                 var row = rows[li];
                 if (GuestNickname.IsUnassigned(row.Nickname)) {
@@ -1059,7 +1059,7 @@ namespace Zalritor.UI
             // The listed room's levelName is preferred over the payload map; usedAuthoritativeMap
             // is true when the payload map was set aside.
             var authoritativeMap = RoomIdGenerator.ResolveAuthoritativeMap(
-                ((Hashtable)foundRoom.CustomProperties)["levelName"] as string,
+                foundRoom.CustomProperties["levelName"] as string,
                 map,
                 out bool usedAuthoritativeMap);
             if (authoritativeMap.Length == 0) {
@@ -1069,8 +1069,8 @@ namespace Zalritor.UI
             if (usedAuthoritativeMap) {
                 Debug.LogWarning($"[LobbyUIBridge] join-room '{id}' ignored stale payload map '{map}' and selected authoritative map '{authoritativeMap}'.");
             }
-            if (((Hashtable)foundRoom.CustomProperties)["maxLevel"] != null)
-                maxLevel = (int)((Hashtable)foundRoom.CustomProperties)["maxLevel"];
+            if (foundRoom.CustomProperties["maxLevel"] != null)
+                maxLevel = (int)foundRoom.CustomProperties["maxLevel"];
             // Client-side level gate: backend filters rooms but we double-check.
             if (JoinGate.IsBlockedByLevel(phpLogin.curLevel, minLevel)) {
                 Debug.Log($"[LobbyUIBridge] join-room '{id}' BLOCKED by level gate (curLevel {phpLogin.curLevel} < minLevel {minLevel})");
@@ -1097,7 +1097,7 @@ namespace Zalritor.UI
                 }
                 if (payload.GetFloat("minLevel") is float minL) MainMenu.s.SetRoomMinLevel((int)minL);
                 if (payload.GetFloat("maxLevel") is float maxL) MainMenu.s.SetRoomMaxLevel((int)maxL);
-                if (payload.GetString("roomName") is string n) MainMenu.s.SetCreateRoomName(n);
+                if (payload.GetString("roomName") is string roomName) MainMenu.s.SetCreateRoomName(roomName);
             }
             if (GameData.s != null) {
                 // An absent "private" means false. Every create without it, including the
@@ -1124,7 +1124,7 @@ namespace Zalritor.UI
             var candidates = new List<RoomListSelector.Candidate>(rooms.Length);
             foreach (var room in rooms) {
                 if (IsJoinableRoom(room, out _)) {
-                    var mapName = ((Hashtable)room.CustomProperties)["levelName"] as string ?? "";
+                    var mapName = room.CustomProperties["levelName"] as string ?? "";
                     candidates.Add(new RoomListSelector.Candidate {
                         roomId = RoomIdGenerator.ResolveJoinId(room),
                         mapName = mapName,
@@ -1171,7 +1171,7 @@ namespace Zalritor.UI
                 return;
             }
             string roomId = NetworkSession.Room.Name;
-            string mapName = ((Hashtable)NetworkSession.Room.CustomProperties)["levelName"] as string ?? "";
+            string mapName = NetworkSession.Room.CustomProperties["levelName"] as string ?? "";
             // With no team name, invites carry the display nickname.
             string senderTeam = string.IsNullOrEmpty(_teamName) ? ResolveDisplayNickname() : _teamName;
             SocialProvider.Current.InviteFriendToRoom(target, roomId, mapName, (result) => {
@@ -1403,24 +1403,24 @@ namespace Zalritor.UI
         /// </summary>
         private bool IsJoinableRoom(RoomInfo room, out int minLevel) {
             minLevel = 0;
-            var mapName = ((Hashtable)room.CustomProperties)["levelName"] as string ?? "";
+            var mapName = room.CustomProperties["levelName"] as string ?? "";
             if (!GameData.s.hasMap(mapName)) return false;
-            if (((Hashtable)room.CustomProperties)["countdownToRace"] != null &&
-                (int)(double)((Hashtable)room.CustomProperties)["countdownToRace"] < 11) return false;
+            if (room.CustomProperties["countdownToRace"] != null &&
+                (int)(double)room.CustomProperties["countdownToRace"] < 11) return false;
 
-            if (((Hashtable)room.CustomProperties)["minLevel"] != null)
-                minLevel = (int)((Hashtable)room.CustomProperties)["minLevel"];
-            if (((Hashtable)room.CustomProperties)["maxLevel"] != null)
-                _ = (int)((Hashtable)room.CustomProperties)["maxLevel"];
+            if (room.CustomProperties["minLevel"] != null)
+                minLevel = (int)room.CustomProperties["minLevel"];
+            if (room.CustomProperties["maxLevel"] != null)
+                _ = (int)room.CustomProperties["maxLevel"];
 
             int advNetVer = 0;
-            if (((Hashtable)room.CustomProperties)["netVersion"] != null)
-                advNetVer = (int)((Hashtable)room.CustomProperties)["netVersion"];
+            if (room.CustomProperties["netVersion"] != null)
+                advNetVer = (int)room.CustomProperties["netVersion"];
             bool hasMinReq = minLevel > 0;
             int actualNetVer = GameData.s.getMapInfo(mapName).GetNetVersion(hasMinReq);
             if (advNetVer != actualNetVer) return false;
             if (!SceneRouter.IsRoomContentListable(
-                    ((Hashtable)room.CustomProperties)["mapContentId"], mapName)) return false;
+                    room.CustomProperties["mapContentId"], mapName)) return false;
             int playerCount = room.PlayerCount;
             int maxPlayers = room.MaxPlayers - 2;
             bool full = playerCount >= maxPlayers;
@@ -1581,9 +1581,9 @@ namespace Zalritor.UI
         /// persistent inbox entry they can read, not only a toast.
         /// </summary>
         private void MergeLobbyMailIntoDirectMessages() {
-            var scn = SuperChat.s;
-            if (scn == null || scn.lobbyMail == null) return;
-            foreach (LobbyMailRow mail in scn.lobbyMail) {
+            var chat = SuperChat.s;
+            if (chat == null || chat.lobbyMail == null) return;
+            foreach (LobbyMailRow mail in chat.lobbyMail) {
                 if (mail == null || string.IsNullOrEmpty(mail.Id)) continue;
                 // The prefix gives each staff sender's mail its own thread id, separate from
                 // social user ids.
@@ -1808,14 +1808,14 @@ namespace Zalritor.UI
 
         private void OnLogin(SimpleJson payload) {
             if (phpLogin.s == null || payload == null) return;
-            string u = payload.GetString("username") ?? "";
-            string p = payload.GetString("password") ?? "";
-            string n = payload.GetString("nickname") ?? "";
+            string username = payload.GetString("username") ?? "";
+            string password = payload.GetString("password") ?? "";
+            string nickname = payload.GetString("nickname") ?? "";
             // Empty fields keep the previous form values, so a payload with only a password reuses
             // the stored login.
-            if (u.Length > 0) phpLogin.formLogin = u;
-            if (p.Length > 0) phpLogin.formPassword = p;
-            if (n.Length > 0) phpLogin.formNickname = n;
+            if (username.Length > 0) phpLogin.formLogin = username;
+            if (password.Length > 0) phpLogin.formPassword = password;
+            if (nickname.Length > 0) phpLogin.formNickname = nickname;
             UiSfxDirector.s?.OnLogin();
             phpLogin.s.startLogin();
         }
@@ -1879,13 +1879,13 @@ namespace Zalritor.UI
 
         private void OnRegister(SimpleJson payload) {
             if (phpLogin.s == null || payload == null) return;
-            string u = payload.GetString("username") ?? "";
-            string p = payload.GetString("password") ?? "";
-            string n = payload.GetString("nickname") ?? "";
+            string username = payload.GetString("username") ?? "";
+            string password = payload.GetString("password") ?? "";
+            string nickname = payload.GetString("nickname") ?? "";
             // Same rule as login: empty fields keep the stored values.
-            if (u.Length > 0) phpLogin.formLogin = u;
-            if (p.Length > 0) phpLogin.formPassword = p;
-            if (n.Length > 0) phpLogin.formNickname = n;
+            if (username.Length > 0) phpLogin.formLogin = username;
+            if (password.Length > 0) phpLogin.formPassword = password;
+            if (nickname.Length > 0) phpLogin.formNickname = nickname;
             // startLogin runs with guiMode already set to newAccount.
             OnSetLoginMode("newAccount");
             UiSfxDirector.s?.OnLogin();
@@ -2027,14 +2027,14 @@ namespace Zalritor.UI
         }
 
         private void OnSendChatMessage(SimpleJson payload) {
-            // #2 Portal-mode: chat must stay silent — refuse even if a stale
+            // Portal mode: chat must stay silent — refuse even if a stale
             // DOM harness somehow fires a command.
             if (PortalPolicy.ChatDisabled) return;
             string text = payload?.GetString("text") ?? "";
-            var scn = SuperChat.s;
-            if (scn == null || text.Length == 0) return;
+            var chat = SuperChat.s;
+            if (chat == null || text.Length == 0) return;
             UiSfxDirector.s?.OnChatSend();
-            scn.SendChatText(text);
+            chat.SendChatText(text);
         }
 
         private void OnOpenChatThread(SimpleJson payload) {
@@ -2045,9 +2045,9 @@ namespace Zalritor.UI
             // Stays "null" when the root message isn't in the loaded chat list; the thread still
             // opens.
             string rootJson = "null";
-            var scn = SuperChat.s;
-            if (scn != null && scn.msgBtns != null) {
-                foreach (var btn in scn.msgBtns) {
+            var chat = SuperChat.s;
+            if (chat != null && chat.msgBtns != null) {
+                foreach (var btn in chat.msgBtns) {
                     if (btn == null || btn.id != rootId) continue;
                     string msg = ChatCore.ResolveDisplayMessage(
                         btn.msgText ?? "",
@@ -2100,18 +2100,18 @@ namespace Zalritor.UI
         }
 
         private void OnModAction(SimpleJson payload, string command) {
-            var scn = SuperChat.s;
-            if (scn == null) return;
+            var chat = SuperChat.s;
+            if (chat == null) return;
             string id = payload?.GetString("id") ?? "";
             string login = payload?.GetString("login") ?? "";
             // Delete targets the message id first. Kick and ban target the login, falling back to
             // the id only when no login is given.
             if (command == "delete" && id.Length > 0) {
-                scn.ModActionById(id, command);
+                chat.ModActionById(id, command);
             } else if (login.Length > 0) {
-                scn.ModActionByLogin(login, command);
+                chat.ModActionByLogin(login, command);
             } else if (id.Length > 0) {
-                scn.ModActionById(id, command);
+                chat.ModActionById(id, command);
             }
         }
 
@@ -2187,7 +2187,7 @@ namespace Zalritor.UI
                 yield return null;
             if (!NetworkSession.InRoom || NetworkSession.Room == null) yield break;
             string roomId = NetworkSession.Room.Name;
-            string mapName = ((Hashtable)NetworkSession.Room.CustomProperties)["levelName"] as string ?? "";
+            string mapName = NetworkSession.Room.CustomProperties["levelName"] as string ?? "";
             string senderTeam = string.IsNullOrEmpty(_teamName) ? ResolveDisplayNickname() : _teamName;
             // Iterates a copy, so slot changes made by callbacks during the loop cannot break the
             // enumeration.
@@ -2252,13 +2252,13 @@ namespace Zalritor.UI
                 if (slot == null || string.IsNullOrEmpty(slot.UserId)) continue;
                 string presence = "offline";
                 string nickname = slot.Nickname;
-                bool onlineFriend = false;
-                LobbyFriendRows.Row fr = default(LobbyFriendRows.Row);
+                bool isFriend = false;
+                LobbyFriendRows.Row friendRow = default(LobbyFriendRows.Row);
                 if (friends != null) {
                     foreach (var f in friends) {
                         if (f.UserId != slot.UserId) continue;
-                        fr = f;
-                        onlineFriend = true;
+                        friendRow = f;
+                        isFriend = true;
                         break;
                     }
                 }
@@ -2267,16 +2267,16 @@ namespace Zalritor.UI
                 // friend marked offline. "lobby" needs a matching friend row that is online;
                 // anything else is "offline".
                 if (SocialProvider.Current.TryGetFriendRoom(slot.UserId, out roomPresence)
-                    || (onlineFriend && (fr.Status == "in-game" || fr.Status == "live"))) {
+                    || (isFriend && (friendRow.Status == "in-game" || friendRow.Status == "live"))) {
                     presence = "room";
-                } else if (onlineFriend && !fr.Offline) {
+                } else if (isFriend && !friendRow.Offline) {
                     presence = "lobby";
                 }
                 // A real nickname from the friend row replaces an unassigned slot nickname; if
                 // both are unassigned, the row shows "Friend".
-                if (GuestNickname.IsUnassigned(nickname) && onlineFriend
-                    && !GuestNickname.IsUnassigned(fr.Nickname)) {
-                    nickname = fr.Nickname;
+                if (GuestNickname.IsUnassigned(nickname) && isFriend
+                    && !GuestNickname.IsUnassigned(friendRow.Nickname)) {
+                    nickname = friendRow.Nickname;
                 }
                 if (GuestNickname.IsUnassigned(nickname)) nickname = "Friend";
                 rows.Add(
