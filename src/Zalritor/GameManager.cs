@@ -249,9 +249,9 @@ namespace Zalritor
         public void OnMatchResultColyseus(Dictionary<string, object> dict)
         {
             print(Zalritor.Core.Net.Tier3MatchResult.TryParseStore(dict)
-                ? "[Tier3] matchResult staged: matchId=" + Zalritor.Core.Net.Tier3MatchResult.MatchId + " xpDelta="
+                ? "matchResult staged: matchId=" + Zalritor.Core.Net.Tier3MatchResult.MatchId + " xpDelta="
                   + Zalritor.Core.Net.Tier3MatchResult.XpDelta
-                : "[Tier3] matchResult rejected (malformed/incomplete) — score POST falls through to legacy.");
+                : "matchResult rejected (malformed/incomplete) — score POST falls through to legacy.");
         }
 
         public override void OnJoinedLobby()
