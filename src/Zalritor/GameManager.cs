@@ -340,7 +340,7 @@ namespace Zalritor
             Room room = NetworkSession.Room;
             if (room == null) return false;
 
-            Zalritor.Net.NetworkProperties roomProps = (Zalritor.Net.NetworkProperties)room.CustomProperties;
+            Zalritor.Net.NetworkProperties roomProps = room.CustomProperties;
 
             // A missing netVersion stays null rather than 0, so the compatibility check can tell a
             // missing value from a different one.
@@ -799,7 +799,7 @@ namespace Zalritor
                 NetworkSession.LocalPlayer.SetCustomProperties(myProps);
                 // Spawns the network object 20 units behind and 20 above the camera.
                 NetworkSession.Instantiate(playerPrefab.name, ((cam.transform.position - cam.transform.forward * 20) + (cam.transform.up * 20)), cam.transform.rotation,
-                    (byte) 0, null);
+                    0, null);
             }
 
             if (CanvasGame.s)
@@ -863,19 +863,19 @@ namespace Zalritor
                 g.curTimeLeft = (Application.isEditor ? GameData.s.settings.editorTimePerRound : GameData.s.settings.totalTimePerRound);
                 g.beganTimeLeft = (Application.isEditor ? GameData.s.settings.editorTimePerRound : GameData.s.settings.totalTimePerRound);
                 
-                ((Zalritor.Net.NetworkProperties)NetworkSession.Room.CustomProperties)["curTimeLeft"] = g.curTimeLeft;
+                NetworkSession.Room.CustomProperties["curTimeLeft"] = g.curTimeLeft;
                 g.resetMatchScores();
                 print("UPDATE Time Room Prop");
-                NetworkSession.Room.SetCustomProperties((Zalritor.Net.NetworkProperties)NetworkSession.Room.CustomProperties);
+                NetworkSession.Room.SetCustomProperties(NetworkSession.Room.CustomProperties);
                 startClock();
             }
             else
             {
-                if (((Zalritor.Net.NetworkProperties)NetworkSession.Room.CustomProperties)["curTimeLeft"] != null)
+                if (NetworkSession.Room.CustomProperties["curTimeLeft"] != null)
                 {
                     // Unboxing cast: this only works while the room stores curTimeLeft as a
                     // double.
-                    g.beganTimeLeft = (double) ((Zalritor.Net.NetworkProperties)NetworkSession.Room.CustomProperties)["curTimeLeft"];
+                    g.beganTimeLeft = (double) NetworkSession.Room.CustomProperties["curTimeLeft"];
                 }
                 else
                 {
@@ -884,15 +884,15 @@ namespace Zalritor
 
                 g.curTimeLeft = g.beganTimeLeft;
                 
-                g.teamBlueKills = (int) ((Zalritor.Net.NetworkProperties)NetworkSession.Room.CustomProperties)["blueKills"];
-                g.teamRedKills = (int) ((Zalritor.Net.NetworkProperties)NetworkSession.Room.CustomProperties)["redKills"];
+                g.teamBlueKills = (int) NetworkSession.Room.CustomProperties["blueKills"];
+                g.teamRedKills = (int) NetworkSession.Room.CustomProperties["redKills"];
                 if (GameData.s.settings.isSoccarGame)
                 {
-                    g.teamBlueGoals = (int) ((Zalritor.Net.NetworkProperties)NetworkSession.Room.CustomProperties)["blueGoals"];
-                    g.teamRedGoals = (int) ((Zalritor.Net.NetworkProperties)NetworkSession.Room.CustomProperties)["redGoals"];
+                    g.teamBlueGoals = (int) NetworkSession.Room.CustomProperties["blueGoals"];
+                    g.teamRedGoals = (int) NetworkSession.Room.CustomProperties["redGoals"];
                 }
-                g.teamBlueFlags = (int) ((Zalritor.Net.NetworkProperties)NetworkSession.Room.CustomProperties)["blueFlags"];
-                g.teamRedFlags = (int) ((Zalritor.Net.NetworkProperties)NetworkSession.Room.CustomProperties)["redFlags"];
+                g.teamBlueFlags = (int) NetworkSession.Room.CustomProperties["blueFlags"];
+                g.teamRedFlags = (int) NetworkSession.Room.CustomProperties["redFlags"];
                 g.updateTeamStats();
 
 
@@ -900,14 +900,14 @@ namespace Zalritor
 
 
                 
-                print("JOING MODE: room CustomProperties: GameState: " +(GameState)((Zalritor.Net.NetworkProperties)NetworkSession.Room.CustomProperties)["curGameState"]);
-                if ((GameState)((Zalritor.Net.NetworkProperties)NetworkSession.Room.CustomProperties)["curGameState"] == GameState.Battle)
+                print("JOING MODE: room CustomProperties: GameState: " +(GameState)NetworkSession.Room.CustomProperties["curGameState"]);
+                if ((GameState)NetworkSession.Room.CustomProperties["curGameState"] == GameState.Battle)
                 {
                     startClock();
                 }
                 else
                 {
-                    GameState curMode = (GameState) ((Zalritor.Net.NetworkProperties)NetworkSession.Room.CustomProperties)["curGameState"];
+                    GameState curMode = (GameState) NetworkSession.Room.CustomProperties["curGameState"];
                     print("curRoomMode=" + curMode);
                     // A room still in the None state is left rather than joined mid-setup.
                     if (curMode == GameState.None)
@@ -917,7 +917,7 @@ namespace Zalritor
                     }
                     else
                     {
-                        StartCoroutine(g.setGameState((GameState) ((Zalritor.Net.NetworkProperties)NetworkSession.Room.CustomProperties)["curGameState"]));
+                        StartCoroutine(g.setGameState((GameState) NetworkSession.Room.CustomProperties["curGameState"]));
                         if (g.gameState == GameState.Results)
                         {
                             sortThePlayerList();
@@ -1438,7 +1438,7 @@ namespace Zalritor
                 sortedPlayerListResults[i]["xp"] = rankChange;
                 // 40 earned on the winning team becomes 80, and with xpCoef 1.5 the row shows
                 // "+120".
-                sortedPlayerListResults[i]["xpEarned"] = ("+" + Mathf.FloorToInt((float)xpEarned * Game.xpCoef).ToString());
+                sortedPlayerListResults[i]["xpEarned"] = ("+" + Mathf.FloorToInt(xpEarned * Game.xpCoef).ToString());
                 sortedPlayerListResults[i]["total"] = (rankChange);
                 sortedPlayerListResults[i]["level"] = (Game.calcLevel(curXP) + "");
                 sortedPlayerListResults[i]["teamName"] = playerRow.teamName;
@@ -1892,8 +1892,8 @@ namespace Zalritor
         public override void OnRoomPropertiesChanged(Zalritor.Net.NetworkProperties props)
         {
             if (props == null) return;
-            string blueOwner = ((Zalritor.Net.NetworkProperties)props)["flagOwner_blue"] + "";
-            string redOwner = ((Zalritor.Net.NetworkProperties)props)["flagOwner_red"] + "";
+            string blueOwner = props["flagOwner_blue"] + "";
+            string redOwner = props["flagOwner_red"] + "";
 
             // Missing keys read as "" through the string concatenation. Nothing is logged unless
             // either owner changed since the last call.
