@@ -180,11 +180,11 @@ namespace Zalritor
         {
             TeamName result = defaultTeam; //if even, default team
 
-            Zalritor.Net.NetworkProperties ht = NetworkSession.Room.CustomProperties;
-            int redFlags = (ht["redFlags"]  is int ? (int)ht["redFlags"]  : 0);
-            int blueFlags = (ht["blueFlags"] is int ? (int)ht["blueFlags"] : 0);
-            int redKills  = (ht["redKills"]  is int ? (int)ht["redKills"]  : 0);
-            int blueKills = (ht["blueKills"] is int ? (int)ht["blueKills"] : 0);
+            Zalritor.Net.NetworkProperties roomProps = NetworkSession.Room.CustomProperties;
+            int redFlags = (roomProps["redFlags"]  is int ? (int)roomProps["redFlags"]  : 0);
+            int blueFlags = (roomProps["blueFlags"] is int ? (int)roomProps["blueFlags"] : 0);
+            int redKills  = (roomProps["redKills"]  is int ? (int)roomProps["redKills"]  : 0);
+            int blueKills = (roomProps["blueKills"] is int ? (int)roomProps["blueKills"] : 0);
 
             int redCount = 0, blueCount = 0;
             int redLvlSum = 0, blueLvlSum = 0;
@@ -219,14 +219,14 @@ namespace Zalritor
             // 3) based on flags
             // 4) based on kills
 
-            float coef = (redLvlSum - blueLvlSum) / 50f;           float playerWin = redCount - blueCount;
+            float levelWin = (redLvlSum - blueLvlSum) / 50f;           float playerWin = redCount - blueCount;
             float flagsWin = redFlags - blueFlags;
             float killsWin = redKills - blueKills;
             // Each term is a red-minus-blue difference, so a positive ratio picks Blue, a negative
             // one picks Red, and exactly zero keeps defaultTeam. Player and flag gaps weigh 2
             // each, kills 0.5 each, and levels 1/50 each. For example, red has one more player and
             // blue has two more kills: 0 + 2 + 0 - 1 = 1, so the result is Blue.
-            float winningratio = (coef) + (playerWin * 2) + (flagsWin * 2) + (killsWin / 2f);
+            float winningratio = (levelWin) + (playerWin * 2) + (flagsWin * 2) + (killsWin / 2f);
             if (winningratio != 0)
             {
                 result = (winningratio < 0) ? TeamName.Red : TeamName.Blue;
@@ -963,10 +963,10 @@ namespace Zalritor
                 Framerate.s.ResetHistory();
             }
             
-            Optimizer o = GetComponent<Optimizer>();
-            if (o)
+            Optimizer optimizer = GetComponent<Optimizer>();
+            if (optimizer)
             {
-                o.StartCoroutine(o.LateStartOptimizer());
+                optimizer.StartCoroutine(optimizer.LateStartOptimizer());
             }
 
             // Everything below applies to Arena mode only.
@@ -1285,8 +1285,8 @@ namespace Zalritor
 
             if (!NetworkSession.IsMasterClient) return;
 
-            string result = "";
-            string result2 = "";
+            string nicknames = "";
+            string logins = "";
             // The lobby string gets one entry per actor even if the player list repeats one.
             HashSet<int> seenActors = new HashSet<int>();
 
@@ -1309,17 +1309,17 @@ namespace Zalritor
 
                     // Each entry looks like "nickname  [7],", with the level computed from the xp
                     // string.
-                    result = result + player.CustomProperties["nickname"] + "  [" + plLevel + "],";
+                    nicknames = nicknames + player.CustomProperties["nickname"] + "  [" + plLevel + "],";
                 }
 
                 if (player.CustomProperties["login"] != null)
                 {
-                    result2 = result2 + player.CustomProperties["login"] + ",";
+                    logins = logins + player.CustomProperties["login"] + ",";
                 }
             }
 
-            NetworkSession.Room.CustomProperties["roomNicknames"] = result;
-            NetworkSession.Room.CustomProperties["roomLogins"] = result2;
+            NetworkSession.Room.CustomProperties["roomNicknames"] = nicknames;
+            NetworkSession.Room.CustomProperties["roomLogins"] = logins;
             print("UPDATE Nicknames for Lobby");
             NetworkSession.Room.SetCustomProperties(NetworkSession.Room.CustomProperties);
         }
@@ -1424,7 +1424,7 @@ namespace Zalritor
                     xpEarned *= 2;
                 }
 
-                string rankChange = (curXP + "");
+                string curXPText = (curXP + "");
 
                 sortedPlayerListResults[i] = new NetworkProperties();
                 sortedPlayerListResults[i]["playerId"] = playerRow.actorId;
@@ -1435,11 +1435,11 @@ namespace Zalritor
                 sortedPlayerListResults[i]["kills"] = (playerRow.killsWon + "");
                 sortedPlayerListResults[i]["deaths"] = (playerRow.deathsDone + "");
                 sortedPlayerListResults[i]["goals"] = (playerRow.goalsWon + "");
-                sortedPlayerListResults[i]["xp"] = rankChange;
+                sortedPlayerListResults[i]["xp"] = curXPText;
                 // 40 earned on the winning team becomes 80, and with xpCoef 1.5 the row shows
                 // "+120".
                 sortedPlayerListResults[i]["xpEarned"] = ("+" + Mathf.FloorToInt(xpEarned * Game.xpCoef).ToString());
-                sortedPlayerListResults[i]["total"] = (rankChange);
+                sortedPlayerListResults[i]["total"] = (curXPText);
                 sortedPlayerListResults[i]["level"] = (Game.calcLevel(curXP) + "");
                 sortedPlayerListResults[i]["teamName"] = playerRow.teamName;
                 sortedPlayerListResults[i]["isClient"] = playerRow.isClient;
