@@ -538,9 +538,9 @@ public class mgNetPlayer : NetworkBehaviour {
         g.updateTeamStats();
     }
 	[NetworkRpc]
-	void RPCrankWon(int rankWonCarName, double elapsedTime)
+	void RPCrankWon(int rankWonCarNetworkId, double elapsedTime)
     {
-        print("MasterClient=> RPCrankWon: "+rankWonCarName+" ... elapsedTime:"+elapsedTime);
+        print("MasterClient=> RPCrankWon: "+rankWonCarNetworkId+" ... elapsedTime:"+elapsedTime);
 
         // these checks are making it so only the first player to finish is counted
         if (elapsedTime<g.elapsedTime)
@@ -552,14 +552,14 @@ public class mgNetPlayer : NetworkBehaviour {
 
         if (g.gameManager.prevRankTime <= elapsedTime) // if the client's elapsed time is actually EARLIER than the preceding, snap it to the mastermclient's elapsed time. NOTE: this doesn't prevent cheating, because the timediff between masterclient time and this won't be much... but hey at least no elapsedTime <=0. That could ruin the leaderboard if for some reason it came out that way... Server side calculation is really the way to go here rather tahn this ad hoc solution...
         {
-            print("RPCrankWon=> WARNING: prevRankTime<elapsedTime for this player! (ADJUSTING) " + rankWonCarName);
+            print("RPCrankWon=> WARNING: prevRankTime<elapsedTime for this player! (ADJUSTING) " + rankWonCarNetworkId);
             elapsedTime = g.gameManager.prevRankTime - .100;
         }
 
 
         Game.rankCount++;
-		NetworkView.SendRpc("RPCrankWonInform", RpcTarget.All, rankWonCarName, Game.rankCount, elapsedTime);
-		print("XXXX CALL:RPCrankWonInform: "+rankWonCarName+":  Game.rankCount="+Game.rankCount+":"+elapsedTime);
+		NetworkView.SendRpc("RPCrankWonInform", RpcTarget.All, rankWonCarNetworkId, Game.rankCount, elapsedTime);
+		print("XXXX CALL:RPCrankWonInform: "+rankWonCarNetworkId+":  Game.rankCount="+Game.rankCount+":"+elapsedTime);
 
 	}
 	[NetworkRpc]
@@ -609,8 +609,7 @@ public class mgNetPlayer : NetworkBehaviour {
 					suffix=rankNum+"th";
 					break;
 			}
-			string msg2 = driveable.player.nickname+" finished "+suffix+" place!";
-			g.inform(msg2,4.0f);
+			g.inform(driveable.player.nickname+" finished "+suffix+" place!",4.0f);
 
 		}
 		g.gameManager.sortThePlayerList();
@@ -1165,8 +1164,7 @@ public class mgNetPlayer : NetworkBehaviour {
 			if(player.isInCar == true)
 			{
 				mgCar car = player.drivingCar;
-				Vector3 ppos = car.tf.position;
-				stream.SendNext(ppos);
+				stream.SendNext(car.tf.position);
 				stream.SendNext(car.tf.rotation);
 				stream.SendNext(car.rb.angularVelocity);
 				stream.SendNext(car.rb.linearVelocity);
