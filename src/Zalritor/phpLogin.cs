@@ -396,7 +396,7 @@ namespace Zalritor
 
 		public void init ()
 		{
-			// Session Purpose: For single player mode, it automatically logs in as a guest
+			// For single player mode, it automatically logs in as a guest
 			if (Game.isSinglePlayer) {
 				logged = true;
 				isGuest = true;
@@ -630,7 +630,7 @@ namespace Zalritor
 				yield break;
 			}
 			lockForms = true;
-			// Session purpose: Limit rapid repeated login requests (except newAccount).
+			// Limit rapid repeated login requests (except newAccount).
 			if (guiMode != "newAccount")
 				while (timeOfLastLoginAttempt > 0 && Time.time - timeOfLastLoginAttempt < 3f) {
 					print ("WAITING FOR 3 SECONDS BEFORE CALLING ANOTHER LOGIN()...");
@@ -642,7 +642,7 @@ namespace Zalritor
 			bool PC = Application.platform != RuntimePlatform.WebGLPlayer;
 			form.AddField ("gameVersion", (PC ? "PC" : "WebGL") + "-" + Game.displayVersion);
 			if (isGuest) {
-				// Session purpose: Guest auth uses fixed credentials with nickname request enabled.
+				// Guest auth uses fixed credentials with nickname request enabled.
 				form.AddField ("formLogin", "Guest");
 				form.AddField ("formPassword", "Guest");
 				form.AddField ("requestNickname", 1);
@@ -896,7 +896,7 @@ namespace Zalritor
 					splashUI.updateUI ();
 			}
 		}
-		// Session purpose: Handles logout.
+		// Handles logout.
 		public static void logout ()
 		{
 			// Unlink Nakama first so its async calls aren't in flight against the about-to-die Colyseus session.
@@ -927,7 +927,7 @@ namespace Zalritor
 			s.guiMode = "login"; // combined panel's sign-in mode (legacy "login")
 		}
 
-		// Session purpose: Handles updateXPstats.
+		// Handles updateXPstats.
 		public static void updateXPstats ()
 		{
 			if (formLogin == "Guest") {
@@ -942,7 +942,7 @@ namespace Zalritor
 					s.StartCoroutine (UpdateRank ());
 			updateXPstats_prevXP = xp;
 
-			// Session purpose: Clamps the level to the chosen room's maximum level.
+			// Clamps the level to the chosen room's maximum level.
 			int levelClamped = curLevel;
 			if (GameData.s.choices.chosenRoomMaxLevel > -1 &&
 			    levelClamped > GameData.s.choices.chosenRoomMaxLevel) {
@@ -969,7 +969,7 @@ namespace Zalritor
 			if (LobbyUIBridge.s) LobbyUIBridge.s.PublishNow();
 			if (GarageUIBridge.s) GarageUIBridge.s.PublishNow();
 		}
-		// Session purpose: Returns upgradePref.
+		// Returns upgradePref.
 		public static int getUpgradePref (int carNum, int upgradeNum)
 		{
 			string pref = formLogin + "." + carNum.ToString () + "." + upgradeNum.ToString ();
@@ -980,7 +980,7 @@ namespace Zalritor
 			}
 			return val;
 		}
-		// Session purpose: Handles a suitable Total Bucks spent.
+		// Handles a suitable Total Bucks spent.
 		public static int getTotalBucksSpent ()
 		{
 			int total = 0;
@@ -991,7 +991,7 @@ namespace Zalritor
 			}
 			return total;
 		}
-		// Session purpose: Handles a suitable Cur Upgrades.
+		// Handles a suitable Cur Upgrades.
 		public static void resetCurUpgrades ()
 		{
 			print (">>>>>>>>>>>> resetCurUpgrades <<<<<<<<<<<<<<");
@@ -1000,7 +1000,7 @@ namespace Zalritor
 					PlayerPrefs.SetInt (formLogin + "." + j.ToString () + "." + i.ToString (), 0);
 			}
 		}
-		// Session purpose: Returns upgradesTxt.
+		// Returns upgradesTxt.
 		public static string getUpgradesTxt ()
 		{
 			updateXPstats ();
@@ -1011,7 +1011,7 @@ namespace Zalritor
 			}
 			return upgradesTxt;
 		}
-		// Session purpose: Returns upgradesList.
+		// Returns upgradesList.
 		public static int[] getUpgradesList (string upgradesTxt)
 		{
 			int[] upgradesList = new int[Game.totalUpgrades];
@@ -1022,7 +1022,7 @@ namespace Zalritor
 			return upgradesList;
 		}
 
-		// Session purpose: Sends the saved country code to the server.
+		// Sends the saved country code to the server.
 		IEnumerator savePlayerCountryCode ()
 		{
 			string countryCodeTxt = PlayerPrefs.GetString ("CountryCode").Trim ();
