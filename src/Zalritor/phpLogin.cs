@@ -261,9 +261,9 @@ namespace Zalritor
 				using (UnityWebRequest req = UnityWebRequest.Get (VersionGateUrl ())) {
 					yield return req.SendWebRequest ();
 					if (req.result == UnityWebRequest.Result.Success) {
-						VersionGate.Result g = VersionGate.Evaluate (thisVersion, req.downloadHandler.text);
-						if (g.UpdateRequired) {
-							TriggerForcedUpdate (thisVersion, g.NewestVersion, g.DownloadUrl, g.Sha256, false);
+						VersionGate.Result gate = VersionGate.Evaluate (thisVersion, req.downloadHandler.text);
+						if (gate.UpdateRequired) {
+							TriggerForcedUpdate (thisVersion, gate.NewestVersion, gate.DownloadUrl, gate.Sha256, false);
 							yield break;
 						}
 					}
@@ -827,10 +827,10 @@ namespace Zalritor
 				return false;
 			}
 			string[] bLogins = playerLoginData.blockedLogins.Split ('~');
-			foreach (string s in bLogins) {
-				if (s.Length == 0 || blockedLogins.Contains (s))
+			foreach (string blockedLogin in bLogins) {
+				if (blockedLogin.Length == 0 || blockedLogins.Contains (blockedLogin))
 					continue;
-				blockedLogins.Add (s);
+				blockedLogins.Add (blockedLogin);
 			}
 			assignNickname = GuestNickname.Resolve (playerLoginData.nickname, formNickname);
 			chatBanned = playerLoginData.chatBanned;
