@@ -343,7 +343,7 @@ namespace Zalritor
                 // A room is listed only when its countdown is missing or at least 11. The value
                 // must be stored as a boxed double: unboxing a boxed int through (double) throws
                 // InvalidCastException.
-                if (roomInfo.CustomProperties["countdownToRace"] == null || (int)(double)roomInfo.CustomProperties["countdownToRace"] >= 0xB)
+                if (roomInfo.CustomProperties["countdownToRace"] == null || (int)(double)roomInfo.CustomProperties["countdownToRace"] >= 11)
                 {
                     string roomMapName = (string)roomInfo.CustomProperties["levelName"];
                     if (GameData.s.hasMap(roomMapName))
@@ -931,8 +931,7 @@ namespace Zalritor
             /// </summary>
             public override int Compare(Zalritor.Net.RoomInfo roomX, Zalritor.Net.RoomInfo roomY)
             {
-                int xPlayerCount = roomX.PlayerCount;
-                return roomY.PlayerCount - xPlayerCount;
+                return roomY.PlayerCount - roomX.PlayerCount;
             }
         }
 
