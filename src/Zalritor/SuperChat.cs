@@ -322,12 +322,12 @@ namespace Zalritor {
 
 			if (!www.hasError())
 			{
-				string date = www.text();
-				if (!string.IsNullOrEmpty(date) && date != "Nothing New" && !date.StartsWith("dberror"))
+				string response = www.text();
+				if (!string.IsNullOrEmpty(response) && response != "Nothing New" && !response.StartsWith("dberror"))
 				{
 					try
 					{
-						LobbyMailData[] rows = JsonHelper.FromJson<LobbyMailData>(date);
+						LobbyMailData[] rows = JsonHelper.FromJson<LobbyMailData>(response);
 						if (rows != null)
 						{
 							lobbyMail.Clear();
@@ -349,7 +349,7 @@ namespace Zalritor {
 					}
 					catch
 					{
-						print("getLobbyMail parse fail: " + date);
+						print("getLobbyMail parse fail: " + response);
 					}
 				}
 			}
@@ -456,10 +456,10 @@ namespace Zalritor {
 				yield break;
 			}
 
-			string date = www.text();
+			string response = www.text();
 			www.Dispose();
 
-			lobbyNicknames = date.Split("~"[0]);
+			lobbyNicknames = response.Split("~"[0]);
 			string all = "";
 
 			if (lobbyNicknames.Length > 0)
