@@ -189,26 +189,26 @@ namespace Zalritor {
             Vector3 pos = tf.position;
 			switch(startPosNum) {
 			case 1:
-				pos -= tf.right * (float)lineUpDistSep;
+				pos -= tf.right * lineUpDistSep;
 				break;
 			case 2:
-				pos += tf.right * (float)lineUpDistSep;
+				pos += tf.right * lineUpDistSep;
 				break;
 			case 3:
-				pos -= tf.right * (float)lineUpDistSep;
-				pos += tf.forward * (float)lineUpDistSep * 2;
+				pos -= tf.right * lineUpDistSep;
+				pos += tf.forward * lineUpDistSep * 2;
 				break;
 			case 4:
-				pos += tf.right * (float)lineUpDistSep;
-				pos += tf.forward * (float)lineUpDistSep * 2;
+				pos += tf.right * lineUpDistSep;
+				pos += tf.forward * lineUpDistSep * 2;
 				break;
 			case 5:
-				pos -= tf.right * (float)lineUpDistSep;
-				pos += tf.forward * (float)lineUpDistSep * 4;
+				pos -= tf.right * lineUpDistSep;
+				pos += tf.forward * lineUpDistSep * 4;
 				break;
 			case 6:
-				pos += tf.right * (float)lineUpDistSep;
-				pos += tf.forward * (float)lineUpDistSep * 4;
+				pos += tf.right * lineUpDistSep;
+				pos += tf.forward * lineUpDistSep * 4;
 				break;
 
 
@@ -357,7 +357,7 @@ namespace Zalritor {
         public override int getMyRankPointsEarned(int rankWon) {
         print("getMyRankPointsEarned for RANK:"+rankWon);
 
-            int multiplyFactor = 0;
+            int rankPoints = 0;
 
 			if(Game.chosenPhase >= Game.kPhaseKillAll) {
 				print("Game.chosenPhase="+Game.chosenPhase+", so No Rank Points Earned!");
@@ -366,21 +366,21 @@ namespace Zalritor {
 
 			if( rankWon > 0 && rankWon < GameData.s.settings.maxPlayersPerRoom) {
 
-                multiplyFactor =  Game.totalRacers - rankWon + 1;
+                rankPoints =  Game.totalRacers - rankWon + 1;
                 print("Game.totalRacers:"+Game.totalRacers);
-                print("SO rankPoints="+multiplyFactor);
+                print("SO rankPoints="+rankPoints);
 
             } else {
                 print("getMyRankPointsEarned:WARNING rankWon is either 0, or "+rankWon+" >=GameData.s.settings.maxPlayersPerRoom:"+GameData.s.settings.maxPlayersPerRoom);
             }
 
             // A rank above totalRacers would give a negative value, so it is clamped to 0.
-            if(multiplyFactor < 0) {
+            if(rankPoints < 0) {
                 print("WARNING: points<0 so defaulting to 0");
-                multiplyFactor = 0;
+                rankPoints = 0;
             }
-            print("rankPoints=" + multiplyFactor);
-            return multiplyFactor;
+            print("rankPoints=" + rankPoints);
+            return rankPoints;
         }
 
         /// <summary>
