@@ -742,64 +742,64 @@ public class mgNetPlayer : NetworkBehaviour {
 	
 	
 	[NetworkRpc]
-	void RPCdoDamage(int carNetworkId1, int carNetworkId2, float dmg, Vector3 relativePos, PlayerEntity.InjuryCause injuryCause, NetworkMessageInfo info)
+	void RPCdoDamage(int attackerNetworkId, int victimNetworkId, float dmg, Vector3 relativePos, PlayerEntity.InjuryCause injuryCause, NetworkMessageInfo info)
 	{
 
-		if (carNetworkId1 == carNetworkId2) return;
-		Player player1 = g.getPlayerWithNetworkId(carNetworkId1);
-		Player player2 = g.getPlayerWithNetworkId(carNetworkId2);
+		if (attackerNetworkId == victimNetworkId) return;
+		Player attacker = g.getPlayerWithNetworkId(attackerNetworkId);
+		Player victim = g.getPlayerWithNetworkId(victimNetworkId);
 
 		// this should never happen anymore..
-		if (!player1 || !player2)
+		if (!attacker || !victim)
 		{
-			UnityEngine.Debug.Log("Warning:  a Player is missing! -> " + player1 + "  ID:" + carNetworkId1 + "  [][][]  " + player2 + "   ID:" + carNetworkId2);
+			UnityEngine.Debug.Log("Warning:  a Player is missing! -> " + attacker + "  ID:" + attackerNetworkId + "  [][][]  " + victim + "   ID:" + victimNetworkId);
 			return;
 		}
 		
-		PlayerEntity playerEntity1=player1.curEntity;
-		PlayerEntity playerEntity2=player2.curEntity;
+		PlayerEntity attackerEntity=attacker.curEntity;
+		PlayerEntity victimEntity=victim.curEntity;
 
-		if (!playerEntity1 || !playerEntity2)
+		if (!attackerEntity || !victimEntity)
 		{
-			UnityEngine.Debug.Log("Warning:  a PlayerEntity is missing! -> " + playerEntity1 + ":" + playerEntity2);
+			UnityEngine.Debug.Log("Warning:  a PlayerEntity is missing! -> " + attackerEntity + ":" + victimEntity);
 			return;
 		}
 
-		if (!playerEntity2.isAlive) return;
+		if (!victimEntity.isAlive) return;
 
 		//Every body CLIENT SIDE AUTHENTICITY:
-		if (g.hasClient && player2.isClient &&  g.client.isAlive)
+		if (g.hasClient && victim.isClient &&  g.client.isAlive)
 		{
 			    
 			// prevent duplicate health deductions, using the message timestamp to order the damage
-			if (g.client.recordDamageThisLife(carNetworkId1, dmg, injuryCause, info.Timestamp) == false)
+			if (g.client.recordDamageThisLife(attackerNetworkId, dmg, injuryCause, info.Timestamp) == false)
 				return;
 
-			playerEntity2.addHealth(dmg, injuryCause);
-			g.informDmg(dmg, playerEntity2.tf.position + relativePos, playerEntity2.rb.linearVelocity);
+			victimEntity.addHealth(dmg, injuryCause);
+			g.informDmg(dmg, victimEntity.tf.position + relativePos, victimEntity.rb.linearVelocity);
 
-			mgProjectile projectileHit = playerEntity1.gun.curGunController ? playerEntity1.gun.curGunController.projectile : playerEntity1.gun.weaponLauncher.projectilePrefab.GetComponent<mgProjectile>();
-			playerEntity2.showDamageBlast(playerEntity1, projectileHit, playerEntity2.tf.position + relativePos);
+			mgProjectile projectileHit = attackerEntity.gun.curGunController ? attackerEntity.gun.curGunController.projectile : attackerEntity.gun.weaponLauncher.projectilePrefab.GetComponent<mgProjectile>();
+			victimEntity.showDamageBlast(attackerEntity, projectileHit, victimEntity.tf.position + relativePos);
 
 			// tell everyone the new health, as the damaged (authoritative) client
-			NetworkView.SendRpc("RPCnewHealth", RpcTarget.All, g.client.networkId, playerEntity2.health);
+			NetworkView.SendRpc("RPCnewHealth", RpcTarget.All, g.client.networkId, victimEntity.health);
 
-			if (playerEntity2.health <= 0)
+			if (victimEntity.health <= 0)
 			{
-				print(playerEntity2.player.nickname + " Announcing MY Kill: " + playerEntity2);
-				NetworkView.SendRpc("RPCnewKill", RpcTarget.All, player1.networkId, player2.networkId);
+				print(victimEntity.player.nickname + " Announcing MY Kill: " + victimEntity);
+				NetworkView.SendRpc("RPCnewKill", RpcTarget.All, attacker.networkId, victim.networkId);
 			}
 		}
-		else if (player2.isBot && playerEntity2.isAlive && NetworkSession.IsMasterClient)   
+		else if (victim.isBot && victimEntity.isAlive && NetworkSession.IsMasterClient)   
 		//BOTS ARE AUTHORITATIVE ON THE MASTER CLIENT
 		{
-			playerEntity2.addHealth(dmg, injuryCause);
-			NetworkView.SendRpc("RPCnewHealth", RpcTarget.All, player2.networkId, playerEntity2.health);
+			victimEntity.addHealth(dmg, injuryCause);
+			NetworkView.SendRpc("RPCnewHealth", RpcTarget.All, victim.networkId, victimEntity.health);
 
-			if (playerEntity2.health <= 0)
+			if (victimEntity.health <= 0)
 			{
-				print("Announcing New Bot Kill: " + playerEntity2);
-				NetworkView.SendRpc("RPCnewKill", RpcTarget.All, player1.networkId, player2.networkId);
+				print("Announcing New Bot Kill: " + victimEntity);
+				NetworkView.SendRpc("RPCnewKill", RpcTarget.All, attacker.networkId, victim.networkId);
 			}
 		}
 
@@ -807,63 +807,63 @@ public class mgNetPlayer : NetworkBehaviour {
 
 	//This function is normally for a Gun or Launcher that hits a car/legacy but just the NetworkID here
 	[NetworkRpc]
-	void RPCdoDamage(int carNetworkId1, int carNetworkId2, float dmg, Vector3 relativePos, NetworkMessageInfo info)
+	void RPCdoDamage(int attackerNetworkId, int victimNetworkId, float dmg, Vector3 relativePos, NetworkMessageInfo info)
 	{
 
-		if (carNetworkId1 == carNetworkId2) return;
-		Player player1 = g.getPlayerWithNetworkId(carNetworkId1);
-		Player player2 = g.getPlayerWithNetworkId(carNetworkId2);
+		if (attackerNetworkId == victimNetworkId) return;
+		Player attacker = g.getPlayerWithNetworkId(attackerNetworkId);
+		Player victim = g.getPlayerWithNetworkId(victimNetworkId);
 
 		// this should never happen anymore..
-		if (!player1 || !player2)
+		if (!attacker || !victim)
 		{
-			UnityEngine.Debug.Log("Warning:  a Player is missing! -> " + player1 + "  ID:" + carNetworkId1 + "  [][][]  " + player2 + "   ID:" + carNetworkId2);
+			UnityEngine.Debug.Log("Warning:  a Player is missing! -> " + attacker + "  ID:" + attackerNetworkId + "  [][][]  " + victim + "   ID:" + victimNetworkId);
 			return;
 		}
 
-		PlayerEntity playerEntity1 = player1.curEntity;
-		PlayerEntity playerEntity2 = player2.curEntity;
+		PlayerEntity attackerEntity = attacker.curEntity;
+		PlayerEntity victimEntity = victim.curEntity;
 
-		if (!playerEntity1 || !playerEntity2)
+		if (!attackerEntity || !victimEntity)
 		{
-			UnityEngine.Debug.Log("Warning:  a PlayerEntity is missing! -> " + playerEntity1 + ":" + playerEntity2);
+			UnityEngine.Debug.Log("Warning:  a PlayerEntity is missing! -> " + attackerEntity + ":" + victimEntity);
 			return;
 		}
 
-		if (!playerEntity2.isAlive) return;
+		if (!victimEntity.isAlive) return;
 		
 		//Every body CLIENT SIDE AUTHENTICITY:
-		if (g.hasClient && player2.isClient && g.client.isAlive)
+		if (g.hasClient && victim.isClient && g.client.isAlive)
 		{
 			
 			// prevent duplicate health deductions, using the message timestamp to order the damage
-			if (g.client.recordDamageThisLife(carNetworkId1, dmg, PlayerEntity.InjuryCause.Projectile, info.Timestamp) == false)
+			if (g.client.recordDamageThisLife(attackerNetworkId, dmg, PlayerEntity.InjuryCause.Projectile, info.Timestamp) == false)
 				return;
 
-			playerEntity2.addHealth(dmg, PlayerEntity.InjuryCause.Projectile);
-			g.informDmg(dmg, playerEntity2.tf.position + relativePos, playerEntity2.rb.linearVelocity);
+			victimEntity.addHealth(dmg, PlayerEntity.InjuryCause.Projectile);
+			g.informDmg(dmg, victimEntity.tf.position + relativePos, victimEntity.rb.linearVelocity);
 
-			mgProjectile projectileHit = playerEntity1.gun.curGunController ? playerEntity1.gun.curGunController.projectile : playerEntity1.gun.weaponLauncher.projectilePrefab.GetComponent<mgProjectile>();
-			playerEntity2.showDamageBlast(playerEntity1, projectileHit, playerEntity2.tf.position + relativePos);
+			mgProjectile projectileHit = attackerEntity.gun.curGunController ? attackerEntity.gun.curGunController.projectile : attackerEntity.gun.weaponLauncher.projectilePrefab.GetComponent<mgProjectile>();
+			victimEntity.showDamageBlast(attackerEntity, projectileHit, victimEntity.tf.position + relativePos);
 
 			// tell everyone the new health, as the damaged (authoritative) client
-			NetworkView.SendRpc("RPCnewHealth", RpcTarget.All, g.client.networkId, playerEntity2.health);
+			NetworkView.SendRpc("RPCnewHealth", RpcTarget.All, g.client.networkId, victimEntity.health);
 
-			if (playerEntity2.health <= 0)
+			if (victimEntity.health <= 0)
 			{
-				NetworkView.SendRpc("RPCnewKill", RpcTarget.All, player1.networkId, player2.networkId);
+				NetworkView.SendRpc("RPCnewKill", RpcTarget.All, attacker.networkId, victim.networkId);
 			}
 		}
-		else if (player2.isBot && playerEntity2.isAlive && NetworkSession.IsMasterClient)   
+		else if (victim.isBot && victimEntity.isAlive && NetworkSession.IsMasterClient)   
 		//BOTS ARE AUTHORITATIVE ON THE MASTER CLIENT
 		{
-			playerEntity2.addHealth(dmg, PlayerEntity.InjuryCause.Projectile);
-			NetworkView.SendRpc("RPCnewHealth", RpcTarget.All, player2.networkId, playerEntity2.health);
+			victimEntity.addHealth(dmg, PlayerEntity.InjuryCause.Projectile);
+			NetworkView.SendRpc("RPCnewHealth", RpcTarget.All, victim.networkId, victimEntity.health);
 
-			if (playerEntity2.health <= 0)
+			if (victimEntity.health <= 0)
 			{
-				print("Announcing New Bot Kill: " + playerEntity2);
-				NetworkView.SendRpc("RPCnewKill", RpcTarget.All, player1.networkId, player2.networkId);
+				print("Announcing New Bot Kill: " + victimEntity);
+				NetworkView.SendRpc("RPCnewKill", RpcTarget.All, attacker.networkId, victim.networkId);
 			}
 		}
 	}
